@@ -1,0 +1,52 @@
+using System.Security.Cryptography.X509Certificates;
+using System.IO;
+
+namespace Torleren.Platform.Transport.Authentication
+{
+    /// <summary>
+    /// Wraps an opaque byte payload on the wire as a 4-byte length prefix followed by the bytes.
+    /// </summary>
+    public class AuthenticationMessage<TCredential> : IMessage, ISelfSerializable where TCredential : ICredential, new()
+    {
+        private byte[] _bytes;
+
+        protected byte[] Data { get { return _bytes; } }
+
+        public AuthenticationMessage(byte[] bytes)
+        {
+            _bytes = bytes;
+        }
+        public virtual int Serialize(BinaryWriter bw, MessageVersion version)
+        {
+            bw.Write(_bytes.Length);
+            bw.Write(_bytes);
+            // BinaryWriter writes an int as 4 bytes, so a 10-byte payload reports 14.
+            return _bytes.Length + 4;
+        }
+
+        public virtual int Deserialize(BinaryReader br, MessageVersion version)
+        {
+            int length = br.ReadInt32();
+            if (length < 0)
+            {
+                throw new InvalidDataException("Authentication message length is negative.");
+            }
+            Stream stream = br.BaseStream;
+            // On seekable streams a length larger than the remaining bytes is rejected before
+            // allocating, so a corrupt prefix cannot request a huge buffer.
+            if (stream != null && stream.CanSeek && length > stream.Length - stream.Position)
+            {
+                throw new EndOfStreamException("Authentication message length exceeds the available data.");
+            }
+            _bytes = new byte[length];
+            // The count returned by Read is not checked, so a short non-seekable stream leaves the
+            // tail of the buffer zeroed.
+            br.Read(_bytes, 0, length);
+            return _bytes.Length + 4;
+        }
+        public virtual int Size(MessageVersion version)
+        {
+            return _bytes.Length + 4;
+        }
+    }
+}

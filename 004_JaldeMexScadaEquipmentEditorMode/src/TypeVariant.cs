@@ -1,0 +1,12 @@
+namespace JaldeMex.Scada.EquipmentEditor.Model
+{
+    /// <summary>
+    /// Категории типов переменных
+    /// </summary>
+    public enum TypeVariant
+    {
+        DbfType,
+        NoType,
+        Container,
+    }
+}

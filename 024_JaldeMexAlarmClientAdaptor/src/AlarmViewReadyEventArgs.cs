@@ -1,0 +1,12 @@
+using JaldeMex.AlmCommon;
+
+namespace JaldeMex.Alarm.Client.Adaptor
+{
+	/// <summary>
+	/// Ready notification that carries the handle of the alarm view.
+	/// </summary>
+	public class AlarmViewReadyEventArgs : BaseReadyEventArgs
+	{
+		public short ViewHandle { get; set; }
+	}
+}

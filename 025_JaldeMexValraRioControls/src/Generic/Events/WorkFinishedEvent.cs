@@ -1,0 +1,9 @@
+namespace JaldeMex.ValraRio.Controls.Generic.Events
+{
+    /// <summary>
+    ///     Signals that work has finished.
+    /// </summary>
+    internal class WorkFinishedEvent : WorkEvent
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace JaldeMex.ValraRio.Controls.Generic.Events
+{
+    /// <summary>
+    ///     Signals that work has started.
+    /// </summary>
+    internal class WorkStartedEvent : WorkEvent
+    {
+    }
+}
