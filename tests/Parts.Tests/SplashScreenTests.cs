@@ -4,6 +4,7 @@ using Xunit;
 
 namespace Parts.Tests
 {
+    [Collection("Splash")]
     public class SplashScreenTests
     {
         [Fact]
