@@ -20,7 +20,7 @@ namespace JaldeMex.SCADASystem
         public DbfDataAccess(string projectPath, Encoding encoding)
         {
             dbfFile = new DbfFile(encoding);
-            this.projectPath = projectPath;
+            this.projectPath = ExistingFile.Resolve(projectPath);
         }
 
         public int RecordCount

@@ -7,7 +7,6 @@ using System.Linq;
 
 namespace JaldeMex.SCADASystem
 {
-    using JaldeMex.SCADASystem.Error;
 
     /// <summary>
     /// EntityQueryExecutor is to execute the query.

@@ -8,6 +8,6 @@ namespace JaldeMex.SCADASystem
         public string Field { get; set; }
         public string Value { get; set; }
         public string OldValue { get; set; }
-        public IError Error { get; set; }
+        public TorlerenError Error { get; set; }
     }
 }

@@ -470,7 +470,7 @@ namespace JaldeMex.SCADASystem
 
                 // Open MASTER.DBF for read/write
                 this.masterDbfStream = File.Open(
-                    Path.Combine(this.masterFullPath, MasterDbf),
+                    ExistingFile.Resolve(Path.Combine(this.masterFullPath, MasterDbf)),
                     FileMode.Open,
                     FileAccess.ReadWrite,
                     FileShare.ReadWrite);
@@ -761,7 +761,7 @@ namespace JaldeMex.SCADASystem
                     {
                         // Open MASTER.DBF for read/write
                         this.masterDbfStream = File.Open(
-                            Path.Combine(this.masterFullPath, MasterDbf),
+                            ExistingFile.Resolve(Path.Combine(this.masterFullPath, MasterDbf)),
                             FileMode.Open,
                             FileAccess.ReadWrite,
                             FileShare.ReadWrite);
@@ -870,7 +870,7 @@ namespace JaldeMex.SCADASystem
                 // Candidate projects are taken only from the sibling folders of the root. For
                 // example, for "C:\Projects\Main" every folder in "C:\Projects" is checked. A
                 // folder whose PROJECT.CIT cannot be read is skipped without an error.
-                string rootPath = Path.GetFullPath(Path.Combine(projectPath, "..\\"));
+                string rootPath = Path.GetFullPath(Path.Combine(projectPath, ".." + Path.DirectorySeparatorChar));
                 IEnumerable<string> allProjectPaths = Directory.EnumerateDirectories(rootPath);
                 Dictionary<string, string> allProjects = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 foreach (string projectDirectory in allProjectPaths)
@@ -1150,7 +1150,7 @@ namespace JaldeMex.SCADASystem
             {
                 // Open MASTER.DBF for read-only
                 this.masterDbfStream = File.Open(
-                    Path.Combine(this.masterFullPath, MasterDbf),
+                    ExistingFile.Resolve(Path.Combine(this.masterFullPath, MasterDbf)),
                     FileMode.Open,
                     FileAccess.Read,
                     FileShare.ReadWrite);
@@ -1419,7 +1419,7 @@ namespace JaldeMex.SCADASystem
 
             try
             {
-                this.masterDbfStream = File.Open(Path.Combine(this.masterFullPath, MasterDbf), FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+                this.masterDbfStream = File.Open(ExistingFile.Resolve(Path.Combine(this.masterFullPath, MasterDbf)), FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
                 
                 this.masterDbf = new DbfFile(this.system.DataAccessFactory.Encoding);
                 this.masterDbf.Open(this.masterDbfStream);
@@ -1712,7 +1712,7 @@ namespace JaldeMex.SCADASystem
             try
             {
                 this.masterDbfStream = File.Open(
-                    Path.Combine(this.masterFullPath, MasterDbf),
+                    ExistingFile.Resolve(Path.Combine(this.masterFullPath, MasterDbf)),
                     FileMode.Open,
                     FileAccess.ReadWrite,
                     FileShare.ReadWrite);

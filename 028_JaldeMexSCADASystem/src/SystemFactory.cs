@@ -5,8 +5,6 @@ using System.Text;
 
 using JaldeMex.Common.FileWatcher;
 using JaldeMex.Common.ThrowHelper;
-using JaldeMex.SCADASystem.DAL.DataAccess;
-using JaldeMex.SCADASystem.Interfaces;
 
 namespace JaldeMex.SCADASystem;
 

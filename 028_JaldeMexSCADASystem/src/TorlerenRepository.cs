@@ -4,11 +4,8 @@ using JaldeMex.Common;
 using JaldeMex.Common.FileWatcher;
 using JaldeMex.Common.RequestQueue;
 using JaldeMex.SCADASystem.CombinedDbfAccess;
-using JaldeMex.SCADASystem.CombinedDbfAccess.DbfIndex;
-using JaldeMex.SCADASystem.CombinedDbfAccess.DbfView;
+using static JaldeMex.SCADASystem.CombinedDbfAccess.DbfIndex;
 using JaldeMex.SCADASystem.Resources;
-
-using MELTALIXSystem;
 
 using SocialExplorer.IO.FastDBF;
 
@@ -28,7 +25,7 @@ namespace JaldeMex.SCADASystem
 	/// <summary>
 	/// Repository providers Torleren entities
 	/// </summary>
-	internal class TorlerenRepository : IRepository
+	internal class TorlerenRepository : IRepository, IEntityQueryableSource
 	{
 
 		#region · Fields ·
@@ -637,8 +634,8 @@ namespace JaldeMex.SCADASystem
 					// preparation fails is still marked uncompiled by ImportEnd.
 					projectsAffected.Add(projectName);
 
-					string projPath = System.IO.Path.ChangeExtension(
-						System.IO.Path.Combine((string)projectEntity["Path"].Value, RepositoryRef), "DBF");
+					string projPath = ExistingFile.Resolve(System.IO.Path.ChangeExtension(
+						System.IO.Path.Combine((string)projectEntity["Path"].Value, RepositoryRef), "DBF"));
 
 					// PROJECTNAME only routes the record and is removed before the write. Because
 					// the caller's dictionary is modified, the same record cannot be re-imported
@@ -1221,17 +1218,21 @@ namespace JaldeMex.SCADASystem
 					{
 						// The target's access rules are read before the delete, because File.Move
 						// carries over the temporary file's own ACL. Only the Access section is
-						// copied back, so owner and audit settings come from the moved file.
-						FileSecurity originalFileSecurity = File.GetAccessControl(entry.Key);
+						// copied back, so owner and audit settings come from the moved file. File
+						// ACLs exist only on Windows; elsewhere the moved file keeps its permissions.
+						FileSecurity originalFileSecurity = Environment.OSVersion.Platform == PlatformID.Win32NT ? File.GetAccessControl(entry.Key) : null;
 						// The file is deleted first because File.Move on .NET Framework 4.8 throws
 						// if the destination already exists. If the move then fails, the target
 						// file is gone and File.Exists below stays false, so no watcher is
 						// recreated for it.
 						File.Delete(entry.Key);
 						File.Move(entry.Value.Item1, entry.Key);
-						FileSecurity fileSecurity = new();
-						fileSecurity.SetSecurityDescriptorSddlForm(originalFileSecurity.GetSecurityDescriptorSddlForm(AccessControlSections.Access), AccessControlSections.Access);
-						File.SetAccessControl(entry.Key, fileSecurity);
+						if (originalFileSecurity != null)
+						{
+							FileSecurity fileSecurity = new();
+							fileSecurity.SetSecurityDescriptorSddlForm(originalFileSecurity.GetSecurityDescriptorSddlForm(AccessControlSections.Access), AccessControlSections.Access);
+							File.SetAccessControl(entry.Key, fileSecurity);
+						}
 					}
 					catch (IOException)
 					{
@@ -1466,7 +1467,7 @@ namespace JaldeMex.SCADASystem
 				IWatcher watcher;
                 // The DBF watcher is created only if the file exists, but the extra entity files
                 // are always scanned. Directory.GetFiles throws if the project folder is missing.
-                if (File.Exists(fullFilePath))
+                if (File.Exists(ExistingFile.Resolve(fullFilePath)))
 				{
 					watcher = fileWatcherFactory.CreateFileWatcher(
 						currentPath: Path.GetDirectoryName(fullFilePath),

@@ -12,7 +12,6 @@ namespace JaldeMex.SCADASystem
     using JaldeMex.ExpressionParser;
     using JaldeMex.FrmModel.Model;
     using JaldeMex.SCADASystem.CombinedDbfAccess;
-    using JaldeMex.SCADASystem.Properties;
     using JaldeMex.SCADASystem.Resources;
 
     internal class TorlerenSystem : ISystem, IDisposable

@@ -4,10 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using JaldeMex.ExpressionParser;
-using JaldeMex.SCADASystem.CitFileAccess;
-using JaldeMex.SCADASystem.Interfaces;
 using JaldeMex.SCADASystem.Resources;
-using JaldeMex.SCADASystem.Utilities;
 
 namespace JaldeMex.SCADASystem
 {

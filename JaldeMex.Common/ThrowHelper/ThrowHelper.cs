@@ -8,7 +8,7 @@ namespace JaldeMex.Common.ThrowHelper
     /// </summary>
     public static class ThrowHelper
     {
-        public static void ThrowIfArgumentNull(object argument, string name)
+        public static void ThrowIfArgumentNull(this object argument, string name)
         {
             if (argument == null)
             {

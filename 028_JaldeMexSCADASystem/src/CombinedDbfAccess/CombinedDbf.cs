@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using JaldeMex.SCADASystem.InterfaceHelpers;
 using System.IO;
 
 namespace JaldeMex.SCADASystem.CombinedDbfAccess

@@ -99,7 +99,7 @@ namespace JaldeMex.SCADASystem.CombinedDbfAccess
                                 if (indexXml.GetLastIndexTime(out lastNdxIndexTime, out lastDbfIndexTime))
                                 {
                                     var currentNdxWriteTimeUtc = File.GetLastWriteTimeUtc(Path.Combine(repositoryPath, repositoryName + ".ndx"));
-                                    var currentDbfWriteTimeUtc = File.GetLastWriteTimeUtc(Path.Combine(repositoryPath, repositoryName + ".dbf"));
+                                    var currentDbfWriteTimeUtc = File.GetLastWriteTimeUtc(ExistingFile.Resolve(Path.Combine(repositoryPath, repositoryName + ".dbf")));
                                     if (lastNdxIndexTime == currentNdxWriteTimeUtc && lastDbfIndexTime == currentDbfWriteTimeUtc)
                                     {
                                         return;
@@ -219,7 +219,7 @@ namespace JaldeMex.SCADASystem.CombinedDbfAccess
                             if (success)
                             {
                                 var ndxFileLastWriteTimeUtc = File.GetLastWriteTimeUtc(Path.Combine(repositoryPath, repositoryName + ".ndx"));
-                                var dbfFileLastWriteTimeUtc = File.GetLastWriteTimeUtc(Path.Combine(repositoryPath, repositoryName + ".dbf"));
+                                var dbfFileLastWriteTimeUtc = File.GetLastWriteTimeUtc(ExistingFile.Resolve(Path.Combine(repositoryPath, repositoryName + ".dbf")));
                                 indexXml.SetUpdateTime(
                                     ndxFileLastWriteTimeUtc,
                                     dbfFileLastWriteTimeUtc);
@@ -309,7 +309,7 @@ namespace JaldeMex.SCADASystem.CombinedDbfAccess
                 {
                     var indexXml = IndexXmlFactory.CreateIndexXml(repositoryPath, repositoryName);
                     var ndxFileLastWriteTimeUtc = File.GetLastWriteTimeUtc(Path.Combine(repositoryPath, repositoryName + ".ndx"));
-                    var dbfFileLastWriteTimeUtc = File.GetLastWriteTimeUtc(Path.Combine(repositoryPath, repositoryName + ".dbf"));
+                    var dbfFileLastWriteTimeUtc = File.GetLastWriteTimeUtc(ExistingFile.Resolve(Path.Combine(repositoryPath, repositoryName + ".dbf")));
                     indexXml.SetUpdateTime(
                         ndxFileLastWriteTimeUtc,
                         dbfFileLastWriteTimeUtc);

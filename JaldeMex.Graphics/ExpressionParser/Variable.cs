@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+
+namespace JaldeMex.ExpressionParser
+{
+    /// <summary>
+    /// Variable tags are the tables whose records other records name inside expressions; the NAME field
+    /// is what the expressions refer to.
+    /// </summary>
+    public static class Variable
+    {
+        private static readonly Dictionary<string, string> ExpressionFields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "variable", "NAME" },
+        };
+
+        public static bool IsExpressionEntity(string entityDefinitionRef)
+        {
+            return entityDefinitionRef != null && ExpressionFields.ContainsKey(entityDefinitionRef);
+        }
+
+        /// <summary>The field expressions use to name a record of this table, or null.</summary>
+        public static string GetExpressionField(string entityDefinitionRef)
+        {
+            return entityDefinitionRef != null && ExpressionFields.TryGetValue(entityDefinitionRef, out string field) ? field : null;
+        }
+    }
+
+    /// <summary>
+    /// Finds variable names in expressions such as <c>PUMP1_RUN AND Cluster2.LEVEL &gt; 10</c>: a name may
+    /// carry a cluster prefix; string literals are skipped.
+    /// </summary>
+    public class VariableParser
+    {
+        private static readonly Regex Token = new Regex("\"[^\"]*\"|'[^']*'|(?<name>[A-Za-z_][A-Za-z0-9_\\\\]*(\\.[A-Za-z_][A-Za-z0-9_\\\\]*)?)", RegexOptions.Compiled);
+
+        /// <summary>
+        /// True when <paramref name="expression"/> names the variable <paramref name="variableName"/> of the
+        /// cluster in view (<paramref name="lookAtCluster"/>; empty means any): a prefixed name must give that
+        /// cluster; an unprefixed one counts when the record's cluster is empty or is that cluster.
+        /// </summary>
+        public bool Match(string entityDefinitionRef, string entityCluster, string lookAtCluster, string expression, string variableName, IList<string> clusters)
+        {
+            if (string.IsNullOrEmpty(expression) || string.IsNullOrEmpty(variableName))
+            {
+                return false;
+            }
+
+            foreach (Match match in Token.Matches(expression))
+            {
+                Group name = match.Groups["name"];
+                if (!name.Success)
+                {
+                    continue;
+                }
+
+                string text = name.Value;
+                int dot = text.IndexOf('.');
+                string cluster = dot < 0 ? null : text.Substring(0, dot);
+                string tag = dot < 0 ? text : text.Substring(dot + 1);
+                if (!tag.Equals(variableName, StringComparison.OrdinalIgnoreCase))
+                {
+                    continue;
+                }
+
+                if (cluster == null)
+                {
+                    if (string.IsNullOrEmpty(lookAtCluster) || string.IsNullOrEmpty(entityCluster) || entityCluster.Equals(lookAtCluster, StringComparison.OrdinalIgnoreCase))
+                    {
+                        return true;
+                    }
+                }
+                else if (string.IsNullOrEmpty(lookAtCluster) || cluster.Equals(lookAtCluster, StringComparison.OrdinalIgnoreCase))
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+    }
+}
