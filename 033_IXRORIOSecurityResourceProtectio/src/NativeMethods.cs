@@ -6,6 +6,11 @@ namespace IXRORIO.Security.ResourceProtection
 {
     internal static class NativeMethods
     {
+        internal const uint FILE_GENERIC_READ = (uint)MappedGenericRights.FileGenericRead;
+        internal const uint FILE_GENERIC_WRITE = (uint)MappedGenericRights.FileGenericWrite;
+        internal const uint FILE_GENERIC_EXECUTE = (uint)MappedGenericRights.FileGenericExecute;
+        internal const uint FILE_ALL_ACCESS = (uint)MappedGenericRights.FileGenericAll;
+
         /// <summary>
         /// Only the members these calls use are declared.
         /// </summary>
