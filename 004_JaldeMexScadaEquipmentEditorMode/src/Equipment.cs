@@ -5,7 +5,6 @@ using System.Linq;
 using Microsoft.Win32;
 using NLog;
 using JaldeMex.Scada.EquipmentEditor.Model.Dbf;
-using JaldeMex.Scada.EquipmentEditor.Model.Dbf.TorlerenForm;
 using JaldeMex.Scada.EquipmentEditor.Model.Expressions;
 using JaldeMex.Scada.EquipmentEditor.Model.Util;
 

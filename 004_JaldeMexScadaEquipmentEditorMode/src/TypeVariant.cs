@@ -8,5 +8,8 @@ namespace JaldeMex.Scada.EquipmentEditor.Model
         DbfType,
         NoType,
         Container,
+        // Names the shell uses for the same DBF-backed type.
+        Normal = DbfType,
+        WithEquipmentTorlerenName = DbfType,
     }
 }

@@ -9,5 +9,6 @@ namespace JaldeMex.Scada.EquipmentEditor.Model.Dbf
         Alarm,
         Trend,
         Other,
+        Device,
     }
 }

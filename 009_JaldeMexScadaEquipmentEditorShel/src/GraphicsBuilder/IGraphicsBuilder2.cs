@@ -5,12 +5,11 @@ using System.Runtime.InteropServices;
 namespace GraphicsBuilder
 {
 	/// <summary>
-	/// This is a COM type-equivalence interface, so the Guid and DispIds must match the interop
+	/// This is a COM interop interface, so the Guid and DispIds must match the graphics editor's
 	/// interface exactly.
 	/// </summary>
 	[Guid("6E6B1CF1-73D9-40FA-BF54-DA82E3B6E01B")]
 	[ComImport]
-	[TypeIdentifier]
 	public interface IGraphicsBuilder2 : IGraphicsBuilder
 	{
 		[MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]

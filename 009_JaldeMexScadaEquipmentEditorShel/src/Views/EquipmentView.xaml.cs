@@ -9,7 +9,7 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell.Views
 	public partial class EquipmentView 
 	{
 		/// <summary>
-		/// The view has an empty grid and no code-behind logic.
+		/// The view is all XAML bindings; it has no code-behind logic.
 		/// </summary>
 		public EquipmentView()
 		{
