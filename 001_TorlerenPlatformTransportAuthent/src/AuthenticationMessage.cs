@@ -48,5 +48,12 @@ namespace Torleren.Platform.Transport.Authentication
         {
             return _bytes.Length + 4;
         }
+
+        /// <summary>
+        /// Releases what a subclass holds besides the payload (e.g. a native copy).
+        /// </summary>
+        public virtual void Dispose()
+        {
+        }
     }
 }

@@ -105,6 +105,24 @@ namespace ActiproSoftware.Windows.Controls.PropertyGrid
         static PropertyGrid()
         {
             DefaultStyleKeyProperty.OverrideMetadata(typeof(PropertyGrid), new FrameworkPropertyMetadata(typeof(PropertyGrid)));
+            // subclasses that look for a style of their own still get a template when there is none
+            TemplateProperty.OverrideMetadata(typeof(PropertyGrid), new FrameworkPropertyMetadata(CreateTemplate()));
+        }
+
+        private static ControlTemplate CreateTemplate()
+        {
+            var border = new FrameworkElementFactory(typeof(Border));
+            border.SetBinding(Border.BackgroundProperty, new Binding(nameof(Background)) { RelativeSource = RelativeSource.TemplatedParent });
+            border.SetBinding(Border.BorderBrushProperty, new Binding(nameof(BorderBrush)) { RelativeSource = RelativeSource.TemplatedParent });
+            border.SetBinding(Border.BorderThicknessProperty, new Binding(nameof(BorderThickness)) { RelativeSource = RelativeSource.TemplatedParent });
+            var scroll = new FrameworkElementFactory(typeof(ScrollViewer));
+            scroll.SetValue(ScrollViewer.HorizontalScrollBarVisibilityProperty, ScrollBarVisibility.Disabled);
+            scroll.SetValue(ScrollViewer.VerticalScrollBarVisibilityProperty, ScrollBarVisibility.Auto);
+            scroll.AppendChild(new FrameworkElementFactory(typeof(ItemsPresenter)));
+            border.AppendChild(scroll);
+            var template = new ControlTemplate(typeof(PropertyGrid)) { VisualTree = border };
+            template.Seal();
+            return template;
         }
 
         public PropertyGrid()
