@@ -1,7 +1,7 @@
 namespace JaldeMex.Asb.Deployment.Configurator.Model
 {
     using System.Security;
-    using Scada.AIM.AimAuthenticationProvider;
+    using global::Scada.AIM.AimAuthenticationProvider;
 
     /// <summary>
     /// Used to register resource owner flow as well as client credential flow with Aim.

@@ -86,7 +86,7 @@ namespace JaldeMex.Asb.Deployment.Configurator.Model
             return
                 X509Utilities.FindCertificates(StoreName.My, StoreLocation.LocalMachine)
                     .Where(cert => cert.HasPrivateKey && predicate(cert) && cert.Extensions.Cast<X509Extension>().Any(ext => ext.Oid.Value == "2.5.29.37" && ((X509EnhancedKeyUsageExtension)ext).EnhancedKeyUsages.Cast<Oid>().Any(usage => usage.Value == "1.3.6.1.5.5.7.3.3")))
-                    .Select(x => new SigningCertificate(x))
+                    .Select(x => new SigningCertificate(x.GetCertHash()))
                     .ToArray();
         }
 

@@ -281,9 +281,7 @@ namespace JaldeMex.Asb.Deployment.Configurator.Model
 
         private static X509Certificate2 ImportCertificate(string pem)
         {
-            var importer = new X509Certificate2();
-            importer.Import(Convert.FromBase64String(pem));
-            return importer;
+            return new X509Certificate2(Convert.FromBase64String(pem));
         }
 
         private void UpdateAncestors()

@@ -11,6 +11,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Torleren.Configurator.OpcUaServer.Properties;
 using IWWPluginInterfaces;
+using JaldeMex.Asb.Deployment.Configurator.Common;
 namespace Torleren.Configurator.OpcUaServer
 {
   /// <summary>

@@ -6,6 +6,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using IWWPluginInterfaces;
 using JaldeMex.Asb.Deployment.Configurator.Common;
+using Torleren.Configurator.OpcUaServer;
 
 namespace JaldeMex.Asb.Deployment.Configurator.ClientConfig
 {

@@ -25,6 +25,7 @@ namespace JaldeMex.Asb.Deployment.Configurator.ClientConfig
     using Microsoft.Win32;
     using Model;
     using JaldeMex.Asb.Deployment.Configurator.ClientConfig.Properties;
+    using Torleren.Configurator.OpcUaServer;
 
     /// <summary>
     /// ViewModel class for ClientConfigWindow
@@ -123,7 +124,7 @@ namespace JaldeMex.Asb.Deployment.Configurator.ClientConfig
 
             // Finding no server only gives a warning. It does not block navigation, because the
             // user can still type a server on the Connect page.
-            if (nextPage && this.SelectedPageIndex == (int)PageIndex.Start && this.ConfigurationMode == ConfigureMode.Setup && !this.AvailableServers.Any())
+            if (nextPage && this.SelectedPageIndex == (int)PageIndex.Start && this.ConfigurationMode == ConfigureMode.New && !this.AvailableServers.Any())
             {
                 LogMessage(Resources.ConfigServerNotFoundLongMessage, Resources.ConfigServerNotFoundShortMessage, Resources.ConfigServerNotFoundAction, "Warning");
             }
@@ -774,7 +775,7 @@ namespace JaldeMex.Asb.Deployment.Configurator.ClientConfig
 
                 // Without a valid port binding for the configuration server port, nothing can be
                 // configured, so initialization stops here.
-                this.CanConfig = tempAppSetting.HasValidPortBinding(checkAllInterfaces: false, expectedPort: IxrorioConfiguration.Port);
+                this.CanConfig = tempAppSetting.HasValidPortBinding(isServer: false, ixrorioPort: IxrorioConfiguration.Port);
                 if (!this.CanConfig)
                 {
                     LogMessage(Resources.ConfigIXRORIONotConfiguredLongMessage, Resources.ConfigIXRORIONotConfiguredShortMessage, Resources.ConfigIXRORIONotConfiguredAction, "Error");
@@ -987,12 +988,12 @@ namespace JaldeMex.Asb.Deployment.Configurator.ClientConfig
                             {
                                 // Disconnect from old tempAppSetting
                                 tempAppSetting.NodeResetConfiguration(
-                                    deleteAppSettings: true,
-                                    deleteAppState: true,
-                                    deleteConnectionString: false,
-                                    deleteAimInfo: true,
-                                    deleteCertificate: false,
-                                    removeFromRegistry: false);
+                                    dataCache: true,
+                                    database: false,
+                                    certificate: false,
+                                    configFile: true,
+                                    portBinding: false,
+                                    urlAcl: false);
                             }
                         }
                     }

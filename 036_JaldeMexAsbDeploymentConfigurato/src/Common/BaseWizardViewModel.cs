@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
-using JaldeMex.Asb.Deployment.Configurator.ServerConfig.Common;
+using Torleren.Configurator.OpcUaServer;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -3,6 +3,7 @@ namespace JaldeMex.Asb.Deployment.Configurator.ServerConfig
 {
     using IWWPluginInterfaces;
     using JaldeMex.Asb.Deployment.Configurator.Common;
+    using Torleren.Configurator.OpcUaServer;
     using System;
     using System.Linq.Expressions;
     using System.Security;
