@@ -66,7 +66,7 @@ namespace Torleren.PSI.IxrorioClient
         public SecurityMode GetSecurityMode()
         {
             return secureStreamConfiguration != null
-                ? secureStreamConfiguration.SecurityMode
+                ? (SecurityMode)secureStreamConfiguration.SecurityMode
                 : SecurityMode.None;
         }
         #endregion

@@ -27,11 +27,11 @@ namespace Torleren.Connectivity.Configuration
             ExeConfigurationFileMap map = new ExeConfigurationFileMap();
             map.ExeConfigFilename = exeConfigFilePath;
 
-            System.Configuration.Configuration exeConfig = ConfigurationManager.OpenMappedExeConfiguration(map, user: ConfigurationUserLevel.None);
+            System.Configuration.Configuration exeConfig = ConfigurationManager.OpenMappedExeConfiguration(map, userLevel: ConfigurationUserLevel.None);
 
             var installDir = exeConfig.AppSettings?.Settings[ExeConfigPathProperty]?.Value ?? string.Empty;
 
-            var configPath = Path.Combine(installDir, ConfigRelativePath);
+            var configPath = Path.Combine(installDir, ConfigRelativePath.Replace('\\', Path.DirectorySeparatorChar));
 
             return File.Exists(configPath) ? configPath : null;
         }

@@ -101,7 +101,7 @@ namespace Torleren.Connectivity.Server
                 Enabled = true,
             };
 
-            AppDomain.CurrentDomain.SetData("TorlerenLog", Path.Combine(ConfigurationManager.AppSettings["AppSettingsFilePath"], "Logs"));
+            AppDomain.CurrentDomain.SetData("TorlerenLog", Path.Combine(System.Configuration.ConfigurationManager.AppSettings["AppSettingsFilePath"], "Logs"));
             AppDomain.CurrentDomain.SetData("RunModeString", "ConnectivityServer");
 
             // Ensure logging is on from the lowest level to support various logging configuration changes during runtime.
