@@ -274,7 +274,7 @@ namespace Torleren.PelnoVik.RuntimeManager
             {
                 if (this.State != InstanceStateEnum.Aborted)
                 {
-                    this.State = InstanceStateEnum.Offline;
+                    this.State = InstanceStateEnum.Stopping;
                     if (this.AsyncRequestCompleted != null)
                     {
                         this.AsyncRequestCompleted(this, runtimeMessage);

@@ -168,6 +168,11 @@ namespace Torleren.PelnoVik.RuntimeManager
       // Nothing we do here... the start is handled in by the console backend
       return StartResult.NotCompiled;
     }
+
+    public override StartResult EndStartDisplayClient(IAsyncResult asyncResult)
+    {
+      return ((StartAsyncResult)asyncResult).Result;
+    }
    
     /// <summary>
     /// A successful shutdown becomes CouldNotMonitorProcessesExiting only when exit events could

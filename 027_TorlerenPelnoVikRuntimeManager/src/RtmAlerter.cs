@@ -46,7 +46,7 @@ namespace Torleren.PelnoVik.RuntimeManager
     }
 
     //-------------------------------------------------------------------------
-    public void ReportStartError(StartResult result, bool showMessageBox = false)
+    public void ReportStartError(StartResult result, bool inBackgroundTask = false)
     {
       var toolTipText = string.Empty;
       var tooltipTitle = string.Empty;
@@ -181,7 +181,7 @@ namespace Torleren.PelnoVik.RuntimeManager
       }
 
       // Message box mode returns early, so neither the balloon nor the status bar is updated.
-      if (showMessageBox)
+      if (inBackgroundTask)
       {
         MessageBox.Show(toolTipText, RuntimeManager.Instance.TitleText, MessageBoxButtons.OK, messageBoxIcon);
         return;
