@@ -1,7 +1,7 @@
 /* Stands in for Techdo32.dll, the product's native help library (not in the repository), for the
- * two calls the runtime manager makes: Html5HelpInitialize remembers the default HTML help page,
- * Html5HelpTopicAsString opens that page (at the topic, when one is given) in the desktop's
- * browser through xdg-open. */
+ * calls the runtime manager and the equipment editor make: Html5HelpInitialize remembers the default
+ * HTML help page, Html5HelpTopicAsString and Html5HelpTopicAsInt open that page (at the topic, when
+ * one is given) in the desktop's browser through xdg-open. */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -33,4 +33,11 @@ void Html5HelpTopicAsString(const char *topic)
         execlp("xdg-open", "xdg-open", target, (char *)NULL);
         _exit(127);
     }
+}
+
+void Html5HelpTopicAsInt(int topic)
+{
+    char text[32];
+    snprintf(text, sizeof text, "%d", topic);
+    Html5HelpTopicAsString(text);
 }
