@@ -28,6 +28,18 @@ namespace JaldeMex.SCADASystem
             return new DefaultEntity(entityDefinition);
         }
 
+        /// <summary>A new, unsaved record with default values, then the given field values set (e.g. PROJECTNAME).</summary>
+        public static IEntity CreateEntity(this IEntityDefinition entityDefinition, params Tuple<string, object>[] fieldValues)
+        {
+            IEntity entity = entityDefinition.CreateDefaultEntity();
+            foreach (var fieldValue in fieldValues)
+            {
+                entity[fieldValue.Item1].Value = fieldValue.Item2;
+            }
+
+            return entity;
+        }
+
         private sealed class DefaultEntity : IEntity
         {
             private readonly IEntityDefinition definition;

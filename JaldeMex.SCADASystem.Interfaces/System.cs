@@ -163,6 +163,7 @@ namespace JaldeMex.SCADASystem
         Import,
         Reset,
         Externally_Modified,
+        Query,
     }
 
     public class EntityChangedEventArgs : EventArgs

@@ -35,7 +35,7 @@ namespace JaldeMex.CtDraw.Composition
         /// <summary>
         /// Waits at most defaultWaitTime, which is five seconds.
         /// </summary>
-        public static IDisposable AcquireLock(string cacheLocation, CacheLockMode lockMode)
+        public static CacheLock AcquireLock(string cacheLocation, CacheLockMode lockMode)
         {
             return AcquireLock(cacheLocation, lockMode, defaultWaitTime);
         }
@@ -44,7 +44,7 @@ namespace JaldeMex.CtDraw.Composition
         /// Returns the held lock, which is released by disposing it. Throws CacheLockException with
         /// the failure reason when the lock cannot be obtained in time.
         /// </summary>
-        public static IDisposable AcquireLock(string cacheLocation, CacheLockMode lockMode, TimeSpan maximumTimeOnWait)
+        public static CacheLock AcquireLock(string cacheLocation, CacheLockMode lockMode, TimeSpan maximumTimeOnWait)
         {
             CacheLock acquiredLock = new CacheLock(cacheLocation, lockMode);
             if (!acquiredLock.LockCache(maximumTimeOnWait))

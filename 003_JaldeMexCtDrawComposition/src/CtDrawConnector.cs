@@ -21,7 +21,7 @@ using JaldeMex.Common.RequestQueue;
 using JaldeMex.FrmModel.Reader;
 using JaldeMex.Graphics.Analyzer;
 using JaldeMex.SCADASystem;
-using JaldeMex.SCADASystem.Utilities;
+using JaldeMex.Graphics.Model;
 
 namespace JaldeMex.CtDraw.Composition
 {

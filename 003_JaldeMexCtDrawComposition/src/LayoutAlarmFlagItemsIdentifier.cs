@@ -41,9 +41,9 @@ namespace JaldeMex.CtDraw.Composition
 
         protected internal override void VisitGroup(IGroup group)
         {
-            // Items with no alarm indicator, or with FlagStyle None, are skipped, but their
+            // Items with no alarm indicator, or whose flag is Hidden, are skipped, but their
             // children are still visited.
-            if (group.AlarmIndicator != null && group.AlarmIndicator.FlagStyle != AlarmFlagStyle.None)
+            if (group.AlarmIndicator != null && group.AlarmIndicator.FlagStyle != VisualTemplate.AlarmFlagStyle.Hidden)
             {
                 alarmFlagItems.Add(group);
             }
@@ -57,7 +57,7 @@ namespace JaldeMex.CtDraw.Composition
         protected internal override void VisitContent(IContent content)
         {
             // Content is a leaf, so only its own indicator is checked.
-            if (content.AlarmIndicator != null && content.AlarmIndicator.FlagStyle != AlarmFlagStyle.None)
+            if (content.AlarmIndicator != null && content.AlarmIndicator.FlagStyle != VisualTemplate.AlarmFlagStyle.Hidden)
             {
                 alarmFlagItems.Add(content);
             }

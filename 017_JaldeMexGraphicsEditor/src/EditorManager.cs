@@ -82,7 +82,7 @@ namespace JaldeMex.Graphics.Editor
             }
 
             editor = serviceProvider.GetService<IEditorFactory>().CreateEditor(objectInfo, repository, serviceProvider);
-            if (!editor.Open(readOnly, displayNewDrawingDialog: true))
+            if (!editor.Open(readOnly, showAndActivate: true))
             {
                 return OpenEditorResult.InternalError;
             }
@@ -126,7 +126,7 @@ namespace JaldeMex.Graphics.Editor
                 // editors are never added to the tracked set.
                 using (var editor = editorFactory.CreateEditor(objectInfo, repository, serviceProvider))
                 {
-                    if (!editor.Open(readOnly: false, displayNewDrawingDialog: false))
+                    if (!editor.Open(readOnly: false, showAndActivate: false))
                     {
                         continue;
                     }

@@ -1,6 +1,7 @@
 using ArchestrA.Configuration.GalaxyGraphics;
 using ArchestrA.Core;
 using ArchestrA.IDE.GalaxyBrowser.Common;
+using JaldeMex.Common.DialogService;
 using JaldeMex.Graphics.Common;
 using System;
 
@@ -52,6 +53,39 @@ namespace JaldeMex.Graphics.Editor
         public IBrowserInitialState CreateBrowserInitialState(out ERRORCODE pStatus, out string pErrorMessage)
         {
             throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Shows the embed symbol dialog over the editor window; the dialog is kept for the next call,
+        /// refreshed when the included projects changed. Returns the chosen symbol, or null when cancelled.
+        /// </summary>
+        public IaaReturnValues ShowGraphicBrowser(IVisualElementFilter filter, out ERRORCODE pStatus, out string pErrorMessage)
+        {
+            pStatus = ERRORCODE.NoError;
+            pErrorMessage = null;
+            if (dialog is null)
+            {
+                dialog = new EmbedSymbolDialog(objectInfo, repository, serviceProvider);
+            }
+            else
+            {
+                dialog.CheckIncludeProjects();
+            }
+
+            var dialogService = serviceProvider.GetService<IDialogService>();
+            using (dialogService.SetOwner(ownerWindow))
+            {
+                if (dialogService.DisplayModalDialog(dialog) != DialogResponseButtonText.OkButton)
+                {
+                    return null;
+                }
+            }
+
+            return new ReturnValuesImpl
+            {
+                ControlGuid = DefaultGraphicBrowserControlGuid,
+                ReturnValues = new object[] { new GraphicItemReference(dialog.SelectedSymbol) }
+            };
         }
 
         /// <summary>

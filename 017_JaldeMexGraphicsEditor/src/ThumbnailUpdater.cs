@@ -85,9 +85,9 @@ namespace JaldeMex.Graphics.Editor
                 useCache = false;
             }
             
-            if (useCache && !(graph is null))
+            if (useCache && !(this.graph is null))
             {
-                return graph;
+                return this.graph;
             }
 
             ILibraryItemReader reader = libraryGraphFactory.CreateIndustrialGraphicsReader(galaxyRepositoryFactory);

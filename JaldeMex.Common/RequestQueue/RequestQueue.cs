@@ -21,9 +21,19 @@ namespace JaldeMex.Common.RequestQueue
         private bool disposed;
 
         public RequestQueue(string name)
+            : this(name, ApartmentState.MTA)
+        {
+        }
+
+        public RequestQueue(string name, ApartmentState apartmentState)
         {
             this.Name = name;
             this.worker = new Thread(this.Run) { IsBackground = true, Name = name };
+            if (apartmentState == ApartmentState.STA)
+            {
+                this.worker.SetApartmentState(apartmentState);
+            }
+
             this.worker.Start();
         }
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using static JaldeMex.CtDraw.Composition.Model.CtLibraryInfoRequests;
+using JaldeMex.CtDraw.Composition.Model.CtLibraryInfoRequests;
 
 namespace JaldeMex.CtDraw.Composition.Model
 {

@@ -8,6 +8,8 @@ namespace JaldeMex.CtDraw.Composition.VisualTemplate
 	using System.Xml.Schema;
 	using JaldeMex.CtDraw.Composition.Model;
 	using JaldeMex.CtDraw.Composition.VisualTemplateExtension;
+	using CtLibraryInfoRequests = JaldeMex.CtDraw.Composition.Model.CtLibraryInfoRequests;
+	using CGLogicAPIErrorType = JaldeMex.CtDraw.Composition.Model.CtLibraryInfoRequests.CtLibraryInfoError;
 	using JaldeMex.Common.RequestQueue;
 
 	/// <summary>
@@ -131,7 +133,14 @@ namespace JaldeMex.CtDraw.Composition.VisualTemplate
 			XElement alarmIndicatorsElement = templateDocument.Root.Element("AlarmIndicators");
 			AlarmIndicatorForwardDeclarations alarmIndicators = AlarmIndicatorConfigurationParser.ParseAlarmIndicatorForwardDeclarations(alarmIndicatorsElement);
 
-			return new VisualTemplate(name, thumbnail, id, parameters, contentItems.Values, templateDocument, new CompositionBuilder(compositionsElement, globalConditions, parameters, alarmIndicators, contentItems, ctLibraryInfo, presentationRequestQueue));
+			return new VisualTemplate(name, thumbnail, id, parameters, contentItems.Values, templateDocument, CreateCompositionBuilder(compositionsElement, globalConditions, parameters, alarmIndicators, contentItems, ctLibraryInfo));
+		}
+
+		// The WPF layout is built apart, so that the checks above also run where there is no WPF (Mono).
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private static ICompositionBuilder CreateCompositionBuilder(XElement compositionsElement, IReadOnlyDictionary<string, Func<IReadOnlyDictionary<string, object>, bool>> globalConditions, IReadOnlyDictionary<string, ParameterDefinition> parameters, AlarmIndicatorForwardDeclarations alarmIndicators, IReadOnlyDictionary<int, ContentDefinition> contentItems, ICtLibraryInfo ctLibraryInfo)
+		{
+			return new CompositionBuilder(compositionsElement, globalConditions, parameters, alarmIndicators, contentItems, ctLibraryInfo, presentationRequestQueue);
 		}
 
 		/// <summary>

@@ -26,6 +26,12 @@ namespace JaldeMex.Graphics.Editor.Implementation
         private readonly IServiceProvider serviceProvider;
         private readonly aaGraphicEditorForm form;
 
+        public AIGCustomization(IServiceProvider serviceProvider, aaGraphicEditorForm form)
+        {
+            this.serviceProvider = serviceProvider;
+            this.form = form;
+        }
+
         /// <summary>
         /// Commands are updated before the menu and toolbar items are removed.
         /// </summary>

@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Text;
+using System.Threading.Tasks;
+using System.Windows.Controls;
+using System.Windows.Input;
+using JaldeMex.Common.FileWatcher;
+using JaldeMex.Graphics.Analyzer;
+using JaldeMex.Graphics.Common;
+using JaldeMex.Graphics.Model;
+using JaldeMex.SCADASystem;
+
+namespace JaldeMex.Graphics.Browser
+{
+    public enum BrowserType
+    {
+        GraphicBrowser,
+    }
+
+    public enum FilterType
+    {
+        Automatic,
+        Graphic,
+    }
+
+    public enum DetailsModeColumn
+    {
+        Name,
+        Description,
+        ChildDependencies,
+    }
+
+    /// <summary>Which projects the browser lists: the active project's own, the system (built-in) projects, the other included ones.</summary>
+    [Flags]
+    public enum ProjectAndLibraryMode
+    {
+        None = 0,
+        Current = 1,
+        System = 2,
+        Shared = 4,
+    }
+
+    public sealed class DspSymGeniesChangedEventArgs : EventArgs
+    {
+    }
+
+    public sealed class BrowserOptions
+    {
+        public IList<GraphicType> ItemTypes { get; } = new List<GraphicType>();
+
+        public ProjectAndLibraryMode InitialMode { get; set; } = ProjectAndLibraryMode.Current;
+
+        public IList<ProjectAndLibraryMode> AllowedModes { get; } = new List<ProjectAndLibraryMode>();
+
+        public bool ExcludeSystemProjectsByDefault { get; set; }
+
+        public bool IndicateEmptyProjectsAndLibraries { get; set; }
+
+        public IList<FilterType> FilterTypes { get; } = new List<FilterType>();
+
+        /// <summary>The graphic the browser is opened from; it is not listed.</summary>
+        public LibraryPage SourceItem { get; set; }
+
+        public IList<DetailsModeColumn> DetailsModeColumns { get; } = new List<DetailsModeColumn>();
+
+        public IDictionary<DetailsModeColumn, double> DetailsModeColumnWidths { get; } = new Dictionary<DetailsModeColumn, double>();
+
+        public SelectionMode SelectionMode { get; set; } = SelectionMode.Single;
+
+        /// <summary>Runs when an item is opened (double-clicked).</summary>
+        public ICommand OpenCommand { get; set; }
+    }
+
+    /// <summary>The graphics of the projects of a library graph, for browsing.</summary>
+    public interface IDataAccess : IDisposable
+    {
+        event EventHandler<LibraryGraphChangeEventArgs> ItemsChanged;
+
+        event EventHandler<DspSymGeniesChangedEventArgs> DspSymGeniesChanged;
+
+        event EventHandler ContentTypesChanged;
+
+        bool IsReady { get; }
+
+        string ActiveProject { get; }
+
+        IEnumerable<string> ContentTypes { get; }
+
+        Task Init(IReadOnlyCollection<string> projects, string activeProject);
+
+        void Reset();
+
+        IEnumerable<string> GetProjects(string library, bool excludeSystemProjects);
+
+        bool IsSystemProject(string project);
+
+        IEnumerable<string> GetLibraries(string project, bool excludeSystemProjects);
+
+        IEnumerable<ILibraryItem> GetItems(string project, string library, bool excludeSystemProjects, bool includeChildLibraries, IList<GraphicType> itemTypes);
+
+        IEnumerable<ILibraryItem> GetAllItems();
+
+        bool IsItemMatch(ILibraryItem item, string project, string library, bool excludeSystemProjects, bool includeChildLibraries, IList<GraphicType> itemTypes);
+
+        bool IsDspSymGenie(LibraryPage identity);
+
+        bool IsDuplicateItem(ILibraryItem item);
+    }
+
+    public interface IGraphicViewModel
+    {
+        LibraryPage Identity { get; }
+    }
+
+    public interface IItemList : INotifyPropertyChanged
+    {
+        IReadOnlyList<IGraphicViewModel> Items { get; }
+
+        IReadOnlyList<object> SelectedItems { get; }
+
+        /// <summary>Selects just this item (null clears the selection).</summary>
+        object SelectedItem { get; set; }
+    }
+
+    public interface IBrowserViewModel : IDisposable
+    {
+        BrowserOptions Options { get; }
+
+        IItemList ItemList { get; }
+
+        Task Init(IReadOnlyCollection<string> projects, string activeProject);
+
+        void Reset();
+    }
+
+    public interface IBrowserViewModelFactory
+    {
+        IDataAccess CreateDataAccess(ISystem system, IGalaxyRepositoryFactory repositoryFactory, IFileWatcherFactory fileWatcherFactory,
+            IList<string> builtInProjects, Encoding encoding, BrowserType browserType);
+
+        /// <param name="fileWatcherFactory">Not used by the graphic browser (null).</param>
+        IBrowserViewModel CreateBrowser(IDataAccess dataAccess, ISystem system, IGalaxyRepositoryFactory repositoryFactory,
+            IFileWatcherFactory fileWatcherFactory, Encoding encoding, BrowserOptions options);
+    }
+}

@@ -1,0 +1,232 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using JaldeMex.Common.FileWatcher;
+using JaldeMex.Graphics.Analyzer;
+using JaldeMex.Graphics.Common;
+using JaldeMex.Graphics.Model;
+using JaldeMex.SCADASystem;
+
+namespace JaldeMex.Graphics.Browser
+{
+    public sealed class BrowserViewModelFactory : IBrowserViewModelFactory
+    {
+        public IDataAccess CreateDataAccess(ISystem system, IGalaxyRepositoryFactory repositoryFactory, IFileWatcherFactory fileWatcherFactory,
+            IList<string> builtInProjects, Encoding encoding, BrowserType browserType)
+        {
+            return new DataAccess(repositoryFactory, builtInProjects ?? new List<string>());
+        }
+
+        public IBrowserViewModel CreateBrowser(IDataAccess dataAccess, ISystem system, IGalaxyRepositoryFactory repositoryFactory,
+            IFileWatcherFactory fileWatcherFactory, Encoding encoding, BrowserOptions options)
+        {
+            return new BrowserViewModel(dataAccess, options);
+        }
+    }
+
+    /// <summary>The graphics of a library graph over the projects' repositories; a library is a folder path.</summary>
+    internal sealed class DataAccess : IDataAccess
+    {
+        private readonly IGalaxyRepositoryFactory repositoryFactory;
+        private readonly IList<string> builtInProjects;
+        private ILibraryItemReader reader;
+        private ILibraryGraph graph;
+
+        public DataAccess(IGalaxyRepositoryFactory repositoryFactory, IList<string> builtInProjects)
+        {
+            this.repositoryFactory = repositoryFactory;
+            this.builtInProjects = builtInProjects;
+        }
+
+        public event EventHandler<LibraryGraphChangeEventArgs> ItemsChanged;
+
+        public event EventHandler<DspSymGeniesChangedEventArgs> DspSymGeniesChanged;
+
+        public event EventHandler ContentTypesChanged;
+
+        public bool IsReady => this.graph != null;
+
+        public string ActiveProject { get; private set; }
+
+        /// <summary>The industrial graphics carry no content types.</summary>
+        public IEnumerable<string> ContentTypes => Enumerable.Empty<string>();
+
+        public async Task Init(IReadOnlyCollection<string> projects, string activeProject)
+        {
+            this.ActiveProject = activeProject;
+            var newReader = LibraryGraphFactory.Instance.CreateIndustrialGraphicsReader(this.repositoryFactory);
+            var newGraph = await Task.Run(() => LibraryGraphFactory.Instance.CreateLibraryGraph(projects, newReader, out _));
+            newGraph.Changed += this.OnGraphChanged;
+            newReader.MonitorForChanges();
+            this.reader = newReader;
+            this.graph = newGraph;
+        }
+
+        public void Reset()
+        {
+            this.reader?.StopMonitoring();
+            if (this.graph != null)
+            {
+                this.graph.Changed -= this.OnGraphChanged;
+            }
+
+            this.reader = null;
+            this.graph = null;
+        }
+
+        public IEnumerable<string> GetProjects(string library, bool excludeSystemProjects) =>
+            this.GetAllItems().Where(i => string.IsNullOrEmpty(library) || IsInLibrary(i, library, true)).Select(i => i.Page.ProjectName)
+                .Where(p => !excludeSystemProjects || !this.IsSystemProject(p)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+
+        public bool IsSystemProject(string project) => this.builtInProjects.Contains(project, StringComparer.OrdinalIgnoreCase);
+
+        public IEnumerable<string> GetLibraries(string project, bool excludeSystemProjects) =>
+            this.GetAllItems().Where(i => this.IsItemMatch(i, project, null, excludeSystemProjects, true, null)).Select(i => i.Page.Library)
+                .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+
+        public IEnumerable<ILibraryItem> GetItems(string project, string library, bool excludeSystemProjects, bool includeChildLibraries, IList<GraphicType> itemTypes) =>
+            this.GetAllItems().Where(i => this.IsItemMatch(i, project, library, excludeSystemProjects, includeChildLibraries, itemTypes)).ToList();
+
+        public IEnumerable<ILibraryItem> GetAllItems() => this.graph?.AllNodes ?? Enumerable.Empty<ILibraryItem>();
+
+        /// <summary>A null project or library matches any; item types null or empty match every type.</summary>
+        public bool IsItemMatch(ILibraryItem item, string project, string library, bool excludeSystemProjects, bool includeChildLibraries, IList<GraphicType> itemTypes)
+        {
+            var page = item.Page;
+            return (project == null || string.Equals(page.ProjectName, project, StringComparison.OrdinalIgnoreCase))
+                && (library == null || IsInLibrary(item, library, includeChildLibraries))
+                && (!excludeSystemProjects || !this.IsSystemProject(page.ProjectName))
+                && (itemTypes == null || itemTypes.Count == 0 || itemTypes.Contains(page.Type));
+        }
+
+        /// <summary>The industrial graphics hold no DynamicSymbolGenie containers.</summary>
+        public bool IsDspSymGenie(LibraryPage identity) => false;
+
+        /// <summary>Another project in the graph has a graphic of the same name.</summary>
+        public bool IsDuplicateItem(ILibraryItem item) =>
+            this.GetAllItems().Any(i => i != item && string.Equals(i.Page.PageName, item.Page.PageName, StringComparison.OrdinalIgnoreCase));
+
+        public void Dispose() => this.Reset();
+
+        private static bool IsInLibrary(ILibraryItem item, string library, bool includeChildLibraries) =>
+            string.Equals(item.Page.Library, library, StringComparison.OrdinalIgnoreCase)
+            || (includeChildLibraries && (library.Length == 0 || item.Page.Library.StartsWith(library + "\\", StringComparison.OrdinalIgnoreCase)));
+
+        private void OnGraphChanged(object sender, LibraryGraphChangeEventArgs e) => this.ItemsChanged?.Invoke(this, e);
+    }
+
+    internal sealed class GraphicViewModel : IGraphicViewModel
+    {
+        public GraphicViewModel(ILibraryItem item)
+        {
+            this.Identity = item.Page;
+            this.Children = item.Children.Count;
+        }
+
+        public LibraryPage Identity { get; }
+
+        public string Name => this.Identity.PageName;
+
+        public string Project => this.Identity.ProjectName;
+
+        public string Library => this.Identity.Library;
+
+        public int Children { get; }
+    }
+
+    internal sealed class ItemList : IItemList
+    {
+        private IReadOnlyList<IGraphicViewModel> items = Array.Empty<IGraphicViewModel>();
+        private IReadOnlyList<object> selectedItems = Array.Empty<object>();
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public IReadOnlyList<IGraphicViewModel> Items
+        {
+            get => this.items;
+            set
+            {
+                this.items = value;
+                this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(this.Items)));
+                this.SelectedItem = null;
+            }
+        }
+
+        public IReadOnlyList<object> SelectedItems => this.selectedItems;
+
+        public object SelectedItem
+        {
+            get => this.selectedItems.FirstOrDefault();
+            set
+            {
+                this.selectedItems = value == null ? Array.Empty<object>() : new[] { value };
+                this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(this.SelectedItem)));
+                this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(this.SelectedItems)));
+            }
+        }
+    }
+
+    /// <summary>Lists the graphics of the current mode's projects, of the option's item types, except the source item.</summary>
+    internal sealed class BrowserViewModel : IBrowserViewModel
+    {
+        private readonly IDataAccess dataAccess;
+        private readonly ItemList itemList = new ItemList();
+        private IReadOnlyCollection<string> projects = Array.Empty<string>();
+
+        public BrowserViewModel(IDataAccess dataAccess, BrowserOptions options)
+        {
+            this.dataAccess = dataAccess;
+            this.Options = options;
+            this.Mode = options.InitialMode;
+            this.dataAccess.ItemsChanged += this.OnItemsChanged;
+        }
+
+        public BrowserOptions Options { get; }
+
+        public ProjectAndLibraryMode Mode { get; set; }
+
+        public IItemList ItemList => this.itemList;
+
+        public async Task Init(IReadOnlyCollection<string> projects, string activeProject)
+        {
+            await this.dataAccess.Init(projects, activeProject);
+            this.projects = projects;
+            this.Refresh();
+        }
+
+        public void Reset()
+        {
+            this.projects = Array.Empty<string>();
+            this.itemList.Items = Array.Empty<IGraphicViewModel>();
+        }
+
+        public void Dispose()
+        {
+            this.dataAccess.ItemsChanged -= this.OnItemsChanged;
+            this.dataAccess.Dispose();
+        }
+
+        private bool IsListed(string project)
+        {
+            var isCurrent = string.Equals(project, this.dataAccess.ActiveProject, StringComparison.OrdinalIgnoreCase);
+            var isSystem = this.dataAccess.IsSystemProject(project);
+            return (this.Mode.HasFlag(ProjectAndLibraryMode.Current) && isCurrent)
+                || (this.Mode.HasFlag(ProjectAndLibraryMode.System) && isSystem)
+                || (this.Mode.HasFlag(ProjectAndLibraryMode.Shared) && !isCurrent && !isSystem);
+        }
+
+        private void Refresh()
+        {
+            this.itemList.Items = this.dataAccess.GetItems(null, null, false, true, this.Options.ItemTypes)
+                .Where(i => this.projects.Contains(i.Page.ProjectName, StringComparer.OrdinalIgnoreCase) && this.IsListed(i.Page.ProjectName) && !i.Page.Equals(this.Options.SourceItem))
+                .OrderBy(i => i.Page.PageName, StringComparer.CurrentCultureIgnoreCase)
+                .Select(i => (IGraphicViewModel)new GraphicViewModel(i))
+                .ToList();
+        }
+
+        private void OnItemsChanged(object sender, LibraryGraphChangeEventArgs e) => this.Refresh();
+    }
+}
