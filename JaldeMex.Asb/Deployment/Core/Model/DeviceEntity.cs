@@ -3,8 +3,12 @@ namespace JaldeMex.Asb.Deployment.Core.Model
     /// <summary>
     /// A deployment node as the deployment server stores it.
     /// </summary>
-    public class DeviceEntity
+    public class DeviceEntity : JaldeMex.Asb.Core.IEntity
     {
+        public const string EntityTypeName = "Asb.Deployment.DeviceEntity";
+
+        public string RowVersion { get; set; }
+
         public string Id { get; set; }
 
         public string Name { get; set; }

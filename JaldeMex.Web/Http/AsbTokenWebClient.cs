@@ -1,0 +1,43 @@
+using System.Security;
+using System.Threading.Tasks;
+using ArchestrA.Identity;
+
+namespace JaldeMex.Web.Http
+{
+    /// <summary>Gets access tokens for the ASB services.</summary>
+    public interface IAsbTokenWebClient
+    {
+        Task<ITokenResponse> GetTokenAsync();
+    }
+
+    /// <summary>
+    /// Asks the identity server at the base address for a client-credentials token.
+    /// </summary>
+    public class AsbTokenWebClient : IAsbTokenWebClient
+    {
+        private readonly string baseAddress;
+        private readonly string clientId;
+        private readonly string clientSecret;
+
+        public AsbTokenWebClient(string baseAddress, string clientId, string clientSecret)
+        {
+            this.baseAddress = baseAddress;
+            this.clientId = clientId;
+            this.clientSecret = clientSecret;
+        }
+
+        public async Task<ITokenResponse> GetTokenAsync()
+        {
+            var secret = new SecureString();
+            foreach (var c in this.clientSecret ?? string.Empty)
+            {
+                secret.AppendChar(c);
+            }
+
+            using (var client = new IdentityClient(this.baseAddress, this.clientId, secret))
+            {
+                return await client.RequestClientCredentialsAsync(null).ConfigureAwait(false);
+            }
+        }
+    }
+}

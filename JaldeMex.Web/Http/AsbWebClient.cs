@@ -1,0 +1,103 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+
+namespace JaldeMex.Web.Http
+{
+    /// <summary>
+    /// JSON over HTTP to one ASB service base address; an optional bearer token is sent with every request.
+    /// </summary>
+    public class AsbWebClient : IAsbWebClient, IDisposable
+    {
+        private readonly HttpClient httpClient;
+
+        public AsbWebClient(string baseAddress)
+            : this(baseAddress, null)
+        {
+        }
+
+        public AsbWebClient(string baseAddress, string accessToken)
+        {
+            this.httpClient = new HttpClient { BaseAddress = new Uri(baseAddress.TrimEnd('/') + "/") };
+            this.httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+            if (!string.IsNullOrEmpty(accessToken))
+            {
+                this.httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+            }
+        }
+
+        public Uri BaseAddress => this.httpClient.BaseAddress;
+
+        public async Task<T> GetAsync<T>(string relativeUri)
+        {
+            using (var response = await this.httpClient.GetAsync(relativeUri).ConfigureAwait(false))
+            {
+                return await ReadAsync<T>(response).ConfigureAwait(false);
+            }
+        }
+
+        public async Task<T> PostAsync<T>(string relativeUri, object body)
+        {
+            var content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+            using (var response = await this.httpClient.PostAsync(relativeUri, content).ConfigureAwait(false))
+            {
+                return await ReadAsync<T>(response).ConfigureAwait(false);
+            }
+        }
+
+        public async Task<bool> DeleteAsync(string relativeUri)
+        {
+            using (var response = await this.httpClient.DeleteAsync(relativeUri).ConfigureAwait(false))
+            {
+                return response.IsSuccessStatusCode;
+            }
+        }
+
+        public async Task<bool> PutAsync(string relativeUri, object body)
+        {
+            var content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+            using (var response = await this.httpClient.PutAsync(relativeUri, content).ConfigureAwait(false))
+            {
+                return response.IsSuccessStatusCode;
+            }
+        }
+
+        public async Task<T> PostFileAsync<T>(string relativeUri, Stream content, string fileName, IProgress<int> progress, CancellationToken ct)
+        {
+            using (var form = new MultipartFormDataContent())
+            {
+                form.Add(new StreamContent(content), "file", fileName);
+                using (var response = await this.httpClient.PostAsync(relativeUri, form, ct).ConfigureAwait(false))
+                {
+                    progress?.Report(100);
+                    return await ReadAsync<T>(response).ConfigureAwait(false);
+                }
+            }
+        }
+
+        public async Task<bool> EmptyRequest()
+        {
+            using (var response = await this.httpClient.GetAsync(string.Empty).ConfigureAwait(false))
+            {
+                return response.IsSuccessStatusCode;
+            }
+        }
+
+        public void Dispose()
+        {
+            this.httpClient.Dispose();
+        }
+
+        private static async Task<T> ReadAsync<T>(HttpResponseMessage response)
+        {
+            response.EnsureSuccessStatusCode();
+            var json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+            return JsonConvert.DeserializeObject<T>(json);
+        }
+    }
+}
