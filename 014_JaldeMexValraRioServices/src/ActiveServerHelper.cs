@@ -1,4 +1,3 @@
-using JaldeMex.ValraRio.Services.Asb;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;

@@ -137,6 +137,7 @@ namespace JaldeMex.ValraRio.Services
     /// <summary>
     /// Initializes a new instance of the <see cref="AsbClientManager"/> class.
     /// </summary>
+    [ImportingConstructor]
     public AsbClientManager([Import("app")] App app, EventAggregator.IEventAggregatorService eventAggregatorService, ITorlerenIniFileService torlerenIniFileService)
       : this(eventAggregatorService, torlerenIniFileService)
     {

@@ -3,7 +3,6 @@ using System.Linq;
 using GalaSoft.MvvmLight.Threading;
 using ArchestrA.Visualization.Client.Application;
 using JaldeMex.ValraRio.Asb;
-using JaldeMex.ValraRio.Asb.Model;
 
 namespace JaldeMex.ValraRio.Services
 {

@@ -108,5 +108,18 @@ namespace JaldeMex.ValraRio.Services
         /// This entry sits far above the rest and must keep its exact value.
         /// </summary>
         MelnovoConnectLearnMore = 27000,
+
+        /// <summary>
+        /// No topic: the help opens at its start page. The names below stand for topics listed above.
+        /// </summary>
+        None = -1,
+        Unspecified = Default,
+        Introduction = Default,
+        NewIndustrialLibrary = Create_NewIndustrialLibrary_Help,
+        NewIndustrialSymbol = Create_NewIndustrialSymbol_Help,
+        NewPageDialog = Create_NewIndustrialPage_Help,
+        PelnoVik_workspace_copy_styles = CopyStyles_Help,
+        SecurityUserAccessControl = Users_Properties,
+        ChangingYourLanguage = Languages_Standard_Properties,
     }
 }

@@ -75,6 +75,16 @@ namespace JaldeMex.ValraRio.Services
             return repository.RefreshView(expression);
         }
 
+        public IError GetAllEntities(ICollection<string> projects, out IReadOnlyCollection<IEntity> entities)
+        {
+            return repository.GetAllEntities(projects, out entities);
+        }
+
+        public IError GetAllEntities(out IReadOnlyCollection<IEntity> entities)
+        {
+            return repository.GetAllEntities(out entities);
+        }
+
         public IError GetEntityById(string id, out IEntity entity)
         {
             return repository.GetEntityById(id, out entity);

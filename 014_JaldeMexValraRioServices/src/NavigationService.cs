@@ -5,7 +5,6 @@ namespace JaldeMex.ValraRio.Services
     using System.ComponentModel.Composition;
     using System.Collections.Generic;
     using System.Linq;
-    using JaldeMex.ValraRio.SystemPolicies;
     using JaldeMex.Common.MELTALIXSystem;
     using JaldeMex.Common.ThrowHelper;
 

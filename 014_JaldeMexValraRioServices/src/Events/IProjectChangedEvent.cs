@@ -15,5 +15,9 @@ namespace JaldeMex.ValraRio.Services.Events
     {
         NewProject,
         FieldsModified,
+        ProjectChanged,
+        Edit,
+        Unloaded,
+        ProjectDeselected,
     }
 }

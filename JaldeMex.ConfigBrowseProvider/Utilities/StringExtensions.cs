@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+
+namespace JaldeMex.ConfigBrowseProvider.Utilities
+{
+    /// <summary>Text helpers for configuration values (token lists, version strings, JSON descriptions).</summary>
+    public static class StringExtensions
+    {
+        /// <summary>Splits at the token, trims each part and drops empty parts; a null text gives an empty set.</summary>
+        public static HashSet<string> GetTrimmedStringHashSetByToken(this string text, string token)
+        {
+            return new HashSet<string>((text ?? string.Empty).Split(new[] { token }, StringSplitOptions.None)
+                .Select(s => s.Trim()).Where(s => s.Length > 0));
+        }
+
+        /// <summary>Reads "1", "1.2", "1.2.3" or "1.2.3.4"; text that is no version gives 0.0.</summary>
+        public static Version ParseVersion(this string text)
+        {
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return new Version(0, 0);
+            }
+
+            var trimmed = text.Trim();
+            int major;
+            if (!trimmed.Contains('.') && int.TryParse(trimmed, out major) && major >= 0)
+            {
+                return new Version(major, 0);
+            }
+
+            Version version;
+            return Version.TryParse(trimmed, out version) ? version : new Version(0, 0);
+        }
+
+        /// <summary>The version without trailing zero parts beyond major.minor: 2.1.0.0 gives "2.1", 2.1.3.0 "2.1.3".</summary>
+        public static string ToSimpleString(this Version version)
+        {
+            if (version.Revision > 0)
+            {
+                return version.ToString(4);
+            }
+
+            return version.Build > 0 ? version.ToString(3) : version.ToString(2);
+        }
+
+        /// <summary>Deserializes JSON text; empty or invalid JSON gives the default value.</summary>
+        public static T ParseJson<T>(this string text)
+        {
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return default(T);
+            }
+
+            try
+            {
+                return JsonConvert.DeserializeObject<T>(text);
+            }
+            catch (JsonException)
+            {
+                return default(T);
+            }
+        }
+    }
+}
