@@ -14,18 +14,44 @@ namespace JaldeMex.Common.DialogService
             this.Context = context;
         }
 
+        public DialogTaskResult(DialogTaskResultCode code, string message)
+            : this(code, message, default(T))
+        {
+        }
+
+        public DialogTaskResult(DialogTaskResultCode code)
+            : this(code, null, default(T))
+        {
+        }
+
         public T Context { get; }
     }
 
     /// <summary>A button of a confirmation dialog.</summary>
-    public abstract class ConfirmationDialogCommand
+    public class ConfirmationDialogCommand
     {
-        protected ConfirmationDialogCommand(string id, string text, bool isDefault)
+        public ConfirmationDialogCommand(string id, string text, bool isDefault)
         {
             this.Id = id;
             this.Text = text;
             this.IsDefault = isDefault;
         }
+
+        /// <summary>A button that runs work when pressed, showing the busy message while it runs.</summary>
+        public ConfirmationDialogCommand(string id, string text, bool isDefault, string busyMessage, string notificationMessage = null, Func<Task<IDialogTaskResult>> dialogTask = null)
+            : this(id, text, isDefault)
+        {
+            this.BusyMessage = busyMessage;
+            this.NotificationMessage = notificationMessage;
+            this.ActionMethod = dialogTask;
+        }
+
+        public string BusyMessage { get; }
+
+        public string NotificationMessage { get; }
+
+        /// <summary>The work the button runs; the dialog closes when it succeeds.</summary>
+        public Func<Task<IDialogTaskResult>> ActionMethod { get; protected set; }
 
         public string Id { get; }
 
@@ -48,6 +74,11 @@ namespace JaldeMex.Common.DialogService
     {
         public ConfirmationDialogCancelCommand()
             : base(DialogResponseButtonText.CancelButton, "Cancel", false)
+        {
+        }
+
+        public ConfirmationDialogCancelCommand(bool isDefault, string text = "Cancel")
+            : base(DialogResponseButtonText.CancelButton, text, isDefault)
         {
         }
     }
@@ -80,7 +111,8 @@ namespace JaldeMex.Common.DialogService
     {
         public string Title { get; set; }
 
-        public string Filters { get; set; }
+        /// <summary>The file types offered: description and pattern (for example "CSV files", "*.csv").</summary>
+        public IList<Tuple<string, string>> Filters { get; } = new List<Tuple<string, string>>();
 
         public string FileName { get; set; }
 
@@ -89,6 +121,31 @@ namespace JaldeMex.Common.DialogService
         public string InitialDirectory { get; set; }
 
         public bool MultipleSelection { get; set; }
+
+        /// <summary>Pick a folder instead of a file; the chosen folder comes back in FolderName.</summary>
+        public bool IsFolderPicker { get; set; }
+
+        public string FolderName { get; set; }
+
+        public string DefaultDirectory { get; set; }
+    }
+
+    /// <summary>The state of a dialog's input.</summary>
+    public enum DialogState
+    {
+        Idle,
+        Editable,
+        Busy,
+    }
+
+    /// <summary>The ids of the standard dialog buttons.</summary>
+    public static class DialogName
+    {
+        public const string OkButton = DialogResponseButtonText.OkButton;
+        public const string CancelButton = DialogResponseButtonText.CancelButton;
+        public const string YesButton = DialogResponseButtonText.YesButton;
+        public const string NoButton = DialogResponseButtonText.NoButton;
+        public const string HelpButton = DialogResponseButtonText.HelpButton;
     }
 
     /// <summary>The dialog shown for confirmation parameters: the question and one button per command.</summary>
@@ -106,7 +163,9 @@ namespace JaldeMex.Common.DialogService
         public override string DefaultResponseButtonId => this.parameters.Commands.FirstOrDefault(c => c.IsDefault)?.Id;
 
         public override IEnumerable<DialogResponseButton> ResponseButtons =>
-            this.parameters.Commands.Select(c => new DialogResponseButton(c.Id) { Text = c.Text }).ToList();
+            this.parameters.Commands.Select(c => c.ActionMethod == null
+                ? new DialogResponseButton(c.Id) { Text = c.Text }
+                : new DialogResponseButton(c.Id, async () => (await c.ActionMethod())?.Code != DialogTaskResultCode.Failed) { Text = c.Text }).ToList();
 
         public override string ToString() => this.parameters.ConfirmText;
     }
@@ -121,15 +180,27 @@ namespace JaldeMex.Common.DialogService
         private string busyMessage;
         private string notificationMessage;
 
-        protected BusyModalDialogBase(bool enableProgress)
+        protected BusyModalDialogBase(bool enableProgress = false, bool isCloseButtonVisible = false)
         {
             this.EnableProgress = enableProgress;
+            this.IsCloseButtonVisible = isCloseButtonVisible;
         }
+
+        /// <summary>The dialog shows a Close button besides its response buttons.</summary>
+        public bool IsCloseButtonVisible { get; }
 
         public bool EnableProgress { get; }
 
         /// <summary>The dialog closes by itself when a response handler reports success.</summary>
         public bool AutoCloseDialog { get; set; }
+
+        public DialogState State
+        {
+            get => this.state;
+            set => this.SetProperty(ref this.state, value);
+        }
+
+        private DialogState state;
 
         public bool IsWorking
         {

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Input;
 
 namespace JaldeMex.Common.DialogService
 {
@@ -24,10 +25,10 @@ namespace JaldeMex.Common.DialogService
     /// </summary>
     public class DialogResponseButton
     {
-        public DialogResponseButton(string id, Func<bool> action = null)
+        public DialogResponseButton(string id, Func<bool> clickAction = null)
         {
             this.Id = id;
-            this.Action = action;
+            this.Action = clickAction;
             this.Text = id.EndsWith("Button", StringComparison.Ordinal) ? id.Substring(0, id.Length - "Button".Length) : id;
         }
 
@@ -68,6 +69,8 @@ namespace JaldeMex.Common.DialogService
     /// </summary>
     public abstract class ModalDialogBase : INotificationModalDialog
     {
+        private ICommand closeCommand;
+
         public event PropertyChangedEventHandler PropertyChanged;
 
         public event EventHandler<string> CloseRequested;
@@ -90,6 +93,14 @@ namespace JaldeMex.Common.DialogService
 
         public virtual string DefaultResponseButtonId => null;
 
+        /// <summary>The button that is the default while the notification buttons are shown.</summary>
+        public virtual string DefaultNotificationResponseButtonId => null;
+
+        /// <summary>Called once the dialog's window has been shown.</summary>
+        public virtual void OnDialogShown()
+        {
+        }
+
         public virtual IEnumerable<DialogResponseButton> ResponseButtons => new[] { new DialogResponseButton(DialogResponseButtonText.OkButton) };
 
         public virtual IEnumerable<DialogResponseButton> NotificationResponseButtons => new[] { new DialogResponseButton(DialogResponseButtonText.CloseButton) };
@@ -111,6 +122,9 @@ namespace JaldeMex.Common.DialogService
             this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
+        /// <summary>Closes the dialog as with the Close button.</summary>
+        public ICommand CloseCommand => this.closeCommand ?? (this.closeCommand = new JaldeMex.Common.Util.RelayCommand(() => this.OnCloseDialog(DialogResponseButtonText.CloseButton)));
+
         /// <summary>Closes the dialog as if the button with this id had been pressed.</summary>
         protected void OnCloseDialog(string responseButtonId)
         {
@@ -131,6 +145,10 @@ namespace JaldeMex.Common.DialogService
         Warning,
         Failed,
         Cancelled,
+        Ok = Success,
+        Succeeded = Success,
+        Failure = Failed,
+        Error = Failed,
     }
 
     public interface IDialogTaskResult
@@ -138,10 +156,24 @@ namespace JaldeMex.Common.DialogService
         DialogTaskResultCode Code { get; }
 
         string Message { get; }
+
+        DialogTaskResultCode ResultCode { get; }
+
+        string ErrorMessage { get; }
     }
 
     public class DialogTaskResult : IDialogTaskResult
     {
+        public DialogTaskResult()
+            : this(DialogTaskResultCode.Success, null)
+        {
+        }
+
+        public DialogTaskResult(DialogTaskResultCode code)
+            : this(code, null)
+        {
+        }
+
         public DialogTaskResult(DialogTaskResultCode code, string message)
         {
             this.Code = code;
@@ -151,6 +183,10 @@ namespace JaldeMex.Common.DialogService
         public DialogTaskResultCode Code { get; }
 
         public string Message { get; }
+
+        public DialogTaskResultCode ResultCode => this.Code;
+
+        public string ErrorMessage => this.Message;
     }
 
     public interface IDialogService

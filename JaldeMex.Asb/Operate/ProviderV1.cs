@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace JaldeMex.Asb.Operate.ProviderV1
 {
@@ -7,23 +8,45 @@ namespace JaldeMex.Asb.Operate.ProviderV1
     public class ActionDefinition
     {
         public ActionDefinition(string id, string description, IReadOnlyCollection<string> parameters)
+            : this(id, description, (parameters ?? new string[0]).Select(p => new ActionParameterDefinition(p, null)).ToList())
+        {
+        }
+
+        public ActionDefinition(string id, string description, IReadOnlyCollection<ActionParameterDefinition> parameters)
         {
             this.Id = id;
             this.Description = description;
-            this.Parameters = parameters ?? new string[0];
+            this.Parameters = parameters ?? new ActionParameterDefinition[0];
         }
 
         public string Id { get; }
 
         public string Description { get; }
 
-        public IReadOnlyCollection<string> Parameters { get; }
+        public IReadOnlyCollection<ActionParameterDefinition> Parameters { get; }
+    }
+
+    /// <summary>A parameter of an action: its name and the value used when the caller gives none.</summary>
+    public class ActionParameterDefinition
+    {
+        public ActionParameterDefinition(string name, object defaultValue)
+        {
+            this.Name = name;
+            this.DefaultValue = defaultValue;
+        }
+
+        public string Name { get; }
+
+        public object DefaultValue { get; }
     }
 
     /// <summary>The outcome of one action run by a provider.</summary>
     public class OperationStatus
     {
         public Guid Id { get; set; } = Guid.NewGuid();
+
+        /// <summary>When the operation was submitted (UTC).</summary>
+        public DateTime SubmittedTime { get; set; } = DateTime.UtcNow;
 
         public string ActionId { get; set; }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using JaldeMex.Asb.Web.CommonV1.Model;
 using JaldeMex.Web.Http;
@@ -17,7 +18,7 @@ namespace JaldeMex.Asb.Web.OperateV1
         {
             this.Id = definition.Id;
             this.Description = definition.Description;
-            this.Parameters = new List<string>(definition.Parameters);
+            this.Parameters = definition.Parameters.Select(p => p.Name).ToList();
             this.Href = baseUri + definition.Id;
         }
 
@@ -30,8 +31,8 @@ namespace JaldeMex.Asb.Web.OperateV1
         public string Href { get; set; }
     }
 
-    /// <summary>The status of an operation as the operate web API shows it.</summary>
-    public class OperationStatus
+    /// <summary>The status of an operation as the operate web API shows it (the provider's status and its address).</summary>
+    public class OperationStatus : Operate.ProviderV1.OperationStatus
     {
         public OperationStatus()
         {
@@ -45,20 +46,9 @@ namespace JaldeMex.Asb.Web.OperateV1
             this.Completed = status.Completed;
             this.Result = status.Result;
             this.Message = status.Message;
+            this.SubmittedTime = status.SubmittedTime;
             this.Href = baseUri + status.Id;
         }
-
-        public Guid Id { get; set; }
-
-        public string ActionId { get; set; }
-
-        public bool Success { get; set; }
-
-        public bool Completed { get; set; }
-
-        public object Result { get; set; }
-
-        public string Message { get; set; }
 
         public string Href { get; set; }
     }

@@ -68,7 +68,38 @@ namespace JaldeMex.Graphics.Analyzer
             this.Project = project;
         }
 
+        public LibraryGraphChangeEventArgs(string project, IReadOnlyList<LibraryGraphChange> changes)
+        {
+            this.Project = project;
+            this.Changes = changes;
+        }
+
         public string Project { get; }
+
+        /// <summary>The graphics added, removed or modified in the project.</summary>
+        public IReadOnlyList<LibraryGraphChange> Changes { get; } = new LibraryGraphChange[0];
+    }
+
+    public enum LibraryGraphChangeType
+    {
+        Add,
+        Remove,
+        Rename,
+        Modify,
+    }
+
+    /// <summary>One changed graphic of a library graph.</summary>
+    public sealed class LibraryGraphChange
+    {
+        public LibraryGraphChange(ILibraryItem item, LibraryGraphChangeType changeType)
+        {
+            this.Item = item;
+            this.ChangeType = changeType;
+        }
+
+        public ILibraryItem Item { get; }
+
+        public LibraryGraphChangeType ChangeType { get; }
     }
 
     public static class LibraryItemExtensions
@@ -176,13 +207,19 @@ namespace JaldeMex.Graphics.Analyzer
                 return;
             }
 
+            var changes = new List<LibraryGraphChange>();
             lock (this.pages)
             {
+                var before = this.pages.ContainsKey(project) ? this.pages[project].Select(i => i.Page).ToList() : new List<LibraryPage>();
                 this.pages[project] = this.reader.ReadItems(project, new List<LibraryReadError>()).ToList();
+                var after = this.pages[project].Select(i => i.Page).ToList();
+                changes.AddRange(after.Where(p => !before.Contains(p)).Select(p => new LibraryGraphChange(new LibraryItem(p), LibraryGraphChangeType.Add)));
+                changes.AddRange(before.Where(p => !after.Contains(p)).Select(p => new LibraryGraphChange(new LibraryItem(p), LibraryGraphChangeType.Remove)));
+                changes.AddRange(after.Where(before.Contains).Select(p => new LibraryGraphChange(new LibraryItem(p), LibraryGraphChangeType.Modify)));
                 this.Link();
             }
 
-            this.Changed?.Invoke(this, new LibraryGraphChangeEventArgs(project));
+            this.Changed?.Invoke(this, new LibraryGraphChangeEventArgs(project, changes));
         }
 
         private void Link()

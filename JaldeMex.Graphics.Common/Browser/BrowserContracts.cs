@@ -16,12 +16,28 @@ namespace JaldeMex.Graphics.Browser
     public enum BrowserType
     {
         GraphicBrowser,
+        CdaTreeBrowser,
+        IndustrialGraphics,
+        TorlerenGraphics,
     }
 
     public enum FilterType
     {
         Automatic,
         Graphic,
+        All,
+        None,
+        Name,
+        Device,
+        BrowseControlsDefault,
+        CompareToMajorVersion,
+        GenieLibraryType,
+        GenieReferencedy,
+        SymbolReferencedy,
+        NonSuperGenieOnly,
+        SuperGenieOnly,
+        PanelType,
+        TemplateType,
     }
 
     public enum DetailsModeColumn
@@ -29,6 +45,30 @@ namespace JaldeMex.Graphics.Browser
         Name,
         Description,
         ChildDependencies,
+        CreationTime,
+        CreationTimeAgo,
+        Device,
+        Device3rdParty,
+        DisplayPath,
+        FileName,
+        GraphicType,
+        ItemState,
+        ModificationTime,
+        ModificationTimeAgo,
+        Path,
+        Project,
+        ShowDescriptionColumn,
+        ShowFolderColumn,
+        ShowHeightColumn,
+        ShowIncludeModesColumn,
+        ShowIsSuperGenieColumn,
+        ShowModifiedByColumn,
+        ShowModifiedDateColumn,
+        ShowNotesColumn,
+        ShowProjectColumn,
+        ShowRequiresProjectNameColumn,
+        ShowWidthColumn,
+        Type,
     }
 
     /// <summary>Which projects the browser lists: the active project's own, the system (built-in) projects, the other included ones.</summary>
@@ -39,6 +79,18 @@ namespace JaldeMex.Graphics.Browser
         Current = 1,
         System = 2,
         Shared = 4,
+
+        // The browsing modes below list the current project (and, for the wider ones, all projects) besides their own bit.
+        Project = 8 | Current,
+        Projects = 16 | Current | System | Shared,
+        Library = 32 | Current,
+        Libraries = 64 | Current | System | Shared,
+        SingleProject = 128 | Current,
+        SingleLibrary = 256 | Current,
+        ProjectOnly = 512 | Current,
+        LibraryOnly = 1024 | Current,
+        DeviceOnly = 2048,
+        ProjectAndDevice = 4096 | Current,
     }
 
     public sealed class DspSymGeniesChangedEventArgs : EventArgs
@@ -70,6 +122,12 @@ namespace JaldeMex.Graphics.Browser
 
         /// <summary>Runs when an item is opened (double-clicked).</summary>
         public ICommand OpenCommand { get; set; }
+
+        /// <summary>Runs when the selected graphics are deleted.</summary>
+        public ICommand DeleteCommand { get; set; }
+
+        /// <summary>Runs when the selected library is deleted.</summary>
+        public ICommand DeleteLibraryCommand { get; set; }
     }
 
     /// <summary>The graphics of the projects of a library graph, for browsing.</summary>
@@ -111,13 +169,15 @@ namespace JaldeMex.Graphics.Browser
     public interface IGraphicViewModel
     {
         LibraryPage Identity { get; }
+
+        string Name { get; }
     }
 
     public interface IItemList : INotifyPropertyChanged
     {
         IReadOnlyList<IGraphicViewModel> Items { get; }
 
-        IReadOnlyList<object> SelectedItems { get; }
+        IReadOnlyList<IItemViewModel> SelectedItems { get; }
 
         /// <summary>Selects just this item (null clears the selection).</summary>
         object SelectedItem { get; set; }
@@ -128,6 +188,13 @@ namespace JaldeMex.Graphics.Browser
         BrowserOptions Options { get; }
 
         IItemList ItemList { get; }
+
+        IDataAccess DataAccess { get; }
+
+        IProjectAndLibraryViewModel ProjectAndLibrary { get; }
+
+        /// <summary>Selects the graphic (and its project and library); false when the graphic is not listed.</summary>
+        bool SelectItem(LibraryPage identity);
 
         Task Init(IReadOnlyCollection<string> projects, string activeProject);
 

@@ -20,10 +20,25 @@ namespace JaldeMex.Graphics.Browser
             return new DataAccess(repositoryFactory, builtInProjects ?? new List<string>());
         }
 
-        public IBrowserViewModel CreateBrowser(IDataAccess dataAccess, ISystem system, IGalaxyRepositoryFactory repositoryFactory,
+        IBrowserViewModel IBrowserViewModelFactory.CreateBrowser(IDataAccess dataAccess, ISystem system, IGalaxyRepositoryFactory repositoryFactory,
             IFileWatcherFactory fileWatcherFactory, Encoding encoding, BrowserOptions options)
         {
             return new BrowserViewModel(dataAccess, options);
+        }
+
+        /// <summary>A browser that lists again whenever the provider reports a graphic modified, saved or discarded.</summary>
+        public IBrowserViewModel CreateBrowser(IDataAccess dataAccess, ISystem system, IGalaxyRepositoryFactory repositoryFactory,
+            IModifiedItemProvider modifiedItemProvider, Encoding encoding, BrowserOptions options)
+        {
+            var browser = new BrowserViewModel(dataAccess, options);
+            if (modifiedItemProvider != null)
+            {
+                modifiedItemProvider.ModifiedChanged += (s, e) => browser.Refresh();
+                modifiedItemProvider.ModificationsSaved += (s, e) => browser.Refresh();
+                modifiedItemProvider.ModificationsDiscarded += (s, e) => browser.Refresh();
+            }
+
+            return browser;
         }
     }
 
@@ -118,13 +133,36 @@ namespace JaldeMex.Graphics.Browser
         private void OnGraphChanged(object sender, LibraryGraphChangeEventArgs e) => this.ItemsChanged?.Invoke(this, e);
     }
 
-    internal sealed class GraphicViewModel : IGraphicViewModel
+    internal sealed class GraphicViewModel : IItemViewModel
     {
         public GraphicViewModel(ILibraryItem item)
         {
+            this.Model = item;
             this.Identity = item.Page;
             this.Children = item.Children.Count;
         }
+
+        public ILibraryItem Model { get; }
+
+        public GraphicType GraphicType => this.Identity.Type;
+
+        /// <summary>The library reader knows no SuperGenie pages.</summary>
+        public bool IsSuperGeniePage => false;
+
+        public DateTime ModifiedTime => System.IO.File.Exists(this.Identity.FileName) ? System.IO.File.GetLastWriteTime(this.Identity.FileName) : DateTime.MinValue;
+
+        // The library reader does not read the page templates and sizes.
+        public string TemplateLibrary => null;
+
+        public string TemplateName => null;
+
+        public string Resolution => null;
+
+        public bool? Titlebar => null;
+
+        public string Width => null;
+
+        public string Height => null;
 
         public LibraryPage Identity { get; }
 
@@ -140,7 +178,7 @@ namespace JaldeMex.Graphics.Browser
     internal sealed class ItemList : IItemList
     {
         private IReadOnlyList<IGraphicViewModel> items = Array.Empty<IGraphicViewModel>();
-        private IReadOnlyList<object> selectedItems = Array.Empty<object>();
+        private IReadOnlyList<IItemViewModel> selectedItems = Array.Empty<IItemViewModel>();
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -155,14 +193,14 @@ namespace JaldeMex.Graphics.Browser
             }
         }
 
-        public IReadOnlyList<object> SelectedItems => this.selectedItems;
+        public IReadOnlyList<IItemViewModel> SelectedItems => this.selectedItems;
 
         public object SelectedItem
         {
             get => this.selectedItems.FirstOrDefault();
             set
             {
-                this.selectedItems = value == null ? Array.Empty<object>() : new[] { value };
+                this.selectedItems = value is IItemViewModel item ? new[] { item } : Array.Empty<IItemViewModel>();
                 this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(this.SelectedItem)));
                 this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(this.SelectedItems)));
             }
@@ -181,6 +219,7 @@ namespace JaldeMex.Graphics.Browser
             this.dataAccess = dataAccess;
             this.Options = options;
             this.Mode = options.InitialMode;
+            this.ProjectAndLibrary = new ProjectAndLibraryViewModel(options);
             this.dataAccess.ItemsChanged += this.OnItemsChanged;
         }
 
@@ -189,6 +228,17 @@ namespace JaldeMex.Graphics.Browser
         public ProjectAndLibraryMode Mode { get; set; }
 
         public IItemList ItemList => this.itemList;
+
+        public IDataAccess DataAccess => this.dataAccess;
+
+        public IProjectAndLibraryViewModel ProjectAndLibrary { get; }
+
+        public bool SelectItem(LibraryPage identity)
+        {
+            this.ProjectAndLibrary.SelectItem(identity);
+            this.itemList.SelectedItem = this.itemList.Items.FirstOrDefault(i => i.Identity.Equals(identity));
+            return this.itemList.SelectedItem != null;
+        }
 
         public async Task Init(IReadOnlyCollection<string> projects, string activeProject)
         {
@@ -218,7 +268,7 @@ namespace JaldeMex.Graphics.Browser
                 || (this.Mode.HasFlag(ProjectAndLibraryMode.Shared) && !isCurrent && !isSystem);
         }
 
-        private void Refresh()
+        internal void Refresh()
         {
             this.itemList.Items = this.dataAccess.GetItems(null, null, false, true, this.Options.ItemTypes)
                 .Where(i => this.projects.Contains(i.Page.ProjectName, StringComparer.OrdinalIgnoreCase) && this.IsListed(i.Page.ProjectName) && !i.Page.Equals(this.Options.SourceItem))

@@ -33,7 +33,7 @@ namespace JaldeMex.Graphics.Common
         ObjectDetails GetObjectInfo(string name);
 
         /// <summary>The graphics of the folder and every folder below it (0 = all).</summary>
-        IEnumerable<ObjectDetails> GetAllObjects(int folderId);
+        IReadOnlyCollection<ObjectDetails> GetAllObjects(int folderId);
 
         /// <summary>The folder's path below the project root, or null for an unknown id.</summary>
         string GetFolderFullName(int folderId);
@@ -64,6 +64,45 @@ namespace JaldeMex.Graphics.Common
 
         /// <summary>Marks the project's graphics as changed now.</summary>
         void UpdateLastModifiedTime();
+
+        /// <summary>The direct sub-folders of the folder.</summary>
+        IEnumerable<FolderDetails> GetFolders(int parentId);
+
+        /// <summary>The folder; null when it does not exist.</summary>
+        FolderDetails GetFolderDetails(int folderId);
+
+        /// <summary>Creates a folder (library) under the parent; returns its id.</summary>
+        int CreateFolder(string name, int parentId);
+
+        void RenameFolder(int folderId, string newName);
+
+        /// <summary>Deletes the folder with what it still holds.</summary>
+        void DeleteFolder(int folderId);
+
+        /// <summary>Creates an empty page of the size at the project root.</summary>
+        Task CreatePage(string name, int width, int height);
+
+        /// <summary>Creates an empty symbol in the folder.</summary>
+        Task CreateSymbol(string name, int folderId);
+
+        void RenameObject(int objectId, string newName);
+
+        Task DeleteGraphics(int[] objectIds);
+
+        /// <summary>Points the graphics that embed the old name at the new one.</summary>
+        Task UpdateRenamedReferences(string oldName, string newName);
+
+        /// <summary>The graphic's large thumbnail image; null when it has none.</summary>
+        byte[] GetLargeThumbnail(int objectId);
+
+        /// <summary>Copies this project's graphic styles to the other repository's project; false when there are none.</summary>
+        Task<bool> CopyStylesTo(IGalaxyRepository target);
+
+        /// <summary>Opens the project's graphic styles for editing.</summary>
+        void DisplayStylesEditor(IntPtr owner, string title);
+
+        /// <summary>Opens the project's graphic languages for editing.</summary>
+        void ConfigureLanguages();
     }
 
     public interface IGalaxyRepositoryFactory : IDisposable
@@ -247,7 +286,7 @@ namespace JaldeMex.Graphics.Common
             }
         }
 
-        public IEnumerable<ObjectDetails> GetAllObjects(int folderId)
+        public IReadOnlyCollection<ObjectDetails> GetAllObjects(int folderId)
         {
             var folders = new HashSet<int>(this.GetSubFolders(folderId).Select(f => f.FolderId)) { folderId };
             return this.database.GetGraphics().Where(g => folderId == 0 || folders.Contains(g.FolderId)).Select(g => new ObjectDetails(g.Name, g.FolderId, g.Id)).ToList();
@@ -268,7 +307,7 @@ namespace JaldeMex.Graphics.Common
                 var parent = parents.Dequeue();
                 foreach (var child in folders.Where(f => f.ParentId == parent && f.Id != parent))
                 {
-                    result.Add(new FolderDetails(child.FullName, child.Id));
+                    result.Add(new FolderDetails(child.FullName, child.Id) { ParentId = child.ParentId });
                     parents.Enqueue(child.Id);
                 }
             }
@@ -306,9 +345,169 @@ namespace JaldeMex.Graphics.Common
             });
         }
 
+        public IEnumerable<FolderDetails> GetFolders(int parentId) =>
+            this.database.GetFolders().Where(f => f.ParentId == parentId && f.Id != parentId).Select(f => new FolderDetails(f.FullName, f.Id) { ParentId = f.ParentId }).ToList();
+
+        public FolderDetails GetFolderDetails(int folderId) =>
+            this.database.GetFolders().Where(f => f.Id == folderId).Select(f => new FolderDetails(f.FullName, f.Id) { ParentId = f.ParentId }).FirstOrDefault();
+
+        public int CreateFolder(string name, int parentId)
+        {
+            var parent = this.FolderPath(parentId);
+            var path = Path.Combine(parent, name);
+            if (Directory.Exists(path))
+            {
+                throw new GalaxyException("The library " + name + " already exists.");
+            }
+
+            Directory.CreateDirectory(path);
+            this.FolderChanged?.Invoke(this, new GalaxyChangedEventArgs(new[] { new GalaxyChange(GalaxyChangeType.Added, name) }));
+            return this.GetFolderID(this.database.GetFolders().First(f => string.Equals(Path.Combine(this.database.Folder, f.FullName), path, StringComparison.OrdinalIgnoreCase)).FullName);
+        }
+
+        public void RenameFolder(int folderId, string newName)
+        {
+            var path = this.FolderPath(folderId);
+            var target = Path.Combine(Path.GetDirectoryName(path), newName);
+            if (Directory.Exists(target))
+            {
+                throw new GalaxyException("The library " + newName + " already exists.");
+            }
+
+            Directory.Move(path, target);
+            this.FolderChanged?.Invoke(this, new GalaxyChangedEventArgs(new[] { new GalaxyChange(GalaxyChangeType.Renamed, newName) }));
+        }
+
+        public void DeleteFolder(int folderId)
+        {
+            var path = this.FolderPath(folderId);
+            Directory.Delete(path, true);
+            this.FolderChanged?.Invoke(this, new GalaxyChangedEventArgs(new[] { new GalaxyChange(GalaxyChangeType.Removed, Path.GetFileName(path)) }));
+        }
+
+        public Task CreatePage(string name, int width, int height) =>
+            Task.Run(() => this.CreateGraphic(name, 0, string.Format(System.Globalization.CultureInfo.InvariantCulture, "size:{0}x{1}", width, height)));
+
+        public Task CreateSymbol(string name, int folderId) => Task.Run(() => this.CreateGraphic(name, folderId, string.Empty));
+
+        public void RenameObject(int objectId, string newName)
+        {
+            var entry = this.database.Find(objectId) ?? throw new GalaxyException("Unknown graphic " + objectId);
+            var file = this.GraphicPath(entry);
+            var target = Path.Combine(Path.GetDirectoryName(file), newName + GraphicFileDB.Extension);
+            if (this.database.Find(newName) != null)
+            {
+                throw new GalaxyException("The graphic " + newName + " already exists.");
+            }
+
+            File.Move(file, target);
+            this.GraphicChanged?.Invoke(this, new GalaxyChangedEventArgs(new[] { new GalaxyChange(GalaxyChangeType.Renamed, newName) }));
+        }
+
+        public Task DeleteGraphics(int[] objectIds)
+        {
+            return Task.Run(() =>
+            {
+                var removed = new List<GalaxyChange>();
+                foreach (var entry in this.database.GetGraphics().Where(g => objectIds.Contains(g.Id)).ToList())
+                {
+                    File.Delete(this.GraphicPath(entry));
+                    removed.Add(new GalaxyChange(GalaxyChangeType.Removed, entry.Name));
+                }
+
+                this.GraphicChanged?.Invoke(this, new GalaxyChangedEventArgs(removed));
+            });
+        }
+
+        public Task UpdateRenamedReferences(string oldName, string newName)
+        {
+            return Task.Run(() =>
+            {
+                foreach (var entry in this.database.GetGraphics())
+                {
+                    var file = this.GraphicPath(entry);
+                    var lines = File.ReadAllLines(file);
+                    var changed = false;
+                    for (int i = 0; i < lines.Length; i++)
+                    {
+                        if (lines[i].StartsWith("embed:", StringComparison.OrdinalIgnoreCase)
+                            && string.Equals(lines[i].Substring("embed:".Length).Trim(), oldName, StringComparison.OrdinalIgnoreCase))
+                        {
+                            lines[i] = "embed:" + newName;
+                            changed = true;
+                        }
+                    }
+
+                    if (changed)
+                    {
+                        File.WriteAllLines(file, lines);
+                    }
+                }
+            });
+        }
+
+        /// <summary>The file graphics keep no thumbnails.</summary>
+        public byte[] GetLargeThumbnail(int objectId) => null;
+
+        public Task<bool> CopyStylesTo(IGalaxyRepository target)
+        {
+            return Task.Run(() =>
+            {
+                var source = this.StylesPath;
+                if (!File.Exists(source) || !(target is GalaxyRepository other))
+                {
+                    return false;
+                }
+
+                Directory.CreateDirectory(Path.GetDirectoryName(other.StylesPath));
+                File.Copy(source, other.StylesPath, true);
+                return true;
+            });
+        }
+
+        public void DisplayStylesEditor(IntPtr owner, string title) => OpenForEditing(this.StylesPath);
+
+        public void ConfigureLanguages() => OpenForEditing(Path.Combine(this.path, "GraphicsV2", "Languages.json"));
+
         public void Dispose()
         {
             this.database.GraphicCommitted -= this.OnGraphicCommitted;
+        }
+
+        private string StylesPath => Path.Combine(this.path, "GraphicsV2", "Styles.json");
+
+        /// <summary>Opens the settings file (created empty when missing) in the program the shell associates with it.</summary>
+        private static void OpenForEditing(string file)
+        {
+            if (!File.Exists(file))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
+                File.WriteAllText(file, "{}");
+            }
+
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file) { UseShellExecute = true });
+        }
+
+        private string FolderPath(int folderId)
+        {
+            var name = this.GetFolderFullName(folderId) ?? throw new GalaxyException("Unknown library " + folderId);
+            return Path.Combine(this.database.Folder, name);
+        }
+
+        private string GraphicPath(GraphicFileEntry entry) =>
+            Directory.GetFiles(this.database.Folder, entry.Name + GraphicFileDB.Extension, SearchOption.AllDirectories).First();
+
+        private void CreateGraphic(string name, int folderId, string content)
+        {
+            if (this.database.Find(name) != null)
+            {
+                throw new GalaxyException("The graphic " + name + " already exists.");
+            }
+
+            var folder = this.FolderPath(folderId);
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, name + GraphicFileDB.Extension), content);
+            this.GraphicChanged?.Invoke(this, new GalaxyChangedEventArgs(new[] { new GalaxyChange(GalaxyChangeType.Added, name) }));
         }
 
         private void OnGraphicCommitted(object sender, string name)

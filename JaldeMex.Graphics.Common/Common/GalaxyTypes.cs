@@ -33,6 +33,11 @@ namespace JaldeMex.Graphics.Common
         public string FullName { get; }
 
         public int FolderId { get; }
+
+        /// <summary>The folder's own name (the last part of its full name).</summary>
+        public string FolderName => this.FullName?.Substring(this.FullName.LastIndexOf('\\') + 1);
+
+        public int ParentId { get; set; }
     }
 
     public enum OpenEditorResult
@@ -54,6 +59,13 @@ namespace JaldeMex.Graphics.Common
         Page,
         Symbol,
         Graphic = Symbol,
+        Genie,
+        PopupGenie,
+        CompositeGenie,
+        Template,
+        Panel,
+        IndustrialGraphics,
+        IndustrialSymbol,
     }
 
     public enum GalaxyChangeType

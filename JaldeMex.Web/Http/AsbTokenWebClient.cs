@@ -8,6 +8,9 @@ namespace JaldeMex.Web.Http
     public interface IAsbTokenWebClient
     {
         Task<ITokenResponse> GetTokenAsync();
+
+        /// <summary>A token for the user (resource-owner password grant) with the scope.</summary>
+        Task<ITokenResponse> GetTokenAsync(string userName, SecureString password, string scope);
     }
 
     /// <summary>
@@ -37,6 +40,20 @@ namespace JaldeMex.Web.Http
             using (var client = new IdentityClient(this.baseAddress, this.clientId, secret))
             {
                 return await client.RequestClientCredentialsAsync(null).ConfigureAwait(false);
+            }
+        }
+
+        public async Task<ITokenResponse> GetTokenAsync(string userName, SecureString password, string scope)
+        {
+            var secret = new SecureString();
+            foreach (var c in this.clientSecret ?? string.Empty)
+            {
+                secret.AppendChar(c);
+            }
+
+            using (var client = new IdentityClient(this.baseAddress, this.clientId, secret))
+            {
+                return await client.RequestResourceOwnerTokenAsync(userName, password, scope).ConfigureAwait(false);
             }
         }
     }

@@ -55,6 +55,12 @@ namespace ArchestrA.Visualization.Client.Application.View
             get { lock (this.serviceInstances) { return this.serviceInstances.ToList(); } }
         }
 
+        /// <summary>The app whose window holds the element (there is one app per UI thread).</summary>
+        public static App GetApp(object element)
+        {
+            return GetApp();
+        }
+
         public static App GetApp()
         {
             lock (apps)
@@ -71,6 +77,7 @@ namespace ArchestrA.Visualization.Client.Application.View
             var batch = new CompositionBatch();
             batch.AddExportedValue("app", this);
             this.container.Compose(batch);
+            this.RegisterService(new ShowContentService());
 
             // Prioritized services first (highest priority first), then every other exported extension.
             var prioritized = catalog.Parts
@@ -162,9 +169,45 @@ namespace ArchestrA.Visualization.Client.Application.View
     /// <summary>The host's window class.</summary>
     public class AcfWindow : Window
     {
+        private WindowState previousState = WindowState.Normal;
+
         public void SetWindowState(WindowState state)
         {
             this.WindowState = state;
         }
+
+        /// <summary>Applies a layout state; Previous goes back to the state before the window was maximized or minimized.</summary>
+        public void SetWindowState(ArchestrA.Visualization.Layout.Model.LayoutState state)
+        {
+            switch (state)
+            {
+                case ArchestrA.Visualization.Layout.Model.LayoutState.Maximized:
+                    this.previousState = this.WindowState == WindowState.Minimized ? this.previousState : this.WindowState;
+                    this.WindowState = WindowState.Maximized;
+                    break;
+                case ArchestrA.Visualization.Layout.Model.LayoutState.Minimized:
+                    this.previousState = this.WindowState == WindowState.Minimized ? this.previousState : this.WindowState;
+                    this.WindowState = WindowState.Minimized;
+                    break;
+                case ArchestrA.Visualization.Layout.Model.LayoutState.Previous:
+                    this.WindowState = this.previousState == WindowState.Maximized && this.WindowState == WindowState.Maximized ? WindowState.Normal : this.previousState;
+                    break;
+                default:
+                    this.WindowState = WindowState.Normal;
+                    break;
+            }
+        }
+    }
+}
+
+namespace ArchestrA.Visualization.Layout.Model
+{
+    /// <summary>The states a host window's layout can be put in.</summary>
+    public enum LayoutState
+    {
+        Normal,
+        Maximized,
+        Minimized,
+        Previous
     }
 }

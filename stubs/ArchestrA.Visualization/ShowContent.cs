@@ -67,6 +67,15 @@ namespace ArchestrA.Visualization.Client.Application
 
 namespace ArchestrA.Visualization.Client.Common
 {
+    /// <summary>Sequence helpers of the host SDK.</summary>
+    public static class EnumerableExtensions
+    {
+        public static bool IsEmpty<T>(this IEnumerable<T> source) => !System.Linq.Enumerable.Any(source);
+
+        public static IEnumerable<T> Exclude<T>(this IEnumerable<T> source, T element) =>
+            System.Linq.Enumerable.Where(source, item => !EqualityComparer<T>.Default.Equals(item, element));
+    }
+
     /// <summary>Base class that raises <see cref="INotifyPropertyChanged.PropertyChanged"/>.</summary>
     public abstract class NotificationObject : INotifyPropertyChanged
     {
@@ -75,6 +84,14 @@ namespace ArchestrA.Visualization.Client.Common
         protected void RaisePropertyChanged([CallerMemberName] string propertyName = null)
         {
             this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
+        protected void RaisePropertyChanged(params string[] propertyNames)
+        {
+            foreach (var propertyName in propertyNames)
+            {
+                this.RaisePropertyChanged(propertyName);
+            }
         }
 
         protected void RaisePropertyChanged<T>(Expression<Func<T>> propertyExpression)

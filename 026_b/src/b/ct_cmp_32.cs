@@ -445,6 +445,8 @@ internal class MenuItem {
 	public readonly List<MenuItem> Children = new List<MenuItem>();
 }
 
+// The C++/CLI module support classes below repeat 020's; the build compiles 020's copy only.
+#if !SHARED_MODULE_SUPPORT
 namespace b {
 
 	[Serializable]
@@ -583,3 +585,4 @@ namespace b {
 	}
 	// ModuleUninitializer
 }
+#endif

@@ -135,6 +135,8 @@ namespace JaldeMex.Asb.Deployment.Core.Model
     {
         public DeploymentStatus Status { get; set; }
 
+        public string DeviceId { get; set; }
+
         public string Message { get; set; }
     }
 }
