@@ -402,7 +402,7 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                                 parentTask.Prop1 += removed;
                             }
                             wrapperTask.Complete();
-                        }, alwaysCall:true);
+                        }, removeAfterCall:true);
                         deleteTask.Enqueue();
                     });
                 }

@@ -16,7 +16,7 @@ internal partial class Module1 {
 	}
 
 	internal unsafe static global::Torleren.Platform.Tasks.ITask UpdateAlarmClusterConfiguration() {
-		JaldeMex.AlmCommon.IAlarmModelConfiguration config = new JaldeMex.Alarm.Client.Model.AlarmModelConfiguration();
+		JaldeMex.Alarm.Server.Model.Interfaces.IAlarmModelConfiguration config = new JaldeMex.Alarm.Client.Model.AlarmModelConfiguration();
 		UpdateAlarmClusterConfigurationFromFile(config);
 		JaldeMex.Alarm.Client.Adaptor.LegacyAdaptor.Instance.OnClusterChanged();
 		// The cluster-change notice is sent before the new configuration is applied; the returned
@@ -212,20 +212,20 @@ internal partial class Module1 {
 		*(Int64*)gcPtr = 0;
 	}
 	[System.Security.SecuritySafeCritical]
-	internal unsafe static global::JaldeMex.AlmCommon.IAlarmModelConfiguration ConfigRootToValue(msclr.AlarmConfigurationRoot* gcPtr) {
+	internal unsafe static global::JaldeMex.Alarm.Server.Model.Interfaces.IAlarmModelConfiguration ConfigRootToValue(msclr.AlarmConfigurationRoot* gcPtr) {
 		IntPtr gch = new IntPtr(*(Int64*)gcPtr);
 		GCHandle gch2 = (GCHandle)gch;
-		return (global::JaldeMex.AlmCommon.IAlarmModelConfiguration)gch2.Target;
+		return (global::JaldeMex.Alarm.Server.Model.Interfaces.IAlarmModelConfiguration)gch2.Target;
 	}
 	[System.Security.SecuritySafeCritical]
-	internal unsafe static global::JaldeMex.AlmCommon.IAlarmModelConfiguration ConfigRootDeref(msclr.AlarmConfigurationRoot* gcPtr) {
+	internal unsafe static global::JaldeMex.Alarm.Server.Model.Interfaces.IAlarmModelConfiguration ConfigRootDeref(msclr.AlarmConfigurationRoot* gcPtr) {
 		IntPtr gch = new IntPtr(*(Int64*)gcPtr);
 		GCHandle gch2 = (GCHandle)gch;
-		return (global::JaldeMex.AlmCommon.IAlarmModelConfiguration)gch2.Target;
+		return (global::JaldeMex.Alarm.Server.Model.Interfaces.IAlarmModelConfiguration)gch2.Target;
 	}
 	[DebuggerStepThrough]
 	[System.Security.SecurityCritical]
-	internal unsafe static msclr.AlarmConfigurationRoot* ConfigRootAssign(msclr.AlarmConfigurationRoot* gcPtr, global::JaldeMex.AlmCommon.IAlarmModelConfiguration value) {
+	internal unsafe static msclr.AlarmConfigurationRoot* ConfigRootAssign(msclr.AlarmConfigurationRoot* gcPtr, global::JaldeMex.Alarm.Server.Model.Interfaces.IAlarmModelConfiguration value) {
 		IntPtr gch = new IntPtr(*(Int64*)gcPtr);
 		GCHandle gch2 = (GCHandle)gch;
 		// The existing handle is retargeted in place; the slot must already hold an allocated

@@ -7,6 +7,11 @@ namespace JaldeMex.Alarm.Client.Adaptor
 	/// </summary>
 	public class AlarmViewReadyEventArgs : BaseReadyEventArgs
 	{
+		public AlarmViewReadyEventArgs(short viewHandle, DataReadyType status) : base(status)
+		{
+			this.ViewHandle = viewHandle;
+		}
+
 		public short ViewHandle { get; set; }
 	}
 }

@@ -7,6 +7,11 @@ namespace JaldeMex.Alarm.Client.Adaptor
 	/// </summary>
 	public class DisplayViewReadyEventArgs : BaseReadyEventArgs
 	{
+		public DisplayViewReadyEventArgs(short controlHandle, DataReadyType status) : base(status)
+		{
+			this.ControlHandle = controlHandle;
+		}
+
 		public short ControlHandle { get; set; }
 	}
 }

@@ -10,6 +10,14 @@ namespace JaldeMex.Alarm.Client.Adaptor
 		/// Keys are stored upper-cased invariantly, so lookups must upper-case too. A null
 		/// dictionary or key is ignored, and a duplicate key throws.
 		/// </summary>
+		/// <summary>
+		/// Adds an alias of a field (see AddFieldDescriptor).
+		/// </summary>
+		internal static void AddField(this Dictionary<string, IFieldDescriptor> dictionary, string key, AlarmFields value)
+		{
+			AddFieldDescriptor(dictionary, key, value);
+		}
+
 		internal static void AddFieldDescriptor(Dictionary<string, IFieldDescriptor> dictionary, string key, AlarmFields value)
 		{
 			if (dictionary != null && key != null)

@@ -5,6 +5,12 @@ namespace JaldeMex.Alarm.Client.Adaptor
 	/// </summary>
 	public class GetFieldRecVars : RecVars
 	{
+		public GetFieldRecVars(string field, short hTagByRecordNumberCode)
+			: base(0, hTagByRecordNumberCode, RecVarContext.FieldGet)
+		{
+			this.Field = field;
+		}
+
 		public string Field { get; set; }
 	}
 }

@@ -192,7 +192,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
 			{
 				setBoundariesTask.Enqueue();
 				GC.KeepAlive(this);
-				return ((short)JaldeMex.Alarm.CommonAlarmClientError.Success);
+				return ((short)JaldeMex.Alarm.Common.AlarmClientError.Success);
 			}
 
 			return ((short)AlarmClientLegacyError.AlarmCurrentViewDoesNotSupportBoundaries);

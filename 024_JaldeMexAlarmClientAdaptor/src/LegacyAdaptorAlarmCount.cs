@@ -14,6 +14,16 @@ namespace JaldeMex.Alarm.Client.Adaptor
 	/// </summary>
 	public class LegacyAdaptorAlarmCount : AlarmCount
 	{
+		public LegacyAdaptorAlarmCount(LegacyAdaptor legacyAdapter, string equipment, IAlarmFilter filter, string identity, int countHandle, AlarmCountType countType)
+			: base(filter, identity, legacyAdapter.TaskQueue)
+		{
+			this.m_LegacyAdapter = legacyAdapter;
+			this.m_equipment = equipment;
+			this.m_CountHandle = countHandle;
+			this.m_countType = countType;
+			this.m_lastAccessTime = LegacyAdaptor.GetSystemTimeAsInt64();
+		}
+
 		public int ID
 		{
 			get

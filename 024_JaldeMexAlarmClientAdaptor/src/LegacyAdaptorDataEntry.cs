@@ -593,7 +593,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
                                  iKeepAliveMilliseconds, countType);
             }
 
-            FilterType filterType = this.DisplayTypeToFilterType((AlarmDisplayType)type);
+            FilterType filterType = DisplayTypeToFilterType((AlarmDisplayType)type);
 
             // See if we have this filter already for us to expand on.
             IAlarmFilter filter = null;

@@ -604,7 +604,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
                 {
                     foreach (var orphanedSession in alarmBrowseSessionsDestroyOnConditionCopy)
                     {
-                        dy(orphanedSession);
+                        CloseAlarmBrowseSessionCallback(orphanedSession);
                     }
                     m_alarmBrowseSessionsDestroyOnCondition.Remove(condition);
                 }

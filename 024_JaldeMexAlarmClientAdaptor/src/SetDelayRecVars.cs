@@ -5,6 +5,12 @@ namespace JaldeMex.Alarm.Client.Adaptor
 	/// </summary>
 	public class SetDelayRecVars : RecVars
 	{
+		public SetDelayRecVars(string delay, short type, short hTagByRecordNumberCode)
+			: base(type, hTagByRecordNumberCode, RecVarContext.DelaySet)
+		{
+			this.Delay = delay;
+		}
+
 		public string Delay { get; set; }
 	}
 }

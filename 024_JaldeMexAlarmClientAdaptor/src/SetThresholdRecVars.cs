@@ -5,6 +5,12 @@ namespace JaldeMex.Alarm.Client.Adaptor
 	/// </summary>
 	public class SetThresholdRecVars : RecVars
 	{
+		public SetThresholdRecVars(string threshold, short type, short hTagByRecordNumberCode)
+			: base(type, hTagByRecordNumberCode, RecVarContext.ThresholdSet)
+		{
+			this.Threshold = threshold;
+		}
+
 		public string Threshold { get; set; }
 	}
 }

@@ -9,7 +9,7 @@ namespace Torleren.PelnoVik.Alarm.Server
   /// Adds nothing to the base; it only forwards the task queue, command host and summary
   /// subscription factory.
   /// </summary>
-  public class AlarmCommandProcessor : AlarmCommandProcessorBase
+  public partial class AlarmCommandProcessor : AlarmCommandProcessorBase
   {
     public AlarmCommandProcessor(ITaskQueue taskQueue, IAlarmTransitionManagerCommandHost commandHost, IAlarmSummarySubscriptionFactory alarmSummarySubFactory) :
       base(taskQueue, commandHost, alarmSummarySubFactory)

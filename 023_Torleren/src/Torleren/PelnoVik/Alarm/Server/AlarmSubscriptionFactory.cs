@@ -13,7 +13,7 @@ namespace Torleren.PelnoVik.Alarm.Server
    /// Shares one subscription per area and culture pair and counts its users, so a subscription is
    /// released only when its last user lets go.
    /// </summary>
-   public class AlarmSubscriptionFactory : JaldeMex.Alarm.Server.Model.Interfaces.IAlarmSubscriptionFactory
+   public partial class AlarmSubscriptionFactory : JaldeMex.Alarm.Server.Model.Interfaces.IAlarmSubscriptionFactory
    {
       public AlarmSubscriptionFactory(ITaskManager taskManager, ITaskQueue taskQueue)
       {

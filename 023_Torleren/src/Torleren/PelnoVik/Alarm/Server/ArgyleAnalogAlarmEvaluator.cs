@@ -7,7 +7,7 @@ namespace Torleren.PelnoVik.Alarm.Server
     /// Analog alarm built from a value, a set point and a trigger input; all three must be non-null
     /// before Subscribe or Unsubscribe is called.
     /// </summary>
-    public unsafe class ArgyleAnalogAlarmEvaluator : BaseAlarmEvaluator
+    public unsafe partial class ArgyleAnalogAlarmEvaluator : BaseAlarmEvaluator
     {
         private Int32 m_lastAnaTick;
 

@@ -1,0 +1,6 @@
+namespace JaldeMex.AlmCommon
+{
+    using System;
+    using System.Collections.Generic;
+
+}
