@@ -201,7 +201,7 @@ namespace JaldeMex.ValraRio.Controls
             // searched first, so an item present in both groups is matched in the top group.
             NavigationService.LocationChanged += (sender, args) =>
             {
-                var currentLocationCommandUi = ControlsModule.UIProvider.GetUI(NavigationService.GetCurrentLocation(NavigationLevel.LevelOne).CommandName);
+                var currentLocationCommandUi = ControlsModule.UIProvider.GetUI(NavigationService.GetCurrentLocation(NavigationLevel.L1).CommandName);
                 var appBarItem = topGroupApplicationBarViewModels.FirstOrDefault(n => n.CommandUI == currentLocationCommandUi);
                 if (appBarItem == null)
                 {
@@ -214,19 +214,19 @@ namespace JaldeMex.ValraRio.Controls
             // An item is added to each group whose tag it carries, so a location tagged for both
             // groups shows up twice.
             NavigationService.RootLocations
-                .Where(rl => rl.Tags.HasFlag(Tags.TopGroup))
+                .Where(rl => rl.Tags.HasFlag(Tags.Group1))
                 .Select(rl => new NavApplicationBarItemViewModel(this, rl))
                 .ToList()
                 .ForEach(vm => topGroupApplicationBarViewModels.Add(vm));
             NavigationService.RootLocations
-                .Where(rl => rl.Tags.HasFlag(Tags.BottomGroup))
+                .Where(rl => rl.Tags.HasFlag(Tags.Group2))
                 .Select(rl => new NavApplicationBarItemViewModel(this, rl))
                 .ToList()
                 .ForEach(vm => bottomGroupApplicationBarViewModels.Add(vm));
 
             // Each of these tags marks the start of a section that gets a divider in front of it,
             // once the command items have been added.
-            var tags = new List<Tags> { Tags.Compile, Tags.Tools, Tags.Help };
+            var tags = new List<Tags> { Tags.Group3, Tags.Group4, Tags.Secondary };
 
             View.CommandBindings.Add(new CommandBinding(ApplicationCommands.Help, OnHelpExecuted));
 
@@ -272,7 +272,7 @@ namespace JaldeMex.ValraRio.Controls
             // First() throws unless a top group location carries the Compile tag. The two inserts
             // at the same index leave Compile ahead of Run, for example [.., Compile, Run, Compile
             // location, ..].
-            var compileIdx = topGroupApplicationBarViewModels.IndexOf(topGroupApplicationBarViewModels.First(n => n.Tags.HasFlag(Tags.Compile)));
+            var compileIdx = topGroupApplicationBarViewModels.IndexOf(topGroupApplicationBarViewModels.First(n => n.Tags.HasFlag(Tags.Group3)));
             // Each command runs through OperationContextHelper, which is handed this provider,
             // named for work done in its own context.
             var serviceProvider = new AppToIServiceProviderAdapter(App);
@@ -282,21 +282,21 @@ namespace JaldeMex.ValraRio.Controls
             topGroupApplicationBarViewModels.Insert(compileIdx, new CommandApplicationBarItemViewModel(
                 new ApplicationCommand(
                     "Global_RunTorleren32",
-                    Tags.Compile,
+                    Tags.Group3,
                     async () => await OperationContextHelper.RunTask(serviceProvider, "Config.Run")
                         .ConfigureAwait(false)), this));
 
             topGroupApplicationBarViewModels.Insert(compileIdx, new CommandApplicationBarItemViewModel(
                 new ApplicationCommand(
                     "Global_CompileProject",
-                    Tags.Compile,
+                    Tags.Group3,
                     async () => await OperationContextHelper.RunTask(serviceProvider, "Config.Compile")
                         .ConfigureAwait(false)), this));
 
             topGroupApplicationBarViewModels.Add(new CommandApplicationBarItemViewModel(
                 new ApplicationCommand(
                     "Miscellaneous_LaunchGraphicsBuilder",
-                    Tags.Tools,
+                    Tags.Group4,
                     async () => await OperationContextHelper.RunTask(serviceProvider, "Config.GraphicsBuilder")
                         .ConfigureAwait(false)), this));
 
@@ -306,7 +306,7 @@ namespace JaldeMex.ValraRio.Controls
                 topGroupApplicationBarViewModels.Add(new CommandApplicationBarItemViewModel(
                     new ApplicationCommand(
                         "PowerSCADA_OneLineConfig",
-                        Tags.Tools,
+                        Tags.Group4,
                         async () => await OperationContextHelper.RunTask(serviceProvider, "PowerSCADA.OneLineConfigUtility")
                             .ConfigureAwait(false)), this));
             }
@@ -314,23 +314,23 @@ namespace JaldeMex.ValraRio.Controls
             topGroupApplicationBarViewModels.Add(new CommandApplicationBarItemViewModel(
                 new ApplicationCommand(
                     "Miscellaneous_LaunchCicodeEditor",
-                    Tags.Tools,
+                    Tags.Group4,
                     async () => await OperationContextHelper.RunTask(serviceProvider, "Config.CicodeEditor")
                         .ConfigureAwait(false)), this));
 
             // First() throws unless the bottom group has an item tagged Tools. Find and Replace
             // goes in front of that item, with Options right after it.
-            var index = bottomGroupApplicationBarViewModels.IndexOf(bottomGroupApplicationBarViewModels.First(n => n.Tags.HasFlag(Tags.Tools)));
+            var index = bottomGroupApplicationBarViewModels.IndexOf(bottomGroupApplicationBarViewModels.First(n => n.Tags.HasFlag(Tags.Group4)));
             bottomGroupApplicationBarViewModels.Insert(index, new CommandApplicationBarItemViewModel(
                 new ApplicationCommand(
                     "Global_FindAndReplace",
-                    Tags.Tools,
+                    Tags.Group4,
                     async () => await OperationContextHelper.RunTask(serviceProvider, "Config.FindAndReplace", new List<object> { "Find", NavigationService.CurrentEntityView })), this));
 
             bottomGroupApplicationBarViewModels.Insert(index + 1, new CommandApplicationBarItemViewModel(
                 new ApplicationCommand(
                     "Miscellaneous_Options",
-                    Tags.Tools,
+                    Tags.Group4,
                     async () => await OperationContextHelper.RunTask(serviceProvider, "Config.Options")
                         .ConfigureAwait(false)), this));
 
@@ -339,7 +339,7 @@ namespace JaldeMex.ValraRio.Controls
             bottomGroupApplicationBarViewModels.Add(new CommandApplicationBarItemViewModel(
                 new ApplicationCommand(
                     "Global_Help",
-                    Tags.Tools,
+                    Tags.Group4,
                     () => canHelpService.ShowHelp(HelpTopicId.Introduction)), this));
         }
 

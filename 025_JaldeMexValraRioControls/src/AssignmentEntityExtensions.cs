@@ -1,7 +1,7 @@
 namespace JaldeMex.ValraRio.Controls
 {
     using ConfigBrowseProvider.Utilities;
-    using Asb.Deployment.Core.Model;
+    using JaldeMex.Asb.Deployment.Core.Model;
 
     public static class AssignmentEntityExtensions
     {

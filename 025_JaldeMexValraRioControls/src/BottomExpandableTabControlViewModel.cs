@@ -8,7 +8,6 @@ namespace JaldeMex.ValraRio.Controls
 	using ArchestrA.Visualization.Client.Application.View;
 	using Melnovo.Scada.Cloud.Common;
 	using JaldeMex.ValraRio.Controls.CloudUpload.Events;
-	using JaldeMex.ValraRio.Controls.Helpers;
 	using JaldeMex.ValraRio.Services;
 	using JaldeMex.ValraRio.Services.DocumentService;
 	using JaldeMex.ValraRio.Services.EventAggregator;

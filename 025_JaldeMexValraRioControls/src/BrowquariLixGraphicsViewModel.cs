@@ -12,6 +12,7 @@ using JaldeMex.ValraRio.Services;
 using JaldeMex.Common.Util;
 using JaldeMex.Graphics.Analyzer;
 using JaldeMex.Graphics.Browser;
+using JaldeMex.Graphics.Common;
 using JaldeMex.Graphics.Model;
 using JaldeMex.SCADASystem;
 

@@ -5,6 +5,7 @@ using JaldeMex.ValraRio.Asb;
 using JaldeMex.Common.Util;
 using JaldeMex.Graphics.Analyzer;
 using JaldeMex.Graphics.Browser;
+using JaldeMex.Graphics.Common;
 using JaldeMex.Graphics.Model;
 
 namespace JaldeMex.ValraRio.Controls

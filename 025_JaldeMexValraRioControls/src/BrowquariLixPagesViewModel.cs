@@ -16,8 +16,8 @@ using JaldeMex.Common.ThrowHelper;
 using JaldeMex.Common.Util;
 using JaldeMex.Graphics.Analyzer;
 using JaldeMex.Graphics.Browser;
+using JaldeMex.Graphics.Common;
 using JaldeMex.Graphics.Model;
-using JaldeMex.Scada.Graphics.Common;
 using JaldeMex.SCADASystem;
 
 namespace JaldeMex.ValraRio.Controls
@@ -203,7 +203,7 @@ namespace JaldeMex.ValraRio.Controls
                     {
                         var providers = await this.AvailableProjects.GetProjectsAsync();
                         int totalPages = 0;
-                        this.Document.Repository.GetEntityCount(providers.AvailableProjects.ToArray(), ref totalPages);
+                        this.Document.Repository.GetEntityCount(providers.AvailableProjects.ToArray(), out totalPages);
                     }
                 }
 
@@ -491,7 +491,7 @@ namespace JaldeMex.ValraRio.Controls
         {
             // EditState changes are raised by the modification tracking itself; treating them as
             // edits would call Modify again and loop.
-            if (e.PropertyName == nameof(IEntity.EditState))
+            if (e.PropertyName == nameof(IClientEntity.EditState))
             {
                 return;
             }
@@ -538,7 +538,7 @@ namespace JaldeMex.ValraRio.Controls
                 if (this.parent.selectedEntityCache.TryGetValue(identity, out var entity))
                 {
                     modifiedEntity = entity;
-                    return entity.EditState != EditState.Unchanged;
+                    return entity.EditState != EditState.NoChange;
                 }
 
                 modifiedEntity = null;

@@ -13,6 +13,7 @@ using JaldeMex.Common.Language;
 using JaldeMex.Common.ThrowHelper;
 using JaldeMex.Common.Util;
 using JaldeMex.Graphics.Analyzer;
+using JaldeMex.Graphics.Model;
 using JaldeMex.Graphics.Browser;
 using JaldeMex.SCADASystem;
 
@@ -99,7 +100,7 @@ namespace JaldeMex.ValraRio.Controls
                     async item =>
                     {
                         IReadOnlyCollection<IGraphicViewModel> items = item == null
-                            ? Browser.ItemList.SelectedItems
+                            ? Browser.ItemList.SelectedItems.Cast<IGraphicViewModel>().ToList()
                             : new[] { item };
                         // Items open one after another, each awaited in turn.
                         foreach (var graphic in items)

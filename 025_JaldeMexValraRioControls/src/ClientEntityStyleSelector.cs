@@ -24,11 +24,11 @@ namespace JaldeMex.ValraRio.Controls
             {
                 switch (ide.EditState)
                 {
-                    case EditState.New:
-                    case EditState.Update:
-                    case EditState.NameUpdate:
+                    case EditState.Added:
+                    case EditState.Modified:
+                    case EditState.ExplicitModified:
                         return InEditStyle;
-                    case EditState.Delete:
+                    case EditState.Deleted:
                         return DeletedStyle;
                     default:
                         // The error is checked only for unchanged entries. This cast assumes every

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Media;
 using ArchestrA.Visualization.Client.Common;
 using JaldeMex.Common.ThrowHelper;
+using ThrowHelper = JaldeMex.Common.ThrowHelper.ThrowHelper;
 
 namespace JaldeMex.ValraRio.Controls
 {

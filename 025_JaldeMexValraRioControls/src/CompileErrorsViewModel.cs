@@ -60,9 +60,9 @@ namespace JaldeMex.ValraRio.Controls
 
         private readonly IAsbClientManager asbClientManager;
 
-        private readonly EventAggregator.IEventAggregatorService eventAggregator;
+        private readonly JaldeMex.ValraRio.Services.EventAggregator.IEventAggregatorService eventAggregator;
 
-        private readonly DocumentService.IDocumentManager documentManager;
+        private readonly IDocumentManager documentManager;
 
         private readonly ICommand initializeCommand;
 
@@ -131,8 +131,8 @@ namespace JaldeMex.ValraRio.Controls
         public CompileErrorsViewModel(
             IAsbClientManager clientManager,
             INavigationService navigationService,
-            EventAggregator.IEventAggregatorService eventAggregator,
-            DocumentService.IDocumentManager documentManager,
+            JaldeMex.ValraRio.Services.EventAggregator.IEventAggregatorService eventAggregator,
+            IDocumentManager documentManager,
             ExpandableTabControlViewModel expandableTabeControlViewModel,
             ICanHelpService helpService)
         {

@@ -5,12 +5,11 @@ namespace JaldeMex.ValraRio.Controls
     using System.Diagnostics.CodeAnalysis;
     using System.Threading.Tasks;
     using ArchestrA.Visualization.Controls;
-    using Asb.Operate.ProviderV1;
+    using JaldeMex.Asb.Operate.ProviderV1;
     using Common.ThrowHelper;
     using SCADASystem;
     using Services;
     using Telerik.Windows.Controls;
-    using Telerik.Windows.Controls.Navigation;
 
     /// <summary>
     /// Builds default argument values for an action, in the same order as its parameter

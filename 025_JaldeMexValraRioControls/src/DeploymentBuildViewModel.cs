@@ -11,14 +11,14 @@ namespace JaldeMex.ValraRio.Controls
     using ArchestrA.Visualization.Client.Application.View;
     using ArchestrA.Visualization.Client.Common;
     using ConfigBrowseProvider.Entities;
-    using Entities;
     using GalaSoft.MvvmLight;
     using GalaSoft.MvvmLight.Command;
+    using RelayCommand = GalaSoft.MvvmLight.Command.RelayCommand;
     using JaldeMex.Common.DialogService;
     using ConfigBrowseProvider.Utilities;
     using JaldeMex.Asb.Deployment.Core.Model;
     using JaldeMex.Asb.Operate.ProviderV1;
-    using Asb.Web.BrowseV1;
+    using JaldeMex.Asb.Web.BrowseV1;
     using JaldeMex.Asb.Web.OperateV1;
     using Deployment;
     using Services;

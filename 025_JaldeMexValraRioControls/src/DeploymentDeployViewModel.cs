@@ -29,6 +29,7 @@ using Telerik.Windows.Controls.GridView;
 using DeviceEntity = JaldeMex.Asb.Deployment.Core.Model.DeviceEntity;
 using GroupEntity = JaldeMex.Asb.Deployment.Core.Model.GroupEntity;
 using RelayCommand = GalaSoft.MvvmLight.Command.RelayCommand;
+using OperationStatus = JaldeMex.Asb.Web.OperateV1.OperationStatus;
 
 namespace JaldeMex.ValraRio.Controls
 {
@@ -52,8 +53,8 @@ namespace JaldeMex.ValraRio.Controls
         // Computer fields
         private readonly AwaitableDelegateCommand onInitializeCommand;
         private readonly RelayCommand onDeployCommand;
-        private readonly RelayCommand<GridViewCurrentCellChangedEventArgs> onCurrentCellChanged;
-        private readonly RelayCommand<SelectionChangeEventArgs> onSelectionChangedEvent;
+        private readonly GalaSoft.MvvmLight.Command.RelayCommand<GridViewCurrentCellChangedEventArgs> onCurrentCellChanged;
+        private readonly GalaSoft.MvvmLight.Command.RelayCommand<SelectionChangeEventArgs> onSelectionChangedEvent;
 
         private readonly Timer refreshTimer;
 
@@ -115,9 +116,9 @@ namespace JaldeMex.ValraRio.Controls
             AddGroupCommand = new RelayCommand(AddGroupConfirmation, () => CanUseButtons);
             RemoveCommand = new RelayCommand(RemoveConfirmation, () => CanRemoveSelection && CanUseButtons);
             RefreshViewCommand = new RelayCommand(() => LoadComputersView(), () => CanUseButtons);
-            onCurrentCellChanged = new RelayCommand<GridViewCurrentCellChangedEventArgs>(ProcessCurrentCellChangedEvent);
-            onSelectionChangedEvent = new RelayCommand<SelectionChangeEventArgs>(ProcessSelectionChangedEvent);
-            OnCheckboxChanged = new RelayCommand<DeploymentNodeItemViewModel>(ProcessCheckboxChangedEvent);
+            onCurrentCellChanged = new GalaSoft.MvvmLight.Command.RelayCommand<GridViewCurrentCellChangedEventArgs>(ProcessCurrentCellChangedEvent);
+            onSelectionChangedEvent = new GalaSoft.MvvmLight.Command.RelayCommand<SelectionChangeEventArgs>(ProcessSelectionChangedEvent);
+            OnCheckboxChanged = new GalaSoft.MvvmLight.Command.RelayCommand<DeploymentNodeItemViewModel>(ProcessCheckboxChangedEvent);
 
             // The timer is created without a due time, so it stays idle until Change is first
             // called. Its callback runs on a thread-pool thread, so the refresh is marshalled onto
@@ -144,7 +145,7 @@ namespace JaldeMex.ValraRio.Controls
         /// <summary>
         /// Gets the OnCheckboxChanged command
         /// </summary>
-        public RelayCommand<DeploymentNodeItemViewModel> OnCheckboxChanged { get; private set; }
+        public GalaSoft.MvvmLight.Command.RelayCommand<DeploymentNodeItemViewModel> OnCheckboxChanged { get; private set; }
 
         /// <summary>
         /// Gets or sets a value indicating whether all computers in the tree list is checked.
@@ -320,7 +321,7 @@ namespace JaldeMex.ValraRio.Controls
         /// <summary>
         /// Gets the on current cell changed
         /// </summary>
-        public RelayCommand<GridViewCurrentCellChangedEventArgs> OnCurrentCellChanged
+        public GalaSoft.MvvmLight.Command.RelayCommand<GridViewCurrentCellChangedEventArgs> OnCurrentCellChanged
         {
             get
             {
@@ -331,7 +332,7 @@ namespace JaldeMex.ValraRio.Controls
         /// <summary>
         /// Gets the on selection changed
         /// </summary>
-        public RelayCommand<SelectionChangeEventArgs> OnSelectionChanged
+        public GalaSoft.MvvmLight.Command.RelayCommand<SelectionChangeEventArgs> OnSelectionChanged
         {
             get
             {

@@ -7,6 +7,7 @@ using GalaSoft.MvvmLight.Messaging;
 
 using JaldeMex.Asb.Deployment.Core.Model;
 using JaldeMex.Asb.Operate.ProviderV1;
+using JaldeMex.Asb.Web.OperateV1;
 using JaldeMex.ValraRio.Controls.Deployment;
 using JaldeMex.Common.Language;
 using JaldeMex.ConfigBrowseProvider.Actions;

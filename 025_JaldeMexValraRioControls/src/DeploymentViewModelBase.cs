@@ -6,6 +6,7 @@ using System.Windows.Input;
 
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
+using RelayCommand = GalaSoft.MvvmLight.Command.RelayCommand;
 
 using JaldeMex.ValraRio.Controls.Deployment;
 using JaldeMex.ValraRio.Services;

@@ -14,13 +14,13 @@ namespace JaldeMex.ValraRio.Controls
         protected override void OnAttached()
         {
             base.OnAttached();
-            this.AssociatedObject.PreviewMouseLeftButtonDown += this.OnPreviewMouseLeftButtonDown;
+            this.AssociatedObject.PreviewMouseLeftButtonDown += OnPreviewMouseLeftButtonDown;
         }
         
         protected override void OnDetaching()
         {
             // Unsubscribed before base detaching so AssociatedObject is still set.
-            this.AssociatedObject.PreviewMouseLeftButtonDown -= this.OnPreviewMouseLeftButtonDown;
+            this.AssociatedObject.PreviewMouseLeftButtonDown -= OnPreviewMouseLeftButtonDown;
             base.OnDetaching();
         }
 

@@ -101,7 +101,7 @@ public class EntityFieldColumn
             // entered. All other states show the mask.
             switch (clientEntity.EditState)
             {
-                case EditState.Detached:
+                case EditState.Placeholder:
                     break;
 
                 case EditState.Modified:
@@ -134,7 +134,7 @@ public class EntityFieldColumn
             }
         }
         else if (this.UniqueName == "SEED"
-                 && clientEntity.EditState != EditState.Detached)
+                 && clientEntity.EditState != EditState.Placeholder)
         {
             text.Text = "●●●";
         }
@@ -297,7 +297,7 @@ public class EntityFieldColumn
 
     private Binding CreateLinkedSourceBinding()
     {
-        return new Binding(this.DataMemberBinding.Path.Path.ToStandardValuesEnumerationProperty())
+        return new Binding(PropertyMetadataHelper.ToStandardValuesEnumerationProperty(this.DataMemberBinding.Path.Path))
         {
             Mode = BindingMode.OneWay
         };
@@ -307,7 +307,7 @@ public class EntityFieldColumn
     {
         if (e.PropertyName == nameof(this.IsVisible)
             && this.gridView.TryGetCurrentSelectionBlock(out var currentSelectionBlock)
-            && currentSelectionBlock.Mode == SelectMode.Column)
+            && currentSelectionBlock.Mode == JaldeMex.ValraRio.Controls.View.SelectionMode.Cells)
         {
             // RadGridView does not automatically update the entire currently selected item 
             // when the selected column is changed. Explicitly clear selected cells to avoid

@@ -573,7 +573,7 @@ namespace JaldeMex.ValraRio.Controls
         {
             // Only removals are handled. A removed entity is dropped from the selected rows, or,
             // when no row is selected, from every selected cell of its row.
-            if (args.Entity != null && args.Entity.EditState == EditState.Removed)
+            if (args.Entity != null && args.Entity.EditState == EditState.Deleted)
             {
                 // Need directly remove the entity from the SelectedItems and Cells
                 // when the Command GridView.DeleteSelectedRow work,
@@ -872,7 +872,7 @@ namespace JaldeMex.ValraRio.Controls
             if (rowEntity != null)
             {
                 // Cancel edit if row is new, has a system error, or the cell is readonly with multiple cells selected.
-                if (rowEntity.EditState == EditState.New || rowEntity.Error.ErrorCode != ErrorCode.NoError || (rowEntity[e.Cell.Column.UniqueName].GetFieldProperty<bool>("ReadOnly") && gridView != null && gridView.SelectedCells.Count > 1))
+                if (rowEntity.EditState == EditState.Added || rowEntity.Error.ErrorCode != ErrorCode.NoError || (rowEntity[e.Cell.Column.UniqueName].GetFieldProperty<bool>("ReadOnly") && gridView != null && gridView.SelectedCells.Count > 1))
                 {
                     e.Cancel = true;
                 }
@@ -881,7 +881,7 @@ namespace JaldeMex.ValraRio.Controls
             // Use smart password dialog for user vm
             if (e.Cell.Column.UniqueName == "PASSWORD")
             {
-                var selectedEntities = this.gridView.SelectedCells.Select(cell => cell.Item).OfType<IClientEntity>().Where(selectedEntity => selectedEntity.EditState != EditState.New);
+                var selectedEntities = this.gridView.SelectedCells.Select(cell => cell.Item).OfType<IClientEntity>().Where(selectedEntity => selectedEntity.EditState != EditState.Added);
 
                 SetPasswordDialog setPasswordDialog = new SetPasswordDialog(selectedEntities);
 

@@ -15,8 +15,6 @@ namespace JaldeMex.ValraRio.Controls
     using ArchestrA.Visualization.Client.Application;
     using Torleren.Platform.Logging;
     using JaldeMex.ValraRio.Controls.Generic;
-    using JaldeMex.ValraRio.Controls.Internal;
-    using JaldeMex.ValraRio.Controls.PropertyGridControl;
     using JaldeMex.ValraRio.Services;
     using JaldeMex.ValraRio.Services.DocumentService;
     using JaldeMex.Common.DialogService;
@@ -399,7 +397,7 @@ namespace JaldeMex.ValraRio.Controls
             if (this.SelectedItems != null && this.SelectedItems.Any())
             {
                 return this.SelectedItems.OfType<IClientEntity>()
-                    .All(x => x.EditState != EditState.Deleted_Cached);
+                    .All(x => x.EditState != EditState.DeletedPlaceholder);
             }
 
             return false;
@@ -624,7 +622,7 @@ namespace JaldeMex.ValraRio.Controls
 
                 this.IsWorkInProgress = true;
 
-                var document = await this.documentManager.OpenDocument(this.ContentUri);
+                var document = await this.documentManager.OpenDocument(this.ContentUri, null, default);
                 var entityDocument = document as IEntityDocument;
 
                 // When the manager hands back the same document instance, the grid, virtual data
@@ -657,7 +655,7 @@ namespace JaldeMex.ValraRio.Controls
                             LoadSize = 100,
                         };
 
-                        this.workInProgressMonitor = new WorkInProgressMonitor(this.serviceProvider, Events.WorkScope.Local, this.virtualData);
+                        this.workInProgressMonitor = new WorkInProgressMonitor(this.serviceProvider, Generic.Events.WorkScope.Local, this.virtualData);
                         this.workInProgressMonitor.PropertyChanged += (sender, args) => this.OnPropertyChanged(() => this.IsWorkInProgress);
 
                         if (entities != null)
@@ -947,8 +945,8 @@ namespace JaldeMex.ValraRio.Controls
             // Acts only when a row enters the added state, not on later edits of a row that is
             // already added, so defaults are applied once per new row.
             if (args.Entity != null
-                && args.OldEntityState != EditState.Added_Cached
-                && args.Entity.EditState == EditState.Added_Cached)
+                && args.OldEntityState != EditState.Placeholder
+                && args.Entity.EditState == EditState.Placeholder)
             {
                 this.OnEntityAdded(args.Entity);
             }
@@ -1036,9 +1034,9 @@ namespace JaldeMex.ValraRio.Controls
                         var graphicsEditor = this.serviceProvider.GetService(typeof(IGraphicsEditor)) as IGraphicsEditor;
                         // The editor is notified before the import and again after it. If Import
                         // throws, the closing notification is never sent.
-                        graphicsEditor?.NotifyDbfImport(isImport: true);
+                        graphicsEditor?.NotifyDbfImport(true);
                         var result = await this.Document.Import(dataStream);
-                        graphicsEditor?.NotifyDbfImport(isImport: false);
+                        graphicsEditor?.NotifyDbfImport(false);
 
                         if (result.ErrorCode == ErrorCode.BrowseProviderOk)
                         {
@@ -1276,10 +1274,10 @@ namespace JaldeMex.ValraRio.Controls
             var confirmationDialog = new ConfirmSaveFileDialog(
                 this.documentManager,
                 this.Document,
-                canCancel: true,
-                documentAction: commandName,
-                confirmText: Resources.ConfirmSaveOnCommand_Text,
-                savePrompt: Resources.ConfirmSaveOnCommand_Prompt);
+                isCancellable: true,
+                title: commandName,
+                text: Resources.ConfirmSaveOnCommand_Text,
+                prompt: Resources.ConfirmSaveOnCommand_Prompt);
 
             string result = this.dialogService.DisplayModalDialog(confirmationDialog);
             // Any dialog result that is not the cancel button, including an empty one, lets the

@@ -1,7 +1,6 @@
 namespace JaldeMex.ValraRio.Controls
 {
     using System;
-    using Resources;
 
     public static class EnumExtensions
     {

@@ -95,7 +95,7 @@ namespace JaldeMex.ValraRio.Controls
 			items.Clear();
 			// Entries are the children of the current document-level location; with no document
 			// the menu stays empty.
-			var parent = navigationService.GetCurrentLocation(NavigationLevel.Document);
+			var parent = navigationService.GetCurrentLocation(NavigationLevel.L2);
 			if (parent != null)
 			{
 				var navInEditorItemViewModels = parent.Children.ToList();
@@ -115,7 +115,7 @@ namespace JaldeMex.ValraRio.Controls
 			{
 				var items = Items;
 				IsSynchronizingSelection = true;
-				var currentLocation = this.navigationService.GetCurrentLocation(NavigationLevel.Content);
+				var currentLocation = this.navigationService.GetCurrentLocation(NavigationLevel.L3);
 				var foundItem = items.FirstOrDefault(item => item.Navigation == currentLocation);
 				if (foundItem == null)
 				{

@@ -9,7 +9,7 @@ namespace JaldeMex.ValraRio.Controls
     internal sealed class IndustrialGraphicsMenuNamingService : NamingService
     {
         public IndustrialGraphicsMenuNamingService(Func<string, bool> isUniqueName)
-            : base(isUniqueName, maximumNameSize: 64)
+            : base(isUniqueName, 64, new string[0])
         {
             // Invalid-character failures show the menu-specific message instead of the base one.
             AddErrorOverride(ValidateNameResult.InvalidCharacters, Resources.IndustrialGraphicsMenuInvalidNameError_InvalidCharacters);

@@ -9,7 +9,7 @@ namespace JaldeMex.ValraRio.Controls
     internal sealed class IndustrialLibraryNamingService : NamingService
     {
         public IndustrialLibraryNamingService(System.Func<string, bool> isUniqueName)
-            : base(isUniqueName, 64)
+            : base(isUniqueName, 64, new string[0])
         {
         }
 

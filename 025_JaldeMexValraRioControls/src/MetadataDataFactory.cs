@@ -47,9 +47,9 @@ namespace JaldeMex.ValraRio.Controls
         {
             // Companion properties such as the standard values, read-only and multi-field ones are
             // skipped so they never show as rows of their own.
-            if (property.Name.IsStandardValuesEnumerationProperty() ||
-                property.Name.IsReadOnlyProperty() ||
-                property.Name.IsMultiFieldProperty())
+            if (PropertyMetadataHelper.IsStandardValuesEnumerationProperty(property.Name) ||
+                PropertyMetadataHelper.IsReadOnlyProperty(property.Name) ||
+                PropertyMetadataHelper.IsMultiFieldProperty(property.Name))
             {
                 return null;
             }

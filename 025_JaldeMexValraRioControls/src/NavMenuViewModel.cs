@@ -169,7 +169,7 @@ namespace JaldeMex.ValraRio.Controls
 
             // Builds the menu from wherever navigation already is, because locations chosen before
             // this control loaded raised no event it could see.
-            InitializeNavigation(NavigationService.GetCurrentLocation(NavigationLevel.LevelOne), NavigationService.GetCurrentLocation(NavigationLevel.LevelTwo));
+            InitializeNavigation(NavigationService.GetCurrentLocation(NavigationLevel.L1), NavigationService.GetCurrentLocation(NavigationLevel.L2));
         }
 
         private void InitializeNavigation(INavigatable level1, INavigatable level2)
@@ -192,13 +192,13 @@ namespace JaldeMex.ValraRio.Controls
 
             // Within the same area only the selection moves; the items are rebuilt only when the
             // level one location changes.
-            if (location.GetLocationForLevel(NavigationLevel.LevelOne) == args.Previous.GetLocationForLevel(NavigationLevel.LevelOne))
+            if (location.GetLocationForLevel(NavigationLevel.L1) == args.Previous.GetLocationForLevel(NavigationLevel.L1))
             {
-                SelectedNavMenuItemViewModel = NavBarItemViewModels.FirstOrDefault(n => n.Navigation == location.GetLocationForLevel(NavigationLevel.LevelTwo));
+                SelectedNavMenuItemViewModel = NavBarItemViewModels.FirstOrDefault(n => n.Navigation == location.GetLocationForLevel(NavigationLevel.L2));
             }
             else
             {
-                InitializeNavigation(location.GetLocationForLevel(NavigationLevel.LevelOne), location.GetLocationForLevel(NavigationLevel.LevelTwo));
+                InitializeNavigation(location.GetLocationForLevel(NavigationLevel.L1), location.GetLocationForLevel(NavigationLevel.L2));
             }
         }
 

@@ -2,7 +2,6 @@ using ArchestrA.Visualization.Controls;
 using JaldeMex.Common.ThrowHelper;
 using JaldeMex.ValraRio.Controls.Generic.Events;
 using JaldeMex.ValraRio.Services;
-using JaldeMex.ValraRio.Services.AsbV1;
 using JaldeMex.ValraRio.Services.EventAggregator;
 using System;
 using System.Threading.Tasks;

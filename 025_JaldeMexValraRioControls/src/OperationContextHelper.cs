@@ -2,11 +2,8 @@ using ArchestrA.Visualization.Controls;
 using JaldeMex.Asb.Operate.ProviderV1;
 using JaldeMex.Asb.Web.OperateV1;
 using JaldeMex.ValraRio.Services;
-using JaldeMex.ValraRio.Services.AsbV1;
 using JaldeMex.ValraRio.Services.DocumentService;
-using JaldeMex.Scada.Common.DialogService;
 using JaldeMex.SCADASystem;
-using JaldeMex.SCADASystem.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -66,6 +63,11 @@ namespace JaldeMex.ValraRio.Controls
 			}
 			return new OperationStatus { Success = false };
 		}
+        public static Task<OperationStatus> RunTask(IServiceProvider serviceProvider, string actionId, object parameter)
+        {
+            return RunTask(serviceProvider, actionId, new[] { parameter });
+        }
+
         private static async Task<bool> PrepareForFileOperations(IServiceProvider serviceProvider, string busyMessage, string title)
         {
             IDocumentManager documentManager = (IDocumentManager)serviceProvider.GetService(typeof(IDocumentManager));

@@ -6,7 +6,7 @@ namespace JaldeMex.ValraRio.Controls
 {
 	public static class ProcessExtensions
 	{
-		public static Process CreateProcess(string workingDirectory, string fileName, string arguments)
+		public static Process CreateProcess(this string workingDirectory, string fileName, string arguments)
 		{
 			return new Process
 			{

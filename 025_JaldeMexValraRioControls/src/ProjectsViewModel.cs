@@ -10,7 +10,6 @@ using System.Windows.Input;
 using JaldeMex.Asb.Operate.ProviderV1;
 using JaldeMex.Asb.Web.OperateV1;
 using JaldeMex.ValraRio.Controls.CloudUpload.Events;
-using JaldeMex.ValraRio.Controls.CloudUpload.Services;
 using JaldeMex.ValraRio.Controls.Generic.Events;
 using JaldeMex.ValraRio.Services;
 using JaldeMex.ValraRio.Services.EventAggregator;
@@ -209,7 +208,7 @@ namespace JaldeMex.ValraRio.Controls
 				this.OnPropertyChanged(nameof(this.IsSearchEnabled));
 				// This asks WPF to re-query CanExecute on every bound command, because the search
 				// text can change what is visible and selectable.
-				CommandManager.InvalidateRequerySuggested();
+				System.Windows.Input.CommandManager.InvalidateRequerySuggested();
 			}
 		}
 
@@ -515,7 +514,7 @@ namespace JaldeMex.ValraRio.Controls
 				{
 					// Reading .Result blocks the UI thread until the grid window answers. A
 					// non-zero count of open pages stops packing.
-					var openBitmapsCount = this.windowMessageService.SendMessageAsync(AppWindowType.RadGrid, this.windowMessageService.CanPackDrawMessage).Result;
+					var openBitmapsCount = this.windowMessageService.SendMessageAsync(AppWindowType.Draw, this.windowMessageService.CanPackDrawMessage, 0, 0).Result;
 					if (openBitmapsCount != 0)
 					{
 						var appName = PowerScadaUtilities.IsPowerScadaInstalled() ? Resources.PowerSCADAEngineeringEnvironment_Label : Resources.TorlerenEngineeringEnvironment_Label;

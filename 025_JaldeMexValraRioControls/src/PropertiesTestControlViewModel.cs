@@ -1,6 +1,5 @@
 namespace JaldeMex.ValraRio.Controls
 {
-    using Resources;
     using ArchestrA.Visualization.Controls;
 
     /// <summary>

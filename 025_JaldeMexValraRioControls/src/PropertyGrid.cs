@@ -44,7 +44,7 @@ namespace JaldeMex.ValraRio.Controls
         /// Identifies the <see cref="EmptyMessage" /> dependency property.
         /// </summary>
         public static readonly DependencyProperty EmptyMessageProperty = DependencyProperty.Register(nameof(EmptyMessage), typeof(string), typeof(PropertyGrid),
-                new FrameworkPropertyMetadata(Resources.PropertyGrid_NoSelectedItems_Label));
+                new FrameworkPropertyMetadata(JaldeMex.ValraRio.Controls.Resources.PropertyGrid_NoSelectedItems_Label));
 
         /// <summary>
         /// Identifies the <see cref="FilterText" /> dependency property.

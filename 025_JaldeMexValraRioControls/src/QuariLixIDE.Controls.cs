@@ -598,7 +598,12 @@ namespace JaldeMex.ValraRio.Controls
         /// <summary>
         /// Not a unique name.
         /// </summary>
-        NotUnique
+        NotUnique,
+
+        Ok = Success,
+        Valid = Success,
+        IsValid = Success,
+        ParsedSuccessfully = Success
     }
 
     /// <summary>
@@ -763,23 +768,6 @@ namespace JaldeMex.ValraRio.Controls.Menu
         Boolean IsValid();
 
         Int32 GetBranchLength();
-    }
-
-    public interface IIndustrialGraphicsMenuViewModel
-    {
-        IIndustrialGraphicsMenuTreeNodeViewModelFactory GraphicsMenuTreeNodeViewModelFactory { get; }
-
-        /// <summary>
-        /// The tree view model holds the highest model id in use, so it is settable for the code
-        /// that hands out new ids.
-        /// </summary>
-        Int32 CurrentHighestModelId { get; set; }
-
-        Boolean IsDirty { get; set; }
-
-        INamingService NamingService { get; }
-
-        Boolean IsPageValid(String pageName);
     }
 
     public interface IIndustrialGraphicsMenuItemViewModel : IIndustrialGraphicsMenuTreeNodeViewModel, INotifyPropertyChanged

@@ -10,7 +10,6 @@ using ActiproSoftware.Windows.Controls.Editors.Interop.PropertyGrid.PropertyEdit
 using ActiproSoftware.Windows.Controls.Editors.Parts;
 using ActiproSoftware.Windows.Controls.Editors.Parts.Primitives;
 using ActiproSoftware.Windows.Controls.Editors.Primitives;
-using ActiproSoftware.Windows.Shared;
 using ArchestrA.Visualization.Client.Common;
 
 namespace JaldeMex.ValraRio.Controls;

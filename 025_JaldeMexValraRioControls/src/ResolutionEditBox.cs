@@ -27,7 +27,7 @@ namespace JaldeMex.ValraRio.Controls
             {
                 // The separator is placed in the pattern without escaping, so a separator with
                 // regex metacharacters changes the pattern's meaning.
-                var pattern = string.Format(CultureInfo.CurrentCulture, @"(\d+)\s*{0}\s*(\d+)", Resources.ResolutionEditBox_Separator);
+                var pattern = string.Format(CultureInfo.CurrentCulture, @"(\d+)\s*{0}\s*(\d+)", JaldeMex.ValraRio.Controls.Resources.ResolutionEditBox_Separator);
                 var regex = new Regex(pattern, RegexOptions.Singleline);
                 var match = regex.Match(text);
                 int width;
@@ -60,7 +60,7 @@ namespace JaldeMex.ValraRio.Controls
                 "{0} {2} {1}", 
                 (int)value.Value.Width, 
                 (int)value.Value.Height, 
-                Resources.ResolutionEditBox_Separator);
+                JaldeMex.ValraRio.Controls.Resources.ResolutionEditBox_Separator);
         }
 
         protected override Size? ConvertFromString(string text)

@@ -1,7 +1,6 @@
 namespace JaldeMex.ValraRio.Controls
 {
     using System.Windows;
-    using Resources;
 
     internal class RightExpandableTabControlViewModel : ExpandableTabControlViewModel
     {

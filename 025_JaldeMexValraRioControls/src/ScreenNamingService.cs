@@ -10,7 +10,7 @@ internal sealed class ScreenNamingService : NamingService
     /// text.
     /// </summary>
     public ScreenNamingService(Func<string, bool> isUniqueName)
-        : base(isUniqueName, 32)
+        : base(isUniqueName, 32, new string[0])
     {
         AddErrorOverride(ValidateNameResult.InvalidCharacters, Resources.ScreenInvalidNameError_InvalidCharacters);
         AddErrorOverride(ValidateNameResult.InvalidLeadingCharacter, Resources.ScreenInvalidNameError_InvalidLeadingCharacter);

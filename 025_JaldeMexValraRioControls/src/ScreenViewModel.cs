@@ -77,7 +77,7 @@ namespace JaldeMex.ValraRio.Controls
         /// <summary>
         /// Gets or sets the screen name.
         /// </summary>
-        [PropertyMetadata("SelectedScreen", 100, PropertyEditable.Inline)]
+        [PropertyMetadata("SelectedScreen", 100)]
         public string ScreenName
         {
             get { return ModelObject.Name; }

@@ -296,7 +296,7 @@ namespace JaldeMex.ValraRio.Controls
 
         private void OnViewportPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName != nameof(IScrollableViewport.IsInZoomMode))
+            if (e.PropertyName != nameof(IScrollableViewportInternal.IsInZoomMode))
             {
                 return;
             }
@@ -354,7 +354,7 @@ namespace JaldeMex.ValraRio.Controls
             {
                 if (ZoomControlOptions.HasFlag(ZoomControlOptions.DoubleClickToZoom100))
                 {
-                    Viewport.ZoomTo(1.0);
+                    Viewport.ZoomTo(1.0, null);
                 }
                 return;
             }

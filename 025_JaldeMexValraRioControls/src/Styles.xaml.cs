@@ -1,6 +1,4 @@
 using ArchestrA.Visualization.Client.Application.View;
-using ArchestrA.Visualization.Client.Graphics.Styles;
-using JaldeMex.ValraRio.Commands;
 using JaldeMex.ValraRio.Controls.Properties;
 using System;
 using System.Linq;

@@ -14,6 +14,7 @@ namespace JaldeMex.ValraRio.Controls
     using JaldeMex.ValraRio.Services.EventAggregator;
     using JaldeMex.Common.DialogService;
     using JaldeMex.Common.ThrowHelper;
+    using ThrowHelper = JaldeMex.Common.ThrowHelper.ThrowHelper;
     using JaldeMex.Common.Util;
     using JaldeMex.SCADASystem;
 

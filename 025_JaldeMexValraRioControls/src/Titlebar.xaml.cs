@@ -7,10 +7,10 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using ArchestrA.Visualization.Client.Application;
 using ArchestrA.Visualization.Client.Application.View;
-using JaldeMex.ValraRio.Theme;
 using JaldeMex.Common.Util;
 using JaldeMex.ValraRio.Services;
 using JaldeMex.ValraRio.Services.EventAggregator;
+using Constants = JaldeMex.ValraRio.Controls.NativeMethods;
 
 namespace JaldeMex.ValraRio.Controls
 {

@@ -606,7 +606,7 @@ namespace JaldeMex.ValraRio.Controls
 			try
 			{
 				int result = windowMessageService
-					.SendMessageAsync(AppWindowType.Draw, windowMessageService.CanCloseDrawMessage).Result;
+					.SendMessageAsync(AppWindowType.Draw, windowMessageService.CanCloseDrawMessage, 0, 0).Result;
 				// A non-zero reply means Draw has unsaved work. Closing is refused and the user is
 				// told to deal with it in Draw.
 				if (result != 0)
@@ -625,7 +625,7 @@ namespace JaldeMex.ValraRio.Controls
 				//Close the draw task. The page editors in draw will have all the
 				// dirty changes prompted when the call comes back
 				result = windowMessageService
-					.SendMessageAsync(AppWindowType.Draw, windowMessageService.ShutdownDrawMessage)
+					.SendMessageAsync(AppWindowType.Draw, windowMessageService.ShutdownDrawMessage, 0, 0)
 					.Result;
 			}
 			catch (AggregateException ex)
@@ -664,7 +664,7 @@ namespace JaldeMex.ValraRio.Controls
 			dialogService.ShowIfBusyDialog(
 				async () =>
 				{
-					dirtyEditors = await System.Threading.Tasks.Task.Run(() => graphicsEditor.GetDirtyEditors());
+					dirtyEditors = await System.Threading.Tasks.Task.Run(() => graphicsEditor.GetDirtyEditors(new string[0]));
 					return new DialogTaskResult();
 				},
 				Resources.DirtyEditor_BusyMessage,

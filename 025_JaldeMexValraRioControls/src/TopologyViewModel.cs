@@ -1,4 +1,3 @@
-using JaldeMex.Asb.Client.OperateV1;
 using JaldeMex.ValraRio.Asb;
 using JaldeMex.ValraRio.Services;
 using JaldeMex.Common.Util;

@@ -540,7 +540,7 @@ namespace JaldeMex.ValraRio.Controls
 
             if (this.ShowExitMessage)
             {
-                this.eventAggregatorService.Send(new CloudUploadExitResponseEvent(isAbort: false));
+                this.eventAggregatorService.Send(new CloudUploadExitResponseEvent(exitResponse: false));
                 this.SetRequiredProperties(defaultResponseButtonId: "HideButton");
                 this.showProgressBar = true;
                 this.ShowHideButton = true;
@@ -549,7 +549,7 @@ namespace JaldeMex.ValraRio.Controls
             }
 
             // Asks for the status text to be shown again, since an exit request hides it.
-            this.eventAggregatorService.Send(new CloudUploadStatusTextVisibilityEvent(showStatus: true));
+            this.eventAggregatorService.Send(new CloudUploadStatusTextVisibilityEvent(showStatusText: true));
 
             return this.closeDialog;
         }
@@ -640,7 +640,7 @@ namespace JaldeMex.ValraRio.Controls
         {
             this.closeDialog = true;
             this.cloudUploader.AbortUpload();
-            this.eventAggregatorService.Send(new CloudUploadExitResponseEvent(isAbort: true));
+            this.eventAggregatorService.Send(new CloudUploadExitResponseEvent(exitResponse: true));
             this.CloseCommand.Execute(null);
 
             return this.closeDialog;
@@ -670,7 +670,7 @@ namespace JaldeMex.ValraRio.Controls
             }
 
             // Sent on every prepare status event, whether or not it completed a pending task.
-            this.eventAggregatorService.Send(new CloudUploadExitResponseEvent(isAbort: false));
+            this.eventAggregatorService.Send(new CloudUploadExitResponseEvent(exitResponse: false));
         }
 
         private void OnCloudUploadStatusChanged(CloudUploadStatusChangedEvent args)
@@ -680,7 +680,7 @@ namespace JaldeMex.ValraRio.Controls
                 this.cloudUploadTaskCompletionSource.SetResult(args.UploadResult);
             }
 
-            this.eventAggregatorService.Send(new CloudUploadExitResponseEvent(isAbort: false));
+            this.eventAggregatorService.Send(new CloudUploadExitResponseEvent(exitResponse: false));
         }
 
         private void OnCloudUploadProgressChanged(CloudUploadProgressEvent args)
@@ -702,7 +702,7 @@ namespace JaldeMex.ValraRio.Controls
             this.ShowHideButton = true;
             this.ShowAbortAndExitButton = true;
             this.NotifyPropertyChanges();
-            this.eventAggregatorService.Send(new CloudUploadStatusTextVisibilityEvent(showStatus: false));
+            this.eventAggregatorService.Send(new CloudUploadStatusTextVisibilityEvent(showStatusText: false));
 
             this.dialogService.DisplayModalDialog(this);
         }

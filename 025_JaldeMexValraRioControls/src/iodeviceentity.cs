@@ -11,6 +11,8 @@ namespace JaldeMex.ValraRio.Controls
     /// </summary>
     public class IODeviceEntity : BaseEntity
     {
+        public override System.Windows.Media.Visual Icon => IconProvider.Instance.GetIconVector("aaIconIODevice");
+
         #region Constructor
 
         public IODeviceEntity(Node node)

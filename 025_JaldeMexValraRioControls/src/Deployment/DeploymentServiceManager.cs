@@ -25,6 +25,7 @@ namespace JaldeMex.ValraRio.Controls.Deployment
     using JaldeMex.Common.DialogService;
     using JaldeMex.Common.ThrowHelper;
     using JaldeMex.Web.Http;
+    using Resources = JaldeMex.ValraRio.Controls.Resources;
 
     internal static class DeploymentServiceManager
     {

@@ -54,6 +54,10 @@ namespace JaldeMex.ValraRio.Controls.Menu
         /// Gets or sets the current highest offset user id for the Industrial Graphics Menu
         /// </summary>
         int CurrentHighestModelId { get; set; }
+
+        IIndustrialGraphicsMenuTreeNodeViewModelFactory GraphicsMenuTreeNodeViewModelFactory { get; }
+
+        bool IsPageValid(string pageName);
     }
     /// <summary>
     /// Navigatable VM for the Industrial Graphics Menu control
@@ -104,14 +108,14 @@ namespace JaldeMex.ValraRio.Controls.Menu
         public IndustrialGraphicsMenuViewModel(IServiceProvider serviceProvider)
             : base(serviceProvider)
         {
-            ThrowIfArgumentNull(serviceProvider, nameof(serviceProvider));
+            JaldeMex.Common.ThrowHelper.ThrowHelper.ThrowIfArgumentNull(serviceProvider, nameof(serviceProvider));
 
             this.ServiceProvider = serviceProvider;
             this.AsbClientManager = ServiceProvider.GetService(typeof(IAsbClientManager)) as IAsbClientManager;
             ThrowInvalidOperation(AsbClientManager == null, "ServiceProvider has no IAsbClientManager");
 
             this.repositoryFactory = AsbClientManager.GalaxyRepositoryFactory;
-            ThrowIfArgumentNull(
+            JaldeMex.Common.ThrowHelper.ThrowHelper.ThrowIfArgumentNull(
                 this.repositoryFactory,
                 "ServiceProvider has no IGalaxyRepositoryFactory");
 
@@ -126,7 +130,7 @@ namespace JaldeMex.ValraRio.Controls.Menu
 
             this.documentManager =
                 serviceProvider.GetService(typeof(IDocumentManager)) as IDocumentManager;
-            ThrowIfArgumentNull(this.documentManager, "documentManger");
+            JaldeMex.Common.ThrowHelper.ThrowHelper.ThrowIfArgumentNull(this.documentManager, "documentManger");
 
             var availableProjectsViewModelFactory =
                 new AvailableProjectsViewModelFactory(AsbClientManager, eventAggregator, documentService);
@@ -191,7 +195,7 @@ namespace JaldeMex.ValraRio.Controls.Menu
                             }
 
                             return true;
-                        }, recursive: true, includeSelf: true);
+                        }, visitParentAfterChildren: false, depthFirst: true);
 
                     // The next node is worked out before anything is removed, while the node still
                     // has its parent and siblings.
@@ -920,7 +924,7 @@ namespace JaldeMex.ValraRio.Controls.Menu
                     // InitializeNodeViewModelFromModel moves it on past the highest id the model
                     // holds.
                     IndustrialGraphicsMenuNode.SetCurrentId(0);
-                    var newDocument = await this.documentManager.OpenDocument(this.ContentUri);
+                    var newDocument = await this.documentManager.OpenDocument(this.ContentUri, null, default);
                     // This compare must run before the assignment below; once Document is replaced
                     // it would always be false.
                     isDocumentChanged = newDocument != this.Document;

@@ -11,13 +11,11 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using Telerik.Windows.Controls.GridView;
 using Telerik.Windows.Data;
-using JaldeMex.ValraRio.Controls.Analysis.Layout;
 
 namespace JaldeMex.ValraRio.Controls.View
 {
     using GridControls;
     using JaldeMex.Common.ThrowHelper;
-    using JaldeMex.Scada.Graphics.Model.Control;
     using Telerik.Windows.Controls;
 
     /// <summary>

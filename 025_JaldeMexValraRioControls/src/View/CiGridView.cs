@@ -17,7 +17,6 @@ namespace JaldeMex.ValraRio.Controls.View
 
     using JaldeMex.ValraRio.Controls.View;
     using JaldeMex.ValraRio.Services;
-    using JaldeMex.ValraRio.Theme;
     using JaldeMex.SCADASystem;
 
     using Telerik.Windows.Controls;
@@ -599,7 +598,7 @@ namespace JaldeMex.ValraRio.Controls.View
                         var equals = object.Equals(cell.Column, editedCell.Column);
                         if (cell.Item is IClientEntity entity)
                         {
-                            if (entity.EditState == EditState.Reading ||
+                            if (
                                 entity[propertyName].GetFieldProperty<bool>("ReadOnly"))
                             {
                                 return false;

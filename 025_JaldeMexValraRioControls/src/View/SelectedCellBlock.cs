@@ -4,9 +4,6 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
 using Telerik.Windows.Controls.GridView;
-using JaldeMex.ValraRio.Controls.View.GridView;
-using JaldeMex.ValraRio.CMSUtility;
-using JaldeMex.ValraRio.Controls.ViewModel;
 using Telerik.Windows.Controls;
 using ThrowHelper = JaldeMex.Common.ThrowHelper;
 
@@ -50,7 +47,7 @@ namespace JaldeMex.ValraRio.Controls.View
 
             // Only a Reset action clears the block. Adds and removes leave the stored row indices
             // as they are.
-            this.gridView.Items.CollectionChanged += this.OnItemsCollectionChanged;
+            ((System.Collections.Specialized.INotifyCollectionChanged)this.gridView.Items).CollectionChanged += this.OnItemsCollectionChanged;
         }
 
         #endregion Private Fields

@@ -23,7 +23,7 @@ namespace JaldeMex.ValraRio.Controls.View
 
             this.gridView = gridView;
             this.gridView.SelectionChanged += this.OnSelectionChanged;
-            this.gridView.Items.CollectionChanged += this.OnItemsCollectionChanged;
+            ((System.Collections.Specialized.INotifyCollectionChanged)this.gridView.Items).CollectionChanged += this.OnItemsCollectionChanged;
         }
 
         public bool IsValid => this.block != null && this.block.Count > 0;
