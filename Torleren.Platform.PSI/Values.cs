@@ -69,14 +69,28 @@ namespace Torleren.Platform.PSI
         object ObjectValue { get; }
 
         byte[] GetAsBytes();
+#if NET
 
-        static IPSIValue CreatePSIValue(TypeCode type, byte[] bytes)
+        static IPSIValue CreatePSIValue(TypeCode type, byte[] bytes) => PSIValue.CreatePSIValue(type, bytes);
+
+        static IPSIValue CreatePSIValueArray(TypeCode type, byte[] bytes) => PSIValue.CreatePSIValueArray(type, bytes);
+
+        static IPSIValue Create(object value) => PSIValue.Create(value);
+#endif
+    }
+
+    /// <summary>
+    /// Makes PSI values (on .NET also as IPSIValue's static members; net48 has no static interface members).
+    /// </summary>
+    public static class PSIValue
+    {
+        public static IPSIValue CreatePSIValue(TypeCode type, byte[] bytes)
         {
             using var reader = new BinaryReader(new MemoryStream(bytes), Encoding.UTF8);
             return Create(ReadScalar(reader, type));
         }
 
-        static IPSIValue CreatePSIValueArray(TypeCode type, byte[] bytes)
+        public static IPSIValue CreatePSIValueArray(TypeCode type, byte[] bytes)
         {
             using var reader = new BinaryReader(new MemoryStream(bytes), Encoding.UTF8);
             var items = Array.CreateInstance(ClrType(type), reader.ReadInt32());
@@ -89,7 +103,7 @@ namespace Torleren.Platform.PSI
         }
 
         /// <summary>Wraps a value (or array) of a CLR type in the matching PSIValue.</summary>
-        static IPSIValue Create(object value)
+        public static IPSIValue Create(object value)
         {
             return (IPSIValue)Activator.CreateInstance(typeof(PSIValue<>).MakeGenericType(value.GetType()), value);
         }
@@ -170,12 +184,12 @@ namespace Torleren.Platform.PSI
                     writer.Write(array.Length);
                     foreach (var item in array)
                     {
-                        IPSIValue.WriteScalar(writer, item);
+                        PSIValue.WriteScalar(writer, item);
                     }
                 }
                 else
                 {
-                    IPSIValue.WriteScalar(writer, Value);
+                    PSIValue.WriteScalar(writer, Value);
                 }
             }
 

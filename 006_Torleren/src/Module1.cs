@@ -462,20 +462,20 @@ internal partial class Module1
     {
         // A result of -1 (setting absent) or any negative value leaves the counters' current
         // Enabled state alone; 0 turns them off and any positive value turns them on.
-        int envLong = TorlerenParameterWrapper.GetEnvLong("Debug", "EnablePSICounters", -1);
+        int envLong = (int)TorlerenParameterWrapper.GetEnvLong("Debug", "EnablePSICounters", -1);
         if (envLong >= 0)
         {
             CounterCategoryBase<ClientCounters>.Enabled = (envLong > 0);
             CounterCategoryBase<ServerCounters>.Enabled = (envLong > 0);
         }
-        int envLong2 = TorlerenParameterWrapper.GetEnvLong("Debug", "EnableTaskFrameworkCounters", -1);
+        int envLong2 = (int)TorlerenParameterWrapper.GetEnvLong("Debug", "EnableTaskFrameworkCounters", -1);
         if (envLong2 >= 0)
         {
             BaseCounters<TaskManagerCounters>.Enabled = (envLong2 > 0);
             BaseCounters<TaskQueueCounters>.Enabled = (envLong2 > 0);
             BaseCounters<TaskThreadCounters>.Enabled = (envLong2 > 0);
         }
-        int envLong3 = TorlerenParameterWrapper.GetEnvLong("Debug", "EnableTransportCounters", -1);
+        int envLong3 = (int)TorlerenParameterWrapper.GetEnvLong("Debug", "EnableTransportCounters", -1);
         if (envLong3 >= 0)
         {
             BaseCounters<SessionTransportCounters>.Enabled = (envLong3 > 0);

@@ -13,6 +13,11 @@ namespace JaldeMex.Alarm.Server.Adaptor
         {
         }
 
+        public AlarmViewReadyEventArgs(short viewHandle, DataReadyType status) : base(status)
+        {
+            m_ViewHandle = viewHandle;
+        }
+
         public short ViewHandle
         {
             get { return m_ViewHandle; }

@@ -3798,7 +3798,7 @@ namespace JaldeMex.Alarm.Server.Adaptor
             {
                 // A broken connection is broadcast to every proxy that has sessions, not only the
                 // proxy whose session broke.
-                if (args.State == ConnectionState.Broken)
+                if (args.State == System.Data.ConnectionState.Broken)
                 {
                     AlarmServerConnectionBrokenMessage msg =
                         new AlarmServerConnectionBrokenMessage(args.ClusterName, args.ServerName);

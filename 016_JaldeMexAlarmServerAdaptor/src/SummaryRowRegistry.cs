@@ -123,7 +123,7 @@ namespace JaldeMex.Alarm.Server.Adaptor
         {
             if (disposing)
             {
-                fb();
+                CloseWindowView();
                 return;
             }
         }

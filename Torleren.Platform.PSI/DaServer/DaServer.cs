@@ -175,7 +175,7 @@ namespace MELTALIX.OPC.DaServer
 
         public TagValue CreatePsiValue(OpcValue opcValue)
         {
-            return new TagValue(opcValue.Value == null ? null : IPSIValue.Create(opcValue.Value), (Quality)opcValue.Quality, new Timestamp(opcValue.Timestamp));
+            return new TagValue(opcValue.Value == null ? null : PSIValue.Create(opcValue.Value), (Quality)opcValue.Quality, new Timestamp(opcValue.Timestamp));
         }
     }
 

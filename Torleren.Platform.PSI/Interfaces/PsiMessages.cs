@@ -51,7 +51,7 @@ namespace Torleren.Platform.PSI.Interfaces
 
         public TagValue ToTagValue()
         {
-            IPSIValue value = Type == TypeCode.Empty ? null : IsArray ? IPSIValue.CreatePSIValueArray(Type, Bytes) : IPSIValue.CreatePSIValue(Type, Bytes);
+            IPSIValue value = Type == TypeCode.Empty ? null : IsArray ? PSIValue.CreatePSIValueArray(Type, Bytes) : PSIValue.CreatePSIValue(Type, Bytes);
             return new TagValue(value, Quality, new Timestamp(Timestamp));
         }
 

@@ -174,7 +174,17 @@ namespace Torleren.Platform.Transport
                 {
                     try
                     {
+#if NET
                         client.ConnectAsync(IPAddress.Parse(address), port, cts.Token).AsTask().GetAwaiter().GetResult();
+#else
+                        var connect = client.ConnectAsync(IPAddress.Parse(address), port);
+                        if (System.Threading.Tasks.Task.WhenAny(connect, System.Threading.Tasks.Task.Delay(timeoutMilliseconds)).GetAwaiter().GetResult() != connect)
+                        {
+                            throw new OperationCanceledException();
+                        }
+
+                        connect.GetAwaiter().GetResult();
+#endif
                     }
                     catch (OperationCanceledException)
                     {

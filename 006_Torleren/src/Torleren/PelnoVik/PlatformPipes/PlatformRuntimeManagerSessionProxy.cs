@@ -12,7 +12,7 @@ namespace Torleren.PelnoVik.PlatformPipes
     /// task queue, and Stop releases that queue, so a stopped instance cannot be started again on
     /// the same queue.
     /// </summary>
-    public class PlatformRuntimeManagerSessionProxy : RuntimeManagerSessionProxy
+    public partial class PlatformRuntimeManagerSessionProxy : RuntimeManagerSessionProxy
     {
         public void Start()
         {

@@ -1,0 +1,9 @@
+// Shared with the client twin (024, same file): lost from this part.
+namespace JaldeMex.Alarm.Server.Adaptor
+{
+    /// <summary>
+    /// A delegate type for hooking up Alarm View Ready Notification events.
+    /// </summary>
+    /// <param name="args">AlarmViewReadyEventArgs <see cref="AlarmViewReadyEventArgs"/> instance containing the event data.</param>
+    public delegate void AlarmViewReadyEventHandler(AlarmViewReadyEventArgs args);
+}

@@ -1,0 +1,11 @@
+// Shared with the client twin (024, same file): lost from this part.
+namespace JaldeMex.Alarm.Server.Adaptor
+{
+    using JaldeMex.AlmCommon;
+
+    /// <summary>
+    /// A delegate type for hooking up Connection-status change request notification events.
+    /// </summary>
+    /// <param name="args">ConnectionStatusChangedEventArgs <see cref="ConnectionStatusChangedEventArgs"/> instance containing the event data.</param>
+    public delegate void ConnectionStatusEventHandler(ConnectionStatusChangedEventArgs args);
+}

@@ -1,0 +1,34 @@
+// Shared with the client twin (024, same file): lost from this part.
+namespace JaldeMex.Alarm.Server.Adaptor
+{
+    /// <summary>
+    /// values indicated the type of call to get or set value.
+    /// </summary>
+    public enum RecVarContext
+    {
+        /// <summary>
+        /// Get Delay for Service Alarms
+        /// </summary>
+        DelayGet,
+
+        /// <summary>
+        /// Set Delay for Service Alarms
+        /// </summary>
+        DelaySet,
+
+        /// <summary>
+        /// Get threshold
+        /// </summary>
+        ThresholdGet,
+
+        /// <summary>
+        /// Set threshold
+        /// </summary>
+        ThresholdSet,
+
+        /// <summary>
+        /// Field get
+        /// </summary>
+        FieldGet
+    }
+}

@@ -1,0 +1,67 @@
+using System;
+using System.Collections;
+using System.Threading;
+using AlarmModel;
+using JaldeMex.Alarm.Server.Adaptor;
+using JaldeMex.AlmCommon;
+using Torleren.PelnoVik.PlatformTran;
+using Torleren.Platform.Tasks;
+using Torleren.Platform.Transport;
+using Xunit;
+
+namespace Alarm.Tests
+{
+    /// <summary>
+    /// The server adaptor (016) over the stand-in alarm model, for a client that reached the alarm
+    /// server through a platform session.
+    /// </summary>
+    [Collection("LegacyAdaptor")]
+    public class ServerAdaptorTests
+    {
+        [Fact]
+        public void ClientViewHandleCallsBackWhenReadyAndMovesThroughTheFilteredRows()
+        {
+            ITaskQueue queue = TaskManager.Default.CreateQueue("ServerAdaptorTests");
+            var model = new StandInAlarmModel(queue);
+            model.AddAlarm("Cluster1", 1, "Pump1");
+            model.AddAlarm("Cluster1", 2, "Valve1");
+            model.AddAlarm("Cluster1", 3, "Pump2");
+            // The legacy field-name aliases, set at start as the client adaptor sets them (the model's filter parser keeps the first it sees).
+            JaldeMex.Alarm.Client.Adaptor.LegacyAdaptor.InitializeTranslationDictionary();
+            LegacyAdaptor.Initialize(model, queue);
+            LegacyAdaptor adaptor = LegacyAdaptor.Instance;
+            try
+            {
+                var proxy = new PlatformSessionProxy(new NullSession("client", true, queue, MessageVersion.Version1, null), queue);
+                var user = AlarmDatabase.User();
+                adaptor.LoginUser(proxy, user, null, 1, new BitArray(256), false, true, "127.0.0.1").EnqueueAndWait();
+                short error = -1;
+                short filter = adaptor.CreateFilterHnd(AlarmDisplayType.ALMDISP_ALARMS, "TAG LIKE 'Pump%'", null, "TAG", null, ref error);
+                Assert.Equal(0, error);
+                short view = adaptor.CreateViewHnd(-1, AlarmViewType.DATA, filter, proxy, user);
+                Assert.NotEqual(-1, view);
+
+                var ready = new ManualResetEventSlim();
+                short readyView = -1;
+                Assert.True(adaptor.RegisterViewCallBack(view, queue, args => { readyView = args.ViewHandle; ready.Set(); }));
+                Assert.False(adaptor.RegisterViewCallBack(view, queue, args => { }));
+                adaptor.RefreshView(view);
+                Assert.True(ready.Wait(TimeSpan.FromSeconds(15)));
+                Assert.Equal(view, readyView);
+
+                Assert.Equal(2, adaptor.GetNoRecords(view));
+                Assert.True(adaptor.MoveFirst(view));
+                Assert.Equal("Pump1", adaptor.GetCurrentRow(view).Tag);
+                Assert.True(adaptor.MoveNext(view));
+                Assert.Equal("Pump2", adaptor.GetCurrentRow(view).Tag);
+                Assert.False(adaptor.MoveNext(view));
+                Assert.True(adaptor.UnregisterViewCallBack(view));
+                Assert.False(adaptor.UnregisterViewCallBack(view));
+            }
+            finally
+            {
+                LegacyAdaptor.ReleaseInstance();
+            }
+        }
+    }
+}
