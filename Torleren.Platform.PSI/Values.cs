@@ -1,6 +1,7 @@
 namespace Torleren.Platform.PSI
 {
     using System;
+    using System.Globalization;
     using System.IO;
     using System.Linq;
     using System.Text;
@@ -69,6 +70,23 @@ namespace Torleren.Platform.PSI
         object ObjectValue { get; }
 
         byte[] GetAsBytes();
+
+        /// <summary>The type code of the value (of its elements for an array).</summary>
+        TypeCode GetTypeCode();
+
+        /// <summary>The value, or for an array its element at index, converted; a scalar is read at index 0.</summary>
+        int GetAsInt32(int index);
+
+        uint GetAsUInt32(int index);
+
+        double GetAsDouble(int index);
+
+        bool GetAsBoolean(int index);
+
+        /// <summary>As text in the current culture.</summary>
+        string GetAsString(int index);
+
+        string GetAsString(int index, IFormatProvider provider);
 #if NET
 
         static IPSIValue CreatePSIValue(TypeCode type, byte[] bytes) => PSIValue.CreatePSIValue(type, bytes);
@@ -195,6 +213,22 @@ namespace Torleren.Platform.PSI
 
             return stream.ToArray();
         }
+
+        public TypeCode GetTypeCode() => TypeInformation;
+
+        public int GetAsInt32(int index) => Convert.ToInt32(Element(index), CultureInfo.CurrentCulture);
+
+        public uint GetAsUInt32(int index) => Convert.ToUInt32(Element(index), CultureInfo.CurrentCulture);
+
+        public double GetAsDouble(int index) => Convert.ToDouble(Element(index), CultureInfo.CurrentCulture);
+
+        public bool GetAsBoolean(int index) => Convert.ToBoolean(Element(index), CultureInfo.CurrentCulture);
+
+        public string GetAsString(int index) => GetAsString(index, CultureInfo.CurrentCulture);
+
+        public string GetAsString(int index, IFormatProvider provider) => Convert.ToString(Element(index), provider);
+
+        private object Element(int index) => Value is Array array ? array.GetValue(index) : (object)Value;
 
         public override string ToString() => Value is Array array ? "[" + string.Join(", ", array.Cast<object>()) + "]" : Convert.ToString(Value);
 
