@@ -131,7 +131,7 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                 yield break;
             }
 
-            State = AlarmViewState.Loading;
+            State = AlarmViewState.Refreshing;
             // Outstanding work from a previous refresh is cancelled first, and any waiting range
             // request gets an empty result, so stale batches cannot merge into the cleared cache.
             CancelPendingRefreshTasks();
@@ -411,7 +411,7 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                 // loaded unless MaxRows or the window rules cut it.
                 _bufferSize = Data.Count;
                 ResizeCache();
-                State = AlarmViewState.Loading;
+                State = AlarmViewState.Refreshing;
 
                 OnDataReady(reset, null, null, readyType, new[] { ClusterName });
 

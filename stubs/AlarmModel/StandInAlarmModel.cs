@@ -463,6 +463,7 @@ namespace AlarmModel
         private readonly StandInAlarmModel _model;
         private readonly TaskEvent<ConnectionStatusChangedEventArgs> _connectionStatusChanged = new TaskEvent<ConnectionStatusChangedEventArgs>();
         private int _references;
+        private static int _countHandles;
 
         public StandInSession(StandInAlarmModel model, TorlerenUser user, IDBCredential credential, short client)
         {
@@ -566,7 +567,14 @@ namespace AlarmModel
 
         public ITask<IDataCount> CreateDataCount(IAlarmFilter filter, AlarmCountType countType, string equipment)
         {
-            return null;
+            return new IterativeTask<IDataCount>(_model.TaskQueue, t => CreateDataCountTasks(t, filter, equipment));
+        }
+
+        private IEnumerator<ITask> CreateDataCountTasks(IterativeTask<IDataCount> task, IAlarmFilter filter, string equipment)
+        {
+            var count = new StandInDataCount(_model, equipment, System.Threading.Interlocked.Increment(ref _countHandles));
+            yield return count.Initialize(filter);
+            task.Prop1 = count;
         }
 
         public ITask<GetNextRecordNumberArgs> GetNextRecordNumber(int currentRecord, FilterType type, string filter, string cluster, int cicodeHandle)

@@ -335,16 +335,7 @@ internal partial class Module1
         {
             return null;
         }
-        int id = adaptor.AlarmCountCreate(type, equipment == null ? string.Empty : new string(equipment), filterCriteria == null ? string.Empty : new string(filterCriteria),
-                                          fields, orderKeys, clusterNames, iKeepAliveSeconds * 1000, countType);
-        if (id == -1)
-        {
-            if (errorMode == AlarmCountError.Mode.DisplayErrors)
-            {
-                UsrErrTrap(274, 0);
-            }
-            return null;
-        }
+        string equipmentName = equipment == null ? string.Empty : new string(equipment), criteria = filterCriteria == null ? string.Empty : new string(filterCriteria);
         // The calling Cicode task waits (the kernel runs the others) until the count unblocks it.
         short hCode = CodeCurrHnd();
         IAlarmCountResults results = null;
@@ -358,7 +349,25 @@ internal partial class Module1
             }
         };
         adaptor.AlarmCountUnblockedEvent += handler;
-        adaptor.AlarmCountBlock(id, hCode);
+        // Created and blocked in one step on the adaptor's queue, so that a count ready at once cannot unblock before the block.
+        int id = -1;
+        new Torleren.Platform.Tasks.Task(adaptor.TaskQueue, t =>
+        {
+            id = adaptor.AlarmCountCreate(type, equipmentName, criteria, fields, orderKeys, clusterNames, iKeepAliveSeconds * 1000, countType);
+            if (id != -1)
+            {
+                adaptor.AlarmCountBlock(id, hCode);
+            }
+        }).EnqueueAndWait();
+        if (id == -1)
+        {
+            adaptor.AlarmCountUnblockedEvent -= handler;
+            if (errorMode == AlarmCountError.Mode.DisplayErrors)
+            {
+                UsrErrTrap(274, 0);
+            }
+            return null;
+        }
         while (!unblocked && IsSysExiting() == 0)
         {
             KerSleepEx(10);

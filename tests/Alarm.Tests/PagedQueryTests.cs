@@ -1,0 +1,56 @@
+using System.Collections;
+using System.Linq;
+using System.Threading;
+using AlarmModel;
+using JaldeMex.Alarm.Server.Connection.Manager;
+using JaldeMex.AlmCommon;
+using Torleren.Platform.Tasks;
+using Xunit;
+
+namespace Alarm.Tests
+{
+    /// <summary>A paged SOE query of part 005 over the stand-in alarm database.</summary>
+    [Collection("AlarmDatabase")]
+    public class PagedQueryTests
+    {
+        private static void Run(ITask task)
+        {
+            using (var done = new ManualResetEventSlim())
+            {
+                task.Completed.Register(null, t => done.Set(), true);
+                task.Enqueue();
+                Assert.True(done.Wait(10000), task + " did not complete");
+            }
+        }
+
+        [Fact]
+        public void SoeResultsArePagedFromTheAlarmDatabase()
+        {
+            using (new AlarmDatabase(
+                "INSERT INTO CDBEventJournal (Id, RecordTime, Message, Category) VALUES (1, '2024-01-01 10:10:00', 'Pump tripped', 'Alarm')",
+                "INSERT INTO CDBEventJournal (Id, RecordTime, Message, Category) VALUES (2, '2024-01-01 10:20:00', 'Pump reset', 'Alarm')",
+                "INSERT INTO CDBEventJournal (Id, RecordTime, Message, Category) VALUES (3, '2024-01-01 10:30:00', 'Valve open', 'Alarm')"))
+            {
+                var queue = TaskManager.Default.CreateQueue("PagedQueryTests");
+                var factory = new UserConnectionSessionFactory(BlockingTaskManager.Default, TaskManager.Default, new AlarmTagCacheFactory(queue), null, null, null,
+                                                               AlarmDatabase.Cluster, AlarmDatabase.Server, null, new ServerStatusMonitor(queue), null, null, 1000);
+                var session = factory.CreateSession(new DBCredential(null, null), 1, AlarmDatabase.User(), new BitArray(256));
+                var connector = AlarmDatabase.Connector();
+                Run(connector.Initialize(null, session));
+
+                var create = connector.CreatePagedDataAccess(FilterType.Soe, CacheUpdateMode.None, CacheInsertPositions.Back, 1);
+                Run(create);
+                var filter = new AlarmFilter(null, FilterType.Soe, null, "MESSAGE", "RECORDTIME DESC", AlarmDatabase.Cluster, 0);
+                var init = create.Prop1.Initialize(filter, 2);
+                Run(init);
+                // A historic access reads one page ahead at first; a sort on RECORDTIME is not an SOE index field, so it is all it reads.
+                Assert.Equal(2, init.Prop1);
+
+                var page = create.Prop1.Change(0, 1);
+                Run(page);
+                Assert.Equal(FilterType.Soe, page.Prop2);
+                Assert.Equal(new[] { "Valve open", "Pump reset" }, page.Prop1.Select(r => r.FieldValue<string>(AlarmFields.Message)).ToArray());
+            }
+        }
+    }
+}
