@@ -436,7 +436,7 @@ namespace JaldeMex.AlmCommon
         }
 
         public AlarmFilter(ITaskQueue taskQueue, FilterType type, string rowFilters, string fieldNames, string orderbyKeys, string clusterNames,
-                           int maxRows = 0, int minRows = -1, string areaFilter = null, string categoryFilter = null,
+                           int minRows = -1, int maxRows = 0, string areaFilter = null, string categoryFilter = null,
                            SortingDirection defaultSortingMode = SortingDirection.Descending, AlarmFields defaultSortingField = AlarmFields.RecordTime,
                            SortingDirection defaultCaeSortingMode = SortingDirection.Descending, AlarmFields defaultCaeSortingField = AlarmFields.RecordTime,
                            int defaultHistoricSortingTimeRange = 0)
@@ -595,7 +595,7 @@ namespace JaldeMex.AlmCommon
         {
             string[] parts = text.Split('\u001f');
             return new AlarmFilter(null, (FilterType)int.Parse(parts[0], CultureInfo.InvariantCulture), Empty(parts[1]), Empty(parts[2]), Empty(parts[3]), Empty(parts[4]),
-                                   int.Parse(parts[5], CultureInfo.InvariantCulture), int.Parse(parts[6], CultureInfo.InvariantCulture), Empty(parts[7]), Empty(parts[8]));
+                                   int.Parse(parts[6], CultureInfo.InvariantCulture), int.Parse(parts[5], CultureInfo.InvariantCulture), Empty(parts[7]), Empty(parts[8]));
         }
 
         private static string Empty(string value)
@@ -636,7 +636,7 @@ namespace JaldeMex.AlmCommon
 
         private AlarmFilter Clone(ITaskQueue taskQueue, string clusterNames)
         {
-            var copy = new AlarmFilter(taskQueue, Type, RowFiltersAsString, FieldNamesAsString, OrderbyKeysAsString, clusterNames, MaxRows, MinRows,
+            var copy = new AlarmFilter(taskQueue, Type, RowFiltersAsString, FieldNamesAsString, OrderbyKeysAsString, clusterNames, MinRows, MaxRows,
                                        AreaFilterAsString, CategoryFilterAsString, DefaultSortingMode, DefaultSortingField, DefaultCaeSortingMode,
                                        DefaultCaeSortingField, DefaultHistoricSortingTimeRange);
             copy.ParsedRowFilter = ParsedRowFilter;

@@ -11,7 +11,7 @@ CREATE TABLE CIAnalogAlarm (Id INTEGER PRIMARY KEY, Value REAL, SetPoint REAL, H
 CREATE TABLE CIMultiStateDigAlarm (Id INTEGER PRIMARY KEY, CurrentStateDesc TEXT, OldStateDesc TEXT, OldStateNumeric SMALLINT,
     SuppressionLevel TINYINT UNSIGNED, SuppressionGroup INTEGER);
 CREATE TABLE CAlarm (Id INTEGER PRIMARY KEY, ReceiptTime TIMESTAMP);
-CREATE TABLE CDBEventJournal (Id INTEGER, SeqNo INTEGER, RecordId TEXT, InvariantRecordId TEXT, RecordTime TIMESTAMP, ReceiptTime TIMESTAMP,
+CREATE TABLE CDBEventJournal (Id INTEGER, SeqNo INTEGER, RecordId TEXT, InvariantRecordId TEXT, RecordTime TIMESTAMP, StartTime TIMESTAMP, ReceiptTime TIMESTAMP,
     Source TEXT, Category TEXT, Message TEXT, User TEXT, ClientAddressDesc TEXT, CustomStringField TEXT, CommentNo INTEGER,
     CustomNumericField2 SMALLINT, CustomNumericField3 INTEGER, AlarmStateDesc TEXT);
 CREATE TABLE CDBAlarmSummary (Id INTEGER, SeqNo INTEGER, RecordId TEXT, InvariantRecordId TEXT, Tag TEXT, Deleted BIT, RecordTime TIMESTAMP,

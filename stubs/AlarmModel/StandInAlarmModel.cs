@@ -95,7 +95,7 @@ namespace AlarmModel
         public IAlarmFilter CreateFilter(FilterType type, string rowFilters, string fields, string orderbyKeys, string clusterNames, int maxRows = 0,
                                          string areaFilter = null, string categoryFilter = null)
         {
-            return new AlarmFilter(TaskQueue, type, rowFilters, fields, orderbyKeys, clusterNames, Math.Max(maxRows, 0), -1, areaFilter, categoryFilter);
+            return new AlarmFilter(TaskQueue, type, rowFilters, fields, orderbyKeys, clusterNames, -1, Math.Max(maxRows, 0), areaFilter, categoryFilter);
         }
 
         public IAlarmFilter CreateFilter(FilterType type, IEnumerable rows)
@@ -107,7 +107,7 @@ namespace AlarmModel
 
         public IAlarmFilter CreateWindowFilter(FilterType type, bool startFromOldest, int windowSize, string rowFilters = null, string fields = null)
         {
-            return new AlarmFilter(TaskQueue, type, rowFilters, fields, startFromOldest ? "RECORDTIME ASC" : "RECORDTIME DESC", null, windowSize);
+            return new AlarmFilter(TaskQueue, type, rowFilters, fields, startFromOldest ? "RECORDTIME ASC" : "RECORDTIME DESC", null, maxRows: windowSize);
         }
 
         public IAlarmView CreateView(IAlarmFilter filter, AlarmViewType viewType, IUserConnectionSession session)

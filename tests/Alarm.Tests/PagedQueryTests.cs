@@ -27,9 +27,9 @@ namespace Alarm.Tests
         public void SoeResultsArePagedFromTheAlarmDatabase()
         {
             using (new AlarmDatabase(
-                "INSERT INTO CDBEventJournal (Id, RecordTime, Message, Category) VALUES (1, '2024-01-01 10:10:00', 'Pump tripped', 'Alarm')",
-                "INSERT INTO CDBEventJournal (Id, RecordTime, Message, Category) VALUES (2, '2024-01-01 10:20:00', 'Pump reset', 'Alarm')",
-                "INSERT INTO CDBEventJournal (Id, RecordTime, Message, Category) VALUES (3, '2024-01-01 10:30:00', 'Valve open', 'Alarm')"))
+                "INSERT INTO CDBEventJournal (Id, RecordTime, StartTime, Message, Category) VALUES (1, '2024-01-01 10:10:00', '2024-01-01 10:10:00', 'Pump tripped', 'Alarm')",
+                "INSERT INTO CDBEventJournal (Id, RecordTime, StartTime, Message, Category) VALUES (2, '2024-01-01 10:20:00', '2024-01-01 10:20:00', 'Pump reset', 'Alarm')",
+                "INSERT INTO CDBEventJournal (Id, RecordTime, StartTime, Message, Category) VALUES (3, '2024-01-01 10:30:00', '2024-01-01 10:30:00', 'Valve open', 'Alarm')"))
             {
                 var queue = TaskManager.Default.CreateQueue("PagedQueryTests");
                 var factory = new UserConnectionSessionFactory(BlockingTaskManager.Default, TaskManager.Default, new AlarmTagCacheFactory(queue), null, null, null,
@@ -40,16 +40,19 @@ namespace Alarm.Tests
 
                 var create = connector.CreatePagedDataAccess(FilterType.Soe, CacheUpdateMode.None, CacheInsertPositions.Back, 1);
                 Run(create);
-                var filter = new AlarmFilter(null, FilterType.Soe, null, "MESSAGE", "RECORDTIME DESC", AlarmDatabase.Cluster, 0);
+                // STARTTIME is the SOE index field, so pages past the first batch are read on from the cache or the database.
+                var filter = new AlarmFilter(null, FilterType.Soe, null, "MESSAGE", "STARTTIME ASC", AlarmDatabase.Cluster);
                 var init = create.Prop1.Initialize(filter, 2);
                 Run(init);
-                // A historic access reads one page ahead at first; a sort on RECORDTIME is not an SOE index field, so it is all it reads.
-                Assert.Equal(2, init.Prop1);
+                Assert.Equal(3, init.Prop1);
 
                 var page = create.Prop1.Change(0, 1);
                 Run(page);
                 Assert.Equal(FilterType.Soe, page.Prop2);
-                Assert.Equal(new[] { "Valve open", "Pump reset" }, page.Prop1.Select(r => r.FieldValue<string>(AlarmFields.Message)).ToArray());
+                Assert.Equal(new[] { "Pump tripped", "Pump reset" }, page.Prop1.Select(r => r.FieldValue<string>(AlarmFields.Message)).ToArray());
+                page = create.Prop1.Change(1, 1);
+                Run(page);
+                Assert.Equal(new[] { "Valve open" }, page.Prop1.Select(r => r.FieldValue<string>(AlarmFields.Message)).ToArray());
             }
         }
     }

@@ -21,7 +21,7 @@ namespace Alarm.Tests
                 "INSERT INTO CDBEventJournal (Id, RecordTime, Message, Category) VALUES (3, '2024-01-01 12:00:00', 'Valve open', 'Alarm')",
                 "INSERT INTO CIAlarmObject (Id, Name) VALUES (1, 'Pump1')"))
             {
-                var filter = new AlarmFilter(null, FilterType.Common, "MESSAGE LIKE 'Pump%'", "MESSAGE", "RECORDTIME DESC", AlarmDatabase.Cluster, 1);
+                var filter = new AlarmFilter(null, FilterType.Common, "MESSAGE LIKE 'Pump%'", "MESSAGE", "RECORDTIME DESC", AlarmDatabase.Cluster, maxRows: 1);
                 string sql = new DataAccessQueryBuilder().GenerateQuery(filter, AlarmDatabase.Cluster, null);
 
                 Assert.StartsWith("SELECT TOP(1) CDBEventJournal.Id AS RECNO", sql);
