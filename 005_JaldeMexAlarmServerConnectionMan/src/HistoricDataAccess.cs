@@ -705,6 +705,9 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                 case FilterType.HistoryActiveTimeDesc:
                     return FilterType.HistoricalActiveTimeDesc;
 
+                case FilterType.Summary:
+                    return FilterType.SummaryArchiveKey;
+
                 default:
                     return filter.Type;
             }

@@ -112,7 +112,7 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                 yield break;
             }
 
-            State = AlarmViewState.OK;
+            State = AlarmViewState.Refreshing;
 
             if (string.IsNullOrEmpty(Query))
             {

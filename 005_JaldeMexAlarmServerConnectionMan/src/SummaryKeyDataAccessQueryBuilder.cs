@@ -14,9 +14,10 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
             {
                 switch (filter.Type)
                 {
-                    // Cae key filters use this class's translator and parser; every other type,
-                    // and a null filter, falls back to the base.
+                    // Cae and summary archive key filters use this class's translator and parser;
+                    // every other type, and a null filter, falls back to the base.
                     case FilterType.ActiveCaeKeyRows:
+                    case FilterType.SummaryArchiveKey:
                         _translateField = TranslateCaeField;
                         _parser = ParseCaeKey;
                         break;

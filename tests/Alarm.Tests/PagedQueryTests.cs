@@ -3,13 +3,14 @@ using System.Linq;
 using System.Threading;
 using AlarmModel;
 using JaldeMex.Alarm.Server.Connection.Manager;
+using JaldeMex.Alarm.Server.Model.Interfaces;
 using JaldeMex.AlmCommon;
 using Torleren.Platform.Tasks;
 using Xunit;
 
 namespace Alarm.Tests
 {
-    /// <summary>A paged SOE query of part 005 over the stand-in alarm database.</summary>
+    /// <summary>Paged SOE and summary queries of part 005 over the stand-in alarm database.</summary>
     [Collection("AlarmDatabase")]
     public class PagedQueryTests
     {
@@ -53,6 +54,46 @@ namespace Alarm.Tests
                 page = create.Prop1.Change(1, 1);
                 Run(page);
                 Assert.Equal(new[] { "Valve open" }, page.Prop1.Select(r => r.FieldValue<string>(AlarmFields.Message)).ToArray());
+            }
+        }
+
+        /// <summary>The alarm server's summary subscriptions; a paged summary view with updates disabled takes none.</summary>
+        private sealed class NoSummarySubscriptions : IAlarmSummarySubscriptionFactory
+        {
+            public IAlarmSummarySubscription GetSubscription()
+            {
+                return null;
+            }
+        }
+
+        [Fact]
+        public void SummaryResultsArePagedFromTheAlarmDatabase()
+        {
+            using (new AlarmDatabase(
+                "INSERT INTO CDBAlarmSummaryFile (STARTTIME, RECORDCOUNT) VALUES ('2024-01-01 10:00:00', 3)",
+                "INSERT INTO CDBAlarmSummary (Id, RecordTime, CustomStringField3) VALUES (1, '2024-01-01 10:10:00', 'Pump tripped')",
+                "INSERT INTO CDBAlarmSummary (Id, RecordTime, CustomStringField3) VALUES (2, '2024-01-01 10:20:00', 'Pump reset')",
+                "INSERT INTO CDBAlarmSummary (Id, RecordTime, CustomStringField3) VALUES (3, '2024-01-01 10:30:00', 'Valve open')"))
+            {
+                var subscription = new ClientSubscription(TaskManager.Default.CreateQueue("ClientSubscription"), null, null, new BitArray(256));
+                var connector = new ServerConnector(AlarmDatabase.Cluster, AlarmDatabase.Server, "Operator", BlockingTaskManager.Default, TaskManager.Default, subscription,
+                                                    new NoSummarySubscriptions(), null, null, new ServerStatusMonitor(TaskManager.Default.CreateQueue("ServerStatus")),
+                                                    AlarmDatabase.User(), null, null, 1000);
+                var queue = TaskManager.Default.CreateQueue("PagedQueryTests");
+                var factory = new UserConnectionSessionFactory(BlockingTaskManager.Default, TaskManager.Default, new AlarmTagCacheFactory(queue), null, null, null,
+                                                               AlarmDatabase.Cluster, AlarmDatabase.Server, null, new ServerStatusMonitor(queue), null, null, 1000);
+                Run(connector.Initialize(null, factory.CreateSession(new DBCredential(null, null), 1, AlarmDatabase.User(), new BitArray(256))));
+                var create = connector.CreatePagedDataAccess(FilterType.Summary, CacheUpdateMode.Disabled, CacheInsertPositions.Back, 1);
+                Run(create);
+                var filter = new AlarmFilter(null, FilterType.Summary, null, "RECORDCOMMENT", "RECORDTIME ASC", AlarmDatabase.Cluster);
+                var init = create.Prop1.Initialize(filter, 2);
+                Run(init);
+                Assert.Equal(3, init.Prop1);
+
+                var page = create.Prop1.Change(1, 1);
+                Run(page);
+                Assert.Equal(FilterType.Summary, page.Prop2);
+                Assert.Equal(new[] { "Valve open" }, page.Prop1.Select(r => r.FieldValue<string>(AlarmFields.RecordComment)).ToArray());
             }
         }
     }
