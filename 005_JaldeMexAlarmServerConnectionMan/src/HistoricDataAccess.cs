@@ -706,6 +706,7 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                     return FilterType.HistoricalActiveTimeDesc;
 
                 case FilterType.Summary:
+                case FilterType.SummaryArchive:
                     return FilterType.SummaryArchiveKey;
 
                 default:

@@ -167,6 +167,7 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                         }
                         break;
                     case FilterType.Summary:
+                    case FilterType.SummaryArchive:
                         // Summary data access always puts new entries and snapshots at the top,
                         // updates by index, and uses no refresh cache filter.
                         dataAccess = new SummaryDataAccess(_taskQueuePool.GetNextQueue(), _serverConnector, alarmFilter, DefaultLocaleId, CreateQueryBuilder(alarmFilter.Type), _alarmSummarySubscriptionFactory.GetSubscription(), null, CacheUpdateMode.ByIndex, CacheInsertPositions.NewEntryAtTop | CacheInsertPositions.SnapshotAtTop, handle);

@@ -96,5 +96,48 @@ namespace Alarm.Tests
                 Assert.Equal(new[] { "Valve open" }, page.Prop1.Select(r => r.FieldValue<string>(AlarmFields.RecordComment)).ToArray());
             }
         }
+
+        /// <summary>The alarm server's summary subscription; the archive view's summary data access registers with it.</summary>
+        private sealed class SummarySubscriptions : IAlarmSummarySubscriptionFactory, IAlarmSummarySubscription
+        {
+            public IRegisterTaskCallback<AlarmSummaryChangedEventArgs> AlarmsChanged { get; } = new TaskEvent<AlarmSummaryChangedEventArgs>();
+            public IRegisterTaskCallback<object> NonMainSynced { get; } = new TaskEvent<object>();
+
+            public IAlarmSummarySubscription GetSubscription()
+            {
+                return this;
+            }
+        }
+
+        [Fact]
+        public void ArchiveResultsArePagedFromTheAlarmSummary()
+        {
+            using (new AlarmDatabase(
+                "INSERT INTO CDBAlarmSummaryFile (STARTTIME, RECORDCOUNT) VALUES ('2024-01-01 10:00:00', 2)",
+                "INSERT INTO CDBAlarmSummary (Id, RecordTime, CustomStringField3) VALUES (1, '2024-01-01 10:10:00', 'Pump tripped')",
+                "INSERT INTO CDBAlarmSummary (Id, RecordTime, CustomStringField3) VALUES (2, '2024-01-01 10:20:00', 'Pump reset')",
+                "INSERT INTO CDBEventJournal (Id, RecordTime, StartTime, Message, Category) VALUES (1, '2024-01-01 10:10:00', '2024-01-01 10:10:00', 'Journal entry', 'Alarm')"))
+            {
+                var subscription = new ClientSubscription(TaskManager.Default.CreateQueue("ClientSubscription"), null, null, new BitArray(256));
+                var connector = new ServerConnector(AlarmDatabase.Cluster, AlarmDatabase.Server, "Operator", BlockingTaskManager.Default, TaskManager.Default, subscription,
+                                                    new SummarySubscriptions(), null, null, new ServerStatusMonitor(TaskManager.Default.CreateQueue("ServerStatus")),
+                                                    AlarmDatabase.User(), null, null, 1000);
+                var queue = TaskManager.Default.CreateQueue("PagedQueryTests");
+                var factory = new UserConnectionSessionFactory(BlockingTaskManager.Default, TaskManager.Default, new AlarmTagCacheFactory(queue), null, null, null,
+                                                               AlarmDatabase.Cluster, AlarmDatabase.Server, null, new ServerStatusMonitor(queue), null, null, 1000);
+                Run(connector.Initialize(null, factory.CreateSession(new DBCredential(null, null), 1, AlarmDatabase.User(), new BitArray(256))));
+                var create = connector.CreatePagedDataAccess(FilterType.SummaryArchive, CacheUpdateMode.None, CacheInsertPositions.Back, 1);
+                Run(create);
+                // The archive snapshot is read through a summary data access, so its rows come from the summary table, not the journal.
+                var init = create.Prop1.Initialize(new AlarmFilter(null, FilterType.SummaryArchive, null, "RECORDCOMMENT", "RECORDTIME ASC", AlarmDatabase.Cluster), 1);
+                Run(init);
+                Assert.Equal(2, init.Prop1);
+
+                var page = create.Prop1.Change(1, 1);
+                Run(page);
+                Assert.Equal(FilterType.SummaryArchive, page.Prop2);
+                Assert.Equal(new[] { "Pump reset" }, page.Prop1.Select(r => r.FieldValue<string>(AlarmFields.RecordComment)).ToArray());
+            }
+        }
     }
 }
