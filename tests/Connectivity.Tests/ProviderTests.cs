@@ -89,6 +89,17 @@ namespace Connectivity.Tests
         }
 
         [Fact]
+        public async Task BrowseWorksWithTheOpcUaServerOff()
+        {
+            using var server = await ConnectivityServer.StartAsync(opcUaFlagsValid: false);
+            var id = (await server.PostAsync(Browse, new { })).GetProperty("sessionId").GetString();
+
+            var nodes = await server.PostAsync(Browse + "/" + id + "/browse", new { relationshipId = 1, nodeId = 0, maxItems = 10 });
+
+            Assert.Equal(new[] { "Line", "Pump1", "Tank" }, nodes.GetProperty("nodes").EnumerateArray().Select(n => n.GetProperty("uniqueName").GetString()));
+        }
+
+        [Fact]
         public async Task ProjectChangeDropsActiveClientsOnlyWhenServersChange()
         {
             using var server = await ConnectivityServer.StartAsync();

@@ -159,14 +159,17 @@ namespace Torleren.Connectivity.Server
                                               services.AddBrowseV5("archestra://asb/domainname/scada");
 
                                               var opcUaConfigPath = OpcUaServerConfigPath();
+                                              services.AddSingleton<Action<UaBrowseOptions, string>>((bo, _) =>
+                                              {
+                                                  if (!string.IsNullOrEmpty(opcUaConfigPath))
+                                                  {
+                                                      BrowseOptionsWithConfigPath(bo, opcUaConfigPath);
+                                                  }
+                                              });
+
                                               if (!string.IsNullOrEmpty(opcUaConfigPath) && IsValidSecurityOptions(opcUaConfigPath, logger))
                                               {
                                                   services.AddOpcUaServer((uo, _) => UserOptionsWithConfigPath(uo, opcUaConfigPath), ApplicationOptions);
-
-                                                  services.AddSingleton<Action<UaBrowseOptions, string>>((bo, _) =>
-                                                  {
-                                                      BrowseOptionsWithConfigPath(bo, opcUaConfigPath);
-                                                  });
                                               }
 
                                               Uri address = new Uri(builder.GetSetting(WebHostDefaults.ServerUrlsKey));
