@@ -61,7 +61,7 @@ namespace JaldeMex.Graphics.Editor.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Graphic Editor.
+        ///   Looks up a localized string similar to {0}{3} ({1}) - {2}.
         /// </summary>
         public static string Editor_Title {
             get {
@@ -88,7 +88,7 @@ namespace JaldeMex.Graphics.Editor.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Editor could not be opened.
+        ///   Looks up a localized string similar to The editor for {0} could not be opened.
         /// </summary>
         public static string OpenError_CouldntOpen_Message {
             get {
@@ -106,7 +106,7 @@ namespace JaldeMex.Graphics.Editor.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Details of symbols that have been changed:.
+        ///   Looks up a localized string similar to Updating thumbnails....
         /// </summary>
         public static string SaveBusyDialog_UpdatingThumbnails_Message {
             get {
@@ -115,7 +115,7 @@ namespace JaldeMex.Graphics.Editor.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to An error has occurred while saving {0}. You may be able to save a copy of {0} under a different name. Details: {1}.
+        ///   Looks up a localized string similar to An error has occurred while saving {1} in project {0}..
         /// </summary>
         public static string SaveError_CouldntSave_Message {
             get {
@@ -142,7 +142,7 @@ namespace JaldeMex.Graphics.Editor.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to You have insufficient permissions to overwrite this graphic. You may be able to save a copy of {0} under a different name..
+        ///   Looks up a localized string similar to You have insufficient permissions to overwrite this graphic. You may be able to save a copy of it under a different name..
         /// </summary>
         public static string SaveError_NoPermissions_Message {
             get {

@@ -92,7 +92,7 @@ namespace Torleren.Configurator.OpcUaServer.Properties {
         }
 
         /// <summary>
-        ///   Looks up a localized string similar to Port number must be between 0 to 65535..
+        ///   Looks up a localized string similar to Port number must be between 1024 and 65535..
         /// </summary>
         public static string InvalidPortNumber_Message {
             get {
