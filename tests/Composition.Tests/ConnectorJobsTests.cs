@@ -63,8 +63,8 @@ namespace Composition.Tests
 
                 Assert.False(response.Result);
                 Assert.Contains(BrokenId.ToString(), response.Dialog.Message);
-                Assert.Contains("'Compostions'", response.Dialog.Message);
-                Assert.Contains("[Line number: 9, Line position: 4]", response.Dialog.Message);
+                Assert.Contains("'Type'", response.Dialog.Message);
+                Assert.Contains("[Line number: 4, Line position: 6]", response.Dialog.Message);
                 Assert.Contains("not found", test.Editor.Diagnose(Guid.NewGuid()).Dialog.Message);
             }
         }
