@@ -214,19 +214,19 @@ namespace JaldeMex.ValraRio.Controls
             // An item is added to each group whose tag it carries, so a location tagged for both
             // groups shows up twice.
             NavigationService.RootLocations
-                .Where(rl => rl.Tags.HasFlag(Tags.Group1))
+                .Where(rl => rl.Tags.HasFlag(Tags.Primary))
                 .Select(rl => new NavApplicationBarItemViewModel(this, rl))
                 .ToList()
                 .ForEach(vm => topGroupApplicationBarViewModels.Add(vm));
             NavigationService.RootLocations
-                .Where(rl => rl.Tags.HasFlag(Tags.Group2))
+                .Where(rl => rl.Tags.HasFlag(Tags.Secondary))
                 .Select(rl => new NavApplicationBarItemViewModel(this, rl))
                 .ToList()
                 .ForEach(vm => bottomGroupApplicationBarViewModels.Add(vm));
 
             // Each of these tags marks the start of a section that gets a divider in front of it,
             // once the command items have been added.
-            var tags = new List<Tags> { Tags.Group3, Tags.Group4, Tags.Secondary };
+            var tags = new List<Tags> { Tags.Group2, Tags.Group3, Tags.Group4 };
 
             View.CommandBindings.Add(new CommandBinding(ApplicationCommands.Help, OnHelpExecuted));
 
@@ -250,7 +250,7 @@ namespace JaldeMex.ValraRio.Controls
             {
                 // No divider goes in front of a section that opens the bottom group. First()
                 // throws on an empty bottom group, which needs at least one location tagged
-                // BottomGroup.
+                // Secondary.
                 if (!bottomGroupApplicationBarViewModels.First().Tags.HasFlag(tagGroup))
                 {
                     var viewModel = bottomGroupApplicationBarViewModels.FirstOrDefault(i => !i.IsDivider && i.Tags.HasFlag(tagGroup));
@@ -269,10 +269,10 @@ namespace JaldeMex.ValraRio.Controls
 
         private void AddCommands()
         {
-            // First() throws unless a top group location carries the Compile tag. The two inserts
-            // at the same index leave Compile ahead of Run, for example [.., Compile, Run, Compile
-            // location, ..].
-            var compileIdx = topGroupApplicationBarViewModels.IndexOf(topGroupApplicationBarViewModels.First(n => n.Tags.HasFlag(Tags.Group3)));
+            // First() throws unless a top group location carries Group2 (the Deploy location). The
+            // two inserts at the same index leave Compile ahead of Run, for example [.., Compile,
+            // Run, Deploy, ..].
+            var compileIdx = topGroupApplicationBarViewModels.IndexOf(topGroupApplicationBarViewModels.First(n => n.Tags.HasFlag(Tags.Group2)));
             // Each command runs through OperationContextHelper, which is handed this provider,
             // named for work done in its own context.
             var serviceProvider = new AppToIServiceProviderAdapter(App);
@@ -282,21 +282,21 @@ namespace JaldeMex.ValraRio.Controls
             topGroupApplicationBarViewModels.Insert(compileIdx, new CommandApplicationBarItemViewModel(
                 new ApplicationCommand(
                     "Global_RunTorleren32",
-                    Tags.Group3,
+                    Tags.Group2,
                     async () => await OperationContextHelper.RunTask(serviceProvider, "Config.Run")
                         .ConfigureAwait(false)), this));
 
             topGroupApplicationBarViewModels.Insert(compileIdx, new CommandApplicationBarItemViewModel(
                 new ApplicationCommand(
                     "Global_CompileProject",
-                    Tags.Group3,
+                    Tags.Group2,
                     async () => await OperationContextHelper.RunTask(serviceProvider, "Config.Compile")
                         .ConfigureAwait(false)), this));
 
             topGroupApplicationBarViewModels.Add(new CommandApplicationBarItemViewModel(
                 new ApplicationCommand(
                     "Miscellaneous_LaunchGraphicsBuilder",
-                    Tags.Group4,
+                    Tags.Group3,
                     async () => await OperationContextHelper.RunTask(serviceProvider, "Config.GraphicsBuilder")
                         .ConfigureAwait(false)), this));
 
@@ -306,7 +306,7 @@ namespace JaldeMex.ValraRio.Controls
                 topGroupApplicationBarViewModels.Add(new CommandApplicationBarItemViewModel(
                     new ApplicationCommand(
                         "PowerSCADA_OneLineConfig",
-                        Tags.Group4,
+                        Tags.Group3,
                         async () => await OperationContextHelper.RunTask(serviceProvider, "PowerSCADA.OneLineConfigUtility")
                             .ConfigureAwait(false)), this));
             }
@@ -314,32 +314,32 @@ namespace JaldeMex.ValraRio.Controls
             topGroupApplicationBarViewModels.Add(new CommandApplicationBarItemViewModel(
                 new ApplicationCommand(
                     "Miscellaneous_LaunchCicodeEditor",
-                    Tags.Group4,
+                    Tags.Group3,
                     async () => await OperationContextHelper.RunTask(serviceProvider, "Config.CicodeEditor")
                         .ConfigureAwait(false)), this));
 
-            // First() throws unless the bottom group has an item tagged Tools. Find and Replace
-            // goes in front of that item, with Options right after it.
-            var index = bottomGroupApplicationBarViewModels.IndexOf(bottomGroupApplicationBarViewModels.First(n => n.Tags.HasFlag(Tags.Group4)));
+            // First() throws unless the bottom group has an item tagged Group3 (the License
+            // location). Find and Replace goes in front of that item, with Options right after it.
+            var index = bottomGroupApplicationBarViewModels.IndexOf(bottomGroupApplicationBarViewModels.First(n => n.Tags.HasFlag(Tags.Group3)));
             bottomGroupApplicationBarViewModels.Insert(index, new CommandApplicationBarItemViewModel(
                 new ApplicationCommand(
                     "Global_FindAndReplace",
-                    Tags.Group4,
+                    Tags.Group3,
                     async () => await OperationContextHelper.RunTask(serviceProvider, "Config.FindAndReplace", new List<object> { "Find", NavigationService.CurrentEntityView })), this));
 
             bottomGroupApplicationBarViewModels.Insert(index + 1, new CommandApplicationBarItemViewModel(
                 new ApplicationCommand(
                     "Miscellaneous_Options",
-                    Tags.Group4,
+                    Tags.Group3,
                     async () => await OperationContextHelper.RunTask(serviceProvider, "Config.Options")
                         .ConfigureAwait(false)), this));
 
-            // Help goes last in the bottom group, so it comes after any divider placed in front of
-            // the Tools section.
+            // Help goes last in the bottom group, after the License location, in the same Group3
+            // section.
             bottomGroupApplicationBarViewModels.Add(new CommandApplicationBarItemViewModel(
                 new ApplicationCommand(
                     "Global_Help",
-                    Tags.Group4,
+                    Tags.Group3,
                     () => canHelpService.ShowHelp(HelpTopicId.Introduction)), this));
         }
 
