@@ -213,6 +213,24 @@ namespace JaldeMex.Common.DialogService
         bool DisplayFileSaveDialog(FileDialogParametersEx parameters);
     }
 
+    public static class DialogServiceExtensions
+    {
+        /// <summary>
+        /// As <see cref="IDialogService.ShowIfBusyDialog"/>; with closeOnCompletion false the dialog is not done when the
+        /// work is: a result that is not a success then shows its own message (unless a notification message was given).
+        /// </summary>
+        public static IDialogTaskResult ShowIfBusyDialog(this IDialogService dialogService, Func<Task<IDialogTaskResult>> workFunc, string busyMessage, string notificationMessage, string title, bool cancellable = false, bool closeOnCompletion = true)
+        {
+            var result = dialogService.ShowIfBusyDialog(workFunc, busyMessage, notificationMessage, title, cancellable);
+            if (!closeOnCompletion && string.IsNullOrEmpty(notificationMessage) && result != null && result.Code != DialogTaskResultCode.Success && !string.IsNullOrEmpty(result.Message))
+            {
+                dialogService.DisplayNotificationDialog(new NotificationDialogParameters { Title = title, Text = result.Message });
+            }
+
+            return result;
+        }
+    }
+
     public static class DialogServiceFactory
     {
         public static IDialogService Create() => new WpfDialogService();

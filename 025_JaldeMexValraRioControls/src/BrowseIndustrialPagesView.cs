@@ -84,7 +84,7 @@ namespace JaldeMex.ValraRio.Controls
                     {
                         return new DialogTaskResult(DialogTaskResultCode.Succeeded);
                     }
-                }, Resources.RenameIndustrialPage_BusyMessage, string.Empty, Resources.RenameIndustrialPage_Title);
+                }, Resources.RenameIndustrialPage_BusyMessage, string.Empty, Resources.RenameIndustrialPage_Title, closeOnCompletion: false);
         }
 
         protected override void OnMainProjectChanged(object sender, AvailableProjectsArgs e)
