@@ -512,7 +512,7 @@ namespace JaldeMex.ValraRio.Controls
 			Func<string, ICommand> simpleProjectCommandWithPageCheck = (actionId) => new RelayCommand(
 				async () =>
 				{
-					// Reading .Result blocks the UI thread until the grid window answers. A
+					// Reading .Result blocks the UI thread until the Draw window answers. A
 					// non-zero count of open pages stops packing.
 					var openBitmapsCount = this.windowMessageService.SendMessageAsync(AppWindowType.Draw, this.windowMessageService.CanPackDrawMessage, 0, 0).Result;
 					if (openBitmapsCount != 0)

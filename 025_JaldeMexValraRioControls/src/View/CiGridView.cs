@@ -589,17 +589,15 @@ namespace JaldeMex.ValraRio.Controls.View
             // items, so mixed item types in one selection are not supported by the reflection
             // branch.
             var itemType = firstSelectedCell.Item.GetType();
-            // Only cells in the edited column are written; entities in the Reading state or whose
-            // field is marked ReadOnly are skipped even if selected. The query is lazy and is
-            // evaluated in the loops below.
+            // Only cells in the edited column are written; entities whose field is marked ReadOnly
+            // are skipped even if selected. The query is lazy and is evaluated in the loops below.
             var gridViewCellInfos = this.SelectedCells.Where(
                 cell =>
                     {
                         var equals = object.Equals(cell.Column, editedCell.Column);
                         if (cell.Item is IClientEntity entity)
                         {
-                            if (
-                                entity[propertyName].GetFieldProperty<bool>("ReadOnly"))
+                            if (entity[propertyName].GetFieldProperty<bool>("ReadOnly"))
                             {
                                 return false;
                             }
