@@ -51,6 +51,7 @@ namespace Telerik.Windows.Controls
         public static readonly DependencyProperty IsReadOnlyProperty = Register(nameof(IsReadOnly), typeof(bool), false);
         public static readonly DependencyProperty DisplayIndexProperty = Register(nameof(DisplayIndex), typeof(int), -1);
         public static readonly DependencyProperty CellTemplateProperty = Register(nameof(CellTemplate), typeof(DataTemplate), null);
+        public static readonly DependencyProperty CellEditTemplateProperty = Register(nameof(CellEditTemplate), typeof(DataTemplate), null);
         public static readonly DependencyProperty IsSortableProperty = Register(nameof(IsSortable), typeof(bool), true);
         public static readonly DependencyProperty IsFilterableProperty = Register(nameof(IsFilterable), typeof(bool), true);
         public static readonly DependencyProperty IsReorderableProperty = Register(nameof(IsReorderable), typeof(bool), true);
@@ -79,6 +80,8 @@ namespace Telerik.Windows.Controls
         public bool IsReadOnly { get => (bool)GetValue(IsReadOnlyProperty); set => SetValue(IsReadOnlyProperty, value); }
         public int DisplayIndex { get => (int)GetValue(DisplayIndexProperty); set => SetValue(DisplayIndexProperty, value); }
         public DataTemplate CellTemplate { get => (DataTemplate)GetValue(CellTemplateProperty); set => SetValue(CellTemplateProperty, value); }
+        /// <summary>The editor of a cell (its data context is the row's item); without it a bound column edits in a TextBox.</summary>
+        public DataTemplate CellEditTemplate { get => (DataTemplate)GetValue(CellEditTemplateProperty); set => SetValue(CellEditTemplateProperty, value); }
         public bool IsSortable { get => (bool)GetValue(IsSortableProperty); set => SetValue(IsSortableProperty, value); }
         public bool IsFilterable { get => (bool)GetValue(IsFilterableProperty); set => SetValue(IsFilterableProperty, value); }
         public bool IsReorderable { get => (bool)GetValue(IsReorderableProperty); set => SetValue(IsReorderableProperty, value); }
@@ -206,6 +209,11 @@ namespace Telerik.Windows.Controls
 
         public override FrameworkElement CreateCellEditElement(GridViewCell cell, object dataItem)
         {
+            if (CellEditTemplate?.LoadContent() is FrameworkElement templateEditor)
+            {
+                templateEditor.DataContext = dataItem;
+                return templateEditor;
+            }
             if (DataMemberBinding == null) return null;
             var textBox = new TextBox { Margin = new Thickness(0) };
             BindingTarget = TextBox.TextProperty;
