@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace JaldeMex.Graphics.Browser
 {
-    /// <summary>Lists where the selected graphic is used (the DataContext's UsageDetails).</summary>
+    /// <summary>Lists where the selected graphic of the DataContext's Browser is used (the graphics that embed it).</summary>
     public partial class UsageDetailsView : UserControl
     {
         public UsageDetailsView()
