@@ -801,11 +801,6 @@ namespace JaldeMex.SCADASystem
 
                             FieldCascadingChange fieldCascadingChange = null;
                             
-                            if (cascadingChange != null)
-                            {
-                                cascadingChange.Fields.TryGetValue(exprFieldName, out fieldCascadingChange);
-                            }
-                            
                             if (cascadingChange == null)
                             {
                                 var c = new EntityCascadingChange
@@ -825,22 +820,34 @@ namespace JaldeMex.SCADASystem
                             // So first of, forget the conflict error if there is none for sure. If we don't do this
                             // then we might attempt to write values in attempt to fix errors in other dependent fields.
                             TorlerenError effectiveError = conflictError;
-                            if (fieldCascadingChange != null && fieldCascadingChange.Error.ErrorCode != ErrorCode.NoError)
+                            var entityCluster = entity["CLUSTER"] != null ? (string)entity["CLUSTER"].Value : string.Empty;
+                            // Each expression field of the row gets the matched names renamed in its text, on top of
+                            // a rename earlier in this batch; a field without the name is left alone.
+                            foreach (var exprField in definition.ExpressionFields)
                             {
-                                // If we did have an error stored, use that instead of general one. This allows for adding
-                                // cleaning up of fields in other touched entities instead of failing the whole cascade op.
-                                effectiveError = fieldCascadingChange.Error;
-                            }
+                                cascadingChange.Fields.TryGetValue(exprField, out fieldCascadingChange);
+                                var expression = fieldCascadingChange != null ? fieldCascadingChange.Value : (string)entity[exprField].Value;
+                                var renamed = system.Parser.Replace(entityCluster, clusterContext, expression, (string)masterEntity[exprFieldName].Value, (string)updateEntity[exprFieldName].Value);
+                                if (string.Equals(renamed, expression, StringComparison.Ordinal))
+                                {
+                                    continue;
+                                }
 
-                            // The whole expression field is replaced by the new text, unlike CSV
-                            // substitution, so any other content in that field is overwritten.
-                            cascadingChange.Fields[exprFieldName] = new FieldCascadingChange
-                            {
-                                Field = exprFieldName,
-                                Value = (string)updateEntity[exprFieldName].Value,
-                                OldValue = (string)entity[exprFieldName].Value,
-                                Error = effectiveError
-                            };
+                                if (fieldCascadingChange != null && fieldCascadingChange.Error.ErrorCode != ErrorCode.NoError)
+                                {
+                                    // If we did have an error stored, use that instead of general one. This allows for adding
+                                    // cleaning up of fields in other touched entities instead of failing the whole cascade op.
+                                    effectiveError = fieldCascadingChange.Error;
+                                }
+
+                                cascadingChange.Fields[exprField] = new FieldCascadingChange
+                                {
+                                    Field = exprField,
+                                    Value = renamed,
+                                    OldValue = (string)entity[exprField].Value,
+                                    Error = effectiveError
+                                };
+                            }
 
                             if (updateCluster)
                             {

@@ -21,10 +21,10 @@ namespace JaldeMex.ExpressionParser
             return entityDefinitionRef != null && ExpressionFields.ContainsKey(entityDefinitionRef);
         }
 
-        /// <summary>The field expressions use to name a record of this table, or null.</summary>
+        /// <summary>The field expressions use to name a record of this table, or empty where the table owns its fields.</summary>
         public static string GetExpressionField(string entityDefinitionRef)
         {
-            return entityDefinitionRef != null && ExpressionFields.TryGetValue(entityDefinitionRef, out string field) ? field : null;
+            return entityDefinitionRef != null && ExpressionFields.TryGetValue(entityDefinitionRef, out string field) ? field : string.Empty;
         }
     }
 
@@ -43,9 +43,29 @@ namespace JaldeMex.ExpressionParser
         /// </summary>
         public bool Match(string entityDefinitionRef, string entityCluster, string lookAtCluster, string expression, string variableName, IList<string> clusters)
         {
+            return this.Find(entityCluster, lookAtCluster, expression, variableName).Any();
+        }
+
+        /// <summary>
+        /// <paramref name="expression"/> with each name that <see cref="Match"/> counts changed to
+        /// <paramref name="newName"/>; a cluster prefix stays.
+        /// </summary>
+        public string Replace(string entityCluster, string lookAtCluster, string expression, string variableName, string newName)
+        {
+            foreach (int index in this.Find(entityCluster, lookAtCluster, expression, variableName).Reverse())
+            {
+                expression = expression.Remove(index, variableName.Length).Insert(index, newName);
+            }
+
+            return expression;
+        }
+
+        /// <summary>Where the names that <see cref="Match"/> counts start, cluster prefix left out.</summary>
+        private IEnumerable<int> Find(string entityCluster, string lookAtCluster, string expression, string variableName)
+        {
             if (string.IsNullOrEmpty(expression) || string.IsNullOrEmpty(variableName))
             {
-                return false;
+                yield break;
             }
 
             foreach (Match match in Token.Matches(expression))
@@ -69,16 +89,14 @@ namespace JaldeMex.ExpressionParser
                 {
                     if (string.IsNullOrEmpty(lookAtCluster) || string.IsNullOrEmpty(entityCluster) || entityCluster.Equals(lookAtCluster, StringComparison.OrdinalIgnoreCase))
                     {
-                        return true;
+                        yield return name.Index;
                     }
                 }
                 else if (string.IsNullOrEmpty(lookAtCluster) || cluster.Equals(lookAtCluster, StringComparison.OrdinalIgnoreCase))
                 {
-                    return true;
+                    yield return name.Index + dot + 1;
                 }
             }
-
-            return false;
         }
     }
 }

@@ -80,6 +80,21 @@ namespace IdeServices.Tests
         }
 
         [Fact]
+        public async Task TableDocumentSavesAnAddedRow()
+        {
+            using (var host = new IdeHost())
+            {
+                var document = (IEntityDocument)await host.Documents.OpenDocument(new Uri("cit://entities/TREND"), null, CancellationToken.None);
+                var trend = document.CreateDefaultEntity();
+                trend.UpdateFields(new System.Collections.Generic.Dictionary<string, object> { { "PROJECTNAME", "Main" }, { "NAME", "TR_LEVEL1" }, { "TAG", "LEVEL1" } });
+                document.ModifiedEntities.Add(trend);
+
+                Assert.False((await host.Documents.Save(document)).HasError());
+                Assert.Contains(new[] { "TR_LEVEL1", "LEVEL1" }, JaldeMex.SCADASystem.Tests.TestSystem.ReadTable(Path.Combine(host.Data.ProjectPath("Main"), "TREND.DBF")));
+            }
+        }
+
+        [Fact]
         public async Task CsvImportRejectsAForeignHeaderOrProject()
         {
             using (var host = new IdeHost())

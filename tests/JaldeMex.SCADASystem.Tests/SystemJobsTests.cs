@@ -76,7 +76,7 @@ namespace JaldeMex.SCADASystem.Tests
         }
 
         [Fact]
-        public void UpdateEntities_AddsRenamesWithCascadeDeletes_MarksUncompiledAndLogsChanges()
+        public void UpdateEntities_AddsRenamesWithCascadeIntoFieldsAndExpressionsDeletes_MarksUncompiledAndLogsChanges()
         {
             using (var test = new TestSystem())
             {
@@ -96,6 +96,7 @@ namespace JaldeMex.SCADASystem.Tests
                 Assert.Equal(new[] { "PUMP9|DIGITAL", "LEVEL1|INT", "FLOW3|DIGITAL" }, TestSystem.ReadTable(Path.Combine(mainPath, "VARIABLE.DBF")).Select(r => r[0] + "|" + r[1]));
                 Assert.Equal("PUMP9", TestSystem.ReadTable(Path.Combine(mainPath, "TREND.DBF")).Single()[1]);
                 Assert.Equal("PUMP9", TestSystem.ReadTable(Path.Combine(test.ProjectPath("Shared"), "TREND.DBF")).Single()[1]);
+                Assert.Equal(new[] { "HI_LEVEL", "LEVEL1 > 4.5 AND PUMP9" }, TestSystem.ReadTable(Path.Combine(mainPath, "ANAALM.DBF")).Single());
                 Assert.Contains(new[] { "variable", "3" }, TestSystem.ReadTable(Path.Combine(mainPath, "changes.DBF")));
                 Assert.Contains("IsCompiled=0", File.ReadAllText(Path.Combine(mainPath, "PROJECT.CIT")));
             }
@@ -137,16 +138,18 @@ namespace JaldeMex.SCADASystem.Tests
         }
 
         [Fact]
-        public void IndexRepositories_WritesNdxIndexesOfTheKeyField()
+        public void IndexRepositories_WritesNdxIndexesOfTheKeyField_PastAnIncludedProjectWithoutTheTable()
         {
             using (var test = new TestSystem())
             {
+                File.Delete(Path.Combine(test.ProjectPath("Shared"), "TREND.DBF"));
                 var error = test.System.IndexRepositories("Main");
 
                 Assert.False(error.HasError(), error.ToString());
                 var keys = DBFIndexer.ReadKeys(Path.Combine(test.ProjectPath("Main"), "variable.ndx"), TestSystem.Encoding);
                 Assert.Equal(new[] { "LEVEL1", "PUMP1", "VALVE2" }, keys.Select(k => k.Key));
                 Assert.True(IndexXmlWrapper.IndexIsCurrent(test.ProjectPath("Shared"), "variable"));
+                Assert.Equal(new[] { "TR_PUMP1" }, DBFIndexer.ReadKeys(Path.Combine(test.ProjectPath("Main"), "trend.ndx"), TestSystem.Encoding).Select(k => k.Key));
             }
         }
 

@@ -14,7 +14,8 @@ namespace JaldeMex.SCADASystem.Tests
 {
     /// <summary>
     /// A small system folder in a temp folder, made through the DBF layer: MASTER.DBF listing projects
-    /// Main (which includes Shared) and Shared, each with PROJECT.CIT and its tables, plus the bin and config
+    /// Main (which includes Shared) and Shared, each with PROJECT.CIT and its tables (an alarm in Main names PUMP1 in its
+    /// expression), plus the bin and config
     /// lookup tables, a form file and its extension document.
     /// </summary>
     internal sealed class TestSystem : IDisposable
@@ -43,6 +44,11 @@ FORM ""Trends"", ""Trend Tags"", ""trend"", INDEX;
 2: ""TAG"", 32, ANY, ""Variable Tags"", ""NAME"";
 NORMAL
 ""{Trend Name}{1}{Tag}{2}""
+FORM ""Alarms"", ""Analogue Alarms"", ""anaalm"", INDEX;
+1: ""TAG"", 32, ANY;
+2: ""EXPR"", 64, ANY;
+NORMAL
+""{Alarm Tag}{1}{Expression}{2}""
 ";
 
         private const string Extensions = @"<FrmExtensions>
@@ -54,6 +60,7 @@ NORMAL
     </Field>
   </Entity>
   <Entity Name=""trend""><PrimaryKey><Field Name=""NAME""/></PrimaryKey></Entity>
+  <Entity Name=""anaalm""><PrimaryKey><Field Name=""TAG""/></PrimaryKey><ExpressionFields><Field Name=""EXPR""/></ExpressionFields></Entity>
   <Entity Name=""cluster""><PrimaryKey><Field Name=""NAME""/></PrimaryKey></Entity>
   <Entity Name=""include""><PrimaryKey><Field Name=""NAME""/></PrimaryKey></Entity>
 </FrmExtensions>";
@@ -67,6 +74,7 @@ NORMAL
 
             WriteTable(Path.Combine(this.SystemPath, "MASTER.DBF"), new[] { "NAME:64", "OID:32", "PATH:250", "DESC:64", "MAJOR:8", "MINOR:8", "DATE:16", "TIME:16", "STAMP:32" });
             this.AddProject("Main", new[] { "Shared" }, new[] { new[] { "PUMP1", "DIGITAL", "Pump 1 running" }, new[] { "LEVEL1", "INT", "Tank level" }, new[] { "VALVE2", "DIGITAL", "Valve open" } }, new[] { new[] { "TR_PUMP1", "PUMP1" } });
+            AppendRows(Path.Combine(this.ProjectPath("Main"), "ANAALM.DBF"), new[] { "HI_LEVEL", "LEVEL1 > 4.5 AND PUMP1" });
             this.AddProject("Shared", new string[0], new[] { new[] { "ALARM1", "DIGITAL", "Common alarm" } }, new[] { new[] { "TR_SHARED", "PUMP1" } });
 
             WriteTable(Path.Combine(this.BinPath, "ScadaHelp.dbf"), new[] { "TYPE:16", "DATA:64", "FILTER:16", "LOCALIZE:1" }, new[] { "MONTH", "$(IDS_MONTHLONG_MAY)", "", "1" }, new[] { "COLOR", "RED", "", "0" });
@@ -106,6 +114,7 @@ NORMAL
             CitFileAccess.Create(path, new ProjectProperties { Name = name, Description = name + " project", IsCompiled = true }, Encoding);
             WriteTable(Path.Combine(path, "VARIABLE.DBF"), new[] { "NAME:32", "TYPE:16", "COMMENT:48" }, variables);
             WriteTable(Path.Combine(path, "TREND.DBF"), new[] { "NAME:32", "TAG:32" }, trends);
+            WriteTable(Path.Combine(path, "ANAALM.DBF"), new[] { "TAG:32", "EXPR:64" });
             WriteTable(Path.Combine(path, "CLUSTER.DBF"), new[] { "NAME:16" });
             WriteTable(Path.Combine(path, "INCLUDE.DBF"), new[] { "NAME:64" }, includes.Select(i => new[] { i }).ToArray());
             WriteTable(Path.Combine(path, "changes.DBF"), new[] { "NAME:16", "RECORD_NO:10" });

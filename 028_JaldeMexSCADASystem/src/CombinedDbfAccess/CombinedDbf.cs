@@ -469,8 +469,8 @@ namespace JaldeMex.SCADASystem.CombinedDbfAccess
             }
 
             // Makes sure each unindexed project has a base index with at least the key column,
-            // because line 432 reads combinedIndex for each of them. If gathering failed for a
-            // project, that lookup has no entry.
+            // because the loop below reads combinedIndex for each of them. A project whose
+            // gathering failed (one without the table, say) has no entry and is skipped.
             this.BuildBaseIndex(unindexedProjects.Select(x => x["PROJECTNAME"].Value.ToString()).ToList(), new List<string>());
 
             // Finished tasks are pruned so a project can be indexed again. A project whose task is
@@ -480,7 +480,7 @@ namespace JaldeMex.SCADASystem.CombinedDbfAccess
                 this.currentIndexingTasks.Remove(kvp.Key);
             }
 
-            foreach (var unindexedProject in unindexedProjects.Where(unindexedProject => !this.currentIndexingTasks.ContainsKey(unindexedProject["PROJECTNAME"].Value.ToString())))
+            foreach (var unindexedProject in unindexedProjects.Where(unindexedProject => !this.currentIndexingTasks.ContainsKey(unindexedProject["PROJECTNAME"].Value.ToString()) && this.combinedIndex.ContainsKey(unindexedProject["PROJECTNAME"].Value.ToString())))
             {
                 // The key index is built from key value and one-based row number (RowNumber + 1).
                 // keyColumnIndex is -1 if the key column is not among columnNames.
