@@ -7,10 +7,10 @@ using Torleren.Platform.Tasks.Diagnostics;
 namespace Torleren.Platform.Transport
 {
     /// <summary>
-    /// The state of a session. A client session (<see cref="SessionHost"/>) is Connected once the peer
-    /// has answered the handshake; a session accepted by a listener is Established. A client that lost
-    /// its peer goes back to Connecting while it retries; an accepted session whose peer is gone is
-    /// Disconnected for good.
+    /// The state of a session. A client session (<see cref="SessionHost"/>) is Connected, that is
+    /// Attached to the peer's session, once the peer has answered the handshake; a session accepted by
+    /// a listener is Established. A client that lost its peer goes back to Connecting while it retries;
+    /// an accepted session whose peer is gone is Disconnected for good.
     /// </summary>
     public enum ConnectionState
     {
@@ -18,9 +18,9 @@ namespace Torleren.Platform.Transport
         Connecting,
         Connected,
         Established,
-        Attached,
         Ready,
-        Disconnected
+        Disconnected,
+        Attached = Connected
     }
 
     public delegate void SessionStateChangedHandler(ISession session, ConnectionState state);

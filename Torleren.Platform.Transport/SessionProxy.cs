@@ -40,6 +40,9 @@ namespace Torleren.Platform.Transport
 
         public event SessionClientEventHandler AuthenticationChanged;
 
+        /// <summary>Raised by <see cref="OnConnectFailed"/>: the session did not connect in its first attempts (it goes on trying).</summary>
+        public event SessionClientEventHandler ConnectFailed;
+
         public ISession Session
         {
             get { return _session; }
@@ -114,6 +117,12 @@ namespace Torleren.Platform.Transport
         {
             Detach();
             _session.Stop().Enqueue();
+        }
+
+        /// <summary>Raises ConnectFailed; the code that starts the session calls it on the proxy's queue.</summary>
+        public void OnConnectFailed()
+        {
+            ConnectFailed?.Invoke(this);
         }
 
         public int NextMessageId()

@@ -126,8 +126,9 @@ namespace Torleren.Authentication.Torleren
                     m_transport.Send(CreateMessage(accepted ? Accepted : Refused, userInfo.UserName, String.Empty, userInfo.LoginId));
                     Report(accepted, userInfo);
                 }
-                else
+                else if (m_validator == null && m_pending != null)
                 {
+                    // A reply counts only at the client end, and only to its own pending request.
                     userInfo.PasswordHash = String.Empty;
                     Report(kind == Accepted, userInfo);
                     Task pending = m_pending;

@@ -227,7 +227,7 @@ namespace Torleren.PSI.IxrorioClient
                     // Only attached sessions get an authentication task. Inactive or connecting
                     // hosts are only restarted, so they add nothing to the result and authenticate
                     // later through their Connected handler.
-                    if (s.State == ConnectionState.Connected)
+                    if (s.State == ConnectionState.Attached)
                     {
                         this.AuthenticateAsyncTask(s, sessionAuthTasks);
                     }
@@ -478,12 +478,12 @@ namespace Torleren.PSI.IxrorioClient
                         }
                     };
 
-                    sessionProxy.RegisterConnectFailedEventHandler(_ =>
+                    sessionProxy.ConnectFailed += _ =>
                     {
                         logger.LogError(
                             $"Connect failed for IO Server: {server.Name}, session: {session.Name}[{session.GetHashCode()}]. Please ensure the IO Server is running, and the encryption is enabled on that computer.");
                         sessionReady.TrySetResult(false);
-                    });
+                    };
 
                     this.RegisterSessionAccessLevelChangedHandler(sessionProxy);
                     sessionReadyTasks.Add(sessionReady);

@@ -93,6 +93,11 @@ namespace Torleren.Authentication.Windows
                     Report(accepted, userInfo);
                     return;
                 }
+                // A reply counts only at the client end, and only to its own pending request.
+                if (m_validator != null || m_pending == null)
+                {
+                    return;
+                }
                 Report(message.Type == AUTH_SESSION_MSG_TYPE.Complete, userInfo);
                 Task pending = m_pending;
                 m_pending = null;

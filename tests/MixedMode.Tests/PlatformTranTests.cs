@@ -1,10 +1,12 @@
 extern alias PlatformTran;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using Torleren.Authentication.Torleren;
+using Torleren.Authentication.Windows;
 using PlatformTran::Torleren.PelnoVik.PlatformTran;
 using Torleren.Platform.Tasks;
 using Torleren.Platform.Tasks.Diagnostics;
@@ -96,6 +98,64 @@ namespace MixedMode.Tests
             Assert.True(SpinWait.SpinUntil(() => serverProxy.Session.State == ConnectionState.Disconnected, Wait));
             listener.Stop().EnqueueAndWait();
             Assert.Empty(exceptions.Seen);
+        }
+
+        private class NobodyValidator : IUserValidator<WindowsCredential>
+        {
+            public bool Validate(IUserInfo<WindowsCredential> userInfo) => false;
+        }
+
+        [Fact]
+        public void ForgedAcceptedOrCompleteMessageLeavesTheServerSessionUnauthenticated()
+        {
+            TransportServiceLocator.Default.RegisterService<IExceptionManager>(new Exceptions());
+            string pipe = "PlatformTran." + Guid.NewGuid().ToString("N");
+            ITaskQueue serverQueue = TaskManager.Default.CreateQueue("forged server");
+            var manager = new PlatformTranManager();
+            manager.RegisterUserValidator(new OperatorValidator());
+            manager.RegisterUserValidator(new NobodyValidator());
+            var listener = new SessionHostListener("Server", serverQueue, TaskManager.Default, MessageVersion.Version1, null);
+            listener.AddTransportListener(new NamedPipeListener(serverQueue, pipe, "Test", false, null, null));
+            manager.Listen(listener);
+            listener.Start().EnqueueAndWait();
+
+            void* client;
+            fixed (byte* name = Ansi("Alarm.Client"))
+                client = Module1.PlatformTranOpenClient((sbyte*)name, 2, 1);
+            fixed (byte* server = Ansi(pipe))
+            fixed (byte* resource = Ansi("Test"))
+                Module1.PlatformTranClientAddNamedPipeSession(client, (sbyte*)server, (sbyte*)resource, 0, 1);
+            var proxy = (PlatformSessionProxyClient)GCHandle.FromIntPtr((IntPtr)client).Target;
+            Module1.PlatformTranEnableClient(client);
+            Assert.True(SpinWait.SpinUntil(() => proxy.State == ConnectionState.Ready && manager.Sessions.Any(), Wait));
+            PlatformSessionProxyServer serverProxy = manager.Sessions.Single();
+            var got = new ManualResetEventSlim();
+            PlatformTranMessageCallback onMessage = (s, type, data, length) => got.Set();
+            serverProxy.SetCallbacks(0, 0, 0, (long)Marshal.GetFunctionPointerForDelegate(onMessage), 0, 0);
+
+            // Replies that no request asked for: FendaTra's accepted (kind 2, user, hash, login id)
+            // and the Windows sign-in's complete.
+            var accepted = new System.IO.MemoryStream();
+            using (var bw = new System.IO.BinaryWriter(accepted, Encoding.UTF8))
+            {
+                bw.Write((byte)2);
+                bw.Write("operator");
+                bw.Write(string.Empty);
+                bw.Write(0U);
+            }
+            Assert.True(proxy.Send(new TorlerenAuthenticationMessage(accepted.ToArray())));
+            fixed (byte* token = Ansi("DOMAIN\\operator"))
+                Assert.True(proxy.Send(WindowsAuthenticationMessage.CreateCompleteMessage(0, token, 15)));
+
+            // The server handles its messages in order: once this one is in, so are the forged ones.
+            fixed (byte* data = Ansi("x"))
+                Assert.Equal(1, Module1.PlatformTranSendMessage(12, data, 1, client, null));
+            Assert.True(got.Wait(Wait));
+            GC.KeepAlive(onMessage);
+            Assert.Equal(SessionAuthenticationLevel.None, serverProxy.AuthenticationLevel);
+
+            Module1.PlatformTranCloseClient(client);
+            listener.Stop().EnqueueAndWait();
         }
 
         /// <summary>A session whose peer is at the given address.</summary>
