@@ -103,7 +103,7 @@ namespace JaldeMex.AlmCommon
                 parsed.Append(text);
             }
             parsedFilter = parsed.ToString();
-            return AlarmError.None;
+            return RowCondition.Parse(parsedFilter) == null ? AlarmError.ParseFailure : AlarmError.None;
         }
 
         private bool TryResolve(string name, out AlarmFields field)

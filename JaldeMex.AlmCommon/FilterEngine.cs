@@ -79,7 +79,7 @@ namespace JaldeMex.AlmCommon
                 return inner;
             }
             AlarmFields field;
-            if (position + 2 >= tokens.Count + 0 && position + 2 > tokens.Count - 1 + 1 ||
+            if (position + 2 >= tokens.Count ||
                 tokens[position].Kind != RowFilterTokenKind.Name || tokens[position + 1].Kind != RowFilterTokenKind.Operator ||
                 tokens[position + 2].Kind != RowFilterTokenKind.Value || !DataAccessFilterEngineHelper.TryNameToAlarmField(tokens[position].Text, out field))
             {

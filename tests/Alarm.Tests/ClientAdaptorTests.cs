@@ -79,6 +79,14 @@ namespace Alarm.Tests
         }
 
         [Fact]
+        public void IncompleteFilterGetsNoHandle()
+        {
+            short error = 0;
+            Assert.Equal(-1, _adaptor.CreateFilterHnd(AlarmDisplayType.ALMDISP_ALARMS, "TAG LIKE", null, null, null, ref error));
+            Assert.Equal(274, error);
+        }
+
+        [Fact]
         public void OperatorCommandsChangeTheAlarms()
         {
             Assert.True(_adaptor.AcknowledgeTag("Cluster1", "Pump2", -1));
