@@ -234,7 +234,7 @@ namespace JaldeMex.AlmCommon
     /// <summary>
     /// The priority of an alarm with its state, ordered as the priority algorithm says.
     /// </summary>
-    public struct AlarmPriority
+    public struct AlarmPriority : IComparable<AlarmPriority>, IComparable
     {
         public AlarmPriority(IAlarmRow row, Algorithm priorityAlgorithm)
             : this()
@@ -260,6 +260,17 @@ namespace JaldeMex.AlmCommon
         public bool Off
         {
             get { return Disabled || !Active; }
+        }
+
+        /// <summary>A lower number comes first (the higher priority); at one number an unacknowledged alarm comes first.</summary>
+        public int CompareTo(AlarmPriority other)
+        {
+            return Priority != other.Priority ? Priority.CompareTo(other.Priority) : Acknowledged.CompareTo(other.Acknowledged);
+        }
+
+        int IComparable.CompareTo(object obj)
+        {
+            return CompareTo((AlarmPriority)obj);
         }
     }
 

@@ -500,19 +500,23 @@ namespace JaldeMex.AlmCommon
         BothClass = 5
     }
 
+    /// <summary>
+    /// The kind of a subscription event. The subscriptions raise Refresh (the whole result), Update
+    /// (changed rows) and ResetCache; the data counts read the same events by their own names.
+    /// </summary>
     public enum SubscriptionEventNotifyType
     {
         CacheFlush,
         Clear,
-        DataChanges,
         Error,
-        InitialSnapshot,
-        Invalid,
         Refresh,
-        RefreshResult,
+        Update,
         ResetCache,
-        SetFilterResult,
-        Update
+        InitialSnapshot = Refresh,
+        SetFilterResult = Refresh,
+        DataChanges = Update,
+        RefreshResult = Update,
+        Invalid = ResetCache
     }
 
     public enum SubscriptionEventSourceType

@@ -301,6 +301,8 @@ namespace JaldeMex.AlmCommon
                 return AlarmError.ParseFailure;
             }
             Filter = filter;
+            // A data access reads the one cache of all priorities, a count every priority cache.
+            Priority = isDataAccess ? PriorityType.PriorityAll : PriorityType.BothClass;
             return AlarmError.None;
         }
 

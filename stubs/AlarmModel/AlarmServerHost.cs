@@ -1,11 +1,14 @@
 // Stands in for the services of the alarm server host process (not in the repository) that the
 // alarm data-access layer (part 005) is given: the live alarm tag cache per culture, the main/standby
-// status of the redundant pair, and the alarm system configuration.
+// status of the redundant pair, the alarm system configuration, and its user command host and
+// command processor.
 namespace AlarmModel
 {
+    using System;
     using System.Collections.Generic;
     using System.Globalization;
     using System.Linq;
+    using JaldeMex.Alarm.DB.Server;
     using JaldeMex.Alarm.Server.Connection.Manager;
     using JaldeMex.Alarm.Server.Model.Interfaces;
     using JaldeMex.AlmCommon;
@@ -58,12 +61,22 @@ namespace AlarmModel
                 }
             });
         }
+
+        /// <summary>The record numbers of the alarms of a tag.</summary>
+        internal List<int> RecordsOf(string tag)
+        {
+            lock (_rows)
+            {
+                return _rows.Where(r => string.Equals(r.Tag, tag, StringComparison.OrdinalIgnoreCase)).Select(r => r.RecNo).ToList();
+            }
+        }
     }
 
-    /// <summary>One alarm tag cache per culture, made on first use.</summary>
+    /// <summary>One alarm tag cache per culture, made on first use and dropped when its last user releases it.</summary>
     public class AlarmTagCacheFactory : IAlarmTagCacheFactory
     {
         private readonly Dictionary<CultureInfo, AlarmTagCache> _caches = new Dictionary<CultureInfo, AlarmTagCache>();
+        private readonly Dictionary<CultureInfo, int> _users = new Dictionary<CultureInfo, int>();
         private readonly ITaskQueue _taskQueue;
 
         public AlarmTagCacheFactory(ITaskQueue taskQueue)
@@ -81,6 +94,8 @@ namespace AlarmModel
                     cache = new AlarmTagCache(_taskQueue, culture);
                     _caches.Add(culture, cache);
                 }
+                int users;
+                _users[culture] = (_users.TryGetValue(culture, out users) ? users : 0) + 1;
                 return cache;
             }
         }
@@ -89,8 +104,99 @@ namespace AlarmModel
         {
             lock (_caches)
             {
+                int users;
+                if (_users.TryGetValue(culture, out users) && users > 1)
+                {
+                    _users[culture] = users - 1;
+                    return;
+                }
+                _users.Remove(culture);
                 _caches.Remove(culture);
             }
+        }
+
+        /// <summary>The record numbers of the alarms of a tag, in every cache.</summary>
+        internal List<int> RecordsOf(string tag)
+        {
+            lock (_caches)
+            {
+                return _caches.Values.SelectMany(cache => cache.RecordsOf(tag)).Distinct().ToList();
+            }
+        }
+    }
+
+    /// <summary>
+    /// The alarm server's commands as it hands them to its user sessions: the user check, archive
+    /// volumes and previous records run on the transition manager (part 023) over the alarm database;
+    /// alarm commands run on 023's command processor, those on one tag (acknowledge, shelve ...) on
+    /// the alarms of that tag in the tag caches.
+    /// </summary>
+    public class AlarmServerCommands : IUserCommandHost, IAlarmCommandProcessor
+    {
+        private readonly ITaskQueue _taskQueue;
+        private readonly AlarmTransitionManager _transitionManager;
+        private readonly IAlarmCommandProcessor _processor;
+        private readonly AlarmTagCacheFactory _tagCaches;
+
+        public AlarmServerCommands(ITaskQueue taskQueue, AlarmTransitionManager transitionManager, IAlarmCommandProcessor processor, AlarmTagCacheFactory tagCaches)
+        {
+            _taskQueue = taskQueue;
+            _transitionManager = transitionManager;
+            _processor = processor;
+            _tagCaches = tagCaches;
+        }
+
+        public ITask<string, bool> UserExists(string userName)
+        {
+            return _transitionManager.UserExists(userName);
+        }
+
+        public ITask<string, bool> Archive(string userName, string objectName, string volumePath)
+        {
+            var request = _transitionManager.Archive(userName, objectName, volumePath);
+            return new IterativeTask<string, bool>(userName, _taskQueue, t => Run(request, () => t.Prop2 = request.Prop2));
+        }
+
+        public ITask<string, bool> Mount(string userName, string objectName, string volumePath)
+        {
+            var request = _transitionManager.Mount(userName, objectName, volumePath);
+            return new IterativeTask<string, bool>(userName, _taskQueue, t => Run(request, () => t.Prop2 = request.Prop2));
+        }
+
+        public ITask<string, bool> Dismount(string userName, string objectName)
+        {
+            var request = _transitionManager.Dismount(userName, objectName);
+            return new IterativeTask<string, bool>(userName, _taskQueue, t => Run(request, () => t.Prop2 = request.Prop2));
+        }
+
+        public ITask<int, object[]> GetPreviousAlarmRecord(string userName, int recNo, DateTime endTime)
+        {
+            var request = _transitionManager.GetPreviousAlarmRecord(userName, recNo, endTime);
+            return new IterativeTask<int, object[]>(recNo, _taskQueue, t => Run(request, () => t.Prop2 = request.Prop2));
+        }
+
+        public ITask<int> ExecuteCommand(IAlarmCommand command, IEnumerable<int> objectIds)
+        {
+            return _processor.ExecuteCommand(command, objectIds);
+        }
+
+        public ITask<CommandStatus, IConvertible> ExecuteCommand(IAlarmCommand command)
+        {
+            return _processor.ExecuteCommand(command) ?? new IterativeTask<CommandStatus, IConvertible>(_taskQueue, t => ExecuteOnTag(t, command));
+        }
+
+        private IEnumerator<ITask> ExecuteOnTag(ITask<CommandStatus, IConvertible> task, IAlarmCommand command)
+        {
+            List<int> records = _tagCaches.RecordsOf(command.Tag);
+            ITask<int> run = _processor.ExecuteCommand(command, records);
+            yield return run;
+            task.Prop1 = records.Count > 0 && run.Prop1 == records.Count ? CommandStatus.Successful : CommandStatus.Failed;
+        }
+
+        private static IEnumerator<ITask> Run(ITask request, Action done)
+        {
+            yield return request;
+            done();
         }
     }
 

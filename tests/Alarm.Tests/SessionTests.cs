@@ -1,12 +1,20 @@
 using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Runtime.InteropServices;
+using System.Threading;
 using AlarmModel;
+using JaldeMex.Alarm.DB.Server;
 using JaldeMex.Alarm.Server.Connection.Manager;
+using JaldeMex.Alarm.Server.Model.Interfaces;
 using JaldeMex.AlmCommon;
+using Torleren.PelnoVik.Alarm.Server;
 using Torleren.Platform.Tasks;
 using Xunit;
 
 namespace Alarm.Tests
 {
+    [Collection("AlarmDatabase")]
     public class SessionTests
     {
         [Fact]
@@ -39,6 +47,97 @@ namespace Alarm.Tests
             var find = manager.FindUserSession(user);
             find.EnqueueAndWait();
             Assert.Null(find.Prop1);
+        }
+
+        [DllImport("NativeAlarmEngine", EntryPoint = "NativeAlarmEngine_AddUser", CharSet = CharSet.Ansi)]
+        private static extern void AddUser(string name);
+
+        private sealed class NoSummarySubscriptions : IAlarmSummarySubscriptionFactory
+        {
+            public IAlarmSummarySubscription GetSubscription()
+            {
+                return null;
+            }
+        }
+
+        private static CacheRow Alarm(int recNo, string tag)
+        {
+            return new CacheRow(new AlarmRecord().Set(AlarmFields.Cluster, AlarmDatabase.Cluster).Set(AlarmFields.Id, recNo).Set(AlarmFields.Tag, tag)
+                                                 .Set(AlarmFields.Priority, recNo % 3 + 1).Set(AlarmFields.Active, true), null);
+        }
+
+        /// <summary>
+        /// The operator's session on the alarm server as its host makes it: configured for the server, its alarms in the
+        /// host's tag cache, its commands run by 023 on the native alarm engine stand-in.
+        /// </summary>
+        private static UserConnectionSession LogIn(AlarmTagCacheFactory tagCaches)
+        {
+            var queue = TaskManager.Default.CreateQueue("AlarmServer");
+            AddUser("Operator");
+            AlarmTransitionManager.CreateInstance(queue);
+            var transitions = AlarmTransitionManager.GetInstance();
+            var commands = new AlarmServerCommands(queue, transitions, new AlarmCommandProcessor(queue, transitions, new NoSummarySubscriptions()), tagCaches);
+            var factory = new UserConnectionSessionFactory(BlockingTaskManager.Default, TaskManager.Default, tagCaches, new AlarmSubscriptionFactory(TaskManager.Default, queue), null,
+                                                           new TranslationTableCache(queue, new Dictionary<int, Dictionary<string, string>>()), AlarmDatabase.Cluster,
+                                                           AlarmDatabase.Server, null, new ServerStatusMonitor(queue), commands, commands, 1000);
+            var cluster = new ClusterConfiguration { ClusterName = AlarmDatabase.Cluster };
+            cluster.ServerList.Add(new ServerConfiguration { ServerName = AlarmDatabase.Server, Priority = 1, ListenerInterval = 100, MaxBackoffTime = 100 });
+            var configuration = new AlarmModelConfiguration();
+            configuration.ClusterList.Add(cluster);
+            var manager = new ConnectionManager(queue, factory, null, 0);
+            manager.Initialize(configuration).EnqueueAndWait();
+            var login = manager.LoginUser(new DBCredential("Operator", "secret"), AlarmDatabase.User(), new BitArray(256, true), 1, false, null);
+            login.EnqueueAndWait();
+            var session = (UserConnectionSession)login.Prop1;
+            session.Connect().EnqueueAndWait();
+            return session;
+        }
+
+        [Fact]
+        public void CountsFollowTheAlarmsOfTheServer()
+        {
+            using (new AlarmDatabase())
+            {
+                var tagCaches = new AlarmTagCacheFactory(TaskManager.Default.CreateQueue("TagCaches"));
+                var alarms = (AlarmTagCache)tagCaches.CreateTagCache(new CultureInfo(1033));
+                for (int recNo = 1; recNo <= 5; recNo++)
+                {
+                    alarms.Update(Alarm(recNo, "Alarm" + recNo));
+                }
+                var session = LogIn(tagCaches);
+                var filter = new AlarmFilter(null, FilterType.Current, "PRIORITY > 1", null, null, AlarmDatabase.Cluster);
+                var counts = new List<string>();
+                foreach (var type in new[] { AlarmCountType.Count, AlarmCountType.HighestPriorityUnAckUnShelvedAlarmCount })
+                {
+                    var create = session.CreateDataCount(filter, type, null, 1);
+                    create.EnqueueAndWait();
+                    create.Prop1.CountChanged.Register(null, e => { lock (counts) counts.Add(type + " " + e.NewCount + " " + e.HighestPriority?.Priority); });
+                    create.Prop1.Initialize(filter).EnqueueAndWait();
+                }
+                bool Reported(string count) => SpinWait.SpinUntil(() => { lock (counts) return counts.Contains(count); }, 10000);
+
+                // Alarms 1 to 5 have the priorities 2, 3, 1, 2, 3, the highest of the four matching is 2; alarm 7, added live, has priority 2.
+                Assert.True(Reported("Count 4 "));
+                Assert.True(Reported("HighestPriorityUnAckUnShelvedAlarmCount 4 2"));
+                alarms.Update(Alarm(7, "Alarm7"));
+                Assert.True(Reported("Count 5 "));
+                Assert.True(Reported("HighestPriorityUnAckUnShelvedAlarmCount 5 2"));
+            }
+        }
+
+        [Fact]
+        public void CommandOnATagRunsOnItsAlarm()
+        {
+            using (new AlarmDatabase())
+            {
+                var tagCaches = new AlarmTagCacheFactory(TaskManager.Default.CreateQueue("TagCaches"));
+                ((AlarmTagCache)tagCaches.CreateTagCache(new CultureInfo(1033))).Update(Alarm(1, "Pump1"));
+
+                var acknowledge = LogIn(tagCaches).ExecuteCommand(new SimpleAlarmCommand(AlarmCommandType.AcknowledgeTag) { Tag = "Pump1", User = "Operator" });
+                acknowledge.EnqueueAndWait();
+
+                Assert.Equal(CommandStatus.Successful, acknowledge.Prop1);
+            }
         }
     }
 }
