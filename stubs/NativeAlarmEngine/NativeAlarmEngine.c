@@ -1,8 +1,9 @@
 /* Stands in for the native half of the alarm server and runtime alarm modules (parts 023 and
  * 010): the native alarm engine, the kernel's tag subscriptions and the alarm database server
  * API that the managed halves call. It keeps the alarm database in memory (a transition journal,
- * alarm summary records, users, archive volumes) and tag values set by the host, and lets the
- * host read the journal back (NativeAlarmEngine_ReadLog).
+ * alarm summary records, users, archive volumes), tag values and the clusters' alarm servers set by
+ * the host, and the kernel's data browse sessions, and lets the host read the journal back
+ * (NativeAlarmEngine_ReadLog).
  * Build: cc -shared -fPIC -o libNativeAlarmEngine.so NativeAlarmEngine.c */
 #include <stdio.h>
 #include <stdlib.h>
@@ -44,6 +45,11 @@ static int userCount;
 typedef struct { char id[32]; char tag[80]; long long onTime, offTime, ackTime; int milli; char comment[256]; int logged, deleted; } SUMMARY;
 static SUMMARY summaries[MAX_ITEMS];
 static int summaryCount;
+typedef struct { char cluster[64]; char name[64]; int priority, listenerInterval, backoffTime, maxBackoffTime; } ALARMSERVER;
+static char clusters[MAX_ITEMS][64];
+static int clusterCount;
+static ALARMSERVER alarmServers[MAX_ITEMS];
+static int alarmServerCount;
 
 int NativeAlarmEngine_ReadLog(char *buf, int size)
 {
@@ -58,7 +64,7 @@ void NativeAlarmEngine_Reset(void)
     ResetKernel();
     journalLen = 0;
     journal[0] = 0;
-    tagCount = userCount = summaryCount = 0;
+    tagCount = userCount = summaryCount = clusterCount = alarmServerCount = 0;
 }
 
 void NativeAlarmEngine_SetTag(const char *cluster, const char *tag, double value)
@@ -79,6 +85,24 @@ void NativeAlarmEngine_AddUser(const char *name)
 {
     if (userCount < MAX_ITEMS)
         snprintf(users[userCount++], 64, "%s", name);
+}
+
+/* the project's clusters, each with its alarm servers in order */
+void NativeAlarmEngine_AddAlarmServer(const char *cluster, const char *name, int priority, int listenerInterval, int backoffTime, int maxBackoffTime)
+{
+    int i = 0;
+    while (i < clusterCount && strcasecmp(clusters[i], cluster)) i++;
+    if (i == clusterCount && clusterCount < MAX_ITEMS)
+        snprintf(clusters[clusterCount++], 64, "%s", cluster);
+    if (alarmServerCount < MAX_ITEMS) {
+        ALARMSERVER *s = &alarmServers[alarmServerCount++];
+        snprintf(s->cluster, 64, "%s", cluster);
+        snprintf(s->name, 64, "%s", name);
+        s->priority = priority;
+        s->listenerInterval = listenerInterval;
+        s->backoffTime = backoffTime;
+        s->maxBackoffTime = maxBackoffTime;
+    }
 }
 
 /* ---- memory and C runtime of the native half ---- */
@@ -281,6 +305,48 @@ int TagRefGetValueAsElement(TAGREF *ref, ELEMENT *e, int offset)
     return 0;
 }
 
+const char *ClusterGetName(short hCluster) { return hCluster >= 0 && hCluster < clusterCount ? clusters[hCluster] : NULL; }
+
+const char *ClusterGetAlarmServer(short hCluster, short hServer, int *priority, int *listenerInterval, int *backoffTime, int *maxBackoffTime)
+{
+    const char *cluster = ClusterGetName(hCluster);
+    for (int i = 0; cluster && i < alarmServerCount; i++)
+        if (!strcasecmp(alarmServers[i].cluster, cluster) && hServer-- == 0) {
+            *priority = alarmServers[i].priority;
+            *listenerInterval = alarmServers[i].listenerInterval;
+            *backoffTime = alarmServers[i].backoffTime;
+            *maxBackoffTime = alarmServers[i].maxBackoffTime;
+            return alarmServers[i].name;
+        }
+    return NULL;
+}
+
+/* data browse sessions (alarm tag and summary browse); the stand-in kernel runs one window, number 0 */
+typedef struct { char filter[256]; char fields[256]; int type, mode, rowLimit; } DATA_BROWSE_OPEN;
+static char browseOpen[MAX_ITEMS];
+short WinNumber(void) { return 0; }
+
+short MCDataBrowseOpen(DATA_BROWSE_OPEN *request, const char *cluster, unsigned char regional)
+{
+    (void)regional;
+    for (int i = 0; i < MAX_ITEMS; i++)
+        if (!browseOpen[i]) {
+            browseOpen[i] = 1;
+            Log("BROWSE OPEN %d %d %s %s", i, request->type, cluster ? cluster : "", request->filter);
+            return (short)i;
+        }
+    return -1;
+}
+
+void MCDataBrowseClose(int session, short mode)
+{
+    (void)mode;
+    if (session >= 0 && session < MAX_ITEMS && browseOpen[session]) {
+        browseOpen[session] = 0;
+        Log("BROWSE CLOSE %d", session);
+    }
+}
+
 int CicodeSubscribe(CICODE64 *code, NativeSubscription *subs, int pollTime) { (void)code; (void)subs; (void)pollTime; return 0; }
 int CicodeGetValueAsElement(CICODE64 *code, ELEMENT *e) { e->value = (double)code->hCode; return 0; }
 void DestroyNativeSubscription(NativeSubscription *subs) { (void)subs; }
@@ -410,4 +476,5 @@ static void ResetKernel(void)
 {
     formatCount = 0;
     eventFormat[0] = 0;
+    memset(browseOpen, 0, sizeof browseOpen);
 }

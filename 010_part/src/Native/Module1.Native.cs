@@ -79,6 +79,8 @@ internal partial class Module1
     [DllImport(NativeLibrary)] internal static extern short GrpNext(short hGroup);
     [DllImport(NativeLibrary)] internal static extern short GrpValid(short hGroup);
     [DllImport(NativeLibrary)] internal static extern unsafe sbyte* ClusterGetName(short hCluster);
+    /// <summary>The name of a cluster's alarm server (null past the last) and its connection settings.</summary>
+    [DllImport(NativeLibrary)] internal static extern unsafe sbyte* ClusterGetAlarmServer(short hCluster, short hServer, out int priority, out int listenerInterval, out int backoffTime, out int maxBackoffTime);
     [DllImport(NativeLibrary)] internal static extern short ClientGetViewOnly();
     /// <summary>The window of the calling Cicode task.</summary>
     [DllImport(NativeLibrary)] internal static extern short WinNumber();
@@ -262,6 +264,7 @@ internal partial class Module1
         // The session is closed when the calling window sees the auto-close event (none for other modes).
         if (session >= 0 && LegacyAdaptor.Instance != null)
         {
+            LegacyAdaptor.Instance.CloseAlarmBrowseSessionCallback = DataBrowseCloseSession;
             LegacyAdaptor.Instance.AlarmBrowseSessionDestroyOn(session, LegacyAdaptor.BuildObserverFunctionEvent(WinNumber(), autoCloseMode));
         }
         return session;
@@ -568,7 +571,25 @@ internal partial class Module1
             {
                 break;
             }
-            configuration.AddCluster(new ClusterConfiguration(new string(name)));
+            var cluster = new ClusterConfiguration(new string(name));
+            for (short hServer = 0; ; hServer++)
+            {
+                int priority, listenerInterval, backoffTime, maxBackoffTime;
+                sbyte* server = ClusterGetAlarmServer(hCluster, hServer, out priority, out listenerInterval, out backoffTime, out maxBackoffTime);
+                if (server == null || *server == 0)
+                {
+                    break;
+                }
+                cluster.ServerList.Add(new ServerConfiguration
+                {
+                    ServerName = new string(server),
+                    Priority = priority,
+                    ListenerInterval = listenerInterval,
+                    BackoffTime = backoffTime,
+                    MaxBackoffTime = maxBackoffTime
+                });
+            }
+            configuration.AddCluster(cluster);
         }
     }
 
@@ -581,14 +602,29 @@ internal partial class Module1
 
         public string ClusterName { get; private set; }
 
+        public List<JaldeMex.Alarm.Server.Model.Interfaces.IAlarmServerConfiguration> ServerList { get; } = new List<JaldeMex.Alarm.Server.Model.Interfaces.IAlarmServerConfiguration>();
+
         public IEnumerable<JaldeMex.Alarm.Server.Model.Interfaces.IAlarmServerConfiguration> Servers
         {
-            get { return new JaldeMex.Alarm.Server.Model.Interfaces.IAlarmServerConfiguration[0]; }
+            get { return ServerList; }
         }
 
         public JaldeMex.Alarm.Server.Model.Interfaces.IAlarmServerConfiguration FindServer(string serverName)
         {
-            return null;
+            return ServerList.Find(server => string.Equals(server.ServerName, serverName, StringComparison.OrdinalIgnoreCase));
         }
+    }
+
+    private sealed class ServerConfiguration : JaldeMex.Alarm.Server.Model.Interfaces.IAlarmServerConfiguration
+    {
+        public string ServerName { get; set; }
+
+        public int Priority { get; set; }
+
+        public int ListenerInterval { get; set; }
+
+        public int BackoffTime { get; set; }
+
+        public int MaxBackoffTime { get; set; }
     }
 }
