@@ -3,6 +3,7 @@
 // /R[<components>] and /C:<cpus>, it connects to the back end on the runtime manager pipe,
 // announces itself with its component string, reports starting, progress and online as a runtime
 // process does, keeps the hang monitor fed, and exits when the back end asks it to shut down.
+// It holds no licence, so it always reports demo mode; nothing switches that off.
 namespace TorlerenProcess
 {
     using System;
@@ -56,7 +57,7 @@ namespace TorlerenProcess
 
         private static void OnConnected(SessionProxy sender)
         {
-            proxy.Send(new ProcessInfoChangedMessage(new TorlerenProcessInfo(Process.GetCurrentProcess().Id, components, false)));
+            proxy.Send(new ProcessInfoChangedMessage(new TorlerenProcessInfo(Process.GetCurrentProcess().Id, components, true)));
             Send(RuntimeManagerMessageType.ProcessOffline, 0, string.Empty);
             Send(RuntimeManagerMessageType.ProgressText, 0, "Starting " + components);
             Send(RuntimeManagerMessageType.DeterminateProgress, 50, string.Empty);
@@ -73,10 +74,10 @@ namespace TorlerenProcess
                     Exit.Set();
                     break;
                 case RuntimeManagerMessageType.NewDeploymentAvailable:
-                    // A forced deployment is taken up by restarting.
+                    // A forced deployment is taken on without a restart, as a reload is.
                     if ((DeployRestartMode)msg.IntField == DeployRestartMode.Force)
                     {
-                        Send(RuntimeManagerMessageType.RuntimeRestart, 0, msg.StringField);
+                        goto case RuntimeManagerMessageType.ForceReLoad;
                     }
                     break;
                 case RuntimeManagerMessageType.ForceReLoad:

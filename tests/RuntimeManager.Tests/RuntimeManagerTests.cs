@@ -104,6 +104,14 @@ namespace RuntimeManager.Tests
                 var victim = fixture.WaitForAll(InstanceStateEnum.Running)[0];
                 Thread.Sleep(1500);
 
+                // The stand-in runs in demo mode, which is never auto-restarted: the process info is
+                // sent again with demo mode off, as a licensed process sends it.
+                var licensed = fixture.Connect("LicensedProcessInfo");
+                RuntimeManagerFixture.WaitFor(() => licensed.State == Torleren.Platform.Transport.ConnectionState.Connected);
+                licensed.Send(new Torleren.PelnoVik.PlatformMessages.ProcessInfoChangedMessage(
+                    new TorlerenProcessInfo(victim.ProcessId, victim.ProcessToString, false)));
+                RuntimeManagerFixture.WaitFor(() => !fixture.Ui.Processes[victim.ProcessToString].InDemoMode);
+
                 System.Diagnostics.Process.GetProcessById(victim.ProcessId).Kill();
                 RuntimeManagerFixture.WaitFor(() => fixture.Ui.Processes[victim.ProcessToString].ProcessId != victim.ProcessId);
                 fixture.WaitForAll(InstanceStateEnum.Running);
