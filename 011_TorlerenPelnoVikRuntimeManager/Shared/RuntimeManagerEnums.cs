@@ -35,7 +35,7 @@ namespace Torleren.PelnoVik.RuntimeManager
     {
         /// <summary>Stop and restart everything with the new deployment.</summary>
         Normal = 0,
-        /// <summary>Restart the processes, each taking the deployment on.</summary>
+        /// <summary>Each process takes the deployment on without a restart (sent for Online and ServerOnly).</summary>
         Force = 1,
         /// <summary>Restart the servers only.</summary>
         ServerOnly = 2,
