@@ -137,7 +137,7 @@ internal sealed unsafe class CSATagValueCache
 		if (!TryGetValue(hVal, out TagValue value))
 			return Fail(error, 0);
 
-		return CsaExports.GetTagValueAsInt(value, index, error);
+		return CsaExports.ReadAsNumber(() => CsaExports.GetTagValueAsInt(value, index, error), error);
 	}
 
 	internal uint GetValueAsUInt32(int hVal, int index, short* error)
@@ -145,7 +145,7 @@ internal sealed unsafe class CSATagValueCache
 		if (!TryGetValue(hVal, out TagValue value))
 			return Fail(error, 0u);
 
-		return CsaExports.GetTagValueAsUInt(value, index, error);
+		return CsaExports.ReadAsNumber(() => CsaExports.GetTagValueAsUInt(value, index, error), error);
 	}
 
 	internal double GetValueAsDouble(int hVal, int index, short* error)
@@ -153,7 +153,7 @@ internal sealed unsafe class CSATagValueCache
 		if (!TryGetValue(hVal, out TagValue value))
 			return Fail(error, 0d);
 
-		return CsaExports.GetTagValueAsDouble(value, index, error);
+		return CsaExports.ReadAsNumber(() => CsaExports.GetTagValueAsDouble(value, index, error), error);
 	}
 
 	internal short GetValueAsString(int hVal, int index, sbyte* pBuffer, int nBufSize, byte bRegionalFormat)

@@ -101,6 +101,21 @@ internal static unsafe partial class CsaExports
 		return error;
 	}
 
+	/// <summary>Reads a value as a number; a text that is no number gives the value error and 0.</summary>
+	internal static T ReadAsNumber<T>(Func<T> read, short* error)
+	{
+		try
+		{
+			return read();
+		}
+		catch (FormatException)
+		{
+			if (error != null)
+				*error = ToErrorCode(OperationStatus.ValueError);
+			return default(T);
+		}
+	}
+
 	/// <summary>A timestamp as a UTC file time, 0 for none.</summary>
 	internal static long ToFileTime(Timestamp timestamp)
 	{

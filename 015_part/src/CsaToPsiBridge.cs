@@ -408,7 +408,7 @@ internal sealed unsafe class CsaToPsiBridge
 			return 0;
 		}
 
-		return CsaExports.GetTagValueAsInt(subscription.Value, index, error);
+		return CsaExports.ReadAsNumber(() => CsaExports.GetTagValueAsInt(subscription.Value, index, error), error);
 	}
 
 	public uint SubscriptionGetValueAsULong(int hSubs, int index, short* error)
@@ -419,7 +419,7 @@ internal sealed unsafe class CsaToPsiBridge
 			return 0u;
 		}
 
-		return CsaExports.GetTagValueAsUInt(subscription.Value, index, error);
+		return CsaExports.ReadAsNumber(() => CsaExports.GetTagValueAsUInt(subscription.Value, index, error), error);
 	}
 
 	public double SubscriptionGetValueAsDouble(int hSubs, int index, short* error)
@@ -430,7 +430,7 @@ internal sealed unsafe class CsaToPsiBridge
 			return 0d;
 		}
 
-		return CsaExports.GetTagValueAsDouble(subscription.Value, index, error);
+		return CsaExports.ReadAsNumber(() => CsaExports.GetTagValueAsDouble(subscription.Value, index, error), error);
 	}
 
 	public short SubscriptionGetTag(int hSubs, sbyte* pBuffer, int nBufSize, SubGetTagMode mode)

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Text;
 using System.Threading;
 using Torleren.Platform.PSI;
+using Torleren.Platform.Tasks;
 using Xunit;
 using CsaExports = CsaToPsi::CsaExports;
 using CSAValueType = CsaToPsi::CsaApi.CSAValueType;
@@ -64,6 +65,18 @@ namespace MixedMode.Tests
             {
                 Thread.CurrentThread.CurrentCulture = culture;
             }
+        }
+
+        [Fact]
+        public void ATextSubscriptionReadAsANumberGivesTheValueErrorAndZero()
+        {
+            CsaExports.CreateCsaToPsi(TaskManager.Default.CreateQueue("CSA"), TaskManager.Default, DelayedEnqueueManager.Default, null, 0);
+            short error = -1;
+            int hSubs;
+            fixed (byte* text = Encoding.ASCII.GetBytes("Open\0"))
+                hSubs = CsaExports.CSASubscribeConstant((sbyte*)text, &error);
+            Assert.Equal(0d, CsaExports.CSASubscriptionGetValueAsDouble(hSubs, 0, &error));
+            Assert.Equal(CsaExports.ToErrorCode(OperationStatus.ValueError), error);
         }
 
         [Fact]
