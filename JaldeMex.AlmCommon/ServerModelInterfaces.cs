@@ -25,6 +25,20 @@ namespace JaldeMex.Alarm.Server.Model.Interfaces
         int MaxBackoffTime { get; }
     }
 
+    /// <summary>An alarm server of a cluster with its settings, as a configuration reader fills it in.</summary>
+    public class ServerConfiguration : IAlarmServerConfiguration
+    {
+        public string ServerName { get; set; }
+
+        public int Priority { get; set; }
+
+        public int ListenerInterval { get; set; }
+
+        public int BackoffTime { get; set; }
+
+        public int MaxBackoffTime { get; set; }
+    }
+
     public interface IAlarmClusterConfiguration
     {
         string ClusterName { get; }

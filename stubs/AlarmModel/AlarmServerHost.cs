@@ -274,17 +274,4 @@ namespace AlarmModel
             return ServerList.FirstOrDefault(s => s.ServerName == serverName);
         }
     }
-
-    public class ServerConfiguration : IAlarmServerConfiguration
-    {
-        public string ServerName { get; set; }
-
-        public int Priority { get; set; }
-
-        public int ListenerInterval { get; set; }
-
-        public int BackoffTime { get; set; }
-
-        public int MaxBackoffTime { get; set; }
-    }
 }

@@ -580,7 +580,7 @@ internal partial class Module1
                 {
                     break;
                 }
-                cluster.ServerList.Add(new ServerConfiguration
+                cluster.ServerList.Add(new JaldeMex.Alarm.Server.Model.Interfaces.ServerConfiguration
                 {
                     ServerName = new string(server),
                     Priority = priority,
@@ -613,18 +613,5 @@ internal partial class Module1
         {
             return ServerList.Find(server => string.Equals(server.ServerName, serverName, StringComparison.OrdinalIgnoreCase));
         }
-    }
-
-    private sealed class ServerConfiguration : JaldeMex.Alarm.Server.Model.Interfaces.IAlarmServerConfiguration
-    {
-        public string ServerName { get; set; }
-
-        public int Priority { get; set; }
-
-        public int ListenerInterval { get; set; }
-
-        public int BackoffTime { get; set; }
-
-        public int MaxBackoffTime { get; set; }
     }
 }
