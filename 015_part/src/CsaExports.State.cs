@@ -101,14 +101,14 @@ internal static unsafe partial class CsaExports
 		return error;
 	}
 
-	/// <summary>Reads a value as a number; a text that is no number gives the value error and 0.</summary>
+	/// <summary>Reads a value as a number; a text that is no number, or a number out of the type's range, gives the value error and 0.</summary>
 	internal static T ReadAsNumber<T>(Func<T> read, short* error)
 	{
 		try
 		{
 			return read();
 		}
-		catch (FormatException)
+		catch (Exception e) when (e is FormatException || e is OverflowException)
 		{
 			if (error != null)
 				*error = ToErrorCode(OperationStatus.ValueError);

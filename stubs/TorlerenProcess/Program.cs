@@ -52,6 +52,9 @@ namespace TorlerenProcess
             Thread.Sleep(200);
             proxy.Cleanup();
             taskManager.Dispose();
+
+            // The stop is answered: a thread still running must not keep the process alive.
+            Environment.Exit(0);
             return 0;
         }
 

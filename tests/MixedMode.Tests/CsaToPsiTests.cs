@@ -77,6 +77,13 @@ namespace MixedMode.Tests
                 hSubs = CsaExports.CSASubscribeConstant((sbyte*)text, &error);
             Assert.Equal(0d, CsaExports.CSASubscriptionGetValueAsDouble(hSubs, 0, &error));
             Assert.Equal(CsaExports.ToErrorCode(OperationStatus.ValueError), error);
+
+            error = -1;
+            fixed (byte* negative = Encoding.ASCII.GetBytes("-5\0"))
+                hSubs = CsaExports.CSASubscribeConstant((sbyte*)negative, &error);
+            Assert.Equal(-5, CsaExports.CSASubscriptionGetValueAsInt(hSubs, 0, &error));
+            Assert.Equal(0u, CsaExports.CSASubscriptionGetValueAsULong(hSubs, 0, &error));
+            Assert.Equal(CsaExports.ToErrorCode(OperationStatus.ValueError), error);
         }
 
         [Fact]
