@@ -1,3 +1,4 @@
 using System.Runtime.CompilerServices;
 
 [assembly: InternalsVisibleTo("IdeServices.Tests")]
+[assembly: InternalsVisibleTo("IdeControls.Tests")]

@@ -11,7 +11,7 @@ namespace JaldeMex.ValraRio.Controls.Menu
   public class IndustrialGraphicsMenuPageRenameService : IIndustrialGraphicsMenuPageRenameService, IExtension
   {
     private readonly IDocumentManager documentManager;
-    private readonly Uri menuUri = new Uri("cit://jsonobject/navigation.json?type=JaldeMex.ValraRio.Controls.Menu.IndustrialGraphicsMenuNode&assembly=MELSALIO.ValraRio.Controls");
+    private readonly Uri menuUri = new Uri("cit://jsonobject/navigation.json?type=JaldeMex.ValraRio.Controls.Menu.IndustrialGraphicsMenuNode&assembly=QuariLixIDE.Controls");
 
     public IndustrialGraphicsMenuPageRenameService(IDocumentManager documentManager)
     {
