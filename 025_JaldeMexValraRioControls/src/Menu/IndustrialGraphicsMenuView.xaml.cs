@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -28,6 +29,14 @@ namespace JaldeMex.ValraRio.Controls.Menu
             ServiceProvider = new AppToIServiceProviderAdapter(app);
             ViewModel = new IndustrialGraphicsMenuViewModel(ServiceProvider);
             InitializeComponent();
+            // The node a new or moved item lands on is passed by path; the view selects it or
+            // starts its rename.
+            SetBinding(RenameNodePathProperty, nameof(RenameNodePath));
+            SetBinding(SelectNodePathProperty, nameof(SelectNodePath));
+            // The tree's one top-level item is the root node itself, as node paths begin with the
+            // root's id; a loaded menu replaces the root node.
+            treeView.ItemsSource = new[] { ViewModel.RootNode };
+            ViewModel.PropertyChanged += OnViewModelPropertyChanged;
         }
 
         #endregion
@@ -84,6 +93,7 @@ namespace JaldeMex.ValraRio.Controls.Menu
 
             if (ViewModel != null)
             {
+                ViewModel.PropertyChanged -= OnViewModelPropertyChanged;
                 ViewModel.Dispose();
                 ViewModel = null;
             }
@@ -149,6 +159,14 @@ namespace JaldeMex.ValraRio.Controls.Menu
                 // container is ready.
                 d.Dispatcher.Invoke(() => { if (treeViewItem != null) treeViewItem.IsSelected = true; },
                     DispatcherPriority.Loaded);
+            }
+        }
+
+        private void OnViewModelPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(IndustrialGraphicsMenuViewModel.RootNode))
+            {
+                treeView.ItemsSource = new[] { ((IndustrialGraphicsMenuViewModel)sender).RootNode };
             }
         }
 
