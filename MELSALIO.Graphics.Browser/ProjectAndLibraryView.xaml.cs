@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using System.Windows.Documents;
 
 namespace JaldeMex.Graphics.Browser
 {
@@ -8,6 +9,18 @@ namespace JaldeMex.Graphics.Browser
         public ProjectAndLibraryView()
         {
             InitializeComponent();
+        }
+
+        /// <summary>The selected graphic's project and library become the browser's selection, which is shown above the list.</summary>
+        private void OnItemsSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (DataContext is IBrowserViewModel browser && items.SelectedItem is IGraphicViewModel item)
+            {
+                browser.ProjectAndLibrary.SelectItem(item.Identity);
+                // the selection raises no property change, so the shown names are read again
+                selectedProject.GetBindingExpression(Run.TextProperty)?.UpdateTarget();
+                selectedLibrary.GetBindingExpression(Run.TextProperty)?.UpdateTarget();
+            }
         }
     }
 }

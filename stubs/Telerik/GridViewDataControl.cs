@@ -1020,5 +1020,110 @@ namespace Telerik.Windows.Controls
         protected override GridViewRow CreateRow() => new TreeListViewRow();
 
         protected override bool IsItemItsOwnContainerOverride(object item) => item is TreeListViewRow;
+
+        // With a child table definition the rows are the items of ItemsSource, each followed by its children (read through
+        // the definition's ItemsSource binding) depth first; the list follows changes of the items and of their children.
+        private readonly ObservableCollection<object> hierarchyItems = new ObservableCollection<object>();
+        private readonly Dictionary<object, ChildItemsReader> childReaders = new Dictionary<object, ChildItemsReader>();
+        private IEnumerable rootItems;
+        private bool updatingHierarchy;
+
+        public RadTreeListView()
+        {
+            ChildTableDefinitions.CollectionChanged += (s, e) => ShowHierarchy(rootItems ?? ItemsSource);
+        }
+
+        public ObservableCollection<TreeListViewTableDefinition> ChildTableDefinitions { get; } = new ObservableCollection<TreeListViewTableDefinition>();
+
+        protected override void OnItemsSourceChanged(object oldValue, object newValue)
+        {
+            base.OnItemsSourceChanged(oldValue, newValue);
+            if (newValue != hierarchyItems) ShowHierarchy(newValue as IEnumerable);
+        }
+
+        private void ShowHierarchy(IEnumerable source)
+        {
+            if (rootItems is INotifyCollectionChanged oldRoots) oldRoots.CollectionChanged -= OnRootItemsChanged;
+            rootItems = ChildTableDefinitions.Count == 0 ? null : source;
+            if (rootItems is INotifyCollectionChanged roots) roots.CollectionChanged += OnRootItemsChanged;
+            UpdateHierarchy();
+            // the binding of ItemsSource stays; it hands over the next root list
+            if (rootItems != null) SetCurrentValue(ItemsSourceProperty, hierarchyItems);
+        }
+
+        private void OnRootItemsChanged(object sender, NotifyCollectionChangedEventArgs e) => UpdateHierarchy();
+
+        private void UpdateHierarchy()
+        {
+            if (updatingHierarchy) return;
+            updatingHierarchy = true;
+            try
+            {
+                var rows = new List<object>();
+                AddWithChildren(rootItems, rows);
+                foreach (var gone in childReaders.Keys.Except(rows).ToList())
+                {
+                    childReaders[gone].Close();
+                    childReaders.Remove(gone);
+                }
+                // moved in place, so the rows (and the selection) of the items that stay are kept
+                for (var index = 0; index < rows.Count; index++)
+                {
+                    var current = hierarchyItems.IndexOf(rows[index]);
+                    if (current < 0) hierarchyItems.Insert(index, rows[index]);
+                    else if (current != index) hierarchyItems.Move(current, index);
+                }
+                while (hierarchyItems.Count > rows.Count) hierarchyItems.RemoveAt(hierarchyItems.Count - 1);
+            }
+            finally
+            {
+                updatingHierarchy = false;
+            }
+        }
+
+        private void AddWithChildren(IEnumerable items, List<object> rows)
+        {
+            if (items == null) return;
+            foreach (var item in items.Cast<object>().ToList())
+            {
+                rows.Add(item);
+                if (!childReaders.TryGetValue(item, out var reader))
+                    childReaders[item] = reader = new ChildItemsReader(item, ChildTableDefinitions[0].ItemsSource, UpdateHierarchy);
+                AddWithChildren(reader.Items, rows);
+            }
+        }
+
+        /// <summary>Reads an item's children through the definition's binding and reports when they change.</summary>
+        private sealed class ChildItemsReader : DependencyObject
+        {
+            private static readonly DependencyProperty ItemsProperty = DependencyProperty.Register(
+                "Items", typeof(IEnumerable), typeof(ChildItemsReader), new PropertyMetadata(null, (d, e) => ((ChildItemsReader)d).OnItemsChanged(e)));
+            private readonly Action changed;
+
+            public ChildItemsReader(object item, Binding binding, Action changed)
+            {
+                this.changed = changed;
+                if (binding != null) BindingOperations.SetBinding(this, ItemsProperty, new Binding { Path = binding.Path, Source = item });
+            }
+
+            public IEnumerable Items => (IEnumerable)GetValue(ItemsProperty);
+
+            public void Close() => BindingOperations.ClearBinding(this, ItemsProperty);
+
+            private void OnItemsChanged(DependencyPropertyChangedEventArgs e)
+            {
+                if (e.OldValue is INotifyCollectionChanged oldItems) oldItems.CollectionChanged -= OnChildrenChanged;
+                if (e.NewValue is INotifyCollectionChanged newItems) newItems.CollectionChanged += OnChildrenChanged;
+                changed();
+            }
+
+            private void OnChildrenChanged(object sender, NotifyCollectionChangedEventArgs e) => changed();
+        }
+    }
+
+    /// <summary>The child rows of a RadTreeListView: ItemsSource is the binding that gives an item's children.</summary>
+    public class TreeListViewTableDefinition
+    {
+        public Binding ItemsSource { get; set; }
     }
 }
