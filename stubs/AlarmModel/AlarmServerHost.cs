@@ -1,13 +1,14 @@
 // Stands in for the services of the alarm server host process (not in the repository) that the
 // alarm data-access layer (part 005) is given: the live alarm tag cache per culture, the main/standby
 // status of the redundant pair, the alarm system configuration, and its user command host and
-// command processor.
+// command processor, which change the alarms that the native alarm engine runs commands on.
 namespace AlarmModel
 {
     using System;
     using System.Collections.Generic;
     using System.Globalization;
     using System.Linq;
+    using System.Runtime.InteropServices;
     using JaldeMex.Alarm.DB.Server;
     using JaldeMex.Alarm.Server.Connection.Manager;
     using JaldeMex.Alarm.Server.Model.Interfaces;
@@ -62,12 +63,12 @@ namespace AlarmModel
             });
         }
 
-        /// <summary>The record numbers of the alarms of a tag.</summary>
-        internal List<int> RecordsOf(string tag)
+        /// <summary>The alarm rows of the cache.</summary>
+        internal List<CacheRow> Rows()
         {
             lock (_rows)
             {
-                return _rows.Where(r => string.Equals(r.Tag, tag, StringComparison.OrdinalIgnoreCase)).Select(r => r.RecNo).ToList();
+                return _rows.ToList();
             }
         }
     }
@@ -115,12 +116,29 @@ namespace AlarmModel
             }
         }
 
-        /// <summary>The record numbers of the alarms of a tag, in every cache.</summary>
-        internal List<int> RecordsOf(string tag)
+        /// <summary>The alarms of the server, one row each.</summary>
+        internal List<CacheRow> Rows()
         {
             lock (_caches)
             {
-                return _caches.Values.SelectMany(cache => cache.RecordsOf(tag)).Distinct().ToList();
+                return _caches.Values.SelectMany(cache => cache.Rows()).GroupBy(row => row.RecNo).Select(rows => rows.First()).ToList();
+            }
+        }
+
+        /// <summary>Changes an alarm in every cache as a transition does: a changed copy of its row replaces it.</summary>
+        internal void Change(int recNo, Action<CacheRow> change)
+        {
+            lock (_caches)
+            {
+                foreach (AlarmTagCache cache in _caches.Values)
+                {
+                    foreach (CacheRow row in cache.Rows().Where(r => r.RecNo == recNo))
+                    {
+                        var changed = new CacheRow(row, null);
+                        change(changed);
+                        cache.Update(changed);
+                    }
+                }
             }
         }
     }
@@ -128,8 +146,9 @@ namespace AlarmModel
     /// <summary>
     /// The alarm server's commands as it hands them to its user sessions: the user check, archive
     /// volumes and previous records run on the transition manager (part 023) over the alarm database;
-    /// alarm commands run on 023's command processor, those on one tag (acknowledge, shelve ...) on
-    /// the alarms of that tag in the tag caches.
+    /// alarm commands run on 023's command processor, the unfiltered ones (acknowledge a tag or a
+    /// summary record, shelve ...) on the alarms they name in the tag caches. Each alarm the native
+    /// engine runs a command on changes in the tag caches as the command says.
     /// </summary>
     public class AlarmServerCommands : IUserCommandHost, IAlarmCommandProcessor
     {
@@ -144,6 +163,52 @@ namespace AlarmModel
             _transitionManager = transitionManager;
             _processor = processor;
             _tagCaches = tagCaches;
+            SetAlarmChanged(_alarmChanged = OnAlarmChanged);
+        }
+
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
+        private delegate void AlarmChangedHandler(uint objectId, int command, string user, string comment);
+
+        [DllImport("NativeAlarmEngine", EntryPoint = "NativeAlarmEngine_SetAlarmChanged", CallingConvention = CallingConvention.Cdecl)]
+        private static extern void SetAlarmChanged(AlarmChangedHandler handler);
+
+        // Held here for as long as the engine may call it.
+        private static AlarmChangedHandler _alarmChanged;
+
+        private void OnAlarmChanged(uint objectId, int command, string user, string comment)
+        {
+            var type = (AlarmCommandType)command;
+            _tagCaches.Change((int)objectId, row =>
+            {
+                switch (type)
+                {
+                    case AlarmCommandType.Acknowledge:
+                    case AlarmCommandType.AcknowledgeAlarmSummaryId:
+                    case AlarmCommandType.AcknowledgeAll:
+                    case AlarmCommandType.AcknowledgeRange:
+                    case AlarmCommandType.AcknowledgeTag:
+                    case AlarmCommandType.ExceptionAcknowledgeFiltered:
+                    case AlarmCommandType.SecondaryAcknowledgeAll:
+                    case AlarmCommandType.SecondaryAcknowledgeFiltered:
+                        Set(row, AlarmFields.Acknowledged, true);
+                        Set(row, AlarmFields.AckTime, DateTime.UtcNow);
+                        Set(row, AlarmFields.User, user);
+                        break;
+                    case AlarmCommandType.ShelveTag:
+                    case AlarmCommandType.UnshelveTag:
+                        Set(row, AlarmFields.Disabled, type == AlarmCommandType.ShelveTag);
+                        break;
+                    case AlarmCommandType.AddComment:
+                    case AlarmCommandType.RemoveCommentAt:
+                        Set(row, AlarmFields.Comment, type == AlarmCommandType.AddComment ? comment : null);
+                        break;
+                }
+            });
+        }
+
+        private static void Set(CacheRow row, AlarmFields field, object value)
+        {
+            row.SetValue(DataAccessFilterEngineHelper.AlarmFieldToName(field), value);
         }
 
         public ITask<string, bool> UserExists(string userName)
@@ -182,12 +247,36 @@ namespace AlarmModel
 
         public ITask<CommandStatus, IConvertible> ExecuteCommand(IAlarmCommand command)
         {
-            return _processor.ExecuteCommand(command) ?? new IterativeTask<CommandStatus, IConvertible>(_taskQueue, t => ExecuteOnTag(t, command));
+            return _processor.ExecuteCommand(command) ?? new IterativeTask<CommandStatus, IConvertible>(_taskQueue, t => ExecuteOnRecords(t, command));
         }
 
-        private IEnumerator<ITask> ExecuteOnTag(ITask<CommandStatus, IConvertible> task, IAlarmCommand command)
+        /// <summary>The alarms a command names: its summary record, its records, its tag, its filter, else every alarm.</summary>
+        private List<int> RecordsOf(IAlarmCommand command)
         {
-            List<int> records = _tagCaches.RecordsOf(command.Tag);
+            IEnumerable<CacheRow> rows = _tagCaches.Rows();
+            if (!string.IsNullOrEmpty(command.SummaryId))
+            {
+                rows = rows.Where(r => r.RecordId == command.SummaryId);
+            }
+            else if (command.RecordIds != null && command.RecordIds.Length > 0)
+            {
+                rows = rows.Where(r => command.RecordIds.Contains(r.RecordId));
+            }
+            else if (!string.IsNullOrEmpty(command.Tag))
+            {
+                rows = rows.Where(r => string.Equals(r.Tag, command.Tag, StringComparison.OrdinalIgnoreCase));
+            }
+            else if (command.Filter != null)
+            {
+                var engine = new DataAccessFilterEngine { Filter = command.Filter };
+                rows = command.Filter.Keys != null ? rows.Where(r => command.Filter.Keys.Any(k => k.RecNo == r.RecNo)) : rows.Where(engine.IsMatchingRow);
+            }
+            return rows.Select(r => r.RecNo).ToList();
+        }
+
+        private IEnumerator<ITask> ExecuteOnRecords(ITask<CommandStatus, IConvertible> task, IAlarmCommand command)
+        {
+            List<int> records = RecordsOf(command);
             ITask<int> run = _processor.ExecuteCommand(command, records);
             yield return run;
             task.Prop1 = records.Count > 0 && run.Prop1 == records.Count ? CommandStatus.Successful : CommandStatus.Failed;

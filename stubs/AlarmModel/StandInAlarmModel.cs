@@ -1,7 +1,8 @@
 // Stands in for the alarm model of the alarm client and server runtime processes, which are not in
 // the repository: it holds alarm rows in memory and runs the adaptors' filters (through the alarm
 // model's own filter engine), views (window, paging, row navigation, query boundaries), commands
-// (acknowledge, disable, enable, unlatch, comment, add event) and user sessions on them.
+// (acknowledge, disable, enable, unlatch, comment, add event) and user sessions on them; once given
+// an alarm configuration, it serves the alarms of the clusters that have an alarm server in it.
 namespace AlarmModel
 {
     using System;
@@ -37,9 +38,10 @@ namespace AlarmModel
         }
     }
 
-    public class StandInAlarmModel : IAlarmModel
+    public class StandInAlarmModel : IAlarmModel, IConfigurationServices
     {
         private readonly List<AlarmRecord> _rows = new List<AlarmRecord>();
+        private List<JaldeMex.Alarm.Server.Model.Interfaces.IAlarmClusterConfiguration> _clusters;
 
         public StandInAlarmModel(ITaskQueue taskQueue)
         {
@@ -71,6 +73,10 @@ namespace AlarmModel
             {
                 rows = _rows.Cast<IAlarmRow>().ToList();
             }
+            if (_clusters != null)
+            {
+                rows = rows.Where(row => _clusters.Any(c => string.Equals(c.ClusterName, row.Cluster, StringComparison.OrdinalIgnoreCase) && c.Servers.Any())).ToList();
+            }
             if (filter == null)
             {
                 return rows;
@@ -90,6 +96,12 @@ namespace AlarmModel
             ISet<int> available;
             engine.FilterRows(rows, out matched, out removed, out available, true, true);
             return matched.ToList();
+        }
+
+        /// <summary>Takes on the clusters and their alarm servers.</summary>
+        public ITask UpdateConfiguration(JaldeMex.Alarm.Server.Model.Interfaces.IAlarmModelConfiguration configuration)
+        {
+            return new Task(TaskQueue, t => _clusters = configuration.Clusters.ToList());
         }
 
         public IAlarmFilter CreateFilter(FilterType type, string rowFilters, string fields, string orderbyKeys, string clusterNames, int maxRows = 0,

@@ -2,8 +2,9 @@
  * 010): the native alarm engine, the kernel's tag subscriptions and the alarm database server
  * API that the managed halves call. It keeps the alarm database in memory (a transition journal,
  * alarm summary records, users, archive volumes), tag values and the clusters' alarm servers set by
- * the host, and the kernel's data browse sessions, and lets the host read the journal back
- * (NativeAlarmEngine_ReadLog).
+ * the host, and the kernel's data browse sessions, lets the host read the journal back
+ * (NativeAlarmEngine_ReadLog) and reports the alarms that commands change to the host's handler
+ * (NativeAlarmEngine_SetAlarmChanged).
  * Build: cc -shared -fPIC -o libNativeAlarmEngine.so NativeAlarmEngine.c */
 #include <stdio.h>
 #include <stdlib.h>
@@ -360,10 +361,16 @@ void WriteNotification(void *log, ALM_NOTIFY_VAR_MSG_EX *msg)
     Log("NOTIFY %s.%s=%s", msg->tag, msg->cluster, msg->value);
 }
 
+/* the host's handler of alarm changes: each alarm a command runs on is reported to it, as a transition is */
+typedef void (*ALARM_CHANGED)(unsigned int objectId, int command, const char *user, const char *comment);
+static ALARM_CHANGED alarmChanged;
+void NativeAlarmEngine_SetAlarmChanged(ALARM_CHANGED handler) { alarmChanged = handler; }
+
 int AlarmEngineExecuteCommand(unsigned int objectId, int command, const char *user, const char *address, const char *comment)
 {
     (void)address;
     Log("COMMAND %u %d by %s %s", objectId, command, user ? user : "", comment ? comment : "");
+    if (alarmChanged) alarmChanged(objectId, command, user, comment);
     return 0;
 }
 

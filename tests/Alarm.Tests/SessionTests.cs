@@ -63,7 +63,8 @@ namespace Alarm.Tests
         private static CacheRow Alarm(int recNo, string tag)
         {
             return new CacheRow(new AlarmRecord().Set(AlarmFields.Cluster, AlarmDatabase.Cluster).Set(AlarmFields.Id, recNo).Set(AlarmFields.Tag, tag)
-                                                 .Set(AlarmFields.Priority, recNo % 3 + 1).Set(AlarmFields.Active, true), null);
+                                                 .Set(AlarmFields.Priority, recNo % 3 + 1).Set(AlarmFields.Active, true)
+                                                 .Set(AlarmFields.Acknowledged, false).Set(AlarmFields.RecordId, "S" + recNo), null);
         }
 
         /// <summary>
@@ -93,6 +94,26 @@ namespace Alarm.Tests
             return session;
         }
 
+        /// <summary>Reports each change of the session's counts of a filter, as "type count priority".</summary>
+        private static List<string> Counts(UserConnectionSession session, string rowFilter, params AlarmCountType[] types)
+        {
+            var filter = new AlarmFilter(null, FilterType.Current, rowFilter, null, null, AlarmDatabase.Cluster);
+            var counts = new List<string>();
+            foreach (var type in types)
+            {
+                var create = session.CreateDataCount(filter, type, null, 1);
+                create.EnqueueAndWait();
+                create.Prop1.CountChanged.Register(null, e => { lock (counts) counts.Add(type + " " + e.NewCount + " " + e.HighestPriority?.Priority); });
+                create.Prop1.Initialize(filter).EnqueueAndWait();
+            }
+            return counts;
+        }
+
+        private static bool Reported(List<string> counts, string count)
+        {
+            return SpinWait.SpinUntil(() => { lock (counts) return counts.Contains(count); }, 10000);
+        }
+
         [Fact]
         public void CountsFollowTheAlarmsOfTheServer()
         {
@@ -104,17 +125,8 @@ namespace Alarm.Tests
                 {
                     alarms.Update(Alarm(recNo, "Alarm" + recNo));
                 }
-                var session = LogIn(tagCaches);
-                var filter = new AlarmFilter(null, FilterType.Current, "PRIORITY > 1", null, null, AlarmDatabase.Cluster);
-                var counts = new List<string>();
-                foreach (var type in new[] { AlarmCountType.Count, AlarmCountType.HighestPriorityUnAckUnShelvedAlarmCount })
-                {
-                    var create = session.CreateDataCount(filter, type, null, 1);
-                    create.EnqueueAndWait();
-                    create.Prop1.CountChanged.Register(null, e => { lock (counts) counts.Add(type + " " + e.NewCount + " " + e.HighestPriority?.Priority); });
-                    create.Prop1.Initialize(filter).EnqueueAndWait();
-                }
-                bool Reported(string count) => SpinWait.SpinUntil(() => { lock (counts) return counts.Contains(count); }, 10000);
+                var counts = Counts(LogIn(tagCaches), "PRIORITY > 1", AlarmCountType.Count, AlarmCountType.HighestPriorityUnAckUnShelvedAlarmCount);
+                bool Reported(string count) => SessionTests.Reported(counts, count);
 
                 // Alarms 1 to 5 have the priorities 2, 3, 1, 2, 3, the highest of the four matching is 2; alarm 7, added live, has priority 2.
                 Assert.True(Reported("Count 4 "));
@@ -125,18 +137,54 @@ namespace Alarm.Tests
             }
         }
 
+        /// <summary>The operator's session over the alarms Pump1 and Pump2 (priorities 2 and 3), with the count of the unacknowledged ones.</summary>
+        private static UserConnectionSession LogInToPumps(out List<string> counts)
+        {
+            var tagCaches = new AlarmTagCacheFactory(TaskManager.Default.CreateQueue("TagCaches"));
+            var alarms = (AlarmTagCache)tagCaches.CreateTagCache(new CultureInfo(1033));
+            alarms.Update(Alarm(1, "Pump1"));
+            alarms.Update(Alarm(2, "Pump2"));
+            var session = LogIn(tagCaches);
+            counts = Counts(session, "ACKNOWLEDGED = 0", AlarmCountType.HighestPriorityUnAckUnShelvedAlarmCount);
+            return session;
+        }
+
+        private static CommandStatus Run(UserConnectionSession session, SimpleAlarmCommand command)
+        {
+            command.User = "Operator";
+            var run = session.ExecuteCommand(command);
+            run.EnqueueAndWait();
+            return run.Prop1;
+        }
+
         [Fact]
-        public void CommandOnATagRunsOnItsAlarm()
+        public void CommandOnATagTakesEffectOnItsAlarm()
         {
             using (new AlarmDatabase())
             {
-                var tagCaches = new AlarmTagCacheFactory(TaskManager.Default.CreateQueue("TagCaches"));
-                ((AlarmTagCache)tagCaches.CreateTagCache(new CultureInfo(1033))).Update(Alarm(1, "Pump1"));
+                var session = LogInToPumps(out List<string> counts);
 
-                var acknowledge = LogIn(tagCaches).ExecuteCommand(new SimpleAlarmCommand(AlarmCommandType.AcknowledgeTag) { Tag = "Pump1", User = "Operator" });
-                acknowledge.EnqueueAndWait();
+                // Pump1 acknowledged leaves the unacknowledged alarms, Pump2 shelved the count of unshelved ones.
+                Assert.Equal(CommandStatus.Successful, Run(session, new SimpleAlarmCommand(AlarmCommandType.AcknowledgeTag) { Tag = "Pump1" }));
+                Assert.True(Reported(counts, "HighestPriorityUnAckUnShelvedAlarmCount 1 3"));
+                Assert.Equal(CommandStatus.Successful, Run(session, new SimpleAlarmCommand(AlarmCommandType.ShelveTag) { Tag = "Pump2" }));
+                Assert.True(Reported(counts, "HighestPriorityUnAckUnShelvedAlarmCount 0 "));
+            }
+        }
 
-                Assert.Equal(CommandStatus.Successful, acknowledge.Prop1);
+        [Fact]
+        public void CommandsWithoutATagRunOnTheAlarmsTheyName()
+        {
+            using (new AlarmDatabase())
+            {
+                var session = LogInToPumps(out List<string> counts);
+
+                // The summary record S2 (Pump2, priority 3), not the tag given with it; then no record; then all of them.
+                Assert.Equal(CommandStatus.Successful, Run(session, new SimpleAlarmCommand(AlarmCommandType.AcknowledgeAlarmSummaryId) { SummaryId = "S2", Tag = "Pump1" }));
+                Assert.True(Reported(counts, "HighestPriorityUnAckUnShelvedAlarmCount 1 2"));
+                Assert.Equal(CommandStatus.Failed, Run(session, new SimpleAlarmCommand(AlarmCommandType.RemoveCommentAt) { RecordIds = new[] { "S9" } }));
+                Assert.Equal(CommandStatus.Successful, Run(session, new SimpleAlarmCommand(AlarmCommandType.SecondaryAcknowledgeAll)));
+                Assert.True(Reported(counts, "HighestPriorityUnAckUnShelvedAlarmCount 0 "));
             }
         }
     }

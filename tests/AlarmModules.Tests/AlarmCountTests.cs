@@ -16,19 +16,21 @@ namespace AlarmModules.Tests
     public unsafe class AlarmCountTests : IDisposable
     {
         private readonly ITaskQueue _queue = TaskManager.Default.CreateQueue("AlarmCountTests");
+        private readonly StandInAlarmModel _model;
 
         public AlarmCountTests()
         {
             NativeAlarmEngine.Reset();
             Module1.nAlarmSupport = 1;
-            var model = new StandInAlarmModel(_queue);
+            _model = new StandInAlarmModel(_queue);
             string[] tags = { "Pump1", "Valve1", "Pump2", "Pump3" };
             for (int i = 0; i < tags.Length; i++)
             {
-                model.AddAlarm("Cluster1", i + 1, tags[i]);
+                _model.AddAlarm("Cluster1", i + 1, tags[i]);
             }
             LegacyAdaptor.InitializeTranslationDictionary();
-            LegacyAdaptor.Initialize(model, _queue);
+            JaldeMex.Alarm.Client.Model.AlarmModel.Instance = _model;
+            LegacyAdaptor.Initialize(_model, _queue);
             var user = new TorlerenUser("Operator", 1, 1033, false);
             LegacyAdaptor.Instance.LoginUser(user, true).EnqueueAndWait();
             LegacyAdaptor.Instance.SetCurrentUser(user, true);
@@ -39,18 +41,34 @@ namespace AlarmModules.Tests
             LegacyAdaptor.ReleaseInstance();
         }
 
-        [Fact]
-        public void UsrAlarmCountCountsTheAlarmsMatchingTheFilterCriteria()
+        private static int UsrAlarmCount(string filterCriteria)
         {
-            IntPtr criteria = Marshal.StringToHGlobalAnsi("TAG LIKE 'Pump%'");
+            IntPtr criteria = Marshal.StringToHGlobalAnsi(filterCriteria);
             try
             {
-                Assert.Equal(3, Module1.UsrAlarmCount(0, (sbyte*)criteria, 5, 0));
+                return Module1.UsrAlarmCount(0, (sbyte*)criteria, 5, 0);
             }
             finally
             {
                 Marshal.FreeHGlobal(criteria);
             }
+        }
+
+        [Fact]
+        public void UsrAlarmCountCountsTheAlarmsMatchingTheFilterCriteria()
+        {
+            Assert.Equal(3, UsrAlarmCount("TAG LIKE 'Pump%'"));
+        }
+
+        [Fact]
+        public void ReloadedClusterConfigurationDecidesWhoseAlarmsAreCounted()
+        {
+            // The project now has an alarm server in Cluster2 only, none in Cluster1.
+            _model.AddAlarm("Cluster2", 5, "Pump5");
+            NativeAlarmEngine.AddAlarmServer("Cluster2", "AlarmServer2", 1, 100, 100, 100);
+            Module1.UpdateAlarmClusterConfiguration().EnqueueAndWait();
+
+            Assert.Equal(1, UsrAlarmCount("TAG LIKE 'Pump%'"));
         }
     }
 }

@@ -29,6 +29,7 @@ namespace AlarmModules.Tests
             // The legacy field RECNO is the model's ROWID (the adaptor's alias table).
             _valve = _model.AddAlarm("Cluster1", 2, "Valve1").Set(AlarmFields.ROWID, 2).Set(AlarmFields.TypeNum, 0).Set(AlarmFields.Priority, 1).Set(AlarmFields.Delay, 5).Set(AlarmFields.Description, "Valve stuck");
             LegacyAdaptor.InitializeTranslationDictionary();
+            JaldeMex.Alarm.Client.Model.AlarmModel.Instance = _model;
             LegacyAdaptor.Initialize(_model, _queue);
             var user = new TorlerenUser("Operator", 1, 1033, false);
             LegacyAdaptor.Instance.LoginUser(user, true).EnqueueAndWait();

@@ -18,6 +18,9 @@ namespace AlarmModules.Tests
         [DllImport(Lib, EntryPoint = "NativeAlarmEngine_AddUser", CharSet = CharSet.Ansi)]
         public static extern void AddUser(string name);
 
+        [DllImport(Lib, EntryPoint = "NativeAlarmEngine_AddAlarmServer", CharSet = CharSet.Ansi)]
+        public static extern void AddAlarmServer(string cluster, string name, int priority, int listenerInterval, int backoffTime, int maxBackoffTime);
+
         [DllImport(Lib, EntryPoint = "NativeAlarmEngine_ReadLog", CharSet = CharSet.Ansi)]
         private static extern int ReadLog(StringBuilder buffer, int size);
 
