@@ -26,6 +26,7 @@ namespace JaldeMex.ValraRio.Controls
             app.RegisterService(new LegacyDispatcher.LegacyDispatcher(app, serviceProvider, (IAsbClientManager)app.GetService(typeof(IAsbClientManager))));
             app.RegisterService(new CommandManagerService());
             app.RegisterService(new Menu.IndustrialGraphicsMenuPageRenameService((IDocumentManager)app.GetService(typeof(IDocumentManager))));
+            System.Windows.Application.Current.Resources.MergedDictionaries.Add(new System.Windows.ResourceDictionary { Source = new Uri("/QuariLixIDE.Controls;component/src/DialogViews.xaml", UriKind.Relative) });
         }
 
         public string ExtensionTypeName => nameof(ControlsBootstrap);

@@ -9,7 +9,7 @@ namespace JaldeMex.ValraRio.Controls
     internal sealed partial class NewIndustrialPageDialogView : UserControl
     {
         /// <summary>
-        /// Builds the dialog from its XAML, which contains only a ComboBox field.
+        /// Builds the dialog from its XAML: the page name, the project (comboBox), the resolution and the failure message.
         /// </summary>
         public NewIndustrialPageDialogView()
         {

@@ -8,7 +8,7 @@ namespace JaldeMex.ValraRio.Services.DocumentService
     public partial class ConfirmSaveFileDialogView : UserControl
     {
         /// <summary>
-        /// Hosts an empty view; the dialog content is supplied by the data context.
+        /// Shows the question and the save-failure message of the dialog (ConfirmSaveFileDialog) it is the view of.
         /// </summary>
         public ConfirmSaveFileDialogView()
         {
