@@ -758,6 +758,15 @@ namespace JaldeMex.Asb.Deployment.Configurator.ClientConfig.Properties {
         }
 
         /// <summary>
+        ///   Looks up a localized string similar to Help.
+        /// </summary>
+        public static string ConfigActionHelp {
+            get {
+                return ResourceManager.GetString("ConfigActionHelp", resourceCulture);
+            }
+        }
+
+        /// <summary>
         ///   Looks up a localized string similar to Next Page.
         /// </summary>
         public static string ConfigActionNextPage {
