@@ -395,6 +395,8 @@ namespace JaldeMex.ValraRio.Controls
         {
             AddClusterCommand = new AwaitableDelegateCommand(async () => await AddCluster(), () => true);
             AddMachineCommand = new AwaitableDelegateCommand(async () => await AddMachine(), () => true);
+            OnPropertyChanged(nameof(AddClusterCommand));
+            OnPropertyChanged(nameof(AddMachineCommand));
             DeleteCellCommand = new AwaitableDelegateCommand(async () => await DeleteServer(), () => true);
             DeleteHeaderCommand = new AwaitableDelegateCommand(async () => await DeleteCluster(), () => true);
             DeleteCardCommand = new AwaitableDelegateCommand(async () => await DeleteMachine(), () => true);
