@@ -4,31 +4,13 @@ using System.Windows.Input;
 namespace JaldeMex.Common.Util
 {
     /// <summary>A command that runs an action; it can always execute unless a predicate says otherwise.</summary>
-    public class RelayCommand : ICommand
+    public class RelayCommand : RelayCommand<object>
     {
-        private readonly Action execute;
-        private readonly Func<bool> canExecute;
-
         public RelayCommand(Action execute, Func<bool> canExecute = null)
+            : base(p => execute(), canExecute == null ? (Func<object, bool>)null : p => canExecute())
         {
             ThrowHelper.ThrowHelper.ThrowIfArgumentNull(execute, nameof(execute));
-            this.execute = execute;
-            this.canExecute = canExecute;
         }
-
-        public event EventHandler CanExecuteChanged;
-
-        public bool CanExecute(object parameter) => this.canExecute?.Invoke() ?? true;
-
-        public void Execute(object parameter)
-        {
-            if (this.CanExecute(parameter))
-            {
-                this.execute();
-            }
-        }
-
-        public void RaiseCanExecuteChanged() => this.CanExecuteChanged?.Invoke(this, EventArgs.Empty);
 
         /// <summary>Creates the command into the field on first use and returns the field's command.</summary>
         public static ICommand Create(ref ICommand command, Action action, Func<bool> canExecute = null)
@@ -50,7 +32,20 @@ namespace JaldeMex.Common.Util
             this.canExecute = canExecute;
         }
 
+#if NETFRAMEWORK
+        /// <summary>WPF asks again whenever its CommandManager suggests it (InvalidateRequerySuggested), as the views' callers expect.</summary>
+        public event EventHandler CanExecuteChanged
+        {
+            add { CommandManager.RequerySuggested += value; }
+            remove { CommandManager.RequerySuggested -= value; }
+        }
+
+        public void RaiseCanExecuteChanged() => CommandManager.InvalidateRequerySuggested();
+#else
         public event EventHandler CanExecuteChanged;
+
+        public void RaiseCanExecuteChanged() => this.CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+#endif
 
         public bool CanExecute(object parameter) => this.canExecute?.Invoke(Cast(parameter)) ?? true;
 
@@ -61,8 +56,6 @@ namespace JaldeMex.Common.Util
                 this.execute(Cast(parameter));
             }
         }
-
-        public void RaiseCanExecuteChanged() => this.CanExecuteChanged?.Invoke(this, EventArgs.Empty);
 
         /// <summary>Creates the command into the field on first use and returns the field's command.</summary>
         public static ICommand Create(ref ICommand command, Action<T> action, Func<T, bool> canExecute = null)
