@@ -118,7 +118,14 @@ namespace JaldeMex.Graphics.Browser
 
         public IDictionary<DetailsModeColumn, double> DetailsModeColumnWidths { get; } = new Dictionary<DetailsModeColumn, double>();
 
-        public SelectionMode SelectionMode { get; set; } = SelectionMode.Single;
+        // Kept as int (0 = Single) so that the class loads where WPF is absent.
+        private int selectionMode;
+
+        public SelectionMode SelectionMode
+        {
+            get { return (SelectionMode)this.selectionMode; }
+            set { this.selectionMode = (int)value; }
+        }
 
         /// <summary>Runs when an item is opened (double-clicked).</summary>
         public ICommand OpenCommand { get; set; }

@@ -19,7 +19,7 @@ namespace IdeControls.Tests
     // The parts of the IDE controls that run without WPF (Mono has none): the copy writers of the configuration
     // tables, the server-user password hash, the naming rules, the menu model, the deployment settings of a package
     // instance and the screen profile model. (ResourceManager cannot read this WPF assembly's attributes on Mono, so
-    // no test reads the resource texts.)
+    // the tests that read the resource texts read them from the embedded resources.)
     public class IdeControlsTests
     {
         private static readonly List<List<string>> Rows = new List<List<string>>

@@ -1,3 +1,4 @@
+using System;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
@@ -17,7 +18,7 @@ namespace IdeControls.Tests
         {
             // Mono cannot make this WPF assembly's ResourceManager (its attributes need WPF), so the menu texts are read from
             // the embedded resources directly.
-            typeof(Resources).GetField("resourceMan", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new EmbeddedResources());
+            typeof(Resources).GetField("resourceMan", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new EmbeddedResources(typeof(Resources)));
             using (var host = new IdeHost())
             {
                 // Main includes Shared; each has a menu with a branch holding page Main.
@@ -40,9 +41,11 @@ namespace IdeControls.Tests
             }
         }
 
-        private sealed class EmbeddedResources : ResourceManager
+        internal sealed class EmbeddedResources : ResourceManager
         {
-            private readonly ResourceSet set = new ResourceSet(typeof(Resources).Assembly.GetManifestResourceStream(typeof(Resources).FullName + ".resources"));
+            private readonly ResourceSet set;
+
+            public EmbeddedResources(Type resources) => this.set = new ResourceSet(resources.Assembly.GetManifestResourceStream(resources.FullName + ".resources"));
 
             public override string GetString(string name, CultureInfo culture) => this.set.GetString(name);
         }

@@ -49,6 +49,10 @@ FORM ""Alarms"", ""Analogue Alarms"", ""anaalm"", INDEX;
 2: ""EXPR"", 64, ANY;
 NORMAL
 ""{Alarm Tag}{1}{Expression}{2}""
+FORM ""Pages"", ""Pages"", ""pages"", INDEX;
+1: ""NAME"", 64, ANY;
+NORMAL
+""{Page Name}{1}""
 ";
 
         private const string Extensions = @"<FrmExtensions>
@@ -63,6 +67,7 @@ NORMAL
   <Entity Name=""anaalm""><PrimaryKey><Field Name=""TAG""/></PrimaryKey><ExpressionFields><Field Name=""EXPR""/></ExpressionFields></Entity>
   <Entity Name=""cluster""><PrimaryKey><Field Name=""NAME""/></PrimaryKey></Entity>
   <Entity Name=""include""><PrimaryKey><Field Name=""NAME""/></PrimaryKey></Entity>
+  <Entity Name=""pages""><PrimaryKey><Field Name=""NAME""/></PrimaryKey></Entity>
 </FrmExtensions>";
 
         public TestSystem()
@@ -116,6 +121,7 @@ NORMAL
             WriteTable(Path.Combine(path, "TREND.DBF"), new[] { "NAME:32", "TAG:32" }, trends);
             WriteTable(Path.Combine(path, "ANAALM.DBF"), new[] { "TAG:32", "EXPR:64" });
             WriteTable(Path.Combine(path, "CLUSTER.DBF"), new[] { "NAME:16" });
+            WriteTable(Path.Combine(path, "PAGES.DBF"), new[] { "NAME:64" });
             WriteTable(Path.Combine(path, "INCLUDE.DBF"), new[] { "NAME:64" }, includes.Select(i => new[] { i }).ToArray());
             WriteTable(Path.Combine(path, "changes.DBF"), new[] { "NAME:16", "RECORD_NO:10" });
             if (register)
