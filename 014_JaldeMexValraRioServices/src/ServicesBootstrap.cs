@@ -49,6 +49,7 @@ namespace JaldeMex.ValraRio.Services
             app.RegisterService(new DocumentManager(navigationService, dialogService, new IDocumentService[] { documentService }, asbClientManager, eventAggregator));
             app.RegisterService(new GraphicsEditorWrapper(iniFileService, eventAggregator));
             app.RegisterService(new CloudUploaderWrapper(eventAggregator));
+            app.RegisterService(new WindowMessageService());
             System.Windows.Application.Current.Resources.MergedDictionaries.Add(new System.Windows.ResourceDictionary { Source = new System.Uri("/JaldeMex.ValraRio.Services;component/src/DialogViews.xaml", System.UriKind.Relative) });
         }
 

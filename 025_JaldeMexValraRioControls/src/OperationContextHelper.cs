@@ -14,13 +14,14 @@ namespace JaldeMex.ValraRio.Controls
 	internal static class OperationContextHelper
 	{
 		/// <summary>
-		/// Only the three known action ids proceed; any other id returns an unsuccessful status
-		/// without contacting the provider.
+		/// Config.Run, Config.Compile and Config.FindAndReplace first have the open documents saved
+		/// and need an active project; every other id is sent to the provider as it is.
 		/// </summary>
 		public static async Task<OperationStatus> RunTask(IServiceProvider serviceProvider, string actionId, IReadOnlyCollection<object> parameters = null)
 		{
 			string busyMessage = null;
 			string title = null;
+			bool toContinue = true;
 			IAsbClientManager clientManager = GetClientManager(serviceProvider);
 			switch (actionId)
 			{
@@ -33,17 +34,17 @@ namespace JaldeMex.ValraRio.Controls
 					title = Resources.Compiling_Title;
 					break;
 				case "Config.FindAndReplace":
-                    // When find-and-replace is already active no busy message is set, so the
-                    // request ends as unsuccessful instead of starting a second session.
-                    if (!await IsFindAndReplaceActive(clientManager))
+                    // When find-and-replace is already active the request ends as unsuccessful
+                    // instead of starting a second session.
+                    toContinue = !await IsFindAndReplaceActive(clientManager);
+                    if (toContinue)
                     {
 						busyMessage = Resources.PreparingForFindAndReplace_BusyMessage;
 						title = Resources.FindAndReplace_Title;
 					}
 					break;            
 			}
-			bool toContinue = busyMessage != null;
-			if (toContinue)
+			if (busyMessage != null)
 			{
 				// The user must save or discard open documents and a project must be active before
 				// the action is sent.
