@@ -1,9 +1,10 @@
+using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Documents;
 
 namespace JaldeMex.Graphics.Browser
 {
-    /// <summary>Lists the graphics of the browser (DataContext: <see cref="IBrowserViewModel"/>) and selects one.</summary>
+    /// <summary>Lists the graphics of the browser (DataContext: <see cref="IBrowserViewModel"/>) and selects them.</summary>
     public partial class ProjectAndLibraryView : UserControl
     {
         public ProjectAndLibraryView()
@@ -16,6 +17,7 @@ namespace JaldeMex.Graphics.Browser
         {
             if (DataContext is IBrowserViewModel browser && items.SelectedItem is IGraphicViewModel item)
             {
+                browser.ItemList.SelectedItems = items.SelectedItems.OfType<IItemViewModel>().ToList();
                 browser.ProjectAndLibrary.SelectItem(item.Identity);
                 // the selection raises no property change, so the shown names are read again
                 selectedProject.GetBindingExpression(Run.TextProperty)?.UpdateTarget();

@@ -118,8 +118,8 @@ namespace JaldeMex.Graphics.Browser
 
         public IDictionary<DetailsModeColumn, double> DetailsModeColumnWidths { get; } = new Dictionary<DetailsModeColumn, double>();
 
-        // Kept as int (0 = Single) so that the class loads where WPF is absent.
-        private int selectionMode;
+        // Kept as int (Extended by default: the browsers open and delete several items) so that the class loads where WPF is absent.
+        private int selectionMode = (int)SelectionMode.Extended;
 
         public SelectionMode SelectionMode
         {
@@ -184,7 +184,7 @@ namespace JaldeMex.Graphics.Browser
     {
         IReadOnlyList<IGraphicViewModel> Items { get; }
 
-        IReadOnlyList<IItemViewModel> SelectedItems { get; }
+        IReadOnlyList<IItemViewModel> SelectedItems { get; set; }
 
         /// <summary>Selects just this item (null clears the selection).</summary>
         object SelectedItem { get; set; }

@@ -107,14 +107,16 @@ namespace JaldeMex.Graphics.Browser
 
         public IEnumerable<ILibraryItem> GetAllItems() => this.graph?.AllNodes ?? Enumerable.Empty<ILibraryItem>();
 
-        /// <summary>A null project or library matches any; item types null or empty match every type.</summary>
+        /// <summary>A null project or library matches any; item types null or empty match every type. A page is one of the
+        /// industrial graphics, a symbol an industrial symbol.</summary>
         public bool IsItemMatch(ILibraryItem item, string project, string library, bool excludeSystemProjects, bool includeChildLibraries, IList<GraphicType> itemTypes)
         {
             var page = item.Page;
             return (project == null || string.Equals(page.ProjectName, project, StringComparison.OrdinalIgnoreCase))
                 && (library == null || IsInLibrary(item, library, includeChildLibraries))
                 && (!excludeSystemProjects || !this.IsSystemProject(page.ProjectName))
-                && (itemTypes == null || itemTypes.Count == 0 || itemTypes.Contains(page.Type));
+                && (itemTypes == null || itemTypes.Count == 0 || itemTypes.Contains(page.Type)
+                    || itemTypes.Contains(page.Type == GraphicType.Page ? GraphicType.IndustrialGraphics : GraphicType.IndustrialSymbol));
         }
 
         /// <summary>The industrial graphics hold no DynamicSymbolGenie containers.</summary>
@@ -193,17 +195,21 @@ namespace JaldeMex.Graphics.Browser
             }
         }
 
-        public IReadOnlyList<IItemViewModel> SelectedItems => this.selectedItems;
+        public IReadOnlyList<IItemViewModel> SelectedItems
+        {
+            get => this.selectedItems;
+            set
+            {
+                this.selectedItems = value ?? Array.Empty<IItemViewModel>();
+                this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(this.SelectedItem)));
+                this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(this.SelectedItems)));
+            }
+        }
 
         public object SelectedItem
         {
             get => this.selectedItems.FirstOrDefault();
-            set
-            {
-                this.selectedItems = value is IItemViewModel item ? new[] { item } : Array.Empty<IItemViewModel>();
-                this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(this.SelectedItem)));
-                this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(this.SelectedItems)));
-            }
+            set => this.SelectedItems = value is IItemViewModel item ? new[] { item } : null;
         }
     }
 
@@ -219,7 +225,7 @@ namespace JaldeMex.Graphics.Browser
             this.dataAccess = dataAccess;
             this.Options = options;
             this.Mode = options.InitialMode;
-            this.ProjectAndLibrary = new ProjectAndLibraryViewModel(options);
+            this.ProjectAndLibrary = new ProjectAndLibraryViewModel(options, dataAccess);
             this.dataAccess.ItemsChanged += this.OnItemsChanged;
         }
 

@@ -21,7 +21,8 @@ namespace JaldeMex.Graphics.Browser
         /// <summary>Selects the project and library of a graphic or library.</summary>
         void SelectItem(LibraryPage identity);
 
-        /// <summary>An independent copy with other options; with the same selection as this one, or none.</summary>
+        /// <summary>An independent copy with other options; with the same selection as this one, or with one project and library
+        /// (where this one has all ("*"), the active project and its first library).</summary>
         IProjectAndLibraryViewModel Clone(BrowserOptions options, bool useSameSelectionAsClonedObject);
     }
 
@@ -73,12 +74,14 @@ namespace JaldeMex.Graphics.Browser
 
     internal sealed class ProjectAndLibraryViewModel : IProjectAndLibraryViewModel
     {
-        private string selectedProject;
-        private string selectedLibrary;
+        private readonly IDataAccess dataAccess;
+        private string selectedProject = "*";
+        private string selectedLibrary = "*";
 
-        public ProjectAndLibraryViewModel(BrowserOptions options)
+        public ProjectAndLibraryViewModel(BrowserOptions options, IDataAccess dataAccess)
         {
             this.Options = options;
+            this.dataAccess = dataAccess;
         }
 
         public event EventHandler SelectionChanged;
@@ -107,11 +110,12 @@ namespace JaldeMex.Graphics.Browser
 
         public IProjectAndLibraryViewModel Clone(BrowserOptions options, bool useSameSelectionAsClonedObject)
         {
-            var clone = new ProjectAndLibraryViewModel(options);
-            if (useSameSelectionAsClonedObject)
+            var clone = new ProjectAndLibraryViewModel(options, this.dataAccess) { selectedProject = this.selectedProject, selectedLibrary = this.selectedLibrary };
+            if (!useSameSelectionAsClonedObject)
             {
-                clone.selectedProject = this.selectedProject;
-                clone.selectedLibrary = this.selectedLibrary;
+                clone.selectedProject = this.selectedProject == "*" ? this.dataAccess.ActiveProject : this.selectedProject;
+                clone.selectedLibrary = this.selectedLibrary != "*" && !string.IsNullOrEmpty(this.selectedLibrary) ? this.selectedLibrary
+                    : this.dataAccess.GetLibraries(clone.selectedProject, false).FirstOrDefault(l => l.Length > 0) ?? "*";
             }
 
             return clone;

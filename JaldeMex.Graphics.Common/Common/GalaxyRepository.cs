@@ -38,7 +38,7 @@ namespace JaldeMex.Graphics.Common
         /// <summary>The folder's path below the project root, or null for an unknown id.</summary>
         string GetFolderFullName(int folderId);
 
-        /// <summary>The id of the folder with that path, or -1.</summary>
+        /// <summary>The id of the folder with that path (0 for the project root, ""), or -1.</summary>
         int GetFolderID(string folderName);
 
         /// <summary>Every folder below the folder.</summary>
@@ -85,6 +85,7 @@ namespace JaldeMex.Graphics.Common
         /// <summary>Creates an empty symbol in the folder.</summary>
         Task CreateSymbol(string name, int folderId);
 
+        /// <summary>Renames the graphic and points this project's graphics that embed it at the new name.</summary>
         void RenameObject(int objectId, string newName);
 
         Task DeleteGraphics(int[] objectIds);
@@ -294,7 +295,7 @@ namespace JaldeMex.Graphics.Common
 
         public string GetFolderFullName(int folderId) => folderId == 0 ? string.Empty : this.database.GetFolders().FirstOrDefault(f => f.Id == folderId)?.FullName;
 
-        public int GetFolderID(string folderName) =>
+        public int GetFolderID(string folderName) => folderName?.Trim('\\').Length == 0 ? 0 :
             this.database.GetFolders().FirstOrDefault(f => string.Equals(f.FullName, folderName?.Trim('\\'), StringComparison.OrdinalIgnoreCase))?.Id ?? -1;
 
         public IEnumerable<FolderDetails> GetSubFolders(int folderId)
@@ -362,7 +363,7 @@ namespace JaldeMex.Graphics.Common
 
             Directory.CreateDirectory(path);
             this.FolderChanged?.Invoke(this, new GalaxyChangedEventArgs(new[] { new GalaxyChange(GalaxyChangeType.Added, name) }));
-            return this.GetFolderID(this.database.GetFolders().First(f => string.Equals(Path.Combine(this.database.Folder, f.FullName), path, StringComparison.OrdinalIgnoreCase)).FullName);
+            return this.GetFolderID(this.GetFolderFullName(parentId) + "\\" + name);
         }
 
         public void RenameFolder(int folderId, string newName)
@@ -401,6 +402,7 @@ namespace JaldeMex.Graphics.Common
             }
 
             File.Move(file, target);
+            this.UpdateRenamedReferences(entry.Name, newName).Wait();
             this.GraphicChanged?.Invoke(this, new GalaxyChangedEventArgs(new[] { new GalaxyChange(GalaxyChangeType.Renamed, newName) }));
         }
 

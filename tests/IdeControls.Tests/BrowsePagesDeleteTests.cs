@@ -50,7 +50,7 @@ namespace IdeControls.Tests
         }
 
         // The IDE's command bar (the real one needs WPF's key gestures).
-        private sealed class Commands : ICommandManager
+        internal sealed class Commands : ICommandManager
         {
             public ICommandManager ClearCommands() => this;
 
@@ -69,9 +69,9 @@ namespace IdeControls.Tests
             public ICommandManager AddSplitCommand(ICommand command, ICommandUI commandUI, object content) => this;
         }
 
-        // The host's services, with a dialog service that records the question and answers Cancel (registered on the
-        // host, the host's own dialog service would still be found first).
-        private sealed class Dialogs : IDialogService, IServiceProvider
+        // The host's services, with a dialog service that records the question and gives the Answer (Cancel unless set),
+        // and waits for the busy work (registered on the host, the host's own dialog service would still be found first).
+        internal sealed class Dialogs : IDialogService, IServiceProvider
         {
             private readonly IServiceProvider services;
 
@@ -79,19 +79,21 @@ namespace IdeControls.Tests
 
             public ConfirmationDialogParameters Asked { get; private set; }
 
+            public string Answer { get; set; } = "CancelButton";
+
             public object GetService(Type serviceType) => serviceType == typeof(IDialogService) ? this : this.services.GetService(serviceType);
 
             public string DisplayConfirmationSimpleDialog(ConfirmationDialogParameters parameters)
             {
                 this.Asked = parameters;
-                return "CancelButton";
+                return this.Answer;
             }
 
             public IDisposable SetOwner(IntPtr owner) => throw new NotSupportedException();
 
             public string DisplayModalDialog(INotificationModalDialog dialog) => throw new NotSupportedException();
 
-            public IDialogTaskResult ShowIfBusyDialog(Func<Task<IDialogTaskResult>> workFunc, string busyMessage, string notificationMessage, string title, bool cancellable = false) => throw new NotSupportedException();
+            public IDialogTaskResult ShowIfBusyDialog(Func<Task<IDialogTaskResult>> workFunc, string busyMessage, string notificationMessage, string title, bool cancellable = false) => Task.Run(workFunc).Result;
 
             public void DisplayNotificationDialog(NotificationDialogParameters parameters) => throw new NotSupportedException();
 
