@@ -126,7 +126,7 @@ namespace JaldeMex.ScreenProfiles.Model
 
         public Size Resolution { get; set; }
 
-        /// <summary>The screens this one adjoins, each with the side it lies on.</summary>
+        /// <summary>The screens this one adjoins, each with the side of it this one lies on.</summary>
         public List<ScreenRelationship> Relationships { get; } = new List<ScreenRelationship>();
 
         /// <summary>Screens whose content moves together with this one.</summary>

@@ -2,7 +2,7 @@ using System.Windows;
 
 namespace JaldeMex.ScreenProfiles.Model
 {
-    /// <summary>The side on which a neighbouring screen lies.</summary>
+    /// <summary>The side of its neighbour on which a screen lies.</summary>
     public enum ScreenRelationshipDirection
     {
         Left,
@@ -14,8 +14,8 @@ namespace JaldeMex.ScreenProfiles.Model
     }
 
     /// <summary>
-    /// How a neighbour's edge lines up with the screen's: Top/Bottom (left/right neighbours) and Left/Right (neighbours above
-    /// or below) when one edge is shared, All* when both are, Bound* when the neighbour reaches past that edge.
+    /// How a screen's edge lines up with its neighbour's: Top/Bottom (screens left/right of it) and Left/Right (screens above
+    /// or below it) when one edge is shared, All* when both are, Bound* when the screen reaches past that edge.
     /// </summary>
     public enum ScreenRelationshipAlignment
     {
@@ -33,7 +33,7 @@ namespace JaldeMex.ScreenProfiles.Model
         BoundBottom
     }
 
-    /// <summary>A neighbour of a screen, the side it lies on and how its edges line up.</summary>
+    /// <summary>A neighbour of a screen, the side of it the screen lies on and how their edges line up.</summary>
     public class ScreenRelationship
     {
         public ScreenRelationship(Screen neighbor, ScreenRelationshipDirection direction, ScreenRelationshipAlignment alignment)
@@ -52,37 +52,37 @@ namespace JaldeMex.ScreenProfiles.Model
 
         public ScreenRelationshipAlignment Alignment { get; }
 
-        /// <summary>Describes where <paramref name="neighborArea"/> lies as seen from <paramref name="screenArea"/>.</summary>
+        /// <summary>Describes where <paramref name="screenArea"/> lies as seen from <paramref name="neighborArea"/>.</summary>
         public static ScreenRelationship Create(Rect screenArea, Rect neighborArea, Screen neighbor)
         {
             ScreenRelationshipDirection direction;
             if (neighborArea.Left >= screenArea.Right)
             {
-                direction = ScreenRelationshipDirection.Right;
+                direction = ScreenRelationshipDirection.Left;
             }
             else if (neighborArea.Right <= screenArea.Left)
             {
-                direction = ScreenRelationshipDirection.Left;
+                direction = ScreenRelationshipDirection.Right;
             }
             else if (neighborArea.Bottom <= screenArea.Top)
             {
-                direction = ScreenRelationshipDirection.Up;
+                direction = ScreenRelationshipDirection.Down;
             }
             else
             {
-                direction = ScreenRelationshipDirection.Down;
+                direction = ScreenRelationshipDirection.Up;
             }
 
             ScreenRelationshipAlignment alignment;
             if (direction == ScreenRelationshipDirection.Left || direction == ScreenRelationshipDirection.Right)
             {
-                alignment = Align(screenArea.Top, screenArea.Bottom, neighborArea.Top, neighborArea.Bottom,
+                alignment = Align(neighborArea.Top, neighborArea.Bottom, screenArea.Top, screenArea.Bottom,
                     ScreenRelationshipAlignment.AllTop, ScreenRelationshipAlignment.Top, ScreenRelationshipAlignment.Bottom,
                     ScreenRelationshipAlignment.BoundTop, ScreenRelationshipAlignment.BoundBottom);
             }
             else
             {
-                alignment = Align(screenArea.Left, screenArea.Right, neighborArea.Left, neighborArea.Right,
+                alignment = Align(neighborArea.Left, neighborArea.Right, screenArea.Left, screenArea.Right,
                     ScreenRelationshipAlignment.AllLeft, ScreenRelationshipAlignment.Left, ScreenRelationshipAlignment.Right,
                     ScreenRelationshipAlignment.BoundLeft, ScreenRelationshipAlignment.BoundRight);
             }

@@ -58,7 +58,7 @@ namespace JaldeMex.ValraRio.Services
         {
             var project = await this.projectManager.GetActiveProjectAsync();
             var projectName = project == null ? string.Empty : project.GetProjectName();
-            return await Task.Run(() => new LegacyEnumerationProvider(this.system, projectName, int.MaxValue).GetFieldEnumeration(this.fieldDefinition, null));
+            return await Task.Run(() => new LegacyEnumerationProvider(this.system, projectName, int.MaxValue).GetFieldEnumeration(this.fieldDefinition, this.system.GetEntityDefinition(this.fieldDefinition.EntityDefinitionRef).CreateDefaultEntity()));
         }
 
         private void OnActiveProjectChanged(Events.ActiveProjectChangedEvent args)

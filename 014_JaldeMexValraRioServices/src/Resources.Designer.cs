@@ -377,7 +377,7 @@ namespace JaldeMex.ValraRio.Services {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Cannot import from &apos;{0}&apos;. {1}.
+        ///   Looks up a localized string similar to Cannot import. .
         /// </summary>
         public static string Import_Error {
             get {

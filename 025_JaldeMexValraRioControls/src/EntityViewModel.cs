@@ -397,7 +397,7 @@ namespace JaldeMex.ValraRio.Controls
             if (this.SelectedItems != null && this.SelectedItems.Any())
             {
                 return this.SelectedItems.OfType<IClientEntity>()
-                    .All(x => x.EditState != EditState.DeletedPlaceholder);
+                    .All(x => x.EditState != EditState.Deleted);
             }
 
             return false;
@@ -945,8 +945,8 @@ namespace JaldeMex.ValraRio.Controls
             // Acts only when a row enters the added state, not on later edits of a row that is
             // already added, so defaults are applied once per new row.
             if (args.Entity != null
-                && args.OldEntityState != EditState.Placeholder
-                && args.Entity.EditState == EditState.Placeholder)
+                && args.OldEntityState != EditState.Added
+                && args.Entity.EditState == EditState.Added)
             {
                 this.OnEntityAdded(args.Entity);
             }

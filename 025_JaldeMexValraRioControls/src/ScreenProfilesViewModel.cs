@@ -183,7 +183,7 @@ internal sealed class ScreenProfilesViewModel : EntityViewModel, IScreenProfileE
     {
         base.OnDeleting(entities);
         // This scenario is triggered when a Profile is renamed. It was Active when this occurred, it would be deleted and then the new profile (same name) added.
-        foreach (var entity in entities.Where(e => e.EditState == EditState.Modified)) SaveProfileToEntity(entity);
+        foreach (var entity in entities.Where(e => e.EditState is EditState.Modified or EditState.ExplicitModified)) SaveProfileToEntity(entity);
     }
 
     protected override void OnSaving(EventArgs e)
@@ -191,7 +191,7 @@ internal sealed class ScreenProfilesViewModel : EntityViewModel, IScreenProfileE
         // FILEDATA is written for updated entities and then for added ones, all before
         // base.OnSaving. Added entries leave the cache because their key is built from AddedId
         // rather than Id.
-        foreach (var entity in Document.ModifiedEntities.GetModifiedEntities().Where(entity => entity.EditState == EditState.Modified)) SaveProfileToEntity(entity);
+        foreach (var entity in Document.ModifiedEntities.GetModifiedEntities().Where(entity => entity.EditState is EditState.Modified or EditState.ExplicitModified)) SaveProfileToEntity(entity);
         foreach (var entity in Document.ModifiedEntities.GetAddedEntities().ToList())
         {
             SaveProfileToEntity(entity);

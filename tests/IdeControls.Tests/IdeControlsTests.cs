@@ -132,7 +132,7 @@ namespace IdeControls.Tests
             var relationship = read.Screens[0].Relationships.Single();
             Assert.Equal("Right", read.Primary.Name);
             Assert.Same(read.Screens[1], relationship.Neighbor);
-            Assert.Equal(ScreenRelationshipDirection.Right, relationship.Direction);
+            Assert.Equal(ScreenRelationshipDirection.Left, relationship.Direction);
             Assert.Equal(ScreenRelationshipAlignment.AllTop, relationship.Alignment);
             Assert.True(ScreenRelationship.IsTouching(leftArea, rightArea));
             Assert.False(ScreenRelationship.IsOverlapping(leftArea, rightArea));
