@@ -123,7 +123,7 @@ namespace IdeControls.Tests
         }
 
         // No graphics editor runs (the IDE's own starts the editor program).
-        private sealed class NoEditor : JaldeMex.ValraRio.Services.IGraphicsEditor
+        internal sealed class NoEditor : JaldeMex.ValraRio.Services.IGraphicsEditor
         {
             public OpenEditorResult OpenEditor(string projectName, string graphicName) => OpenEditorResult.Success;
 

@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using System.Windows.Input;
 using IdeServices.Tests;
 using JaldeMex.Common.DialogService;
 using JaldeMex.Graphics.Common;
@@ -99,8 +97,8 @@ namespace IdeControls.Tests
         {
             typeof(Resources).GetField("resourceMan", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new MenuPageRenameTests.EmbeddedResources(typeof(Resources)));
             host.App.RegisterService(new WindowMessageService());
-            host.App.RegisterService(new Editors());
-            host.App.RegisterService(new Commands());
+            host.App.RegisterService(new IndustrialBrowserTests.NoEditor());
+            host.App.RegisterService(new BrowsePagesDeleteTests.Commands());
             host.Navigation.NavigateTo(host.Navigation.RootLocations.SelectMany(l => l.SelfAndDescendants).First(l => l.ContentUri?.AbsoluteUri == location));
             return new Dialogs(new AppToIServiceProviderAdapter(host.App));
         }
@@ -130,66 +128,6 @@ namespace IdeControls.Tests
             public bool DisplayFileOpenDialog(FileDialogParametersEx parameters) => throw new NotSupportedException();
 
             public bool DisplayFileSaveDialog(FileDialogParametersEx parameters) => throw new NotSupportedException();
-        }
-
-        // The IDE's command bar (the real one needs WPF's key gestures).
-        private sealed class Commands : ICommandManager
-        {
-            public ICommandManager ClearCommands() => this;
-
-            public ICommandManager BeginCommandGroup() => this;
-
-            public ICommandManager BeginCommandGroup(ICommandUI commandUI) => this;
-
-            public ICommandManager AddSimpleCommand(ICommand command, ICommandUI commandUI) => this;
-
-            public ICommandManager AddPopupCommand(ICommandUI commandUI, IEnumerable<Tuple<ICommand, ICommandUI>> commands) => this;
-
-            public ICommandManager AddPopupCommand(ICommandUI commandUI, object content) => this;
-
-            public ICommandManager AddSplitCommand(ICommand command, ICommandUI commandUI, IEnumerable<Tuple<ICommand, ICommandUI>> commands) => this;
-
-            public ICommandManager AddSplitCommand(ICommand command, ICommandUI commandUI, object content) => this;
-        }
-
-        // The graphics editor program, with no editor open.
-        private sealed class Editors : IGraphicsEditor
-        {
-            public OpenEditorResult OpenEditor(string projectName, string graphicName) => throw new NotSupportedException();
-
-            public bool IsEditorOpen(string project, string graphicName) => false;
-
-            public void CloseEditors(string project, string[] graphicNames)
-            {
-            }
-
-            public void CloseEditors(string project, string folderName)
-            {
-            }
-
-            public void CloseEditors(string project)
-            {
-            }
-
-            public bool SaveAll(string[] projects) => true;
-
-            public string[] GetDirtyEditors(string[] projects) => new string[0];
-
-            public void AllowNewEditors()
-            {
-            }
-
-            public void NotifyDbfImport(bool start)
-            {
-            }
-
-            public void Exit()
-            {
-            }
-
-            public void NotifyProjectRemoved(string project)
-            {
-            }
         }
     }
 }

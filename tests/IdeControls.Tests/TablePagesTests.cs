@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using System.Windows.Input;
 using IdeServices.Tests;
 using JaldeMex.Common.DialogService;
 using JaldeMex.SCADASystem.Tests;
@@ -80,7 +79,7 @@ namespace IdeControls.Tests
             typeof(Resources).GetField("resourceMan", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new MenuPageRenameTests.EmbeddedResources(typeof(Resources)));
             host.App.RegisterService(host.Documents);
             host.App.RegisterService(new DocumentService(host.App));
-            host.App.RegisterService(new Commands());
+            host.App.RegisterService(new BrowsePagesDeleteTests.Commands());
             return new Dialogs(new AppToIServiceProviderAdapter(host.App));
         }
 
@@ -120,26 +119,6 @@ namespace IdeControls.Tests
             }
 
             return Enumerable.Range(0, count).Select(i => (IClientEntity)rows.GetItemAt(i)).ToList();
-        }
-
-        // The IDE's command bar (the real one needs WPF's key gestures).
-        private sealed class Commands : ICommandManager
-        {
-            public ICommandManager ClearCommands() => this;
-
-            public ICommandManager BeginCommandGroup() => this;
-
-            public ICommandManager BeginCommandGroup(ICommandUI commandUI) => this;
-
-            public ICommandManager AddSimpleCommand(ICommand command, ICommandUI commandUI) => this;
-
-            public ICommandManager AddPopupCommand(ICommandUI commandUI, IEnumerable<Tuple<ICommand, ICommandUI>> commands) => this;
-
-            public ICommandManager AddPopupCommand(ICommandUI commandUI, object content) => this;
-
-            public ICommandManager AddSplitCommand(ICommand command, ICommandUI commandUI, IEnumerable<Tuple<ICommand, ICommandUI>> commands) => this;
-
-            public ICommandManager AddSplitCommand(ICommand command, ICommandUI commandUI, object content) => this;
         }
 
         // The host's services, with a dialog service that picks File in its file dialogs, presses the default button and
