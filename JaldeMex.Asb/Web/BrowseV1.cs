@@ -47,7 +47,7 @@ namespace JaldeMex.Asb.Web.BrowseV1
     }
 
     /// <summary>The browse web API reached with a token.</summary>
-    public class AsbSecureBrowseWebClient : IAsbSecureWebClient
+    public class AsbSecureBrowseWebClient : IAsbSecureWebClient, IDisposable
     {
         private readonly IAsbSecureWebClient secureWebClient;
 
@@ -61,5 +61,7 @@ namespace JaldeMex.Asb.Web.BrowseV1
         public AsbWebClient UserAccess => this.secureWebClient.UserAccess;
 
         public AsbWebClient UncheckedAccess => this.secureWebClient.UncheckedAccess;
+
+        public void Dispose() => (this.secureWebClient as IDisposable)?.Dispose();
     }
 }

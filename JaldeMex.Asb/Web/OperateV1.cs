@@ -114,7 +114,8 @@ namespace JaldeMex.Asb.Web.OperateV1
     {
     }
 
-    public class AsbSecureOperateWebClient : IAsbSecureOperateWebClient
+    /// <summary>Its access clients are operate clients (IOperateClient, IBrowseOperateClient), as their users take them.</summary>
+    public class AsbSecureOperateWebClient : IAsbSecureOperateWebClient, IDisposable
     {
         private readonly IAsbSecureWebClient secureWebClient;
 
@@ -123,22 +124,25 @@ namespace JaldeMex.Asb.Web.OperateV1
             this.secureWebClient = secureWebClient;
         }
 
-        public AsbWebClient SystemAccess => this.secureWebClient.SystemAccess;
+        public AsbWebClient SystemAccess => new AsbOperateWebClient(this.secureWebClient.SystemAccess);
 
-        public AsbWebClient UserAccess => this.secureWebClient.UserAccess;
+        public AsbWebClient UserAccess => new AsbOperateWebClient(this.secureWebClient.UserAccess);
 
-        public AsbWebClient UncheckedAccess => this.secureWebClient.UncheckedAccess;
+        public AsbWebClient UncheckedAccess => new AsbOperateWebClient(this.secureWebClient.UncheckedAccess);
+
+        public void Dispose() => (this.secureWebClient as IDisposable)?.Dispose();
     }
 
     /// <summary>
     /// The operate web API over HTTP: api/operate/v1/{instance}/actions, .../operations, and the same under
     /// nodes/{id} and entities/{type}/{id}.
     /// </summary>
-    public class AsbOperateWebClient : IOperateClient, IBrowseOperateClient
+    public class AsbOperateWebClient : AsbWebClient, IOperateClient, IBrowseOperateClient
     {
         private readonly AsbWebClient client;
 
         public AsbOperateWebClient(AsbWebClient client)
+            : base(client)
         {
             this.client = client;
         }

@@ -15,23 +15,17 @@ namespace JaldeMex.ConfigBrowseProvider.Utilities
                 .Select(s => s.Trim()).Where(s => s.Length > 0));
         }
 
-        /// <summary>Reads "1", "1.2", "1.2.3" or "1.2.3.4"; text that is no version gives 0.0.</summary>
+        /// <summary>Reads "1", "1.2", "1.2.3" or "1.2.3.4"; text that is no version throws, as Version.Parse does.</summary>
         public static Version ParseVersion(this string text)
         {
-            if (string.IsNullOrWhiteSpace(text))
-            {
-                return new Version(0, 0);
-            }
-
-            var trimmed = text.Trim();
+            var trimmed = (text ?? string.Empty).Trim();
             int major;
             if (!trimmed.Contains('.') && int.TryParse(trimmed, out major) && major >= 0)
             {
                 return new Version(major, 0);
             }
 
-            Version version;
-            return Version.TryParse(trimmed, out version) ? version : new Version(0, 0);
+            return Version.Parse(trimmed);
         }
 
         /// <summary>The version without trailing zero parts beyond major.minor: 2.1.0.0 gives "2.1", 2.1.3.0 "2.1.3".</summary>

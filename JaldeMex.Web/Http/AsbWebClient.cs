@@ -31,6 +31,12 @@ namespace JaldeMex.Web.Http
             }
         }
 
+        /// <summary>A client over the same connection, base address and token as the given one.</summary>
+        protected AsbWebClient(AsbWebClient client)
+        {
+            this.httpClient = client.httpClient;
+        }
+
         public Uri BaseAddress => this.httpClient.BaseAddress;
 
         public async Task<T> GetAsync<T>(string relativeUri)

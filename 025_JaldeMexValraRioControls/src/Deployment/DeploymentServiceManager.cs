@@ -894,10 +894,11 @@ namespace JaldeMex.ValraRio.Controls.Deployment
                     pie => PackageInstanceEntityExtensions.IsMatching(pie, packageId, selectedProfileName, selectedUpdateMethod));
                 if (packageInstanceEntity == null)
                 {
+                    // The method is kept under the key that IsMatching and GetDeployRestartMode read.
                     packageInstanceEntity = new PackageInstanceEntity
                     {
                         PackageId = packageId,
-                        Blob = JsonConvert.SerializeObject(new { UpdateMethod = selectedUpdateMethod, ProfileName = selectedProfileName })
+                        Blob = JsonConvert.SerializeObject(new { DeployRestartMode = selectedUpdateMethod, ProfileName = selectedProfileName })
                     };
                     packageInstanceEntity = await CreateEntityAsync(SecureBrowseClient.UserAccess, packageInstanceEntity);
                     if (packageInstanceEntity == null)

@@ -12,8 +12,9 @@ namespace JaldeMex.Asb.Deployment.Core.Common
     /// <summary>
     /// Finds deployment servers on the local network by SSDP: an M-SEARCH for the deployment
     /// server type is multicast, and each answer gives the server's address (LOCATION) and the
-    /// thumbprint of its certificate authority (X-CA-THUMBPRINT). After each new answer the
-    /// callback gets all servers found so far, as "host:port" → thumbprint.
+    /// thumbprint of its certificate authority (X-CA-THUMBPRINT). After each new answer, and once
+    /// more when a timed search ends (none found included), the callback gets all servers found so
+    /// far, as "host:port" → thumbprint.
     /// </summary>
     public sealed class SsdpClient : IDisposable
     {
@@ -30,7 +31,7 @@ namespace JaldeMex.Asb.Deployment.Core.Common
 
         /// <summary>
         /// Sends the search. Without a timeout, answers are taken until Dispose; with one, this
-        /// waits that long and then stops listening.
+        /// waits that long, stops listening and calls back with what was found.
         /// </summary>
         public void BeginSearch(TimeSpan? timeout = null)
         {
@@ -47,6 +48,10 @@ namespace JaldeMex.Asb.Deployment.Core.Common
             {
                 Thread.Sleep(timeout.Value);
                 this.Dispose();
+                lock (this.servers)
+                {
+                    this.onServersFound(this.servers.ToArray());
+                }
             }
         }
 

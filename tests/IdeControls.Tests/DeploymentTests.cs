@@ -1,0 +1,245 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Security;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Input;
+using System.Xml.Serialization;
+using DeploymentServer;
+using IdentityServer;
+using IdeServices.Tests;
+using JaldeMex.Asb.Deployment.Core.Model;
+using JaldeMex.Asb.Web.OperateV1;
+using JaldeMex.Common.DialogService;
+using JaldeMex.Common.Util;
+using JaldeMex.ConfigBrowseProvider.Utilities;
+using JaldeMex.ValraRio.Controls;
+using JaldeMex.ValraRio.Controls.Deployment;
+using JaldeMex.ValraRio.Services;
+using Newtonsoft.Json;
+using Torleren.PelnoVik.RuntimeManager;
+using Xunit;
+using AppToIServiceProviderAdapter = JaldeMex.ValraRio.Controls.AppToIServiceProviderAdapter;
+using Resources = JaldeMex.ValraRio.Controls.Resources;
+
+namespace IdeControls.Tests
+{
+    public class DeploymentTests
+    {
+        [Fact]
+        public async Task AddingAVersionListsIt()
+        {
+            using (var pages = new DeploymentPages())
+            {
+                var build = await pages.Open("DeploymentBuild", s => new DeploymentBuildViewModel(s));
+                pages.Dialogs.FileToOpen = pages.Package("Main", "1.0");
+                DeploymentPages.OnUi(() => build.OnImportVersionCommand.Execute(null));
+
+                // The page's rows need WPF (CollectionViewSource): what its load reads lists the version.
+                var files = new List<PackageFileEntity>();
+                await DeploymentServiceManager.LoadVersionEntitiesAsync(new List<PackageEntity>(), files);
+                Assert.Equal("Main 1.0", string.Join(", ", files.Select(f => f.Package.Name + " " + f.Version.ParseVersion().ToSimpleString())));
+                build.Dispose();
+            }
+        }
+
+        [Fact]
+        public async Task DeployingAVersionToANodeShowsItInTheNodesStatus()
+        {
+            using (var pages = new DeploymentPages())
+            {
+                // The deploy page's view model can't load under Mono (its fields name Telerik's WPF event args): this runs
+                // what its load and its Deploy button run, the request as PrepareDeploymentRequests makes it for a node
+                // given a package (its first method, Now).
+                await pages.SignIn();
+                await DeploymentServiceManager.UploadPackageAsync(pages.Package("Main", "1.0"), DeploymentServiceManager.ClonedRestClients().SecureBrowseClient.UncheckedAccess);
+                var files = new List<PackageFileEntity>();
+                var devices = new List<DeviceEntity>();
+                await DeploymentServiceManager.LoadComputerEntitiesAsync(new List<PackageEntity>(), files, new List<PackageInstanceEntity>(), new List<AssignmentEntity>(), new List<GroupEntity>(), devices, new List<DeviceStatusEntity>(), new List<OperationStatus>());
+                var node = devices.Single(d => d.Name == "Node1");
+                var request = new DeploymentServiceManager.DeploymentRequest { DeviceId = node.Id, PackageId = files.Single().PackageId, PackageFileId = files.Single().Id, ProfileName = string.Empty, UpdateMethod = DeployRestartMode.Now };
+                var deployed = await DeploymentServiceManager.DeployAsync(new[] { request });
+                Assert.Null(deployed.Exception);
+
+                // As the node's online status polls its operation.
+                var operation = deployed.ReturnValue[node.Id];
+                for (var i = 0; i < 60 && !operation.IsDeploymentCompleted(); i++)
+                {
+                    await Task.Delay(500);
+                    operation = (await DeploymentServiceManager.GetOperationStatusAsync(operation)).ReturnValue;
+                }
+
+                Assert.True(operation.IsDeploymentSuccessful());
+                Assert.Equal("Main(1.0)", (await DeploymentServiceManager.GetDeviceStatusEntityAsync(node.Id)).ReturnValue.GetTorlerenRuntimeStatus().ActiveProjectVersion);
+            }
+        }
+
+        [Fact]
+        public void AVersionThatIsNoVersionIsNotValid()
+        {
+            // AddPackageViewModel can't load under Mono (its dialog base names WPF's SizeToContent): its IsVersionValid
+            // counts an exception from ParseVersion of the typed version as invalid.
+            Assert.ThrowsAny<Exception>(() => "abc".ParseVersion());
+        }
+
+        // The IDE host with the sign-in and deployment server stand-ins running (node Node1 runs packages of type Project),
+        // the deployment server the active one of the deployment settings, and a user who signs in to it.
+        private sealed class DeploymentPages : IDisposable
+        {
+            private readonly IdentityServerHost identity = IdentityServerHost.Start(new Dictionary<string, string> { ["operator"] = "secret" });
+            private readonly DeploymentServerHost deployment;
+            private readonly IdeHost host = new IdeHost();
+
+            public DeploymentPages()
+            {
+                // As MenuPageRenameTests: Mono reads the texts from the embedded resources.
+                typeof(Resources).GetField("resourceMan", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new MenuPageRenameTests.EmbeddedResources(typeof(Resources)));
+                this.deployment = DeploymentServerHost.Start(this.identity.Issuer, "YOUR_CLIENT_ID", "YOUR_CLIENT_SECRET", new Dictionary<string, string[]> { ["Node1"] = new[] { "Project" } });
+                var settings = new ObservableCollection<DeploymentServerViewModel> { new DeploymentServerViewModel { Address = "127.0.0.1", Port = new Uri(this.deployment.Address).Port, IsActive = true } };
+                using (var file = File.Create(Path.Combine(this.host.Data.ConfigPath, "DeploymentSettings.xml")))
+                {
+                    new XmlSerializer(settings.GetType()).Serialize(file, settings);
+                }
+
+                // The activity monitor that the host makes when its window shows.
+                typeof(AsbClientManager).GetField("activityMonitor", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(this.host.ClientManager, new ActivityMonitor());
+                this.host.App.RegisterService(new Commands());
+                this.Dialogs = new Dialogs(new AppToIServiceProviderAdapter(this.host.App));
+            }
+
+            public Dialogs Dialogs { get; }
+
+            // Runs a command as from the UI thread, whose context the pages' busy work returns to.
+            public static void OnUi(Action command)
+            {
+                var previous = SynchronizationContext.Current;
+                SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+                try
+                {
+                    command();
+                }
+                finally
+                {
+                    SynchronizationContext.SetSynchronizationContext(previous);
+                }
+            }
+
+            // Navigates to the page, builds its view model as its view does, initialises it and signs in.
+            public async Task<T> Open<T>(string page, Func<IServiceProvider, T> create)
+                where T : DeploymentViewModelBase
+            {
+                this.host.Navigation.NavigateTo(this.host.Navigation.RootLocations.SelectMany(l => l.SelfAndDescendants).First(l => l.ContentUri?.AbsoluteUri == "cit://nodes/" + page));
+                var viewModel = create(this.Dialogs);
+                try
+                {
+                    await viewModel.InitializeAsync();
+                }
+                catch (TypeInitializationException e) when (e.TypeName == typeof(ControlsModule).FullName)
+                {
+                    // As BrowsePagesDeleteTests: only the command bar's registration fails under Mono.
+                }
+
+                // The login panel then reloads the page (LoginFuncCallback), whose rows need WPF.
+                await this.SignIn();
+                return viewModel;
+            }
+
+            // What the deployment pages' login panel runs (its password box is WPF's).
+            public async Task SignIn()
+            {
+                await DeploymentServiceManager.Initialize(this.Dialogs);
+                var password = new SecureString();
+                "secret".ToList().ForEach(password.AppendChar);
+                Assert.Equal(DialogTaskResultCode.Success, (await DeploymentServiceManager.Login("operator", password)).ResultCode);
+            }
+
+            // A package as the deployment server takes it.
+            public string Package(string name, string version)
+            {
+                var path = Path.Combine(this.host.Data.Root, name + "-" + version + ".aaspkg");
+                using (var zip = new ZipArchive(File.Create(path), ZipArchiveMode.Create))
+                using (var writer = new StreamWriter(zip.CreateEntry("package.json").Open()))
+                {
+                    writer.Write(JsonConvert.SerializeObject(new { Name = name, Version = version, PackageType = "Project", Description = "{\"Description\":\"Test\"}" }));
+                }
+
+                return path;
+            }
+
+            public void Dispose()
+            {
+                this.host.Dispose();
+                this.deployment.Dispose();
+                this.identity.Dispose();
+            }
+        }
+
+        private sealed class ActivityMonitor : IApplicationActivityMonitor
+        {
+            public event EventHandler<DataEventArgs<TimeSpan>> ApplicationInactive;
+
+            public void Start(TimeSpan activityCheckInterval)
+            {
+            }
+
+            public void Stop() => this.ApplicationInactive = null;
+        }
+
+        // The IDE's command bar (the real one needs WPF's key gestures).
+        private sealed class Commands : ICommandManager
+        {
+            public ICommandManager ClearCommands() => this;
+
+            public ICommandManager BeginCommandGroup() => this;
+
+            public ICommandManager BeginCommandGroup(ICommandUI commandUI) => this;
+
+            public ICommandManager AddSimpleCommand(ICommand command, ICommandUI commandUI) => this;
+
+            public ICommandManager AddPopupCommand(ICommandUI commandUI, IEnumerable<Tuple<ICommand, ICommandUI>> commands) => this;
+
+            public ICommandManager AddPopupCommand(ICommandUI commandUI, object content) => this;
+
+            public ICommandManager AddSplitCommand(ICommand command, ICommandUI commandUI, IEnumerable<Tuple<ICommand, ICommandUI>> commands) => this;
+
+            public ICommandManager AddSplitCommand(ICommand command, ICommandUI commandUI, object content) => this;
+        }
+
+        // The host's services, with a dialog service that opens the given file and runs busy work.
+        private sealed class Dialogs : IDialogService, IServiceProvider
+        {
+            private readonly IServiceProvider services;
+
+            public Dialogs(IServiceProvider services) => this.services = services;
+
+            public string FileToOpen { get; set; }
+
+            public object GetService(Type serviceType) => serviceType == typeof(IDialogService) ? this : this.services.GetService(serviceType);
+
+            public bool DisplayFileOpenDialog(FileDialogParametersEx parameters)
+            {
+                parameters.FileName = this.FileToOpen;
+                return true;
+            }
+
+            public IDialogTaskResult ShowIfBusyDialog(Func<Task<IDialogTaskResult>> workFunc, string busyMessage, string notificationMessage, string title, bool cancellable = false) => Task.Run(workFunc).Result;
+
+            public void DisplayNotificationDialog(NotificationDialogParameters parameters) => throw new NotSupportedException();
+
+            public string DisplayConfirmationSimpleDialog(ConfirmationDialogParameters parameters) => throw new NotSupportedException();
+
+            public IDisposable SetOwner(IntPtr owner) => throw new NotSupportedException();
+
+            public string DisplayModalDialog(INotificationModalDialog dialog) => throw new NotSupportedException();
+
+            public IDialogTaskResult DisplayConfirmationDialog(ConfirmationDialogParameters parameters) => throw new NotSupportedException();
+
+            public bool DisplayFileSaveDialog(FileDialogParametersEx parameters) => throw new NotSupportedException();
+        }
+    }
+}
