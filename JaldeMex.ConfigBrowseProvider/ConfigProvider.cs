@@ -493,9 +493,9 @@ namespace JaldeMex.ConfigBrowseProvider
                         Description = p["Description"].Value as string,
                     })),
                 };
-                using (var writer = new StreamWriter(package.CreateEntry("Package.json").Open()))
+                using (var writer = new StreamWriter(package.CreateEntry("package.json").Open()))
                 {
-                    writer.Write(JsonConvert.SerializeObject(new { Name = project, Version = version, Description = JsonConvert.SerializeObject(collection) }));
+                    writer.Write(JsonConvert.SerializeObject(new { Name = project, Version = version, PackageType = "Project", Description = JsonConvert.SerializeObject(collection) }));
                 }
             }
 

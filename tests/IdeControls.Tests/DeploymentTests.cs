@@ -6,9 +6,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Security;
-using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Input;
 using System.Xml.Serialization;
 using DeploymentServer;
 using IdentityServer;
@@ -37,8 +35,9 @@ namespace IdeControls.Tests
             using (var pages = new DeploymentPages())
             {
                 var build = await pages.Open("DeploymentBuild", s => new DeploymentBuildViewModel(s));
-                pages.Dialogs.FileToOpen = pages.Package("Main", "1.0");
-                DeploymentPages.OnUi(() => build.OnImportVersionCommand.Execute(null));
+
+                // What AddPackageViewModel's OK runs (the dialog can't load under Mono: its base names WPF's SizeToContent).
+                Assert.Equal(DialogTaskResultCode.Success, (await build.PrepareAndUploadPackageAsync("Main", "Test", "1.0")).ResultCode);
 
                 // The page's rows need WPF (CollectionViewSource): what its load reads lists the version.
                 var files = new List<PackageFileEntity>();
@@ -108,26 +107,11 @@ namespace IdeControls.Tests
 
                 // The activity monitor that the host makes when its window shows.
                 typeof(AsbClientManager).GetField("activityMonitor", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(this.host.ClientManager, new ActivityMonitor());
-                this.host.App.RegisterService(new Commands());
+                this.host.App.RegisterService(new BrowsePagesDeleteTests.Commands());
                 this.Dialogs = new Dialogs(new AppToIServiceProviderAdapter(this.host.App));
             }
 
             public Dialogs Dialogs { get; }
-
-            // Runs a command as from the UI thread, whose context the pages' busy work returns to.
-            public static void OnUi(Action command)
-            {
-                var previous = SynchronizationContext.Current;
-                SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
-                try
-                {
-                    command();
-                }
-                finally
-                {
-                    SynchronizationContext.SetSynchronizationContext(previous);
-                }
-            }
 
             // Navigates to the page, builds its view model as its view does, initialises it and signs in.
             public async Task<T> Open<T>(string page, Func<IServiceProvider, T> create)
@@ -190,42 +174,16 @@ namespace IdeControls.Tests
             public void Stop() => this.ApplicationInactive = null;
         }
 
-        // The IDE's command bar (the real one needs WPF's key gestures).
-        private sealed class Commands : ICommandManager
-        {
-            public ICommandManager ClearCommands() => this;
-
-            public ICommandManager BeginCommandGroup() => this;
-
-            public ICommandManager BeginCommandGroup(ICommandUI commandUI) => this;
-
-            public ICommandManager AddSimpleCommand(ICommand command, ICommandUI commandUI) => this;
-
-            public ICommandManager AddPopupCommand(ICommandUI commandUI, IEnumerable<Tuple<ICommand, ICommandUI>> commands) => this;
-
-            public ICommandManager AddPopupCommand(ICommandUI commandUI, object content) => this;
-
-            public ICommandManager AddSplitCommand(ICommand command, ICommandUI commandUI, IEnumerable<Tuple<ICommand, ICommandUI>> commands) => this;
-
-            public ICommandManager AddSplitCommand(ICommand command, ICommandUI commandUI, object content) => this;
-        }
-
-        // The host's services, with a dialog service that opens the given file and runs busy work.
+        // The host's services, with a dialog service that runs busy work.
         private sealed class Dialogs : IDialogService, IServiceProvider
         {
             private readonly IServiceProvider services;
 
             public Dialogs(IServiceProvider services) => this.services = services;
 
-            public string FileToOpen { get; set; }
-
             public object GetService(Type serviceType) => serviceType == typeof(IDialogService) ? this : this.services.GetService(serviceType);
 
-            public bool DisplayFileOpenDialog(FileDialogParametersEx parameters)
-            {
-                parameters.FileName = this.FileToOpen;
-                return true;
-            }
+            public bool DisplayFileOpenDialog(FileDialogParametersEx parameters) => throw new NotSupportedException();
 
             public IDialogTaskResult ShowIfBusyDialog(Func<Task<IDialogTaskResult>> workFunc, string busyMessage, string notificationMessage, string title, bool cancellable = false) => Task.Run(workFunc).Result;
 
