@@ -1,8 +1,8 @@
 namespace JaldeMex.CtDraw.Composition
 {
     using System;
-    using System.Collections.Generic;
     using System.Runtime.InteropServices;
+    using User32Messages;
 
     /// <summary>
     /// The user32 calls the connector makes on the editor's windows. Where there is no user32 (Mono
@@ -11,26 +11,10 @@ namespace JaldeMex.CtDraw.Composition
     internal static class NativeMethods
     {
         private static readonly bool hasUser32 = Environment.OSVersion.Platform == PlatformID.Win32NT;
-        private static readonly Dictionary<string, uint> registeredMessages = new Dictionary<string, uint>(StringComparer.OrdinalIgnoreCase);
 
         public static uint RegisterWindowMessage(string lpString)
         {
-            if (hasUser32)
-            {
-                return User32.RegisterWindowMessage(lpString);
-            }
-
-            // As user32 does: one id per name, from the range 0xC000 through 0xFFFF.
-            lock (registeredMessages)
-            {
-                if (!registeredMessages.TryGetValue(lpString, out uint message))
-                {
-                    message = (uint)(0xC000 + registeredMessages.Count);
-                    registeredMessages[lpString] = message;
-                }
-
-                return message;
-            }
+            return hasUser32 ? User32.RegisterWindowMessage(lpString) : CopyDataBroker.RegisterWindowMessage(lpString);
         }
 
         public static IntPtr SendMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam)

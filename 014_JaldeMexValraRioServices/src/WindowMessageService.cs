@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using User32Messages;
 
 namespace JaldeMex.ValraRio.Services
 {
@@ -14,7 +15,6 @@ namespace JaldeMex.ValraRio.Services
     public sealed class WindowMessageService : IWindowMessageService
     {
         private static readonly bool HasUser32 = Environment.OSVersion.Platform == PlatformID.Win32NT;
-        private static readonly Dictionary<string, uint> RegisteredMessages = new Dictionary<string, uint>(StringComparer.OrdinalIgnoreCase);
 
         private static readonly Dictionary<AppWindowType, string> WindowClasses = new Dictionary<AppWindowType, string>
         {
@@ -61,22 +61,7 @@ namespace JaldeMex.ValraRio.Services
 
         private static uint RegisterWindowMessage(string name)
         {
-            if (HasUser32)
-            {
-                return User32.RegisterWindowMessage(name);
-            }
-
-            // As user32 does: one id per name, from the range 0xC000 through 0xFFFF.
-            lock (RegisteredMessages)
-            {
-                if (!RegisteredMessages.TryGetValue(name, out uint message))
-                {
-                    message = (uint)(0xC000 + RegisteredMessages.Count);
-                    RegisteredMessages[name] = message;
-                }
-
-                return message;
-            }
+            return HasUser32 ? User32.RegisterWindowMessage(name) : CopyDataBroker.RegisterWindowMessage(name);
         }
 
         private static class User32

@@ -1,7 +1,8 @@
 // Stands in for user32 FindWindow and SendMessage(WM_COPYDATA) across processes, which Mono's
 // window system does not carry from one process to another: a window that registers its title
 // listens on a local named pipe of that title; FindWindow connects to it and SendMessage hands the
-// message and its copied data over that pipe, returning the window procedure's result.
+// message and its copied data over that pipe, returning the window procedure's result. Window
+// messages are registered in-process (RegisterWindowMessage).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,7 +19,23 @@ namespace User32Messages
 
         private const int PingMessage = 0;
         private static readonly Dictionary<int, string> Found = new Dictionary<int, string>();
+        private static readonly Dictionary<string, uint> RegisteredMessages = new Dictionary<string, uint>(StringComparer.OrdinalIgnoreCase);
         private static int lastHandle = 0x7000;
+
+        /// <summary>As user32 does: one id per name, from the range 0xC000 through 0xFFFF.</summary>
+        public static uint RegisterWindowMessage(string name)
+        {
+            lock (RegisteredMessages)
+            {
+                if (!RegisteredMessages.TryGetValue(name, out uint message))
+                {
+                    message = (uint)(0xC000 + RegisteredMessages.Count);
+                    RegisteredMessages[name] = message;
+                }
+
+                return message;
+            }
+        }
 
         /// <summary>Makes the window titled <paramref name="windowName"/> reachable until disposed.</summary>
         public static IDisposable Listen(string windowName, Receiver receiver)

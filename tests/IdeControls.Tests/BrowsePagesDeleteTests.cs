@@ -70,7 +70,7 @@ namespace IdeControls.Tests
         }
 
         // The host's services, with a dialog service that records the question and gives the Answer (Cancel unless set),
-        // and waits for the busy work (registered on the host, the host's own dialog service would still be found first).
+        // runs the answered command of a confirmation dialog, and waits for the busy work (registered on the host, the host's own dialog service would still be found first).
         internal sealed class Dialogs : IDialogService, IServiceProvider
         {
             private readonly IServiceProvider services;
@@ -97,7 +97,8 @@ namespace IdeControls.Tests
 
             public void DisplayNotificationDialog(NotificationDialogParameters parameters) => throw new NotSupportedException();
 
-            public IDialogTaskResult DisplayConfirmationDialog(ConfirmationDialogParameters parameters) => throw new NotSupportedException();
+            public IDialogTaskResult DisplayConfirmationDialog(ConfirmationDialogParameters parameters) =>
+                parameters.Commands.First(c => c.Id == this.Answer).ActionMethod().Result;
 
             public bool DisplayFileOpenDialog(FileDialogParametersEx parameters) => throw new NotSupportedException();
 

@@ -108,10 +108,10 @@ namespace IdeControls.Tests
                 // The activity monitor that the host makes when its window shows.
                 typeof(AsbClientManager).GetField("activityMonitor", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(this.host.ClientManager, new ActivityMonitor());
                 this.host.App.RegisterService(new BrowsePagesDeleteTests.Commands());
-                this.Dialogs = new Dialogs(new AppToIServiceProviderAdapter(this.host.App));
+                this.Dialogs = new BrowsePagesDeleteTests.Dialogs(new AppToIServiceProviderAdapter(this.host.App));
             }
 
-            public Dialogs Dialogs { get; }
+            public BrowsePagesDeleteTests.Dialogs Dialogs { get; }
 
             // Navigates to the page, builds its view model as its view does, initialises it and signs in.
             public async Task<T> Open<T>(string page, Func<IServiceProvider, T> create)
@@ -172,32 +172,6 @@ namespace IdeControls.Tests
             }
 
             public void Stop() => this.ApplicationInactive = null;
-        }
-
-        // The host's services, with a dialog service that runs busy work.
-        private sealed class Dialogs : IDialogService, IServiceProvider
-        {
-            private readonly IServiceProvider services;
-
-            public Dialogs(IServiceProvider services) => this.services = services;
-
-            public object GetService(Type serviceType) => serviceType == typeof(IDialogService) ? this : this.services.GetService(serviceType);
-
-            public bool DisplayFileOpenDialog(FileDialogParametersEx parameters) => throw new NotSupportedException();
-
-            public IDialogTaskResult ShowIfBusyDialog(Func<Task<IDialogTaskResult>> workFunc, string busyMessage, string notificationMessage, string title, bool cancellable = false) => Task.Run(workFunc).Result;
-
-            public void DisplayNotificationDialog(NotificationDialogParameters parameters) => throw new NotSupportedException();
-
-            public string DisplayConfirmationSimpleDialog(ConfirmationDialogParameters parameters) => throw new NotSupportedException();
-
-            public IDisposable SetOwner(IntPtr owner) => throw new NotSupportedException();
-
-            public string DisplayModalDialog(INotificationModalDialog dialog) => throw new NotSupportedException();
-
-            public IDialogTaskResult DisplayConfirmationDialog(ConfirmationDialogParameters parameters) => throw new NotSupportedException();
-
-            public bool DisplayFileSaveDialog(FileDialogParametersEx parameters) => throw new NotSupportedException();
         }
     }
 }

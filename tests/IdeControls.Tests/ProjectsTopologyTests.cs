@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using IdeServices.Tests;
-using JaldeMex.Common.DialogService;
 using JaldeMex.Graphics.Common;
 using JaldeMex.SCADASystem.Tests;
 using JaldeMex.ValraRio.Controls;
@@ -100,34 +99,7 @@ namespace IdeControls.Tests
             host.App.RegisterService(new IndustrialBrowserTests.NoEditor());
             host.App.RegisterService(new BrowsePagesDeleteTests.Commands());
             host.Navigation.NavigateTo(host.Navigation.RootLocations.SelectMany(l => l.SelfAndDescendants).First(l => l.ContentUri?.AbsoluteUri == location));
-            return new Dialogs(new AppToIServiceProviderAdapter(host.App));
-        }
-
-        private sealed class Dialogs : IDialogService, IServiceProvider
-        {
-            private readonly IServiceProvider services;
-
-            public Dialogs(IServiceProvider services) => this.services = services;
-
-            public object GetService(Type serviceType) => serviceType == typeof(IDialogService) ? this : this.services.GetService(serviceType);
-
-            public string DisplayConfirmationSimpleDialog(ConfirmationDialogParameters parameters) => "YesButton";
-
-            public IDialogTaskResult DisplayConfirmationDialog(ConfirmationDialogParameters parameters) =>
-                parameters.Commands.First(c => c.Id == "YesButton").ActionMethod().Result;
-
-            public IDialogTaskResult ShowIfBusyDialog(Func<Task<IDialogTaskResult>> workFunc, string busyMessage, string notificationMessage, string title, bool cancellable = false) =>
-                workFunc().Result;
-
-            public IDisposable SetOwner(IntPtr owner) => throw new NotSupportedException();
-
-            public string DisplayModalDialog(INotificationModalDialog dialog) => throw new NotSupportedException();
-
-            public void DisplayNotificationDialog(NotificationDialogParameters parameters) => throw new NotSupportedException();
-
-            public bool DisplayFileOpenDialog(FileDialogParametersEx parameters) => throw new NotSupportedException();
-
-            public bool DisplayFileSaveDialog(FileDialogParametersEx parameters) => throw new NotSupportedException();
+            return new BrowsePagesDeleteTests.Dialogs(new AppToIServiceProviderAdapter(host.App)) { Answer = "YesButton" };
         }
     }
 }
