@@ -463,7 +463,7 @@ namespace JaldeMex.ConfigBrowseProvider
 
         /// <summary>
         /// Packs the project and the projects it includes for the deployment server: a zip file in the temp folder with
-        /// each project's files under its name and Package.json, which holds the project's name, the version and the
+        /// each project's files under its name and package.json, which holds the project's name, the version, the package type and the
         /// description (a ProjectCollection as JSON: the text and the projects). The result is the package's path.
         /// </summary>
         private string PreparePackage(string project, string description, string version)
