@@ -871,8 +871,8 @@ namespace JaldeMex.ValraRio.Controls
 
             if (rowEntity != null)
             {
-                // Cancel edit if row is new, has a system error, or the cell is readonly with multiple cells selected.
-                if (rowEntity.EditState == EditState.Added || rowEntity.Error.ErrorCode != ErrorCode.NoError || (rowEntity[e.Cell.Column.UniqueName].GetFieldProperty<bool>("ReadOnly") && gridView != null && gridView.SelectedCells.Count > 1))
+                // Cancel edit if row is a deleted new row, has a system error, or the cell is readonly with multiple cells selected.
+                if (rowEntity.EditState == EditState.DeletedPlaceholder || rowEntity.Error.ErrorCode != ErrorCode.NoError || (rowEntity[e.Cell.Column.UniqueName].GetFieldProperty<bool>("ReadOnly") && gridView != null && gridView.SelectedCells.Count > 1))
                 {
                     e.Cancel = true;
                 }
@@ -881,7 +881,7 @@ namespace JaldeMex.ValraRio.Controls
             // Use smart password dialog for user vm
             if (e.Cell.Column.UniqueName == "PASSWORD")
             {
-                var selectedEntities = this.gridView.SelectedCells.Select(cell => cell.Item).OfType<IClientEntity>().Where(selectedEntity => selectedEntity.EditState != EditState.Added);
+                var selectedEntities = this.gridView.SelectedCells.Select(cell => cell.Item).OfType<IClientEntity>().Where(selectedEntity => selectedEntity.EditState != EditState.DeletedPlaceholder);
 
                 SetPasswordDialog setPasswordDialog = new SetPasswordDialog(selectedEntities);
 
