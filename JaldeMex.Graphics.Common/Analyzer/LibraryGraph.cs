@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using ArchestrA.Configuration.GalaxyGraphics;
+using ArchestrA.Visualization.GraphicFileDBProvider;
+using JaldeMex.Common.FileWatcher;
 using JaldeMex.Graphics.Common;
 using JaldeMex.Graphics.Model;
 
@@ -39,7 +42,8 @@ namespace JaldeMex.Graphics.Analyzer
 
     public interface ILibraryGraphFactory
     {
-        ILibraryItemReader CreateIndustrialGraphicsReader(IGalaxyRepositoryFactory repositoryFactory);
+        /// <param name="fileWatcherFactory">Watches the graphic files for graphics deleted through other repositories; null for none.</param>
+        ILibraryItemReader CreateIndustrialGraphicsReader(IGalaxyRepositoryFactory repositoryFactory, IFileWatcherFactory fileWatcherFactory = null);
 
         /// <summary>The graph of the projects' graphics; an embedded name resolves to the same project first, then to the projects in order.</summary>
         ILibraryGraph CreateLibraryGraph(IEnumerable<string> projects, ILibraryItemReader reader, out IList<LibraryReadError> errors);
@@ -138,7 +142,7 @@ namespace JaldeMex.Graphics.Analyzer
 
         public static LibraryGraphFactory Instance { get; } = new LibraryGraphFactory();
 
-        public ILibraryItemReader CreateIndustrialGraphicsReader(IGalaxyRepositoryFactory repositoryFactory) => new IndustrialGraphicsReader(repositoryFactory);
+        public ILibraryItemReader CreateIndustrialGraphicsReader(IGalaxyRepositoryFactory repositoryFactory, IFileWatcherFactory fileWatcherFactory) => new IndustrialGraphicsReader(repositoryFactory, fileWatcherFactory);
 
         public ILibraryGraph CreateLibraryGraph(IEnumerable<string> projects, ILibraryItemReader reader, out IList<LibraryReadError> errors)
         {
@@ -249,12 +253,15 @@ namespace JaldeMex.Graphics.Analyzer
     internal sealed class IndustrialGraphicsReader : ILibraryItemReader
     {
         private readonly IGalaxyRepositoryFactory repositoryFactory;
+        private readonly IFileWatcherFactory fileWatcherFactory;
         private readonly HashSet<IGalaxyRepository> repositories = new HashSet<IGalaxyRepository>();
+        private readonly List<IWatcher> watchers = new List<IWatcher>();
         private bool monitoring;
 
-        public IndustrialGraphicsReader(IGalaxyRepositoryFactory repositoryFactory)
+        public IndustrialGraphicsReader(IGalaxyRepositoryFactory repositoryFactory, IFileWatcherFactory fileWatcherFactory)
         {
             this.repositoryFactory = repositoryFactory;
+            this.fileWatcherFactory = fileWatcherFactory;
         }
 
         public event EventHandler<string> ProjectChanged;
@@ -272,7 +279,7 @@ namespace JaldeMex.Graphics.Analyzer
             {
                 if (this.repositories.Add(repository) && this.monitoring)
                 {
-                    repository.GraphicChanged += this.OnGraphicChanged;
+                    this.Monitor(repository);
                 }
             }
 
@@ -305,7 +312,7 @@ namespace JaldeMex.Graphics.Analyzer
                     this.monitoring = true;
                     foreach (var repository in this.repositories)
                     {
-                        repository.GraphicChanged += this.OnGraphicChanged;
+                        this.Monitor(repository);
                     }
                 }
             }
@@ -322,7 +329,23 @@ namespace JaldeMex.Graphics.Analyzer
                     {
                         repository.GraphicChanged -= this.OnGraphicChanged;
                     }
+
+                    this.watchers.ForEach(w => w.Dispose());
+                    this.watchers.Clear();
                 }
+            }
+        }
+
+        /// <summary>A graphic deleted through another repository of the project (the configuration provider's) is heard of through the project's graphic files.</summary>
+        private void Monitor(IGalaxyRepository repository)
+        {
+            repository.GraphicChanged += this.OnGraphicChanged;
+            var folder = (repository.GetService(typeof(IGalaxyGraphics)) as GraphicFileDB)?.Folder;
+            if (this.fileWatcherFactory != null && Directory.Exists(folder))
+            {
+                var watcher = this.fileWatcherFactory.CreateFileWatcher(folder, true);
+                watcher.Deleted += (s, e) => this.ProjectChanged?.Invoke(this, repository.Project);
+                this.watchers.Add(watcher);
             }
         }
 

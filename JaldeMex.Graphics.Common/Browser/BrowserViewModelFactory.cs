@@ -17,7 +17,7 @@ namespace JaldeMex.Graphics.Browser
         public IDataAccess CreateDataAccess(ISystem system, IGalaxyRepositoryFactory repositoryFactory, IFileWatcherFactory fileWatcherFactory,
             IList<string> builtInProjects, Encoding encoding, BrowserType browserType)
         {
-            return new DataAccess(repositoryFactory, builtInProjects ?? new List<string>());
+            return new DataAccess(repositoryFactory, fileWatcherFactory, builtInProjects ?? new List<string>());
         }
 
         IBrowserViewModel IBrowserViewModelFactory.CreateBrowser(IDataAccess dataAccess, ISystem system, IGalaxyRepositoryFactory repositoryFactory,
@@ -46,13 +46,15 @@ namespace JaldeMex.Graphics.Browser
     internal sealed class DataAccess : IDataAccess
     {
         private readonly IGalaxyRepositoryFactory repositoryFactory;
+        private readonly IFileWatcherFactory fileWatcherFactory;
         private readonly IList<string> builtInProjects;
         private ILibraryItemReader reader;
         private ILibraryGraph graph;
 
-        public DataAccess(IGalaxyRepositoryFactory repositoryFactory, IList<string> builtInProjects)
+        public DataAccess(IGalaxyRepositoryFactory repositoryFactory, IFileWatcherFactory fileWatcherFactory, IList<string> builtInProjects)
         {
             this.repositoryFactory = repositoryFactory;
+            this.fileWatcherFactory = fileWatcherFactory;
             this.builtInProjects = builtInProjects;
         }
 
@@ -72,7 +74,7 @@ namespace JaldeMex.Graphics.Browser
         public async Task Init(IReadOnlyCollection<string> projects, string activeProject)
         {
             this.ActiveProject = activeProject;
-            var newReader = LibraryGraphFactory.Instance.CreateIndustrialGraphicsReader(this.repositoryFactory);
+            var newReader = LibraryGraphFactory.Instance.CreateIndustrialGraphicsReader(this.repositoryFactory, this.fileWatcherFactory);
             var newGraph = await Task.Run(() => LibraryGraphFactory.Instance.CreateLibraryGraph(projects, newReader, out _));
             newGraph.Changed += this.OnGraphChanged;
             newReader.MonitorForChanges();

@@ -78,6 +78,27 @@ namespace IdeControls.Tests
             }
         }
 
+        [Fact]
+        public async Task APageDeletedFromTheTorlerenPagesBrowserLeavesItsList()
+        {
+            using (var host = Host(out _))
+            {
+                var dialogs = new BrowsePagesDeleteTests.Dialogs(new AppToIServiceProviderAdapter(host.App)) { Answer = "YesButton" };
+                var pages = await Open(host, "cit://entities/PAGES", s => new BrowquariLixPagesViewModel(dialogs));
+
+                pages.Browser.SelectItem(pages.Browser.ItemList.Items.Single(i => i.Name == "Overview").Identity);
+                pages.DeleteCommand.Execute(null);
+
+                // The configuration provider deletes the file; the browser hears of it through its file watcher (a while at most).
+                for (var i = 0; i < 50 && pages.Browser.ItemList.Items.Count != 1; i++)
+                {
+                    await Task.Delay(100);
+                }
+
+                Assert.Equal(new[] { "Trend" }, pages.Browser.ItemList.Items.Select(i => i.Name));
+            }
+        }
+
         // Project Main (including Shared) with pages Overview and Trend (embedding Pump) and, in library Pumps, symbols Pump and Valve.
         private static IdeHost Host(out string graphics)
         {
