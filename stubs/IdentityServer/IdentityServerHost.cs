@@ -1,7 +1,8 @@
 // Stand-in for the identity manager (AIM) server: an HttpListener on 127.0.0.1 serving, under
 // "/identitymanager", the OpenID discovery document, its signing keys (JWKS), an OAuth2 token
 // endpoint (client credentials, password and refresh token grants; RS256 JWT access tokens) and
-// the management API that registers clients. Users and their passwords are given at start.
+// the management API that registers clients. Users and their passwords are given at start; a user
+// may sign in qualified by this machine's name or localhost ("HOST\user"), as a local account.
 using System;
 using System.Collections.Generic;
 using System.IdentityModel.Tokens.Jwt;
@@ -236,7 +237,7 @@ namespace IdentityServer
                 body = new { error = "unauthorized_client" };
                 return 400;
             }
-            else if (grant == "password" && !(users.TryGetValue(form["username"] ?? string.Empty, out var password) && password == form["password"]))
+            else if (grant == "password" && !(users.TryGetValue(LocalUser(form["username"]), out var password) && password == form["password"]))
             {
                 body = new { error = "invalid_grant" };
                 return 400;
@@ -275,6 +276,22 @@ namespace IdentityServer
 
             body = reply;
             return 200;
+        }
+
+        /// <summary>
+        /// A user of this machine, as Windows names a local account: "HOST\user" with this machine's name or localhost.
+        /// </summary>
+        private static string LocalUser(string name)
+        {
+            foreach (var host in new[] { Environment.MachineName, "localhost" })
+            {
+                if (name != null && name.StartsWith(host + "\\", StringComparison.OrdinalIgnoreCase))
+                {
+                    return name.Substring(host.Length + 1);
+                }
+            }
+
+            return name ?? string.Empty;
         }
 
         /// <summary>
