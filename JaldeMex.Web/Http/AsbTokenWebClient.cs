@@ -1,5 +1,7 @@
+using System.Net;
 using System.Security;
 using System.Threading.Tasks;
+using System.Web.Http;
 using ArchestrA.Identity;
 
 namespace JaldeMex.Web.Http
@@ -9,7 +11,7 @@ namespace JaldeMex.Web.Http
     {
         Task<ITokenResponse> GetTokenAsync();
 
-        /// <summary>A token for the user (resource-owner password grant) with the scope.</summary>
+        /// <summary>A token for the user (resource-owner password grant) with the scope; a refused user or password throws Forbidden.</summary>
         Task<ITokenResponse> GetTokenAsync(string userName, SecureString password, string scope);
     }
 
@@ -53,7 +55,14 @@ namespace JaldeMex.Web.Http
 
             using (var client = new IdentityClient(this.baseAddress, this.clientId, secret))
             {
-                return await client.RequestResourceOwnerTokenAsync(userName, password, scope).ConfigureAwait(false);
+                var token = await client.RequestResourceOwnerTokenAsync(userName, password, scope).ConfigureAwait(false);
+                if (token.Error == "invalid_grant")
+                {
+                    // A refused user or password, which the sign-in's callers read as Forbidden.
+                    throw new HttpResponseException(HttpStatusCode.Forbidden);
+                }
+
+                return token;
             }
         }
     }
