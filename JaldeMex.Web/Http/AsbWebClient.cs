@@ -5,12 +5,14 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
+using System.Web.Http;
 using Newtonsoft.Json;
 
 namespace JaldeMex.Web.Http
 {
     /// <summary>
-    /// JSON over HTTP to one ASB service base address; an optional bearer token is sent with every request.
+    /// JSON over HTTP to one ASB service base address; an optional bearer token is sent with every request. A failing
+    /// response throws an HttpResponseException with its status.
     /// </summary>
     public class AsbWebClient : IAsbWebClient, IDisposable
     {
@@ -60,7 +62,7 @@ namespace JaldeMex.Web.Http
         {
             using (var response = await this.httpClient.DeleteAsync(relativeUri).ConfigureAwait(false))
             {
-                return response.IsSuccessStatusCode;
+                return EnsureSuccess(response);
             }
         }
 
@@ -69,7 +71,7 @@ namespace JaldeMex.Web.Http
             var content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
             using (var response = await this.httpClient.PutAsync(relativeUri, content).ConfigureAwait(false))
             {
-                return response.IsSuccessStatusCode;
+                return EnsureSuccess(response);
             }
         }
 
@@ -101,9 +103,19 @@ namespace JaldeMex.Web.Http
 
         private static async Task<T> ReadAsync<T>(HttpResponseMessage response)
         {
-            response.EnsureSuccessStatusCode();
+            EnsureSuccess(response);
             var json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             return JsonConvert.DeserializeObject<T>(json);
+        }
+
+        private static bool EnsureSuccess(HttpResponseMessage response)
+        {
+            if (!response.IsSuccessStatusCode)
+            {
+                throw new HttpResponseException(response);
+            }
+
+            return true;
         }
     }
 }
