@@ -16,6 +16,9 @@ namespace JaldeMex.Web.Http
     /// </summary>
     public class AsbWebClient : IAsbWebClient, IDisposable
     {
+        // One handler for all clients, so their requests share its connections instead of each leaving its own open.
+        private static readonly HttpClientHandler Handler = new HttpClientHandler();
+
         private readonly HttpClient httpClient;
 
         public AsbWebClient(string baseAddress)
@@ -25,7 +28,7 @@ namespace JaldeMex.Web.Http
 
         public AsbWebClient(string baseAddress, string accessToken)
         {
-            this.httpClient = new HttpClient { BaseAddress = new Uri(baseAddress.TrimEnd('/') + "/") };
+            this.httpClient = new HttpClient(Handler, false) { BaseAddress = new Uri(baseAddress.TrimEnd('/') + "/") };
             this.httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             if (!string.IsNullOrEmpty(accessToken))
             {
