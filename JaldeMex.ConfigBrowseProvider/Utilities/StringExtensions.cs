@@ -28,7 +28,7 @@ namespace JaldeMex.ConfigBrowseProvider.Utilities
             return Version.Parse(trimmed);
         }
 
-        /// <summary>The version without trailing zero parts beyond major.minor: 2.1.0.0 gives "2.1", 2.1.3.0 "2.1.3".</summary>
+        /// <summary>The version without its trailing zero parts: 2.0 gives "2", 2.1.0.0 "2.1", 2.0.3.0 "2.0.3".</summary>
         public static string ToSimpleString(this Version version)
         {
             if (version.Revision > 0)
@@ -36,7 +36,7 @@ namespace JaldeMex.ConfigBrowseProvider.Utilities
                 return version.ToString(4);
             }
 
-            return version.Build > 0 ? version.ToString(3) : version.ToString(2);
+            return version.Build > 0 ? version.ToString(3) : version.ToString(version.Minor > 0 ? 2 : 1);
         }
 
         /// <summary>Deserializes JSON text; empty or invalid JSON gives the default value.</summary>

@@ -42,7 +42,7 @@ namespace IdeControls.Tests
                 // The page's rows need WPF (CollectionViewSource): what its load reads lists the version.
                 var files = new List<PackageFileEntity>();
                 await DeploymentServiceManager.LoadVersionEntitiesAsync(new List<PackageEntity>(), files);
-                Assert.Equal("Main 1.0", string.Join(", ", files.Select(f => f.Package.Name + " " + f.Version.ParseVersion().ToSimpleString())));
+                Assert.Equal("Main 1", string.Join(", ", files.Select(f => f.Package.Name + " " + f.Version.ParseVersion().ToSimpleString())));
                 build.Dispose();
             }
         }
