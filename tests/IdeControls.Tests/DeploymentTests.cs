@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -52,21 +53,9 @@ namespace IdeControls.Tests
         {
             using (var pages = new DeploymentPages())
             {
-                // The deploy page's view model can't load under Mono (its fields name Telerik's WPF event args): this runs
-                // what its load and its Deploy button run, the request as PrepareDeploymentRequests makes it for a node
-                // given a package (its first method, Now).
-                await pages.SignIn();
-                await DeploymentServiceManager.UploadPackageAsync(pages.Package("Main", "1.0"), DeploymentServiceManager.ClonedRestClients().SecureBrowseClient.UncheckedAccess);
-                var files = new List<PackageFileEntity>();
-                var devices = new List<DeviceEntity>();
-                await DeploymentServiceManager.LoadComputerEntitiesAsync(new List<PackageEntity>(), files, new List<PackageInstanceEntity>(), new List<AssignmentEntity>(), new List<GroupEntity>(), devices, new List<DeviceStatusEntity>(), new List<OperationStatus>());
-                var node = devices.Single(d => d.Name == "Node1");
-                var request = new DeploymentServiceManager.DeploymentRequest { DeviceId = node.Id, PackageId = files.Single().PackageId, PackageFileId = files.Single().Id, ProfileName = string.Empty, UpdateMethod = DeployRestartMode.Now };
-                var deployed = await DeploymentServiceManager.DeployAsync(new[] { request });
-                Assert.Null(deployed.Exception);
+                var (node, _, operation) = await pages.DeployToNode1("Main", "1.0");
 
                 // As the node's online status polls its operation.
-                var operation = deployed.ReturnValue[node.Id];
                 for (var i = 0; i < 60 && !operation.IsDeploymentCompleted(); i++)
                 {
                     await Task.Delay(500);
@@ -76,6 +65,40 @@ namespace IdeControls.Tests
                 Assert.True(operation.IsDeploymentSuccessful());
                 Assert.Equal("Main(1.0)", (await DeploymentServiceManager.GetDeviceStatusEntityAsync(node.Id)).ReturnValue.GetTorlerenRuntimeStatus().ActiveProjectVersion);
             }
+        }
+
+        [Fact]
+        public async Task RemovingADeployedVersionSaysItIsDeployed()
+        {
+            using (var pages = new DeploymentPages())
+            {
+                var (_, file, _) = await pages.DeployToNode1("Main", "1.0");
+
+                // What the Remove confirmation's Remove button runs for the version's row (the page's rows need WPF).
+                var remove = (ConfirmationDialogCommand)Activator.CreateInstance(typeof(DeploymentBuildViewModel).GetNestedType("ConfirmationDialogRemoveCommand", BindingFlags.NonPublic), true, file.Id, "1");
+                Assert.Equal(string.Format(Resources.Deployment_Cannot_remove_a_package_version_that_is_already_deployed, "1"), (await remove.ActionMethod()).ErrorMessage);
+            }
+        }
+
+        [Fact]
+        public async Task AWrongPasswordIsRefusedAsSuch()
+        {
+            using (var pages = new DeploymentPages())
+            {
+                var result = await pages.Login("operator", "wrong");
+                Assert.Equal(DialogTaskResultCode.Failed, result.ResultCode);
+                Assert.Equal(Resources.InvalidUsernamePassword, result.ErrorMessage);
+            }
+        }
+
+        [Fact]
+        public void AfterTheRefreshTheChosenVersionIsStillOffered()
+        {
+            // The deploy page can't load under Mono: its version cells show a stored version as ParseVersion().ToSimpleString(),
+            // its refresh writes a node's deployed version as its major number, and Deploy finds the node's version among
+            // the cells by that text. Add Version stores what it proposes, "2", as "2.0".
+            var stored = "2".ParseVersion().ToString();
+            Assert.Equal(stored.ParseVersion().ToSimpleString(), new Version(stored).Major.ToString(CultureInfo.InvariantCulture));
         }
 
         [Fact]
@@ -128,18 +151,40 @@ namespace IdeControls.Tests
                     // As BrowsePagesDeleteTests: only the command bar's registration fails under Mono.
                 }
 
-                // The login panel then reloads the page (LoginFuncCallback), whose rows need WPF.
-                await this.SignIn();
+                // The user types "operator" in the login panel, which names a user of a machine in no domain by the
+                // server's host; it then reloads the page (LoginFuncCallback), whose rows need WPF.
+                viewModel.SecurityViewDataContext.UserName = "operator";
+                await this.SignIn((string)typeof(SecurityViewModel).GetProperty("DomainUserName", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(viewModel.SecurityViewDataContext));
                 return viewModel;
             }
 
+            public async Task SignIn(string userName = "operator") =>
+                Assert.Equal(DialogTaskResultCode.Success, (await this.Login(userName, "secret")).ResultCode);
+
             // What the deployment pages' login panel runs (its password box is WPF's).
-            public async Task SignIn()
+            public async Task<IDialogTaskResult> Login(string userName, string password)
             {
                 await DeploymentServiceManager.Initialize(this.Dialogs);
-                var password = new SecureString();
-                "secret".ToList().ForEach(password.AppendChar);
-                Assert.Equal(DialogTaskResultCode.Success, (await DeploymentServiceManager.Login("operator", password)).ResultCode);
+                var securePassword = new SecureString();
+                password.ToList().ForEach(securePassword.AppendChar);
+                return await DeploymentServiceManager.Login(userName, securePassword);
+            }
+
+            // The deploy page's view model can't load under Mono (its fields name Telerik's WPF event args): what its load
+            // and its Deploy button run, the request as PrepareDeploymentRequests makes it for Node1 given the package's
+            // version (its first method, Now).
+            public async Task<(DeviceEntity Node, PackageFileEntity File, OperationStatus Operation)> DeployToNode1(string name, string version)
+            {
+                await this.SignIn();
+                await DeploymentServiceManager.UploadPackageAsync(this.Package(name, version), DeploymentServiceManager.ClonedRestClients().SecureBrowseClient.UncheckedAccess);
+                var files = new List<PackageFileEntity>();
+                var devices = new List<DeviceEntity>();
+                await DeploymentServiceManager.LoadComputerEntitiesAsync(new List<PackageEntity>(), files, new List<PackageInstanceEntity>(), new List<AssignmentEntity>(), new List<GroupEntity>(), devices, new List<DeviceStatusEntity>(), new List<OperationStatus>());
+                var node = devices.Single(d => d.Name == "Node1");
+                var request = new DeploymentServiceManager.DeploymentRequest { DeviceId = node.Id, PackageId = files.Single().PackageId, PackageFileId = files.Single().Id, ProfileName = string.Empty, UpdateMethod = DeployRestartMode.Now };
+                var deployed = await DeploymentServiceManager.DeployAsync(new[] { request });
+                Assert.Null(deployed.Exception);
+                return (node, files.Single(), deployed.ReturnValue[node.Id]);
             }
 
             // A package as the deployment server takes it.
