@@ -5,15 +5,20 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
+using System.Web.Http;
 using Newtonsoft.Json;
 
 namespace JaldeMex.Web.Http
 {
     /// <summary>
-    /// JSON over HTTP to one ASB service base address; an optional bearer token is sent with every request.
+    /// JSON over HTTP to one ASB service base address; an optional bearer token is sent with every request. A failing
+    /// response throws an HttpResponseException with its status.
     /// </summary>
     public class AsbWebClient : IAsbWebClient, IDisposable
     {
+        // One handler for all clients, so their requests share its connections instead of each leaving its own open.
+        private static readonly HttpClientHandler Handler = new HttpClientHandler();
+
         private readonly HttpClient httpClient;
 
         public AsbWebClient(string baseAddress)
@@ -23,7 +28,7 @@ namespace JaldeMex.Web.Http
 
         public AsbWebClient(string baseAddress, string accessToken)
         {
-            this.httpClient = new HttpClient { BaseAddress = new Uri(baseAddress.TrimEnd('/') + "/") };
+            this.httpClient = new HttpClient(Handler, false) { BaseAddress = new Uri(baseAddress.TrimEnd('/') + "/") };
             this.httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             if (!string.IsNullOrEmpty(accessToken))
             {
@@ -60,7 +65,7 @@ namespace JaldeMex.Web.Http
         {
             using (var response = await this.httpClient.DeleteAsync(relativeUri).ConfigureAwait(false))
             {
-                return response.IsSuccessStatusCode;
+                return EnsureSuccess(response);
             }
         }
 
@@ -69,7 +74,7 @@ namespace JaldeMex.Web.Http
             var content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
             using (var response = await this.httpClient.PutAsync(relativeUri, content).ConfigureAwait(false))
             {
-                return response.IsSuccessStatusCode;
+                return EnsureSuccess(response);
             }
         }
 
@@ -101,9 +106,19 @@ namespace JaldeMex.Web.Http
 
         private static async Task<T> ReadAsync<T>(HttpResponseMessage response)
         {
-            response.EnsureSuccessStatusCode();
+            EnsureSuccess(response);
             var json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             return JsonConvert.DeserializeObject<T>(json);
+        }
+
+        private static bool EnsureSuccess(HttpResponseMessage response)
+        {
+            if (!response.IsSuccessStatusCode)
+            {
+                throw new HttpResponseException(response);
+            }
+
+            return true;
         }
     }
 }
