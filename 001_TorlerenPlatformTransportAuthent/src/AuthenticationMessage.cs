@@ -39,9 +39,17 @@ namespace Torleren.Platform.Transport.Authentication
                 throw new EndOfStreamException("Authentication message length exceeds the available data.");
             }
             _bytes = new byte[length];
-            // The count returned by Read is not checked, so a short non-seekable stream leaves the
-            // tail of the buffer zeroed.
-            br.Read(_bytes, 0, length);
+            // Read may return fewer bytes than requested, so keep reading until the buffer is full.
+            int offset = 0;
+            while (offset < length)
+            {
+                int read = br.Read(_bytes, offset, length - offset);
+                if (read == 0)
+                {
+                    throw new EndOfStreamException("Authentication message length exceeds the available data.");
+                }
+                offset += read;
+            }
             return _bytes.Length + 4;
         }
         public virtual int Size(MessageVersion version)
