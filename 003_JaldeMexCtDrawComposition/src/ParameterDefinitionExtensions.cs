@@ -28,7 +28,7 @@ namespace JaldeMex.CtDraw.Composition
             }
             // An empty StandardValues list means any value is allowed; otherwise the value must
             // equal one of the entries.
-            if (parameterDefinition.StandardValues.Count > 0 && // StandardValues validation
+            if (parameterDefinition.StandardValues != null && parameterDefinition.StandardValues.Count > 0 && // StandardValues validation
                 !parameterDefinition.StandardValues.Any(standardValue => standardValue.Equals(value)))
             {
                 errorMessage = string.Format(Resources.ErrorMessage_NotFromStandardValues, value);
