@@ -138,6 +138,20 @@ namespace JaldeMex.CtDraw.Composition
                 foreach (ParameterDefinition p in value)
                 {
                     this.parameterDefinitions[p.Name] = p;
+                    if (!this.parameterValues.ContainsKey(p.Name))
+                    {
+                        this.parameterValues[p.Name] = p.DefaultValue;
+                    }
+                }
+
+                foreach (string name in this.parameterValues.Keys.Where(n => !this.parameterDefinitions.ContainsKey(n)).ToList())
+                {
+                    this.parameterValues.Remove(name);
+                }
+
+                foreach (ParameterDefinition d in this.parameterErrors.Keys.Where(k => !this.parameterDefinitions.Values.Contains(k)).ToList())
+                {
+                    this.parameterErrors.Remove(d);
                 }
 
                 this.OnPropertyChanged("ParameterDefinitions");
