@@ -453,13 +453,16 @@ namespace JaldeMex.CtDraw.Composition
                 if (!IsInTemplateFolder(args.FullPath, out string projectName))
                 {
                     // A rename whose new path is outside every template folder but whose old path
-                    // was inside one clears that project's entire list, not only the moved
-                    // entries.
+                    // was inside one removes the entries at or beneath the old path from that
+                    // project's list.
                     if (IsInTemplateFolder(args.OldFullPath, out string removedFromProjectName))
                     {
                         Write("Detected renamed composite genie folder " + args.Name + " in " + removedFromProjectName + ", removing templates", 0,
                             TraceEventType.Information, "Composition");
-                        templateEntitesByProjects[removedFromProjectName].Clear(); // Rename to outside, treat as deletion of whole folder
+                        DirectoryInfo movedDirectory = new DirectoryInfo(args.OldFullPath);
+                        templateEntitesByProjects[removedFromProjectName].RemoveAll(entity => // Rename to outside, treat as deletion of the moved path
+                            entity.GetPath().Equals(args.OldFullPath, StringComparison.OrdinalIgnoreCase) ||
+                            IsFileInDirectory(new FileInfo(entity.GetPath()), movedDirectory));
                     }
                     return;
                 }
