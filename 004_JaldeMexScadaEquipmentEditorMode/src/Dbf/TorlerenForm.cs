@@ -174,7 +174,7 @@ namespace JaldeMex.Scada.EquipmentEditor.Model.Dbf
             // empty label falls back to the field's own name.
             line = line.Trim('"');
 
-            var items = line.Split(new[] { '{', '}' }, StringSplitOptions.RemoveEmptyEntries);
+            var items = Regex.Matches(line, @"\{(?<item>[^}]*)\}").Cast<Match>().Select(m => m.Groups["item"].Value).ToArray();
 
             // With an odd number of tokens the pairs cannot be matched up, so the whole line is
             // ignored rather than pairing a label with the wrong id.
