@@ -209,7 +209,7 @@ namespace JaldeMex.Scada.EquipmentEditor.Model
                 }
 
                 // TAGGENLINK
-                var taggenlinkDbf = allFormFields.First(f => f.Name.Equals("TAGGENLINK", StringComparison.InvariantCultureIgnoreCase));
+                var taggenlinkDbf = allFormFields.FirstOrDefault(f => f.Name.Equals("TAGGENLINK", StringComparison.InvariantCultureIgnoreCase));
                 if (taggenlinkDbf != null)
                 {
                     // SingleOrDefault throws if the element holds more than one TAGGENLINK field.
