@@ -43,7 +43,7 @@ namespace JaldeMex.Scada.EquipmentEditor.Model
                 // BaseFields holds only the project's default equipment fields, minus the excluded
                 // names, that the type actually references. Names are compared ignoring case, and
                 // every value starts empty. SetFieldValues later fills in only these keys.
-                BaseFields = equipmentType.Project.DefaultEquipmentFields
+                BaseFields = Project.DefaultEquipmentFields
                     .Except(DbfDefinitions.EquipmentExcludedFieldNames)
                     .Intersect(referencedFieldNames, new DelegateComparer<string>((left, right) => left.Equals(right, StringComparison.InvariantCultureIgnoreCase)))
                     .ToDictionary(n => n, n => string.Empty, StringComparer.InvariantCultureIgnoreCase);
