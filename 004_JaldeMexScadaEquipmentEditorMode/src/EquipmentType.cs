@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Schema;
@@ -282,6 +283,10 @@ namespace JaldeMex.Scada.EquipmentEditor.Model
         {
             bool invalid = false;
             var schemaSet = LoadTemplateSchema();
+            var previousUICulture = Thread.CurrentThread.CurrentUICulture;
+            Thread.CurrentThread.CurrentUICulture = CultureInfo.InvariantCulture;
+            try
+            {
             // Schema errors set a flag instead of throwing. The two messages listed here let a
             // template with only inputs, or with genies but no output, pass. Any other schema
             // error causes "Not a template" below.
@@ -294,6 +299,11 @@ namespace JaldeMex.Scada.EquipmentEditor.Model
                 }
             }
             );
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentUICulture = previousUICulture;
+            }
             XElement template = null;
             if (!invalid)
             {
@@ -332,7 +342,8 @@ namespace JaldeMex.Scada.EquipmentEditor.Model
         public static string GetTemplatePath(string templateFile, string projectPath, string userPath)
         {
             // A trailing backslash is added so that "[USER]" or "[USER]:" followed by a file name
-            // joins correctly. Any doubled backslash that results is then collapsed. For example,
+            // joins correctly. Any doubled backslash that results is then collapsed, except a
+            // leading network prefix of the user path. For example,
             // "[USER]:Pump.xml" with "C:\U" gives "C:\U\Pump.xml".
             var normalizedPath = userPath.EndsWith(@"\") ? userPath : userPath + @"\";
             if (!_userPathRegex.IsMatch(templateFile))
@@ -340,7 +351,8 @@ namespace JaldeMex.Scada.EquipmentEditor.Model
                 // Without the [USER] marker, the path is relative to the project folder.
                 return Path.Combine(projectPath, templateFile);
             }
-            return _userPathRegex.Replace(templateFile, normalizedPath).Replace(@"\\", @"\");
+            var collapsedPath = _userPathRegex.Replace(templateFile, normalizedPath).Replace(@"\\", @"\");
+            return userPath.StartsWith(@"\\") && collapsedPath.StartsWith(@"\") ? @"\" + collapsedPath : collapsedPath;
         }
 
         private static XDocument CreateEmptyTemplateDoc(string typeName)
