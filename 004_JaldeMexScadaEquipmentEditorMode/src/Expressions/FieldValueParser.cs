@@ -195,8 +195,8 @@ namespace JaldeMex.Scada.EquipmentEditor.Model.Expressions
                 }
                 else
                 {
-                    // Characters outside quotes go to _exprCont and not into the arguments.
-                    _exprCont.Append(head);
+                    // Characters outside quotes are added to the current argument.
+                    _argString.Append(head);
                     ParseFunctionParams(tail);
                 }
             }
