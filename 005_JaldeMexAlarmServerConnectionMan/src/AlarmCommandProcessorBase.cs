@@ -217,11 +217,19 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
 					RecordIds = message.RecordId
 				};
 				ITask<CommandStatus, IConvertible> task = ExecuteCommand(command);
-				yield return task;
-				commandStatus = task.Prop1;
-				// The result is formatted with the invariant culture so the peer sees the same
-				// text regardless of server locale. A null result is sent as an empty string.
-				commandResultString = (((task.Prop2 == null) ? string.Empty : task.Prop2.ToString((IFormatProvider)CultureInfo.InvariantCulture)));
+				if (task == null)
+				{
+					commandStatus = CommandStatus.BadParameters;
+					commandResultString = string.Empty;
+				}
+				else
+				{
+					yield return task;
+					commandStatus = task.Prop1;
+					// The result is formatted with the invariant culture so the peer sees the same
+					// text regardless of server locale. A null result is sent as an empty string.
+					commandResultString = (((task.Prop2 == null) ? string.Empty : task.Prop2.ToString((IFormatProvider)CultureInfo.InvariantCulture)));
+				}
 			}
 			else
 			{
