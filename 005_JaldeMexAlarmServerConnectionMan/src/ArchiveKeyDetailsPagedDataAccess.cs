@@ -223,7 +223,7 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
         {
             // An invalid state or an empty page range returns without setting the result or the
             // row type.
-            if (!_isValid || startPage < 0 || numberOfPages < 1)
+            if (!_isValid || _originalFilter == null || startPage < 0 || numberOfPages < 1)
             {
                 yield break;
             }
@@ -414,7 +414,12 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
 
         int MaxKeysPerRequest(int maxRows)
         {
-            // Takes the larger of the filter's row limit and the server's browse limit.
+            // Takes the smaller of the filter's row limit and the server's browse limit; a limit of
+            // zero or less is unset.
+            if (maxRows > 0 && _serverConnector.BrowseRowLimit > 0)
+            {
+                return Math.Min(maxRows, _serverConnector.BrowseRowLimit);
+            }
             return Math.Max(maxRows, _serverConnector.BrowseRowLimit);
         }
 
