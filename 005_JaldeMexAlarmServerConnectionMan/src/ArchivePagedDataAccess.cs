@@ -386,7 +386,7 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                                 {
                                     // Rows are removed by InvariantRecordId, not by position,
                                     // because concurrent deletes shift the indexes.
-                                    int numRowRemoved = _cachedRows.RemoveAll(r => r.InvariantRecordId == wrapperTask.Prop1.InvariantRecordId);
+                                    int numRowRemoved = _cachedRows != null ? _cachedRows.RemoveAll(r => r.InvariantRecordId == wrapperTask.Prop1.InvariantRecordId) : 0;
                                     parentTask.Prop1 += numRowRemoved;
                                 }
                                 else
