@@ -370,8 +370,7 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
             
             // Create the Order by clause
             string orderBy = string.Empty;
-            // The ORDER BY keyword is emitted as soon as the list has entries; every entry is
-            // expected to resolve to a field name.
+            // The ORDER BY keyword is kept only when at least one entry resolves to a field name.
             if (filter != null && filter.OrderbyKeyList != null && filter.OrderbyKeyList.Count > 0)
             {
                 bool first = true;
@@ -388,6 +387,10 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                         queryItems.CheckedAddRange(SelectField(order.Key, queryTables, ClusterName, true, filter.Type));
                         first = false;
                     }
+                }
+                if (first)
+                {
+                    orderBy = string.Empty;
                 }
             }
 
@@ -493,7 +496,7 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
 
                 // The enumerator starts before the first table, so JoinTables' first MoveNext
                 // lands on tables[0] and uses it as the base of the join.
-                var enumerator = tables.GetEnumerator();
+                IEnumerator<string> enumerator = tables.GetEnumerator();
                 enumerator.Reset();
 
                 // The key path is built from the first table after prioritising; JoinTables
@@ -648,7 +651,7 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                             {
                                 // Only the summary and event journal bases have a join condition
                                 // here; for any other base the table is not joined and the
-                                // recursion stops at this point.
+                                // remaining tables are joined as usual.
                                 joincondition = " MOD(" + AlarmTable.CDBAlarmSummary.ToString() + ".CustomNumericField1," + 16.ToString(CultureInfo.InvariantCulture) + ")=" + tables.Current + ".StateBits)";
                             }
                             else if (keyfield.Name.StartsWith(AlarmTable.CDBEventJournal.ToString()))
@@ -660,6 +663,10 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                             {
                                 currentjoin = "(" + currentjoin + leftouterjoin + tables.Current
                                                                  + " " + SqlOn + joincondition;
+                                queryfrom = JoinTables(currentjoin, keyfield, tables);
+                            }
+                            else
+                            {
                                 queryfrom = JoinTables(currentjoin, keyfield, tables);
                             }
                         }
@@ -1631,10 +1638,11 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
             }
 
             // Rows whose Id is -255 get the fixed user-event value; other rows keep the column
-            // value. No tables are passed, so the field's table is not added by this call.
+            // value. The tables of the Id and of the field are added by this call.
             return SelectExpression("(CASE WHEN " + translatefield[AlarmFields.Id].Name + "=" + (-255).ToString(CultureInfo.InvariantCulture) +
                 " THEN " + value + " ELSE " + translatefield[cifield].Name +
-                " END)", translatefield[cifield] as DataPath, cifield, null, tables, false);
+                " END)", translatefield[cifield] as DataPath, cifield,
+                ((DataPath)translatefield[AlarmFields.Id]).CSTableNames.Concat(((DataPath)translatefield[cifield]).CSTableNames).ToList(), tables, false);
         }
 
         private List<Tuple<string, string>> SelectFieldStateDesc(List<string> tables, FilterType type, bool isOrderedBy)
