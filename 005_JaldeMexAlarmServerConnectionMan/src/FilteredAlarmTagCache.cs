@@ -272,7 +272,7 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                         }
                     }
 
-                    if (row != null)
+                    if (row != null && row.RecNo > currentRecord && filterEngine.IsMatchingRow(row))
                     {
                         parentTask.Prop1 = row.RecNo;
                         yield break;
@@ -359,7 +359,7 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                 yield break;
             }
 
-            if (!_isValid || task.IsCanceled)
+            if (!_isValid)
             {
                 yield break;
             }
