@@ -231,9 +231,9 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                     matchedRows = args.UpdatedEvents.ToList();
                 }
 
-                // With no matched or removed rows nothing is raised, even though unmatched rows
-                // might still be counted in the registry.
-                if (!matchedRows.Any() && !removedEvents.Any())
+                // With no matched or removed rows, and no unmatched rows still counted in the
+                // registry, nothing is raised.
+                if (!matchedRows.Any() && !removedEvents.Any() && !unmatchedRows.Any(row => _availableRecords.Contains(row.RecNo)))
                 {
                     // There are been an update event, but no updated of removed rows
                     // so there is nothing to do here.
