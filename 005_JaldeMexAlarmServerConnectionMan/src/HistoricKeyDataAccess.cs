@@ -297,6 +297,11 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
             var queries = new List<Tuple<string, DataTable>> { new Tuple<string, DataTable>(query, countResult) };
 
             var executionTask = Connector.QueryManager.ExecuteQueries(queries);
+            if (executionTask == null)
+            {
+                parentTask.Prop1 = -1;
+                yield break;
+            }
             yield return executionTask;
 
             if (!executionTask.Prop1)
