@@ -79,6 +79,7 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                                         _initDataAccess.DataReady.Unregister(_initDataReadyCallback);
                                         _initDataAccess.Release().Enqueue();
                                         _initDataAccess = null;
+                                        _initDataReadyCallback(null);
                                         _initDataReadyCallback = null;
                                     }
                                 }
