@@ -261,6 +261,10 @@ namespace JaldeMex.Alarm.Server.Connection.Manager {
         var opcAEListenerTasks = OpcAEListenerMethod();
         if (opcAEListenerTasks != null)  
           yield return opcAEListenerTasks;
+        // A Disconnect during the first pass leaves the connector closed, with no timer.
+        if (State == ConnectionState.Closed) {
+          yield break;
+        }
         // Create a timer task for the listener.
         _listenerTimerTask = new TimerTask(ListenerInterval, ListenerInterval, _taskQueue, t => {
           var task = OpcAEListenerMethod();
@@ -958,7 +962,9 @@ namespace JaldeMex.Alarm.Server.Connection.Manager {
         }
       }
 
-        State = ConnectionState.Open;
+        if (State != ConnectionState.Closed) {
+          State = ConnectionState.Open;
+        }
         _isListenerBusy = false;
   
     }
