@@ -124,7 +124,7 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
             }
             else
             {
-                Logger.Write("Exception", "An error occurred creating a subscription with filter {0}. Error was {1}.", 0, TraceEventType.Error, "AlarmServerComms", filter.ToString(), error.ToString());
+                Logger.Write("Exception", "An error occurred creating a subscription with filter {0}. Error was {1}.", 0, TraceEventType.Error, "AlarmServerComms", (filter == null) ? "<null>" : filter.ToString(), error.ToString());
             }
             return retval;
         }
