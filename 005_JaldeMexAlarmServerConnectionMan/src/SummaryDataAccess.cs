@@ -13,9 +13,8 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
         // Evaluates if the alarm field is Start time, because of API filter is done on Start time 
         protected override bool IsIndexField(AlarmFields fieldName)
         {
-            // FIRSTINSTANCE is treated as an index field alongside STARTTIME.
-            return fieldName == AlarmFields.STARTTIME ||
-                   fieldName == AlarmFields.FIRSTINSTANCE;
+            // Only STARTTIME is treated as an index field.
+            return fieldName == AlarmFields.STARTTIME;
         }
 
         private readonly CacheUpdateMode _updateMode;
