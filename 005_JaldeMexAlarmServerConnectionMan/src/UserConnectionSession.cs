@@ -853,7 +853,7 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                 if (queryTask.Prop1 != null)
                 {
                     IEnumerable<IAlarmRow> results = queryTask.Prop1.QueryResult;
-                    task.Prop1 = results.FirstOrDefault();
+                    task.Prop1 = results != null ? results.FirstOrDefault() : null;
                 }
             }
             else
@@ -1087,8 +1087,9 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
 					// after that point it can no longer be reached. The proxy is released first,
 					// then the connection, each awaited in turn.
 					var connector = this._serverConnector.Connection as IReleasable;
-					yield return this._serverConnector.Release();
+					var serverConnector = this._serverConnector;
 					this._serverConnector = null;
+					yield return serverConnector.Release();
 
 					if (connector != null)
 					{
@@ -1168,12 +1169,15 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
 
             // The session was released while the connector was initializing, and ReleaseTasks has
             // already run without seeing this connector's work finish. Both the proxy and the
-            // underlying connector are released here so neither stays open after release.
+            // underlying connector are released here unless another path has already released them.
             if (!_isValid)
             {
-                this._serverConnector.Release().Enqueue();
-                this._serverConnector = null;
-                serverConnector.Release().Enqueue();
+                if (this._serverConnector != null)
+                {
+                    this._serverConnector.Release().Enqueue();
+                    this._serverConnector = null;
+                    serverConnector.Release().Enqueue();
+                }
                 yield break;
             }
         }
@@ -1202,6 +1206,7 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
             var connector = this._serverConnector.Connection as IReleasable;
             this._serverConnector.Release().Enqueue();
             this._serverConnector = null;
+            this.IsConnected = false;
             if (connector != null)
             {
                 connector.Release().Enqueue();
