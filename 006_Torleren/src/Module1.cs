@@ -408,11 +408,10 @@ internal partial class Module1
                             string[] array = text.Split('=');
                             if (array.Length == 2 && !string.IsNullOrEmpty(array[0].Trim()) && !string.IsNullOrEmpty(array[1].Trim()))
                             {
-                                // The key is checked untrimmed but stored trimmed, so a key with
-                                // spaces around it misses this test and is written through the
-                                // indexer; the indexer overwrites and never throws. For repeated
-                                // keys, the last argument wins.
-                                if (!dictionary.ContainsKey(array[0]))
+                                // The key is checked and stored trimmed, so a repeated key is
+                                // written through the indexer; the indexer overwrites and never
+                                // throws. For repeated keys, the last argument wins.
+                                if (!dictionary.ContainsKey(array[0].Trim()))
                                 {
                                     // Surrounding double quotes are stripped from the value after
                                     // trimming, so /env:Path="C:\x" stores C:\x.
