@@ -272,9 +272,10 @@ namespace Torleren.PelnoVik.User
         private unsafe void FreeWinUserInfo()
         {
             // Only Windows users own an unmanaged block to release.
-            if (_isWinUser)
+            if (_isWinUser && _winUserInfo != (USERINFO_VAR*)0)
             {
                 Module1.xv(_winUserInfo);
+                _winUserInfo = (USERINFO_VAR*)0;
             }
 
             GC.KeepAlive(this);
