@@ -93,9 +93,17 @@ namespace SolviZa
         /// </summary>
         public static void SetImage(Image image)
         {
-            if (_splashScreen != null)
+            SplashScreenZallanex splash = _splashScreen;
+            if (splash != null)
             {
-                _splashScreen.pictureBoxSplashBrand.Image = image;
+                if (splash.InvokeRequired)
+                {
+                    splash.BeginInvoke(new MethodInvoker(delegate { splash.pictureBoxSplashBrand.Image = image; }));
+                }
+                else
+                {
+                    splash.pictureBoxSplashBrand.Image = image;
+                }
             }
         }
 
@@ -263,7 +271,7 @@ namespace SolviZa
         public static string StatusText
         {
             get { return statusText; }
-            set { statusText = ""; if (_splashScreen != null) { _splashScreen.SetStatusInfo(""); } }
+            set { statusText = value; if (_splashScreen != null) { _splashScreen.SetStatusInfo(value); } }
         }
 
 
@@ -305,7 +313,7 @@ namespace SolviZa
             }
             else
             {
-                labelStatusText.Text = "";
+                labelStatusText.Text = newStatusInfo;
             }
         }
 
