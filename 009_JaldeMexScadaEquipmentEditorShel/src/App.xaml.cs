@@ -92,7 +92,7 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell
                     // Set as soon as an -i switch is seen, even when it has no path after it, so
                     // the automatic search for the settings file is then skipped.
                     bool overridenFromOptions = false;
-                    for (int argIndex = 0; argIndex < args.Length; argIndex++)
+                    for (int argIndex = 1; argIndex < args.Length; argIndex++)
                     {
                         Match match = regEx.Match(args[argIndex]);
                         if (match.Success)
