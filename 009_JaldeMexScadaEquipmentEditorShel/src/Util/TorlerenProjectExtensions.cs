@@ -19,7 +19,13 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell.Util
         }
         private static IEnumerable<TorlerenProject> FlattenProjects(TorlerenProject project, bool isRoot)
         {
+            return FlattenProjects(project, isRoot, new HashSet<TorlerenProject>());
+        }
+        private static IEnumerable<TorlerenProject> FlattenProjects(TorlerenProject project, bool isRoot, HashSet<TorlerenProject> visited)
+        {
             List<TorlerenProject> projects = new List<TorlerenProject>();
+            if (!visited.Add(project))
+                return projects;
 
             // The root is added once by the public overload, so the recursion skips it here.
             if (!isRoot)
@@ -27,7 +33,7 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell.Util
 
             foreach (var child in project.IncludedProjects)
             {
-                projects.AddRange(FlattenProjects(child, false));
+                projects.AddRange(FlattenProjects(child, false, visited));
             }
 
             // Distinct relies on TorlerenProject equality, so a project included from two parents
