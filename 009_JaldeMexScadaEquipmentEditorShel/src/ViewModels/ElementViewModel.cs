@@ -190,13 +190,17 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell.ViewModels {
         
         private void AddNewField()
         {
+          // Runs before Fields.Add. A new blank field has no DbfField, so UnusedFields would not
+          // exclude it anyway. Nothing is added when every allowed field is already in use, or
+          // when no form definition matched.
+          var unused = UnusedFields.FirstOrDefault();
+          if (unused == null)
+              return;
+
           var field = new FieldViewModel(new Field(), this);
           Fields.Add(field);
 
-          // Runs after Fields.Add, so the new field is already in Fields. Its DbfField may still
-          // be null, though, so UnusedFields need not exclude it. First() throws when every
-          // allowed field is already in use, or when no form definition matched.
-          field.Name = UnusedFields.First().FriendliestName;
+          field.Name = unused.FriendliestName;
 
           OnPropertyChanged(() => Fields);
           OnPropertyChanged(() => UnusedFields);
