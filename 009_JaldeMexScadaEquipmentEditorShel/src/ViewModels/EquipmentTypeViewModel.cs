@@ -310,11 +310,11 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell.ViewModels
 		{
 			foreach (var vm in Genies)
 			{
-				// IsDirty is overwritten for each genie, so after the loop it reflects only the
-				// last genie. It can also clear a dirty flag that was set earlier.
-				IsDirty = this.ReadGenieProperties(vm.Genie);
-				if (IsDirty)
+				// IsDirty is set when any genie has changed, and an earlier dirty flag is kept.
+				bool changed = this.ReadGenieProperties(vm.Genie);
+				if (changed)
 				{
+					IsDirty = true;
 					vm.RefreshGenieProperties();
 					// This handler is added every time a refresh finds changes, so repeated
 					// refreshes can subscribe the same view model more than once.
@@ -361,6 +361,7 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell.ViewModels
 			catch (Exception e)
 			{
 				log.Error(e.Message);
+				return needsSave;
 			}
 			var removeItems = new List<GenieProperty>();
             foreach (var prop in genie.GenieProperties)
@@ -644,6 +645,7 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell.ViewModels
 				// InitializeItems also replaces _states with a new view model, so any handlers
 				// bound to the old States are left behind.
 				InitializeItems();
+				this.OnPropertyChanged(() => States);
 
 				// reload stuff for genies
 				_genies.Clear();
