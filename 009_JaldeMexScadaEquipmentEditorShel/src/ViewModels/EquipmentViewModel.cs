@@ -24,6 +24,7 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell.ViewModels
         private readonly PropertyChangedEventHandler _changedEventHandler;
         private readonly ObservableCollection<EditableFieldGroup> _editGroups = new ObservableCollection<EditableFieldGroup>();
         private readonly ObservableCollection<EditableFieldGroup> _genieGroup = new ObservableCollection<EditableFieldGroup>();
+        private readonly HashSet<ParameterGroupViewModel> _boundGroups = new HashSet<ParameterGroupViewModel>();
         private static readonly ImageSource EquipmentIcon = ResourceHelper.LoadBitmapFromResource("Resources/Equipment32.png");
         private static readonly ImageSource SelectedEquipmentIcon = ResourceHelper.LoadBitmapFromResource("Resources/EquipmentWhite32.png");
         private static readonly ImageSource FolderIcon = ResourceHelper.LoadBitmapFromResource("Resources/Folder.png");
@@ -90,6 +91,10 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell.ViewModels
             }
 
             EquipmentTypeViewModel.Genies.CollectionChanged += OnGenieCollectionChanged;
+            foreach (var genie in EquipmentTypeViewModel.Genies.OfType<GenieViewModel>())
+            {
+                genie.GenieProperties.CollectionChanged += OnGeniePropertyCollectionChanged;
+            }
             AddGenieGroup();
 
             IsExpanded = false;
@@ -782,6 +787,11 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell.ViewModels
         }
         private void BindGroupEvents(ParameterGroupViewModel group)
         {
+            if (!_boundGroups.Add(group))
+            {
+                return;
+            }
+
             group.ParameterChanged += (object sender, PropertyChangedEventArgs args) =>
             {
                 var parameterViewModel = sender as ParameterViewModel;
@@ -1051,8 +1061,7 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell.ViewModels
                 AddEditGroup(group);
             }
 
-            // This attaches group handlers again, in addition to those attached in the
-            // constructor.
+            // Group handlers are attached only to groups that do not have them yet.
             foreach (var viewModel in EquipmentTypeViewModel.ParameterGroups)
             {
                 BindGroupEvents(viewModel);
