@@ -220,18 +220,20 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell.ViewModels
 
         private void BindToReferencedParameters()
         {
-            // Each call adds handlers again without removing old ones, so parameters that stay
-            // referenced get more than one handler over repeated edits.
+            // Each call removes a handler before adding it, so parameters that stay referenced
+            // keep a single handler over repeated edits.
             foreach (var parameter in _field.ReferencedParameters)
             {
                 // The group lookup expects every referenced parameter's group to be present in the
                 // type view model.
                 var group = TypeViewModel.ParameterGroups.FirstOrDefault(g => g.ParameterGroup == parameter.Group);
+                group.PropertyChanged -=this.OnGroupChanged;
                 group.PropertyChanged +=this.OnGroupChanged;
                 var viewModel = group.Parameters.FirstOrDefault(v => v.Parameter == parameter);
                 if (viewModel != null)
                 {
                     parameterReferences[parameter] = parameter.Path;
+                    viewModel.PropertyChanged -= OnParameterChanged;
                     viewModel.PropertyChanged += OnParameterChanged;
                 }
                 
