@@ -277,9 +277,9 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell.ViewModels
 
         private void Duplicate()
         {
-            // The copy gets a name that no item of the type already has, compared without regard
+            // The copy gets a name that no genie of the type already has, compared without regard
             // to case.
-            string newName = Name.MakeUnique("{0}_{1}", n => _typeViewModel.Items.Any(i => i.Name.Equals(n, StringComparison.InvariantCultureIgnoreCase)));
+            string newName = Name.MakeUnique("{0}_{1}", n => _typeViewModel.Genies.Any(g => g.Name.Equals(n, StringComparison.InvariantCultureIgnoreCase)));
             var newGenie = _genie.DuplicateAndMove(_typeViewModel.Type, newName, true);
             // The duplicate starts in rename mode, so the user can name it straight away.
             var genieViewModel = new GenieViewModel(newGenie, _typeViewModel) { IsRenaming = true };
