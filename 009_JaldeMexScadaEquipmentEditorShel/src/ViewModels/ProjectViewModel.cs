@@ -119,9 +119,9 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell.ViewModels
                 // Added to the project chosen in the dialog, which may be a different project from
                 // this one.
                 typeViewModel.Project.AddChild(typeViewModel);
-                typeViewModel.PropertyChanged += OnChildPropertyChanged;
+                typeViewModel.PropertyChanged += dlg.SelectedProject.OnChildPropertyChanged;
                 typeViewModel.IsDirty = true;
-                this.SetIsDirty();
+                dlg.SelectedProject.SetIsDirty();
                 this.Editor.OpenType(typeViewModel, false);
                 this.Editor.UpdateProjectsTree();
             }
