@@ -7,14 +7,15 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell.Views
 {
     public partial class LinkGenieDialog
     {
+        private string[] _placeholderItems;
+
         #region Public Properties
 
         public string GenieName
         {
             get
             {
-                // Convert.ToString returns an empty string when nothing is selected. If no genies
-                // were passed in, choosing the placeholder entry returns its text as the name.
+                // Convert.ToString returns an empty string when nothing is selected.
                 return Convert.ToString(_geniesListBox.SelectedItem); 
             }
         }
@@ -32,7 +33,8 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell.Views
              }
             else
             {
-                _geniesListBox.ItemsSource = new[] { "No Genies Available" };
+                _placeholderItems = new[] { "No Genies Available" };
+                _geniesListBox.ItemsSource = _placeholderItems;
             }
             // Clearing the selection makes the user pick a genie explicitly.
             _geniesListBox.SelectedItem = null;
@@ -44,7 +46,8 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell.Views
 
         private void OnOkClicked(object sender, RoutedEventArgs e)
         {
-            DialogResult = true;
+            // The placeholder entry is no genie, so OK on it closes the dialog as cancelled.
+            DialogResult = _placeholderItems == null;
             Close();
         }
 
