@@ -666,7 +666,7 @@ namespace Torleren.PelnoVik.RuntimeManager
             {
                 // AttachedProcess is checked again inside the task because an earlier queued exit,
                 // or a failed attach, may already have cleared procInfo.
-                if (this.AttachedProcess)
+                if (this.AttachedProcess && ReferenceEquals(sender, this.procInfo))
                 {
                     if (Logger.ShouldLog(0, System.Diagnostics.TraceEventType.Information, "RuntimeManager"))
                     {
@@ -763,6 +763,10 @@ namespace Torleren.PelnoVik.RuntimeManager
             {
                 try
                 {
+                    if (this.procInfo != null)
+                    {
+                        this.procInfo.Exited -= this.processExited;
+                    }
                     this.procInfo = System.Diagnostics.Process.GetProcessById(pid);
                     this.procInfo.EnableRaisingEvents = true;
                     this.procInfo.Exited += this.processExited;
