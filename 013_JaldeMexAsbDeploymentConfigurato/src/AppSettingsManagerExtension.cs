@@ -530,13 +530,15 @@ namespace JaldeMex.Asb.Deployment.Configurator.Model
             {
                 Trace.Write("Stopping service ... ");
                 serviceController = new ServiceController(serviceName);
-                // Stop is skipped when the service is stopped or already stopping. The code does
-                // not wait for the stop to finish.
+                // Stop is skipped when the service is stopped or already stopping. The code then
+                // waits for the stop to finish.
                 if (serviceController.Status != ServiceControllerStatus.Stopped
                     && serviceController.Status != ServiceControllerStatus.StopPending)
                 {
                     serviceController.Stop();
                 }
+
+                serviceController.WaitForStatus(ServiceControllerStatus.Stopped);
 
                 Trace.WriteLine("OK");
             }
