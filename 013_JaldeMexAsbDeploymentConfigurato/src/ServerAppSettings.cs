@@ -225,8 +225,8 @@ namespace JaldeMex.Asb.Deployment.Configurator.Model
             this.UpdateWithDefault(
                 "DeploymentServer.PerConnectionBufferSize",
                 80L.ToString(CultureInfo.InvariantCulture));
-            // The buffer size is never read back from the file by Read, so this default stays in
-            // effect until set directly.
+            // The in-memory buffer size matches the default written above until Read replaces it
+            // from the file.
             this.PerConnectionBufferSize = 80L;
 
             // GetDirectoryName returns null for a root path, which is rejected below; relative
@@ -311,6 +311,10 @@ namespace JaldeMex.Asb.Deployment.Configurator.Model
             this.PerConnectionRateLimit = this.ReadAppSetting(
                 "DeploymentServer.PerConnectionRateLimit",
                 10000L);
+
+            this.PerConnectionBufferSize = this.ReadAppSetting(
+                "DeploymentServer.PerConnectionBufferSize",
+                80L);
 
             // An empty or whitespace value leaves AimServerAddress unchanged; otherwise it is
             // stored in normalized Uri form.
