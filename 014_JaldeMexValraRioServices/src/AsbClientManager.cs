@@ -443,13 +443,21 @@ namespace JaldeMex.ValraRio.Services
 
     private async System.Threading.Tasks.Task<JaldeMex.Asb.Web.OperateV1.OperationStatus> InitializeConfig(IntPtr windowHandle)
     {
-      Initialize();
-      // initializeConfigTask is completed only after this action returns. If it throws, the task
-      // never completes.
-      var result = await this.configOperateClient.ExecuteActionAsync("ConfigProvider", "ConfigBrowseProvider.Initialize", new ReadOnlyCollection<object>(new object[] { windowHandle }));
-      // SetResult throws if it runs a second time, for example if initialization starts twice.
-      initializeConfigTask.SetResult(result.Success);
-      return result;
+      try
+      {
+        Initialize();
+        // initializeConfigTask is completed only after this action returns. If it throws, the task
+        // is faulted with that exception.
+        var result = await this.configOperateClient.ExecuteActionAsync("ConfigProvider", "ConfigBrowseProvider.Initialize", new ReadOnlyCollection<object>(new object[] { windowHandle }));
+        // SetResult throws if it runs a second time, for example if initialization starts twice.
+        initializeConfigTask.SetResult(result.Success);
+        return result;
+      }
+      catch (Exception ex)
+      {
+        initializeConfigTask.TrySetException(ex);
+        throw;
+      }
     }
 
     /// <summary>
