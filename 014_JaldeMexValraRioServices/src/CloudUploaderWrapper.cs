@@ -36,7 +36,7 @@ namespace JaldeMex.ValraRio.Services
         public CloudUploaderWrapper(IEventAggregatorService eventAggregatorService)
         {
             ThrowHelper.ThrowIfArgumentNull(eventAggregatorService, nameof(eventAggregatorService));
-            // Ends every process named AppName, in any Windows session, before this host opens its
+            // Tries to end every process named AppName, in any Windows session, before this host opens its
             // pipe.
             KillCloudUploader();
 
@@ -224,7 +224,18 @@ namespace JaldeMex.ValraRio.Services
             // started in LaunchCloudUploader.
             foreach (Process process in Process.GetProcessesByName(AppName))
             {
-                process.Kill();
+                try
+                {
+                    process.Kill();
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                    // Process could not be ended, keep running
+                }
+                catch (InvalidOperationException)
+                {
+                    // Process has already exited
+                }
             }
         }
     }
