@@ -112,9 +112,12 @@ namespace JaldeMex.ValraRio.Services.DocumentService
           if (File.Exists(projectPath))
           {
             var result = await OpenJson(projectPath);
-            // Result can be null when reading failed; the pair is still kept and
-            // SaveIncludedProjects will write that null content.
-            includeProjectContents.Add(new Tuple<string,object>(projectPath, result));
+            // Result can be null when reading failed; such a project is skipped and is not
+            // written back by SaveIncludedProjects.
+            if (result != null)
+            {
+              includeProjectContents.Add(new Tuple<string,object>(projectPath, result));
+            }
           }
         }
 
@@ -153,10 +156,13 @@ namespace JaldeMex.ValraRio.Services.DocumentService
 
       var saveResult = await SaveJson(path, Content);
       var system = await ClientManager.GetSystem();
-      // The project is marked uncompiled even when the save returned an error, and IsDirty is
-      // cleared either way.
+      // The project is marked uncompiled even when the save returned an error; IsDirty is
+      // cleared only when the save succeeded.
       system.MarkProjectsAsUncompiled(new[] { entity.GetProjectName() }, false);
-      IsDirty = false;
+      if (!saveResult.HasError())
+      {
+        IsDirty = false;
+      }
       return saveResult;
     }
 
