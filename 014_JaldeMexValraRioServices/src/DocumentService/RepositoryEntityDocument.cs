@@ -363,7 +363,7 @@ namespace JaldeMex.ValraRio.Services.DocumentService
 
         public override Task<IError> Import(Stream inputStream)
         {
-            return Task.Run(() =>
+            return Task.Run(async () =>
             {
                 using (TextFieldParser reader = new TextFieldParser(inputStream))
                 {
@@ -466,7 +466,7 @@ namespace JaldeMex.ValraRio.Services.DocumentService
 
                                 importResult = this.Repository.Import(entityBuffer, firstRead, lastRead);
 
-                                if (error.ErrorCode != ErrorCode.ERR_OK || lastRead)
+                                if (importResult.ErrorCode != ErrorCode.ERR_OK || lastRead)
                                 { 
                                     // No more processing
                                     break; 
@@ -488,7 +488,7 @@ namespace JaldeMex.ValraRio.Services.DocumentService
                         // of the main project.
                         if (error.ErrorCode == ErrorCode.ERR_OK)
                         {
-                            this.UpdateChangesDbf();
+                            await this.UpdateChangesDbf();
                         }
 
                         return importResult;
@@ -512,7 +512,7 @@ namespace JaldeMex.ValraRio.Services.DocumentService
             return new QueryableEntities<DynamicObject>(repository, selector, this.ServiceProvider);
         }
 
-        private async void UpdateChangesDbf()
+        private async Task UpdateChangesDbf()
         {
             var project = await this.GetMainProjectAsync();
             this.system.AddDummyRecordToChangesDBF(project.Id);
@@ -596,7 +596,7 @@ namespace JaldeMex.ValraRio.Services.DocumentService
                 && entityDefinition.EntityDefinitionRef.ToUpperInvariant() != "DEVICES")
             {
                 var fieldDefinition = entityDefinition.FieldDefinitions.FirstOrDefault(f => f.FieldDefinitionRef == "CLUSTER");
-                if (fieldDefinition != null)
+                if (fieldDefinition != null && !cascadingFieldIndexes.ContainsKey(fieldDefinition.Index))
                 {
                     cascadingFieldIndexes.Add(fieldDefinition.Index, fieldDefinition);
                 }
