@@ -12,7 +12,7 @@ namespace JaldeMex.ValraRio.Services.DocumentService
     public static class UriUtils
     {
         #region Fields
-        private static readonly Regex parser = new Regex(@"^[a-zA-Z]*://(?<doctype>[a-zA-Z]*)/(?<docpath>[a-z\.A-Z/]*)[\?]?.*$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        private static readonly Regex parser = new Regex(@"^[a-zA-Z]*://(?<doctype>[a-zA-Z]*)/(?<docpath>[^\?#]*)[\?]?.*$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
         #endregion
 
         /// <summary>
