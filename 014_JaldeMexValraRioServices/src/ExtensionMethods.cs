@@ -98,13 +98,19 @@ namespace JaldeMex.ValraRio.Services
         }
         
         /// <summary>
-        /// Keeps the first element for each key. The key set is created once per call, so
-        /// enumerating the result a second time yields nothing for keys already seen.
+        /// Keeps the first element for each key. The key set is created for each enumeration, so
+        /// enumerating the result again yields the same elements.
         /// </summary>
         public static IEnumerable<TSource> DistinctBy<TSource, TKey>(this IEnumerable<TSource> source, Func<TSource, TKey> keySelector)
         {
             HashSet<TKey> seenKeys = new HashSet<TKey>();
-            return source.Where(element => seenKeys.Add(keySelector(element)));
+            foreach (TSource element in source)
+            {
+                if (seenKeys.Add(keySelector(element)))
+                {
+                    yield return element;
+                }
+            }
         }
 
         /// <summary>
