@@ -85,17 +85,26 @@ namespace JaldeMex.ValraRio.Services
                 return;
             }
 
-            var node = await this.browseClient.ReadNodeDetailAsync<TEntity>(this.instanceName, this.nodeId);
-            // Strictly greater: an equal timestamp is not reported, and an older one never lowers
-            // the baseline.
-            if (node.LastModified > lastModified)
+            try
             {
-                lastModified = node.LastModified;
-                // Posted asynchronously, so the poll does not wait for the callback to run.
-                this.callbackDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => this.callback(this.lastModified))).Ignore();
+                var node = await this.browseClient.ReadNodeDetailAsync<TEntity>(this.instanceName, this.nodeId);
+                // Strictly greater: an equal timestamp is not reported, and an older one never lowers
+                // the baseline.
+                if (node.LastModified > lastModified)
+                {
+                    lastModified = node.LastModified;
+                    // Posted asynchronously, so the poll does not wait for the callback to run.
+                    this.callbackDispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => this.callback(this.lastModified))).Ignore();
+                }
             }
-
-            this.pollInProgress = 0;
+            catch (Exception)
+            {
+                // A failed read is skipped; the next tick tries again.
+            }
+            finally
+            {
+                this.pollInProgress = 0;
+            }
         }
     }
 }
