@@ -99,14 +99,14 @@ namespace JaldeMex.ValraRio.Services
                         return Tuple.Create(failedResult, CloneEntity(activeProject));
                     }
 
-                    // The blocking .Result is acceptable here only because the delegate runs on
+                    // The blocking wait is acceptable here only because the delegate runs on
                     // the request queue. Blocking keeps the whole set-active step as one queued
                     // unit.
-                    IOperateClient operateClient = asbClientManager.GetConfigOperateClient().Result;
+                    IOperateClient operateClient = asbClientManager.GetConfigOperateClient().GetAwaiter().GetResult();
 
                     List<object> parameters = new List<object>();
                     parameters.Add(project);
-                    OperationStatus result = operateClient.ExecuteActionAsync("ConfigProvider", "Project.SetActive", parameters).Result;
+                    OperationStatus result = operateClient.ExecuteActionAsync("ConfigProvider", "Project.SetActive", parameters).GetAwaiter().GetResult();
 
                     // The cached active project and the change event are updated only when the
                     // provider reports success. A failed call returns the previous active project
