@@ -346,15 +346,18 @@ namespace JaldeMex.Alarm.Server.Adaptor
         }
 
         /// <summary>
-        /// Returns -1 when the view is null or has no control block registered; TryGetValue leaves
-        /// the result at 0 only when the key is found.
+        /// Returns -1 when the view is null or has no control block registered; a failed TryGetValue
+        /// lookup is reset to -1.
         /// </summary>
         public short GetControlBlockHandle(IAlarmView alarmView)
         {
             Int16 result = -1;
             if (null != alarmView && null != m_alarmControlBlocks)
             {
-                m_alarmControlBlocks.TryGetValue(alarmView, out result);
+                if (!m_alarmControlBlocks.TryGetValue(alarmView, out result))
+                {
+                    result = -1;
+                }
             }
             GC.KeepAlive(this);
             return result;
