@@ -75,7 +75,7 @@ namespace JaldeMex.Graphics.Editor
             var projects = _serviceProvider.GetService<ISystem>().GetIncludedProjects(_repository.Project, true);
             // Rebuilds the browser only when the included-project list has changed; order matters
             // in this comparison.
-            if (_projects.SequenceEqual(projects))
+            if (_projects == null || _projects.SequenceEqual(projects))
             {
                 return;
             }
