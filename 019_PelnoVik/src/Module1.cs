@@ -4,7 +4,7 @@ internal partial class Module1
 	/// Takes ANSI byte strings, so message and title must point to null-terminated single-byte
 	/// text; the return value is the MessageBox button code.
 	/// </summary>
-	[System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "MessageBoxA", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl, SetLastError = true)]
+	[System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "MessageBoxA", CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall, SetLastError = true)]
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern int MessageBoxA(HWND__* p0, sbyte* p1, sbyte* p2, uint p3);
