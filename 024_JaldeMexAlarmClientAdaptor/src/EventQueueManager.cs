@@ -114,7 +114,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
 					TraceEventType.Information,
 					"AlarmClientAdaptor"),
 				LegacyAdaptor.FormattedMethodName("EventQueueManager::Close"),
-				FormatHelper.Create(" userName={0}", m_userSession.IsGuestUserSession ? "Guest" : m_userSession.UserCredential.UserName)
+				FormatHelper.Create(" userName={0}", m_userSession != null ? (m_userSession.IsGuestUserSession ? "Guest" : m_userSession.UserCredential.UserName) : "Null Session")
 				);
 
 			// Closing an unknown handle does nothing.
