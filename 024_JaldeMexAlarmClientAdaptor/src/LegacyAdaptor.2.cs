@@ -258,9 +258,9 @@ namespace JaldeMex.Alarm.Client.Adaptor
                 IBrowseResults viewModel = view as IBrowseResults;
                 if ( !ReferenceEquals(viewModel, null) )
                 {
-                    // Only numbers strictly between 0 and TotalPages - 1 are accepted. With 5
-                    // pages that is 1 to 3; anything else returns 412.
-                    if (num > 0 && num < viewModel.TotalPages - 1)
+                    // Only numbers from 0 to TotalPages - 1 are accepted. With 5
+                    // pages that is 0 to 4; anything else returns 412.
+                    if (num >= 0 && num < viewModel.TotalPages)
                     {
                         ITask task = viewModel.ChangePage(num);
                         if(!ReferenceEquals(task, null))
