@@ -205,7 +205,10 @@ namespace JaldeMex.Alarm.Client.Adaptor
                 var controlMapRef = this.m_alarmControlBlocks;
                 if (null != controlMapRef)
                 {
-                    controlMapRef.TryGetValue(alarmView, out result);
+                    if (!controlMapRef.TryGetValue(alarmView, out result))
+                    {
+                        result = -1;
+                    }
                 }
             }
             // to be GC-safe, assure no chance in runtime that the delegate might get released to soon
