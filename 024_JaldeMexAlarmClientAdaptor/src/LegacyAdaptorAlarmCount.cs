@@ -139,6 +139,10 @@ namespace JaldeMex.Alarm.Client.Adaptor
 				((ITask)task).Completed.Register(base.TaskQueue, new TaskCallbackMethod<ITask>(this.CreateDataCountTaskCallback), true);
 				((ITask)task).Enqueue();
 			}
+			else
+			{
+				this.m_creatingDataCount = false;
+			}
 			GC.KeepAlive(this);
 		}
 
