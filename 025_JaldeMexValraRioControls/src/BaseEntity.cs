@@ -88,9 +88,10 @@ namespace JaldeMex.ValraRio.Controls
 
         public override int GetHashCode()
         {
-            // Hashes name and comment case-sensitively, though Equals ignores case, so names
-            // differing only in case are equal but may hash differently.
-            return this.GetType().GetHashCode() + this.Name.GetHashCode() + this.Comment.GetHashCode();
+            // Hashes name and comment ignoring case, consistent with Equals.
+            return this.GetType().GetHashCode() +
+                System.StringComparer.OrdinalIgnoreCase.GetHashCode(this.Name) +
+                System.StringComparer.OrdinalIgnoreCase.GetHashCode(this.Comment);
         }
     }
 }
