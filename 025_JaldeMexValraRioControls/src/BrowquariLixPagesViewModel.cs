@@ -347,6 +347,8 @@ namespace JaldeMex.ValraRio.Controls
                     this.documentManager.DocumentDiscarded -= this.OnDocumentDiscarded;
                 }
 
+                this.ClearEntityCache();
+
                 // Don't need to dispose of Document, because it has the same lifetime as the DocumentManager.
                 this.Document = null;
             }
