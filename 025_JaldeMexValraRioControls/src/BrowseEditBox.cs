@@ -62,12 +62,23 @@ namespace JaldeMex.ValraRio.Controls
                 () => { return true; });
 
             this.Loaded += OnLoaded;
-            // This handler is attached to a static event and never removed, so the event keeps
-            // each constructed control reachable for the life of the process.
-            BrowseEditBox.ClientEntitiesPropertyChanged += (s, e) =>
+            // This handler is attached to a static event only while the control is loaded, so the
+            // event does not keep unloaded controls reachable.
+            this.Loaded += (s, e) =>
             {
+                BrowseEditBox.ClientEntitiesPropertyChanged -= this.OnClientEntitiesPropertyChanged;
+                BrowseEditBox.ClientEntitiesPropertyChanged += this.OnClientEntitiesPropertyChanged;
                 this.UpdateValueTextBox();
             };
+            this.Unloaded += (s, e) =>
+            {
+                BrowseEditBox.ClientEntitiesPropertyChanged -= this.OnClientEntitiesPropertyChanged;
+            };
+        }
+
+        private void OnClientEntitiesPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            this.UpdateValueTextBox();
         }
 
         private static event PropertyChangedCallback ClientEntitiesPropertyChanged;
@@ -155,8 +166,8 @@ namespace JaldeMex.ValraRio.Controls
         private async Task DoDataSouresBrowse(IClientEntity clientEntity)
         {
             // LINKED becomes "TRUE" or "FALSE": invariant culture, then upper-cased, so the
-            // provider gets the same text on any locale. A null LASTVARMOD value throws here.
-            bool isLinkedDeviceChecked = !string.IsNullOrEmpty(clientEntity["LASTVARMOD"].Value.ToString());
+            // provider gets the same text on any locale. A null LASTVARMOD value counts as unlinked.
+            bool isLinkedDeviceChecked = !string.IsNullOrEmpty(clientEntity["LASTVARMOD"].Value?.ToString());
             IODeviceBrowseRec dataExchange = new IODeviceBrowseRec
             {
                 SERVER = (string)clientEntity["SERVER"].Value,
