@@ -350,8 +350,8 @@ namespace JaldeMex.ValraRio.Controls
         {
             // The browser is always cleared; it is reloaded at once only when this view is the
             // current navigation target and a main project is set.
-            Browser.Reset();
-            if (IsNavigationHere() && projects.AvailableProjects != null && !string.IsNullOrEmpty(projects.MainProject))
+            Browser?.Reset();
+            if (Browser != null && IsNavigationHere() && projects.AvailableProjects != null && !string.IsNullOrEmpty(projects.MainProject))
             {
                 WorkInProgressCount++;
                 await InitBrowser(projects);
@@ -377,7 +377,7 @@ namespace JaldeMex.ValraRio.Controls
         private async void OnProjectsChanged(object sender, AvailableProjectsArgs e)
         {
             // Order matters: the same projects in a different order still cause a reset.
-            if (!currentProjects.SequenceEqual(e.AvailableProjects))
+            if (!currentProjects.SequenceEqual(e.AvailableProjects ?? Enumerable.Empty<string>()))
             {
                 await ResetBrowser(e);
             }
