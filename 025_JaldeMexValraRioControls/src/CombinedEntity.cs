@@ -442,9 +442,10 @@ namespace JaldeMex.ValraRio.Controls
                 if (proxy != null)
                 {
                     proxy.UpdateField(this.Name, value);
+                    return;
                 }
 
-                // This also runs after the proxy update, so a proxy component receives both calls.
+                // This runs only when the component is not a proxy.
                 this.baseProperty.SetValue(component, value);
             }
 
