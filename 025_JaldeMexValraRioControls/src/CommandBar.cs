@@ -57,10 +57,13 @@ namespace JaldeMex.ValraRio.Controls
 
                 SizeChanged += (o, eventArgs) => { viewModel.ActualWidth = eventArgs.NewSize.Width; };
 
-                // Only the Add action of this collection is handled, so containers for items
-                // present before this subscription never get the per-item handlers.
+                // Only the Add action of this collection is handled; containers already present, or
+                // generated later, get the per-item handlers through AttachItemHandlersToContainers.
                 groupItemsControl = FindVisualChild<System.Windows.Controls.ItemsControl>(this, d => d.Name == "PART_Buttons");
                 ((System.Collections.Specialized.INotifyCollectionChanged)groupItemsControl.Items).CollectionChanged += OnItemsControlCollectionChanged;
+                groupItemsControl.ItemContainerGenerator.StatusChanged -= OnItemContainerStatusChanged;
+                groupItemsControl.ItemContainerGenerator.StatusChanged += OnItemContainerStatusChanged;
+                AttachItemHandlersToContainers();
             };
         }
 
@@ -181,6 +184,38 @@ namespace JaldeMex.ValraRio.Controls
             element.Loaded -= OnItemLoaded;
         }
 
+        private void OnItemContainerStatusChanged(object sender, EventArgs eventArgs)
+        {
+            if (groupItemsControl.ItemContainerGenerator.Status == System.Windows.Controls.Primitives.GeneratorStatus.ContainersGenerated)
+            {
+                AttachItemHandlersToContainers();
+            }
+        }
+
+        private void AttachItemHandlersToContainers()
+        {
+            foreach (var item in groupItemsControl.Items)
+            {
+                var control = groupItemsControl.ItemContainerGenerator.ContainerFromItem(item) as FrameworkElement;
+                if (control == null)
+                {
+                    continue;
+                }
+
+                control.Loaded -= OnItemLoaded;
+                control.SizeChanged -= OnItemSizeChanged;
+                control.Unloaded -= OnItemUnloaded;
+                control.Loaded += OnItemLoaded;
+                control.SizeChanged += OnItemSizeChanged;
+                control.Unloaded += OnItemUnloaded;
+
+                if (control.IsLoaded)
+                {
+                    OnItemLoaded(control, null);
+                }
+            }
+        }
+
         private void OnItemsControlCollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs notifyCollectionChangedEventArgs)
         {
             if (notifyCollectionChangedEventArgs.Action != System.Collections.Specialized.NotifyCollectionChangedAction.Add)
@@ -194,7 +229,7 @@ namespace JaldeMex.ValraRio.Controls
             foreach (var item in notifyCollectionChangedEventArgs.NewItems)
             {
                 // Returns null when the container has not been generated yet, for example under
-                // virtualization; such items are skipped and never get handlers.
+                // virtualization; such items are skipped here and get handlers once generated.
                 var control = groupItemsControl.ItemContainerGenerator.ContainerFromItem(item) as FrameworkElement;
                 if (control == null)
                 {
