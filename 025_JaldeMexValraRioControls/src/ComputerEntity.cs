@@ -108,7 +108,7 @@ namespace JaldeMex.ValraRio.Controls
         {
             // Uses the same values as the base hash plus DnsName, null taken as empty; addresses
             // are left out, which entities equal under Equals still share.
-            return this.GetType().GetHashCode() + this.Name.GetHashCode() + this.Comment.GetHashCode() + (this.DnsName ?? string.Empty).GetHashCode();
+            return this.GetType().GetHashCode() + StringComparer.OrdinalIgnoreCase.GetHashCode(this.Name) + StringComparer.OrdinalIgnoreCase.GetHashCode(this.Comment) + StringComparer.OrdinalIgnoreCase.GetHashCode(this.DnsName ?? string.Empty);
         }
 
         /// <summary>
