@@ -74,7 +74,7 @@ namespace JaldeMex.ValraRio.Controls
                         }
                         else
                         {
-                            rowData.Add(value.ToString());
+                            rowData.Add((value ?? string.Empty).ToString());
                         }
                     }
                     rowEntities.Add(rowData);
@@ -96,7 +96,7 @@ namespace JaldeMex.ValraRio.Controls
                         var boundColumn = cell.Column as GridViewBoundColumnBase;
                         if (boundColumn != null)
                         {
-                            return boundColumn.GetValueForItem(cell.Item).ToString();
+                            return (boundColumn.GetValueForItem(cell.Item) ?? string.Empty).ToString();
                         }
                         //For image and button columns we copy nothing but empty cell.
                         return string.Empty;
