@@ -105,9 +105,8 @@ namespace JaldeMex.ValraRio.Controls
         {
             get
             {
-                // This returns the same command instance as OnCancelCommand, so binding either one
-                // cancels the operation.
-                return this.OnCancelCommand;
+                // This returns a command that refreshes the operation status.
+                return new RelayCommand(this.UpdateCommand);
             }
         }
 
@@ -252,6 +251,8 @@ namespace JaldeMex.ValraRio.Controls
             // nodeStatus is set before IsDeploying so that UpdateLabel sees the executing state.
             this.nodeStatus = DeploymentNodeStatus.DeploymentExecuting;
             this.IsDeploying = true;
+            this.DeployErrorMessage = null;
+            this.CanCancelCommand = true;
             this.OperationStatus = operationStatus;
             this.StartOperationStatusTimer();
         }
