@@ -1101,10 +1101,10 @@ namespace JaldeMex.ValraRio.Controls
             }
 
             // Filter packages to remove
-            var packagesToRemove = PackageList.Where(p => p.PackageFileId != null && p.PackageName == packageName).ToDictionary(pkg => pkg.PackageFileId, pkg => pkg.Version);
+            var packagesToRemove = PackageList.Where(p => p.PackageFileId != null && string.Equals(p.PackageName, packageName, StringComparison.OrdinalIgnoreCase)).ToDictionary(pkg => pkg.PackageFileId, pkg => pkg.Version);
             canPackagesBeModified = false;
             // First throws if no row carries the selected deployment name.
-            var selectedPackage = this.PackageList.First(p => p.PackageName == packageName);
+            var selectedPackage = this.PackageList.First(p => string.Equals(p.PackageName, packageName, StringComparison.OrdinalIgnoreCase));
             var dialogParameters = new ConfirmationDialogParameters
             {
                 Title = Resources.RemoveVersionsTitle,
