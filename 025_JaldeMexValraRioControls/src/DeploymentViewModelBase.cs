@@ -23,6 +23,8 @@ public abstract class DeploymentViewModelBase : NavigatableViewModelBase, ILogin
     private static readonly object deployDialogueOpenLock = new object();
     private static readonly TimeSpan activityMonitorTimeSpan = TimeSpan.FromSeconds(60);
     private static IApplicationActivityMonitor activityMonitor;
+    private static int activityMonitorUsers;
+    private bool activityMonitorReleased;
     private readonly RelayCommand onLogoutCommand;
     private static bool deployDialogueOpen;
     private string userName;
@@ -43,16 +45,18 @@ public abstract class DeploymentViewModelBase : NavigatableViewModelBase, ILogin
             throw new ArgumentException($"{nameof(this.ServiceProvider)} has no {nameof(IAsbClientManager)}", $"{nameof(serviceProvider)}");
         }
 
-        // Only the first instance starts the shared monitor and receives its inactivity events;
-        // later instances reuse it.
+        // Only the first instance starts the shared monitor; later instances reuse it. Every
+        // instance receives its inactivity events.
         if (activityMonitor == null)
         {
             activityMonitor = this.AsbClientManager.ActivityMonitor;
             // The 60 second span is also the reference for the keep-alive threshold in
             // OnApplicationInactive.
             activityMonitor.Start(activityMonitorTimeSpan);
-            activityMonitor.ApplicationInactive += this.OnApplicationInactive;
         }
+
+        activityMonitorUsers++;
+        activityMonitor.ApplicationInactive += this.OnApplicationInactive;
 
         this.DialogService = this.ServiceProvider.GetService(typeof(IDialogService)) as IDialogService;
         if (this.DialogService == null)
@@ -217,12 +221,17 @@ public abstract class DeploymentViewModelBase : NavigatableViewModelBase, ILogin
     {
         DeploymentServiceManager.LoginStatusChanged -= this.OnLoginStatusChanged;
 
-        // Disposing any instance stops the shared monitor and clears it, so the next instance
-        // created starts a new one.
-        if (activityMonitor != null)
+        // Disposing the last instance stops the shared monitor and clears it, so the next
+        // instance created starts a new one.
+        if (activityMonitor != null && !this.activityMonitorReleased)
         {
-            activityMonitor.Stop();
-            activityMonitor = null;
+            this.activityMonitorReleased = true;
+            activityMonitor.ApplicationInactive -= this.OnApplicationInactive;
+            if (--activityMonitorUsers == 0)
+            {
+                activityMonitor.Stop();
+                activityMonitor = null;
+            }
         }
     }
 
