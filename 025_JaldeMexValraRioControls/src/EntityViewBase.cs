@@ -171,8 +171,8 @@ namespace JaldeMex.ValraRio.Controls
             this.torlerenIniFileService = (ITorlerenIniFileService)this.Provider.GetService(typeof(ITorlerenIniFileService));
             ThrowHelper.ThrowIfArgumentNull(this.torlerenIniFileService, nameof(this.torlerenIniFileService));
 
-            // These subscriptions are made on construction. Dispose removes only the document
-            // manager handlers and the system handler.
+            // These subscriptions are made on construction. Dispose removes the document manager,
+            // navigation and system handlers, and the aggregator handlers then do nothing.
             this.documentManager.DocumentSaving += this.OnDocumentSaving;
             this.documentManager.DocumentDiscarding += this.OnDocumentDiscarding;
             this.eventAggregator.Register<SystemErrorEvent>(this, this.OnSystemErrorEvent);
@@ -318,6 +318,12 @@ namespace JaldeMex.ValraRio.Controls
                     {
                         this.documentManager.DocumentSaving -= this.OnDocumentSaving;
                         this.documentManager.DocumentDiscarding -= this.OnDocumentDiscarding;
+                    }
+
+                    if (this.navigationService != null)
+                    {
+                        this.navigationService.LocationChanged -= this.LocationChanged;
+                        this.navigationService.PreviewLocationChanging -= this.PreviewLocationChanging;
                     }
 
                     // The data context is the view model set in InitializeViewModel, so the view
@@ -684,6 +690,11 @@ namespace JaldeMex.ValraRio.Controls
         /// </param>
         private void OnWindowClosing(WindowClosingEvent args)
         {
+            if (this.isDisposed)
+            {
+                return;
+            }
+
             this.Save();
         }
 
@@ -919,7 +930,7 @@ namespace JaldeMex.ValraRio.Controls
             DispatcherHelper.CheckBeginInvokeOnUI(() =>
             {
                 // Disables dialogs when changes are not saved
-                if (this.isErrorDialogShown || this.isExternalChangeDialogShown)
+                if (this.isDisposed || this.isErrorDialogShown || this.isExternalChangeDialogShown)
                 {
                     return;
                 }
