@@ -6,6 +6,7 @@ namespace JaldeMex.ValraRio.Controls
     using System.Windows.Controls;
     using System.Windows.Controls.Primitives;
     using System.Windows.Input;
+    using System.Windows.Threading;
     using ActiproSoftware.Windows.Media;
     using ArchestrA.Visualization.Client.Application.View;
 
@@ -87,7 +88,7 @@ namespace JaldeMex.ValraRio.Controls
         {
             var expandableTabControl = dependencyObject as ExpandableTabControl;
 
-            if (expandableTabControl == null)
+            if (expandableTabControl == null || expandableTabControl.expandableTabControlRowDefinition == null || expandableTabControl.expandedGridSplitter == null)
             {
                 return;
             }
@@ -169,7 +170,10 @@ namespace JaldeMex.ValraRio.Controls
                 foreach (var boardItem in e.OldItems)
                 {
                     var listBoxItem = (ListBoxItem)this.headersListBox.ItemContainerGenerator.ContainerFromItem(boardItem);
-                    listBoxItem.PreviewMouseLeftButtonDown -= this.ContainerOnPreviewMouseLeftButtonUp;
+                    if (listBoxItem != null)
+                    {
+                        listBoxItem.PreviewMouseLeftButtonDown -= this.ContainerOnPreviewMouseLeftButtonUp;
+                    }
                 }
             }
 
@@ -177,8 +181,16 @@ namespace JaldeMex.ValraRio.Controls
             {
                 foreach (var boardItem in e.NewItems)
                 {
-                    var listBoxItem = (ListBoxItem)this.headersListBox.ItemContainerGenerator.ContainerFromItem(boardItem);
-                    listBoxItem.PreviewMouseLeftButtonDown += this.ContainerOnPreviewMouseLeftButtonUp;
+                    var addedItem = boardItem;
+                    this.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() =>
+                    {
+                        var listBoxItem = (ListBoxItem)this.headersListBox.ItemContainerGenerator.ContainerFromItem(addedItem);
+                        if (listBoxItem != null)
+                        {
+                            listBoxItem.PreviewMouseLeftButtonDown -= this.ContainerOnPreviewMouseLeftButtonUp;
+                            listBoxItem.PreviewMouseLeftButtonDown += this.ContainerOnPreviewMouseLeftButtonUp;
+                        }
+                    }));
                 }
             }
         }
