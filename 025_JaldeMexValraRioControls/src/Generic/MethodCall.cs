@@ -78,7 +78,7 @@ namespace JaldeMex.ValraRio.Controls.Generic
             return new MethodCall
             {
                 MethodName = this.MethodName,
-                Target = this.Target
+                Target = this.GetValue(TargetProperty)
             };
         }
     }
