@@ -53,7 +53,7 @@ namespace JaldeMex.ValraRio.Controls.Generic
                 throw new ArgumentNullException(nameof(element));
             }
 
-            return element.GetValue(MethodNameProperty).ToString();
+            return element.GetValue(MethodNameProperty) as string;
         }
 
         /// <summary>
@@ -198,7 +198,7 @@ namespace JaldeMex.ValraRio.Controls.Generic
         /// <param name="methodArguments">The method arguments.</param>
         internal static void InvokeMethod(object target, string methodName, IEnumerable<MethodArgument> methodArguments = null)
         {
-            // Both arrays stay null until a non-null argument value is seen.
+            // Both arrays stay null unless at least one argument is given.
             Type[] argumentTypes = null;
             object[] arguments = null;
 
@@ -211,13 +211,11 @@ namespace JaldeMex.ValraRio.Controls.Generic
                 {
                     for (var i = 0; i <= argumentValues.Length - 1; i++)
                     {
-                        if (argumentValues[i].Value != null)
-                        {
-                            Array.Resize(ref argumentTypes, i + 1);
-                            Array.Resize(ref arguments, i + 1);
-                            argumentTypes[i] = argumentValues[i].Value.GetType();
-                            arguments[i] = argumentValues[i].Value;
-                        }
+                        // A null value carries no type of its own, so object stands in for it.
+                        Array.Resize(ref argumentTypes, i + 1);
+                        Array.Resize(ref arguments, i + 1);
+                        argumentTypes[i] = argumentValues[i].Value?.GetType() ?? typeof(object);
+                        arguments[i] = argumentValues[i].Value;
                     }
                 }
             }
