@@ -124,6 +124,8 @@ namespace JaldeMex.ValraRio.Controls.Generic
             if (this.eventHandler != null)
             {
                 this.eventInfo.RemoveEventHandler(this.eventSource, this.eventHandler);
+                this.eventHandler = null;
+                this.eventSource = null;
             }
         }
 
