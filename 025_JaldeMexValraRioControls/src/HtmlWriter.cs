@@ -62,7 +62,7 @@ namespace JaldeMex.ValraRio.Controls
         {
             foreach (var item in items)
             {
-                Append(string.Format("<td>{0}</td>", item));
+                Append(string.Format("<td>{0}</td>", System.Net.WebUtility.HtmlEncode(item)));
             }
         }
 
