@@ -14,6 +14,7 @@ namespace JaldeMex.ValraRio.Controls
 		public InEditorMenu()
 		{
 			this.Loaded += OnLoaded;
+			this.Unloaded += OnUnloaded;
 		}
 
 		/// <summary>
@@ -85,7 +86,22 @@ namespace JaldeMex.ValraRio.Controls
 			// from being attached twice.
 			this.Loaded -= OnLoaded;
 			this.navigationService = (INavigationService)App.Apps.First().GetService(typeof(INavigationService));
-			this.navigationService.LocationChanged += (o, eventArgs) => RefreshItems();
+			this.navigationService.LocationChanged += OnLocationChanged;
+			RefreshItems();
+		}
+
+		private void OnUnloaded(object sender, RoutedEventArgs args)
+		{
+			if (this.navigationService != null)
+			{
+				this.navigationService.LocationChanged -= OnLocationChanged;
+			}
+			this.Loaded -= OnLoaded;
+			this.Loaded += OnLoaded;
+		}
+
+		private void OnLocationChanged(object sender, EventArgs eventArgs)
+		{
 			RefreshItems();
 		}
 
