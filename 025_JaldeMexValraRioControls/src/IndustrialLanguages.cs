@@ -15,7 +15,7 @@ namespace JaldeMex.ValraRio.Controls
         /// </summary>
         public IndustrialLanguages()
         {
-            var app = App.Apps.First();
+            var app = App.Apps.FirstOrDefault();
             if (app == null)
             {
                 return;
