@@ -92,8 +92,16 @@ namespace JaldeMex.ValraRio.Controls
                 if (virtualEntities != null)
                 {
                     this.loadTask = virtualEntities.LoadItemsAsync(moveToIndex, 1, true);
-                    var loaded = await this.loadTask;
-                    this.loadTask = null;
+                    bool loaded;
+                    try
+                    {
+                        loaded = await this.loadTask;
+                    }
+                    finally
+                    {
+                        this.loadTask = null;
+                    }
+
                     // If loading failed or the user moved the current cell during the await, the
                     // stale move is dropped.
                     if (!loaded || currentCell != this.gridView.CurrentCellInfo)
@@ -178,6 +186,7 @@ namespace JaldeMex.ValraRio.Controls
             // Reference equality on the item; a replaced item with equal data falls back to
             // IndexOf.
             var currentIndex = this.lastItemAndIndex != null && this.lastItemAndIndex.Item1 == currentItem
+                && this.lastItemAndIndex.Item2 < items.Count && items[this.lastItemAndIndex.Item2] == currentItem
                 ? this.lastItemAndIndex.Item2
                 : items.IndexOf(currentItem);
             // Clamped to the list: from row 3 an offset of -10 gives 0, and past the end gives
