@@ -9,8 +9,8 @@ namespace JaldeMex.ValraRio.Controls
     {
         protected override object ConvertCore(object[] values, Type targetType, object parameter, CultureInfo culture)
         {
-            var linked = (ScreenViewModel)values[0];
-            var targetScreen = (ScreenViewModel)values[1];
+            var linked = values[0] as ScreenViewModel;
+            var targetScreen = values[1] as ScreenViewModel;
             if (linked == null || targetScreen == null)
             {
                 return null;
