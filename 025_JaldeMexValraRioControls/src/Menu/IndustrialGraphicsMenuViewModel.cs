@@ -1340,7 +1340,10 @@ namespace JaldeMex.ValraRio.Controls.Menu
 
         private void StopMonitoringGraphics()
         {
-            this.browser.DataAccess.ItemsChanged -= this.DataAccessOnItemsChanged;
+            if (this.browser != null)
+            {
+                this.browser.DataAccess.ItemsChanged -= this.DataAccessOnItemsChanged;
+            }
         }
 
         private async Task AlignWithGraphicsChanges()
