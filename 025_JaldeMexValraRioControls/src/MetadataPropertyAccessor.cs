@@ -121,7 +121,7 @@ namespace JaldeMex.ValraRio.Controls
 
                 if (validateCharacterProperty != null)
                 {
-                    PropertyChangedEventManager.AddHandler(viewModel, (s, e) => OnPropertyChanged("ValidateCharater"), validateCharacterProperty.Name);
+                    PropertyChangedEventManager.AddHandler(viewModel, (s, e) => OnPropertyChanged("ValidateCharacter"), validateCharacterProperty.Name);
                 }
 
                 // A change to the edited property itself makes the row reread its value.
