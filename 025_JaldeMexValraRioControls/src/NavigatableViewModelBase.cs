@@ -109,8 +109,14 @@ namespace JaldeMex.ValraRio.Controls
                        Sender = this,
                        Scope = WorkScope.Global
                    });            
-            // If this throws, the finished event is not sent and IsInitializing stays true.
-            var result = await OnInitializeAsync();
+            // The finished event is sent and IsInitializing is reset even if this throws.
+            bool result;
+            try
+            {
+                result = await OnInitializeAsync();
+            }
+            finally
+            {
             EventAggregatorService.Send(
                    new WorkFinishedEvent()
                    {
@@ -124,6 +130,7 @@ namespace JaldeMex.ValraRio.Controls
 			{
 				RegisterCommands();
 			}
+            }
 			return result;
 		}
 
