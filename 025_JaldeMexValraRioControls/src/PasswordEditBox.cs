@@ -33,7 +33,7 @@ namespace JaldeMex.ValraRio.Controls
 
         public PasswordEditBox()
         {
-            var currentApp = App.Apps.First();
+            var currentApp = App.Apps.FirstOrDefault();
             // With no app, the control has no service provider, no command and no button wiring.
             if (currentApp == null)
                 return;
