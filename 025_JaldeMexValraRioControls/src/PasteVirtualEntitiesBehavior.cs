@@ -104,14 +104,21 @@ public class PasteVirtualEntitiesBehavior
             clipboardTable.Count, 
             false);
 
-        bool loadComplete = await this.loadTask;
+        bool loadComplete;
+        AvailableProjectsArgs availableProjects;
 
-        var availableProjects = await entityViewModel.AvailableProjects.GetProjectsAsync();
+        try
+        {
+            loadComplete = await this.loadTask;
 
-        // Cleared only after the project list has also arrived, so pastes stay blocked through
-        // both awaits. If either await throws, the field is never reset and every later paste is
-        // dropped.
-        this.loadTask = null;
+            availableProjects = await entityViewModel.AvailableProjects.GetProjectsAsync();
+        }
+        finally
+        {
+            // Cleared only after the project list has also arrived, so pastes stay blocked through
+            // both awaits. If either await throws, the field is still reset.
+            this.loadTask = null;
+        }
 
         if (!loadComplete)
         {
