@@ -168,7 +168,11 @@ namespace JaldeMex.ValraRio.Controls
             set { SetValue(IsDraggingSplittersProperty, value); }
         }
 
-        public ICommand ButtonCommand { get; set; }
+        public ICommand ButtonCommand
+        {
+            get { return (ICommand)GetValue(ButtonCommandProperty); }
+            set { SetValue(ButtonCommandProperty, value); }
+        }
         
         /// <summary>
         /// A null parameter does nothing; true expands and false collapses every top-level
