@@ -153,7 +153,7 @@ namespace JaldeMex.ValraRio.Controls
 
 		public object GetPropertyOwner(PropertyDescriptor pd)
 		{
-			return ((ICustomTypeDescriptor)clientEntity).GetPropertyOwner(pd);
+			return this;
 		}
 
 		public void OverrideField(string fieldName, object fieldValue)
