@@ -294,7 +294,7 @@ namespace JaldeMex.ValraRio.Controls
                         foreach (var fieldCopy in newClientEntity.EntityDefinition.FieldDefinitions.Where(f => !f.IsHidden))
                         {
                             // Check if values are all the same and add warning text
-                            if (this.SelectedObjects.Select(v => ((IClientEntity)v)[fieldCopy.FieldDefinitionRef].Value).Distinct().Count() != 1)
+                            if (this.SelectedObjects.Select(v => (v as IClientEntity)?[fieldCopy.FieldDefinitionRef]?.Value).Distinct().Count() != 1)
                             {
                                 proxy.OverrideField(fieldCopy.FieldDefinitionRef, string.Empty);
                                 proxy.OverrideField(PropertyMetadataHelper.ToMultiFieldProperty(fieldCopy.FieldDefinitionRef), true);
@@ -305,7 +305,7 @@ namespace JaldeMex.ValraRio.Controls
                             {
                                 // If any single item is read-only, the field is read-only for the
                                 // whole selection.
-                                var readOnly = this.SelectedObjects.Select(v => ((IClientEntity)v)[fieldCopy.FieldDefinitionRef].GetFieldProperty<bool>("ReadOnly")).Any(r => r);
+                                var readOnly = this.SelectedObjects.Select(v => (v as IClientEntity)?[fieldCopy.FieldDefinitionRef]?.GetFieldProperty<bool>("ReadOnly") ?? false).Any(r => r);
 
                                 if (readOnly)
                                 {
