@@ -281,6 +281,7 @@ namespace JaldeMex.ValraRio.Controls
             //if control is not loaded attach events on OnLoaded
             if (!IsLoaded)
             {
+                Loaded -= OnLoaded;
                 Loaded += OnLoaded;
                 return;
             }
