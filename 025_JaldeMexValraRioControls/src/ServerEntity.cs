@@ -156,9 +156,9 @@ namespace JaldeMex.ValraRio.Controls
         /// <inheritdoc/>
         public override int GetHashCode()
         {
-            // Name.GetHashCode is case-sensitive while Equals ignores case, so "Srv" and "SRV"
-            // compare equal but can hash differently.
-            return this.Name.GetHashCode() + this.OrderOnType();
+            // The name is hashed ignoring case, as Equals compares it, so "Srv" and "SRV"
+            // compare equal and hash the same.
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(this.Name) + this.OrderOnType();
         }
         /// <summary>
         /// Values understood for the mode 
