@@ -27,10 +27,10 @@ namespace JaldeMex.ValraRio.Controls
             private readonly uint dateTimeHigh;
 
             /// <summary>
-            /// Each half is zero-padded to 10 digits, giving a fixed 20-character decimal stamp
-            /// with the high half first.
+            /// The two halves are combined into one 64-bit value, written as lowercase hex
+            /// without padding, matching the native I64x format.
             /// </summary>
-            public override string ToString() => $"{dateTimeHigh:D10}{dateTimeLow:D10}";
+            public override string ToString() => $"{(((ulong)dateTimeHigh << 32) | dateTimeLow):x}";
         }
 
         public enum PasswordVersionEnum
