@@ -596,8 +596,13 @@ namespace JaldeMex.ValraRio.Controls
 			}
 
 			// Check if any uploading in progress
-			if (!CloseCloudUploader().Result)
+			Task<bool> closeUploaderTask = CloseCloudUploader();
+			System.Windows.Threading.DispatcherFrame uploaderFrame = new System.Windows.Threading.DispatcherFrame();
+			closeUploaderTask.ContinueWith(t => uploaderFrame.Continue = false, System.Threading.Tasks.TaskScheduler.Default);
+			System.Windows.Threading.Dispatcher.PushFrame(uploaderFrame);
+			if (!closeUploaderTask.Result)
 			{
+				((IGraphicsEditor)serviceProvider.GetService(typeof(IGraphicsEditor))).AllowNewEditors();
 				args.Cancel = true;
 				return;
 			}
