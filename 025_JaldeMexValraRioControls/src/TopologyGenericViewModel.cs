@@ -60,6 +60,10 @@ namespace JaldeMex.ValraRio.Controls
                     }
 
                     var activeProjectNode = await browseClient.ReadNodeAsync("ConfigProvider", activeProject.Id);
+                    if (activeProjectNode.Children == null)
+                    {
+                        return;
+                    }
 
                     // Computers and clusters are picked from the project's children by entity
                     // type; other children are ignored.
@@ -78,6 +82,11 @@ namespace JaldeMex.ValraRio.Controls
                     foreach (var computer in computerNodesList)
                     {
                         var computerNodeDetails = await browseClient.ReadNodeAsync("ConfigProvider", computer.Id);
+                        if (computerNodeDetails.Children == null)
+                        {
+                            continue;
+                        }
+
                         // Every child of a computer node is treated as a network address node.
                         foreach (Node address in computerNodeDetails.Children)
                         {
