@@ -15,7 +15,7 @@ namespace JaldeMex.ValraRio.Controls
     /// Owns one shared generic topology view model that both the cluster and machine views are
     /// initialized from.
     /// </summary>
-    public class TopologyRootViewModel
+    public class TopologyRootViewModel : ViewModelBase
     {
         private readonly RelayCommand onSelectTopologyMachineView;
         private readonly RelayCommand onSelectTopologyClusterView;
@@ -31,6 +31,7 @@ namespace JaldeMex.ValraRio.Controls
         private readonly IAsbClientManager asbClientManager;
         private string activeProjectName;
         private Hierarchy topologyGenericHierarchy;
+        private ViewModelBase currentViewModel;
 
         public TopologyRootViewModel(IAsbClientManager asbClientManager)
         {
@@ -74,10 +75,25 @@ namespace JaldeMex.ValraRio.Controls
         }
 
         /// <summary>
-        /// Has no change notification, so the bound view is not told when this property is
+        /// Raises change notification, so the bound view is told when this property is
         /// reassigned.
         /// </summary>
-        public ViewModelBase CurrentViewModel { get; private set; }
+        public ViewModelBase CurrentViewModel
+        {
+            get
+            {
+                return this.currentViewModel;
+            }
+
+            private set
+            {
+                if (this.currentViewModel != value)
+                {
+                    this.currentViewModel = value;
+                    this.RaisePropertyChanged("CurrentViewModel");
+                }
+            }
+        }
 
         public TopologyGenericViewModel GenericViewModel
         {
