@@ -706,6 +706,8 @@ namespace JaldeMex.ValraRio.Controls
                 return retVal;
             }
 
+            DisplayTopologyError(TopologyError.NoError);
+
             try
             {
                 var serverTypes = Enum.GetValues(typeof(ServerTypes));
