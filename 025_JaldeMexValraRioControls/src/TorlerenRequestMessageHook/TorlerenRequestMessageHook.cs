@@ -184,7 +184,7 @@ namespace JaldeMex.ValraRio.Controls.TorlerenRequestMessageHook
         /// <param name="args">The details from the request.</param>
         private void HandleTorlerenRequestMessageSelectProject(TorlerenRequestMessageSelectProjectArgs args)
         {
-            DispatcherHelper.CheckBeginInvokeOnUI(async () =>
+            DispatcherHelper.CheckBeginInvokeOnUIAsync(async () =>
             {
                 var asbClientManager = serviceProvider.GetService(typeof(IAsbClientManager)) as IAsbClientManager;
                 if (asbClientManager != null)
