@@ -20,6 +20,7 @@ namespace JaldeMex.ValraRio.Controls
             }
 
             this.collection = collection;
+            this.items = new List<T>(collection);
             collection.CollectionChanged += OnCollectionChanged;
         }
 
@@ -55,15 +56,21 @@ namespace JaldeMex.ValraRio.Controls
                     break;
                 case NotifyCollectionChangedAction.Reset:
                     // On Reset the collection has already been changed, so what is reported as
-                    // removed is its current contents, not what was cleared.
-                    OnItemRemoved(collection);
+                    // removed is the copy of its contents taken before the change.
+                    OnItemRemoved(items);
                     break;
                 case NotifyCollectionChangedAction.Move:
                     OnItemMoved(notifyCollectionChangedEventArgs.OldItems.OfType<T>(), notifyCollectionChangedEventArgs.NewStartingIndex, notifyCollectionChangedEventArgs.NewItems.OfType<T>());
                     break;
             }
+
+            if (collection != null)
+            {
+                items = new List<T>(collection);
+            }
         }
 
         private System.Collections.ObjectModel.ObservableCollection<T> collection;
+        private List<T> items;
     }
 }
