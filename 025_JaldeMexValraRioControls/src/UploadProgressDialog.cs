@@ -572,7 +572,7 @@ namespace JaldeMex.ValraRio.Controls
             }
             else if (this.uploadStatus != StepStatus.Success)
             {
-                this.UploadAsync(isRetry: true).ConfigureAwait(continueOnCapturedContext: false);
+                this.UploadAsync(isRetry: true).ContinueWith(t => { if (this.isAbortConfirmed == false) { this.UpdateDialogUI(t.Result); } }, TaskContinuationOptions.OnlyOnRanToCompletion);
             }
 
             return this.closeDialog;
