@@ -181,7 +181,7 @@ namespace JaldeMex.ValraRio.Controls.View
             // The first column is recreated rather than reused so that its width resets to
             // size-to-header; it moves to the end of the remaining non-default columns before the
             // default columns are appended.
-            var originalSelectColumn = this.Columns[0] as CiGridViewColumn;
+            var originalSelectColumn = this.Columns.Count > 0 ? this.Columns[0] as CiGridViewColumn : null;
             if (originalSelectColumn != null)
             {
                 this.Columns.Remove(originalSelectColumn);
