@@ -154,12 +154,6 @@ namespace JaldeMex.ValraRio.Controls.View
 
             this.items = items;
 
-            // While the grid reports a current item, no block is built and false is returned.
-            if (this.gridView.CurrentItem != null)
-            {
-                return false;
-            }
-
             var startingCell = this.gridView.CurrentCellInfo;
             if (startingCell == null || !startingCell.IsValid())
             {
