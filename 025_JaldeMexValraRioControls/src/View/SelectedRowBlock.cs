@@ -101,7 +101,7 @@ namespace JaldeMex.ValraRio.Controls.View
             this.GetDirection(startingIndex);
             this.GetBlock(startingIndex);
 
-            return true;
+            return this.IsValid;
         }
 
         public bool AdjustVerticalSelection(int rowOffset)
