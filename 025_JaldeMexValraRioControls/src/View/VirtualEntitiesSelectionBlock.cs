@@ -139,8 +139,15 @@ namespace JaldeMex.ValraRio.Controls.View
 
             var itemIndex = this.GetLastItemIndex();
             this.loadTask = virtualQueryableEntities.LoadItemsAsync(itemIndex, augmentedRowOffset, false);
-            var result = await this.loadTask;
-            this.loadTask = null;
+            bool result;
+            try
+            {
+                result = await this.loadTask;
+            }
+            finally
+            {
+                this.loadTask = null;
+            }
 
             // The move is dropped when the load fails, when the block became invalid, or when the
             // selection end changed while it was loading.
