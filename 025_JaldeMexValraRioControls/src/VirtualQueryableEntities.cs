@@ -268,7 +268,16 @@ namespace JaldeMex.ValraRio.Controls
 			// instead of starting a second count.
 			var refreshTask = this.refreshVirtualItemCountTask = new TaskCompletionSource<int>();
 
-			var count = await this.GetCountAsync();
+			int count;
+			try
+			{
+				count = await this.GetCountAsync();
+			}
+			catch (Exception ex)
+			{
+				refreshTask.TrySetException(ex);
+				throw;
+			}
 
 			// Refreshing virtual item count triggers the refresh of the MasterDataGridControl.
 			// But when VirtualItemCount and count are the same and greater than 0, RefreshVirtualItemCount will not trigger the refresh of the currently loaded item, which renders incorrect MasterDataGrid UI.
@@ -647,9 +656,15 @@ namespace JaldeMex.ValraRio.Controls
 
 			// Runs the count off the UI thread. Started and finished events bracket it for the
 			// busy indicator.
-			int count = await Task.Run(() => query.Count());
-
-			this.eventAggregatorService.Send(new WorkFinishedEvent { Scope = WorkScope.Local, Sender = this });
+			int count;
+			try
+			{
+				count = await Task.Run(() => query.Count());
+			}
+			finally
+			{
+				this.eventAggregatorService.Send(new WorkFinishedEvent { Scope = WorkScope.Local, Sender = this });
+			}
 
 			return count;
 		}
@@ -767,11 +782,21 @@ namespace JaldeMex.ValraRio.Controls
 
 			// Filter, sort, skip and take are composed into one query, so only the requested range
 			// is read.
-			var loadedData = (IList)await LoadDataAsync(
-				this.queryableEntities.SplitWhere(this.FilterDescriptors)
-					.Sort(this.SortDescriptors)
-					.Skip(args.StartIndex)
-					.Take(args.ItemCount));
+			IList loadedData;
+			try
+			{
+				loadedData = (IList)await LoadDataAsync(
+					this.queryableEntities.SplitWhere(this.FilterDescriptors)
+						.Sort(this.SortDescriptors)
+						.Skip(args.StartIndex)
+						.Take(args.ItemCount));
+			}
+			catch
+			{
+				this.pendingLoadQueries.Remove(args);
+				this.CheckRefreshOnCompletedLoads();
+				throw;
+			}
 
 			this.pendingLoadQueries.Remove(args);
 
