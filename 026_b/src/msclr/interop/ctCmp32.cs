@@ -25,8 +25,12 @@ namespace msclr.interop
 		void ReleaseBuffer()
 		{
 			// Releases the native buffer. This happens on both Dispose and finalization, and _ptr
-			// is not reset afterward.
-			CompilerGlobals.DeleteArray(_ptr);
+			// is reset afterward.
+			if (_ptr != null)
+			{
+				CompilerGlobals.DeleteArray(_ptr);
+				_ptr = null;
+			}
 		}
 
 		protected virtual void Dispose(bool disposing)
@@ -60,10 +64,11 @@ namespace msclr.interop
 
 		void FreeString()
 		{
-			// _ip is not cleared after freeing, so it is freed again if Dispose runs twice.
+			// _ip is cleared after freeing, so it is not freed again if Dispose runs twice.
 			if (_ip != IntPtr.Zero)
 			{
 				Marshal.FreeHGlobal(_ip);
+				_ip = IntPtr.Zero;
 			}
 		}
 
