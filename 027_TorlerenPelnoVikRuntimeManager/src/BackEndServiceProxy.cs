@@ -1,6 +1,7 @@
 namespace Torleren.PelnoVik.RuntimeManager
 {
   using System;
+  using System.ComponentModel;
   using System.Diagnostics;
   using System.IO;
   using Torleren.PelnoVik.PlatformMessages;
@@ -163,11 +164,9 @@ namespace Torleren.PelnoVik.RuntimeManager
       if (_displayClientProcess == null)
       {
         // It is like doing a begin start
-        BeginStartDisplayClient(applicationIsStartingUp, callback);
-
-        // The result of BeginStartDisplayClient is discarded, so a synchronous failure from that
-        // call still returns Ok here.
-        return StartResult.Ok;
+        // The result of BeginStartDisplayClient is returned, so a synchronous failure from that
+        // call reaches the caller.
+        return BeginStartDisplayClient(applicationIsStartingUp, callback);
       }
 
       // The running client is not stopped here. The restart happens in displayClientProcess_Exited
@@ -260,7 +259,16 @@ namespace Torleren.PelnoVik.RuntimeManager
       _displayClientProcess.StartInfo.Arguments += torlerenArgs;
       _displayClientProcess.StartInfo.UseShellExecute = false;
       _displayClientProcess.EnableRaisingEvents = true;
-      if (!_displayClientProcess.Start())
+      bool started;
+      try
+      {
+        started = _displayClientProcess.Start();
+      }
+      catch (Win32Exception)
+      {
+        started = false;
+      }
+      if (!started)
       {
         _displayClientProcess = null;
         return StartResult.TorlerenModuleNotFound;
@@ -287,7 +295,11 @@ namespace Torleren.PelnoVik.RuntimeManager
           if (isRestarting)
           {
             isRestarting = false;
-            BeginStartDisplayClient(false, restartingCallback);
+            var restartResult = BeginStartDisplayClient(false, restartingCallback);
+            if (restartResult != StartResult.Ok)
+            {
+              restartingCallback(new StartAsyncResult(restartResult));
+            }
           }
           else if (!RestartAllFlag)
           {
