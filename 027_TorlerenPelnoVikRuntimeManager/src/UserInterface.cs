@@ -270,8 +270,8 @@ namespace Torleren.PelnoVik.RuntimeManager
         }
 
         /// <summary>
-        /// Any state not listed, including Disconnected, Standby and Degraded, throws
-        /// ArgumentOutOfRangeException.
+        /// Standby and Degraded show the state name. Any state not listed, including
+        /// Disconnected, throws ArgumentOutOfRangeException.
         /// </summary>
         private string processStateToString(InstanceStateEnum state, bool inDemoMode)
         {
@@ -308,6 +308,12 @@ namespace Torleren.PelnoVik.RuntimeManager
                     break;
                 case InstanceStateEnum.Connecting:
                     text = UIResources.strConnecting;
+                    break;
+                case InstanceStateEnum.Standby:
+                    text = "Standby";
+                    break;
+                case InstanceStateEnum.Degraded:
+                    text = "Degraded";
                     break;
                 case InstanceStateEnum.Disconnected:
                 default:
