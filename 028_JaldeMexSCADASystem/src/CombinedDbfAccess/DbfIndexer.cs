@@ -241,6 +241,12 @@ namespace JaldeMex.SCADASystem.CombinedDbfAccess
                                 }
                             }
                         }
+                        catch (Exception)
+                        {
+                            result.ErrorCode = ErrorCode.IndexerFileAccessError;
+                            result.Message = string.Format(ScadaSystemResources.Error_IndexFileAccess, repositoryPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), repositoryName + ".ndx");
+                            throw;
+                        }
                         finally
                         {
                             // Always runs, even on an early return or an unexpected exception, so
@@ -329,6 +335,7 @@ namespace JaldeMex.SCADASystem.CombinedDbfAccess
             {
                 // Same cleanup as in IndexDbf: the ndx is removed and any delete error is
                 // swallowed.
+                result.ErrorCode = ErrorCode.IndexerFileAccessError;
                 try
                 {
                     File.Delete(Path.Combine(repositoryPath, repositoryName + ".ndx"));
