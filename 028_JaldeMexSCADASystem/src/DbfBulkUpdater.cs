@@ -107,24 +107,28 @@ namespace JaldeMex.SCADASystem
                 {
                     // Open dbf for the entity type to update
                     var fullPath = Path.Combine(item.PathToDBF, item.EntityRef + ".DBF");
-                    var dataStore = dbfDataAccessFactory.GetDbfDataAccess(fullPath);
-                    dataStore.Open(FileAccess.ReadWrite, FileShare.ReadWrite);
-                    // Entries are keyed by full path, so several batch items for the same table
-                    // share one open handle.
-                    dataStores[fullPath] = dataStore;
+                    if (!dataStores.ContainsKey(fullPath))
+                    {
+                        var dataStore = dbfDataAccessFactory.GetDbfDataAccess(fullPath);
+                        dataStore.Open(FileAccess.ReadWrite, FileShare.ReadWrite);
+                        // Entries are keyed by full path, so several batch items for the same table
+                        // share one open handle.
+                        dataStores[fullPath] = dataStore;
+                    }
                 }
                 catch (Exception e)
                 {
                     status.ErrorCode = ErrorCode.InternalError;
                     status.Message = ScadaSystemResources.Error_SaveFailed + string.Format(ScadaSystemResources.Error_FileAccess, item.ProjectName, item.EntityRef);
+                    CloseAll(changesStores, dataStores);
 
                     if (!exceptions.Contains(e.GetType()))
                     {
                         throw;
                     }
 
-                    // Returning here leaves the handles already opened unclosed, because the
-                    // finally block only covers the write phase.
+                    // The finally block only covers the write phase, so the handles already
+                    // opened are closed above before returning.
                     return status;
                 }
 
@@ -142,6 +146,7 @@ namespace JaldeMex.SCADASystem
                 {
                     status.ErrorCode = ErrorCode.InternalError;
                     status.Message = ScadaSystemResources.Error_SaveFailed + string.Format(ScadaSystemResources.Error_FileAccess, item.ProjectName, "changes");
+                    CloseAll(changesStores, dataStores);
 
                     if (!exceptions.Contains(e.GetType()))
                     {
@@ -250,6 +255,19 @@ namespace JaldeMex.SCADASystem
             }
 
             return status;
+        }
+
+        private static void CloseAll(IDictionary<string, IDbfDataAccess> changesStores, IDictionary<string, IDbfDataAccess> dataStores)
+        {
+            foreach (var store in changesStores.Values)
+            {
+                store.Close();
+            }
+
+            foreach (var store in dataStores.Values)
+            {
+                store.Close();
+            }
         }
     }
 }
