@@ -355,7 +355,7 @@ namespace JaldeMex.SCADASystem
             }
 
             // Check the type (e.g. List, Dictionary etc.)
-            return supportedGenericTypes.Select(generic => generic.MakeGenericType(type.GenericTypeArguments)).Contains(type);
+            return supportedGenericTypes.Contains(type.GetGenericTypeDefinition());
         }
 
         private static bool IsSupportedMethod(MethodInfo method)
@@ -364,7 +364,7 @@ namespace JaldeMex.SCADASystem
             // text but a different declaring type also matches.
             if (!method.IsGenericMethod)
             {
-                return supportedMethods.Value.Any(supported => (!supported.IsGenericMethod) && (supported.ToString() == method.ToString()));
+                return supportedMethods.Value.Any(supported => (!supported.IsGenericMethod) && ((supported.ToString() == method.ToString()) || ((supported.MetadataToken == method.MetadataToken) && (supported.Module == method.Module))));
             }
 
             // Generic methods are compared through their open definition, so Enumerable.Any<int>
