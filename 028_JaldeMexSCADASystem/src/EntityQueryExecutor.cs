@@ -91,8 +91,18 @@ namespace JaldeMex.SCADASystem
         public T ExecuteSingle<T>(Remotion.Linq.QueryModel queryModel, bool returnDefaultWhenEmpty)
         {
             // First and Last end up here too, so they run the full collection query and then
-            // Single is applied to the result.
+            // the matching operator is applied to the result.
             var collection = this.ExecuteCollection<T>(queryModel);
+
+            if (queryModel.ResultOperators.OfType<LastResultOperator>().Any())
+            {
+                return returnDefaultWhenEmpty ? collection.LastOrDefault() : collection.Last();
+            }
+
+            if (queryModel.ResultOperators.OfType<FirstResultOperator>().Any())
+            {
+                return returnDefaultWhenEmpty ? collection.FirstOrDefault() : collection.First();
+            }
 
             // Single throws when more than one item comes back, and without the default flag it
             // also throws on an empty result.
