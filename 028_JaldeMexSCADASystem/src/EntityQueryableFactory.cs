@@ -245,7 +245,7 @@ namespace JaldeMex.SCADASystem
             /// <value>
             /// The last execute error.
             /// </value>
-            public IError LastExecuteError => this.executeStatus.LastExecuteError;
+            public IError LastExecuteError => (this.executeStatus ?? (this.Provider as Remotion.Linq.QueryProviderBase)?.Executor as IQueryStatus)?.LastExecuteError;
 
             /// <inheritdoc />
             public void Dispose()
@@ -254,7 +254,7 @@ namespace JaldeMex.SCADASystem
                 // here can be disposed.
                 if (!this.isDisposed)
                 {
-                    ((IDisposable)this.parsedCriteriaCache).Dispose();
+                    ((IDisposable)this.parsedCriteriaCache)?.Dispose();
                     this.isDisposed = true;
                 }
             }
