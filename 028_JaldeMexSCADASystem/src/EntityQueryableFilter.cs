@@ -103,9 +103,9 @@ namespace JaldeMex.SCADASystem
         {
             if (other == null) return false;
 
-            // Filters compare by id, ignoring case. Two filters that both have no predicates
+            // Filters compare by id, case-sensitively. Two filters that both have no predicates
             // always compare equal, whatever their checksums.
-            return this.ToString().Equals(other.ToString(), StringComparison.OrdinalIgnoreCase);
+            return this.ToString().Equals(other.ToString(), StringComparison.Ordinal);
         }
 
         public override bool Equals(object obj)
