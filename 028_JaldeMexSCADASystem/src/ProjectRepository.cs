@@ -503,6 +503,10 @@ namespace JaldeMex.SCADASystem
                         // event fires even if deleting the files fails later.
                         this.EntityChanged(EntityChangedEventAction.Deleted);
                         string projectPath = record[2].TrimEnd();
+                        if (!Path.IsPathRooted(projectPath))
+                        {
+                            projectPath = Path.Combine(this.masterFullPath, projectPath);
+                        }
 
                         try
                         {
