@@ -105,10 +105,9 @@ namespace JaldeMex.SCADASystem
                 return false;
             }
 
-            // A field that exists but holds null still reports failure, which the dynamic binder
-            // surfaces as a missing member.
+            // A field that exists but holds null reports success and yields null.
             result = field.Value;
-            return result != null;
+            return true;
         }
 
         public override bool TrySetMember(SetMemberBinder binder, object value)
