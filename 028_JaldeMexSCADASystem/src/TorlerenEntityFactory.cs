@@ -76,8 +76,8 @@ namespace JaldeMex.SCADASystem
             {
                 var editCodeFieldIndex = record.FindColumn(this.editCodeFieldDefinition.FieldDefinitionRef);
                 var linkedFieldIndex = record.FindColumn(this.linkedProjectFieldDefinition.FieldDefinitionRef);
-                var editCodeString = record[editCodeFieldIndex];
-                var linkedString = record[linkedFieldIndex].Trim();
+                var editCodeString = editCodeFieldIndex == -1 ? String.Empty : record[editCodeFieldIndex];
+                var linkedString = linkedFieldIndex == -1 ? String.Empty : record[linkedFieldIndex].Trim();
                 // Linked only when EDITCODE parses as a number and LINKED is neither blank nor
                 // "0"; a bad EDITCODE leaves editCode 0.
                 linked = Int64.TryParse(editCodeString, out editCode) && (linkedString is not "" and not "0");
