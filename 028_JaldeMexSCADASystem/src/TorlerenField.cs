@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using JaldeMex.Common.ThrowHelper;
 
 namespace JaldeMex.SCADASystem
@@ -110,9 +111,9 @@ namespace JaldeMex.SCADASystem
 
             if (this.fieldDefinition != null)
             {
-                // The properties are structs, so copying the array gives the clone independent
-                // property values.
-                var propertiesCopy = this.Properties.ToArray();
+                // The properties are boxed structs, so each one is copied into a new box to give
+                // the clone independent property values.
+                var propertiesCopy = this.Properties.Select(p => (IFieldProperty)RuntimeHelpers.GetObjectValue(p)).ToArray();
                 return new TorlerenField(this.fieldDefinition, valueCopy, propertiesCopy);
             }
 
