@@ -935,10 +935,9 @@ namespace JaldeMex.SCADASystem
 				entityFileWatchers.Remove(filePath);
 				if (entityFileAccess != null && entityFileAccess.FileExtensions.TryGetValue(RepositoryRef, out string fileExtension))
 				{
-					// StartsWith on the folder path also matches sibling folders whose names begin
-					// with the same text.
+					// Only watchers for files directly inside the project folder are removed.
 					foreach (KeyValuePair<string, IWatcher> file 
-						in entityFileWatchers.Where(x => x.Key.StartsWith(entityPath)).ToList())
+						in entityFileWatchers.Where(x => ProjectRepository.ComparePathsEqual(Path.GetDirectoryName(x.Key), entityPath)).ToList())
 					{
 						file.Value.Changed -= FileModified;
 						file.Value.Created -= FileModified;
@@ -1198,7 +1197,7 @@ namespace JaldeMex.SCADASystem
 						if (entityFileAccess != null && entityFileAccess.FileExtensions.TryGetValue(RepositoryRef, out string fileExtension))
 						{
 							foreach (KeyValuePair<string, IWatcher> file 
-								in entityFileWatchers.Where(x => x.Key.StartsWith(entry.Key)).ToList())
+								in entityFileWatchers.Where(x => ProjectRepository.ComparePathsEqual(Path.GetDirectoryName(x.Key), Path.GetDirectoryName(entry.Key))).ToList())
 							{
 								file.Value.Changed -= FileModified;
 								file.Value.Created -= FileModified;
