@@ -66,7 +66,8 @@ namespace JaldeMex.SCADASystem
                         {
                             // This runs in time proportional to the square of the total field
                             // count across all entities.
-                            if (otherFieldDefinition.RepositoryLinkPath.Any(entityName => entityName.Equals(thisEntity.EntityDefinitionRef, System.StringComparison.OrdinalIgnoreCase)) &&
+                            if (otherFieldDefinition.RepositoryLinkPath != null &&
+                                otherFieldDefinition.RepositoryLinkPath.Any(entityName => entityName.Equals(thisEntity.EntityDefinitionRef, System.StringComparison.OrdinalIgnoreCase)) &&
                                 otherFieldDefinition.RepositoryLinkField.Equals(thisFieldDefinition.FieldDefinitionRef, System.StringComparison.OrdinalIgnoreCase))
                             {
                                 thisFieldDefinition.AddDependentField(otherFieldDefinition);
