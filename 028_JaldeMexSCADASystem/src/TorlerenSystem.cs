@@ -260,6 +260,7 @@ namespace JaldeMex.SCADASystem
                     TorlerenError result = this.bulkUpdater.BulkUpdateRecords(dbfBulkUpdates);
                     if (result.ErrorCode == ErrorCode.Success)
                     {
+                        var prepareErr = err;
                         foreach (var dbfBulkUpdate in dbfBulkUpdates)
                         {
                             // File deletes for a project and table come before its file writes.
@@ -274,7 +275,7 @@ namespace JaldeMex.SCADASystem
                                 }
                             }
 
-                            if (err.ErrorCode != ErrorCode.Success)
+                            if (err != prepareErr && err.ErrorCode != ErrorCode.Success)
                             {
                                 break;
                             }
@@ -288,10 +289,16 @@ namespace JaldeMex.SCADASystem
                                 }
                             }
 
-                            if (err.ErrorCode != ErrorCode.Success)
+                            if (err != prepareErr && err.ErrorCode != ErrorCode.Success)
                             {
                                 break;
                             }
+                        }
+
+                        // File steps that all succeeded keep the warning from preparation.
+                        if (err.ErrorCode == ErrorCode.Success)
+                        {
+                            err = prepareErr;
                         }
 
                         // EndUpdate runs on the success path even if a file operation failed. The
