@@ -230,7 +230,7 @@ namespace Torleren.Configurator.OpcUaServer
         this.EnableEncryption = !config.NoneSecurityPolicyEnabled && config.Basic256Sha256SecurityPolicyEnabled;
       else
         this.loadErrors.Add(Resources.InvalidEncryptionSettingsError_Message);
-      this.EnableAuthentication = config.AnonymousAuthenticationEnabled;
+      this.EnableAuthentication = !config.AnonymousAuthenticationEnabled;
       this.DisablePropertyAndExtensionBrowsing = options.DisablePropertyAndExtensionBrowsing;
     }
 
