@@ -16,8 +16,8 @@ namespace Torleren.PSI.IxrorioClient
         private readonly IPsiClientFactory psiClientFactory;
         private static int referenceCounter = 0;
         private static object lockObj = new object();
-        private IBrowseFactory browseFactory;
-        private IPsiClient psiClient;
+        private static IBrowseFactory browseFactory;
+        private static IPsiClient psiClient;
         private ILogger<BrowseClient> logger;
         private int connectWaitTimeout;
 
