@@ -80,6 +80,7 @@ public sealed class BrowseProvider : IBrowseProvider
             names.Clear();
             nodes.Clear();
             continuationPoints.Clear();
+            continuationItemIds.Clear();
 
             names.Add(string.Empty, id);
             nodes.Add(id, Tuple.Create(string.Empty, BrowseElementType.Branch));
@@ -153,12 +154,45 @@ public sealed class BrowseProvider : IBrowseProvider
         if (continuationPoints.TryGetValue(continuationPoint, out var opcContinuationPoint))
         {
             // The stored server handle carries the position, so no item id is passed.
+            var browsedItemId = continuationItemIds.TryGetValue(continuationPoint, out var storedItemId) ? storedItemId : string.Empty;
+            browseLeafElements.TryGetValue(string.Empty, out var rootLeaves);
             var (elements, newContinuationPoint) = await BrowseAsync(string.Empty, maxItems, opcContinuationPoint).ConfigureAwait(false);
             if (elements != null)
             {
                 foreach (var item in elements)
                 {
                     browseNextResult.Nodes.Add(item);
+                }
+
+                // Move the held-back leaves of this page from the empty key to the browsed branch.
+                if (browseOptions.DisablePropertyAndExtensionBrowsing)
+                {
+                    var pageLeaves = browseLeafElements[string.Empty];
+                    if (rootLeaves != null)
+                    {
+                        browseLeafElements[string.Empty] = rootLeaves;
+                    }
+                    else
+                    {
+                        browseLeafElements.Remove(string.Empty);
+                    }
+
+                    if (browseLeafElements.TryGetValue(browsedItemId, out var branchLeaves))
+                    {
+                        foreach (var leaf in pageLeaves)
+                        {
+                            branchLeaves.Add(leaf);
+                        }
+                    }
+                    else
+                    {
+                        browseLeafElements[browsedItemId] = pageLeaves;
+                    }
+                }
+
+                if (newContinuationPoint != 0)
+                {
+                    continuationItemIds[newContinuationPoint] = browsedItemId;
                 }
 
                 browseNextResult.ContinuationPoint = newContinuationPoint;
@@ -245,7 +279,7 @@ public sealed class BrowseProvider : IBrowseProvider
                                 var browseAttribute = new BrowseAttribute
                                 {
                                     Name = attribute.szName,
-                                    UniqueName = propertyIds[1],
+                                    UniqueName = propertyIds.Length > 1 ? propertyIds[1] : propertyIds[0],
                                 };
                                 uaBrowseNode.Attributes.Add(browseAttribute);
                             }
@@ -482,7 +516,7 @@ public sealed class BrowseProvider : IBrowseProvider
         // Leaves held back while property browsing is disabled are stored under the browsed item
         // id, replacing any earlier list for it, so a later node-detail request for that branch
         // can list them as attributes. Calls from BrowseNextAsync pass an empty item id, so their
-        // leaves are stored under the empty key.
+        // leaves are stored under the empty key and BrowseNextAsync then moves them to the branch.
         if (browseOptions.DisablePropertyAndExtensionBrowsing)
         {
             // We need to store the pseudo branches so we can populate them as attributes when processing the leaf node detail.
@@ -502,6 +536,7 @@ public sealed class BrowseProvider : IBrowseProvider
             while (continuationPoints.ContainsKey(newContinuationPoint));
 
             continuationPoints[newContinuationPoint] = result.Item2;
+            continuationItemIds[newContinuationPoint] = itemId;
         }
 
         return (browseNodes, newContinuationPoint);
@@ -538,6 +573,7 @@ public sealed class BrowseProvider : IBrowseProvider
             browseLeafElements.Clear();
             nodes.Clear();
             continuationPoints.Clear();
+            continuationItemIds.Clear();
 
             // The browse client is owned by this provider and is disposed with it.
             browseClient.Dispose();
@@ -553,6 +589,7 @@ public sealed class BrowseProvider : IBrowseProvider
     private readonly Dictionary<string, ulong> names = new ();
     private readonly Dictionary<ulong, Tuple<string, BrowseElementType>> nodes = new ();
     private readonly Dictionary<ulong, string> continuationPoints = new ();
+    private readonly Dictionary<ulong, string> continuationItemIds = new ();
     private readonly Dictionary<string, IList<OpcBrowseElement>> browseLeafElements = new ();
     private readonly Random random = new ();
     private readonly IPsiOpcConverter psiOpcConverter = new PsiOpcConverter();
