@@ -263,13 +263,13 @@ namespace Torleren.PSI.IxrorioClient
             psiClient.Configuration);
           var tag = new RemoteTagProxy(taskQueue, tagReference,
                                        psiClient.BaseClient);
-          // sampleInterval.Seconds is only the seconds component (0–59), not the total. 90 seconds
-          // sends 30, and sub-second intervals send 0. timeDeadband and activeState are not passed
+          // The whole interval is sent in seconds, rounded up, so a positive sub-second interval
+          // sends 1. timeDeadband and activeState are not passed
           // to the server.
           var subscriptionOptions = new System.Collections.Generic.List <PSIAttribute>
           {
             new PSIAttribute(AttributeId.ValueSendInterval,
-                       new PSIValue<UInt32>((UInt32)sampleInterval.Seconds),
+                       new PSIValue<UInt32>((UInt32)Math.Ceiling(sampleInterval.TotalSeconds)),
                        true),
             new PSIAttribute(AttributeId.ValueSendDeadband,
                        new PSIValue<Double>(valueDeadband), true),
