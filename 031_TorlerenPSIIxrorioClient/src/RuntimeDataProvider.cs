@@ -147,9 +147,8 @@ namespace Torleren.PSI.IxrorioClient
                 return writeTask;
             }
 
-            // With a handle above 1 the result is kept for a later PublishWriteCompleteAsync; a
-            // handle of exactly 1 gets Success at once and its result is never stored.
-            if (context.WriteHandle > 1)
+            // With a non-zero handle the result is kept for a later PublishWriteCompleteAsync.
+            if (context.WriteHandle > 0)
             {
                 lock (syncObject)
                 {
