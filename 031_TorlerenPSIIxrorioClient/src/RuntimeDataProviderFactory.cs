@@ -63,8 +63,8 @@ namespace Torleren.PSI.IxrorioClient
         {
             this.logger.LogTrace("Enter - {0}.{1}()\n" + "Parameters:\nThis method has no parameters", this.className, "CreateRuntimeDataProvider");
             var runtimeDataClient = this.runtimeDataClientFactory.CreateRuntimeDataClient();
-            // Any failure while building the provider is logged only at Trace level and returns
-            // null. The client created above is not disposed on that path.
+            // Any failure while building the provider is logged as an error and rethrown.
+            // The client created above is not disposed on that path.
             try
             {
                 var itemManager = new InMemoryDataItemManager(new DataItemFactory(runtimeDataClient, this.loggerFactory));
@@ -76,7 +76,8 @@ namespace Torleren.PSI.IxrorioClient
             }
             catch (Exception ex)
             {
-                this.logger.LogTrace("Exit - {0}.{1}()" + "-Failed.\n" + "Exception:\n{2} ", this.className, "CreateRuntimeDataProvider", ex);
+                this.logger.LogError(ex, "Exit - {0}.{1}()" + "-Failed.\n" + "Exception:\n{2} ", this.className, "CreateRuntimeDataProvider", ex);
+                throw;
             }
 
             return null;
