@@ -32,6 +32,15 @@ namespace EquipmentEditor.Tests
         }
 
         [Fact]
+        public void AnEmptyLayoutLabelFallsBackToTheFieldName()
+        {
+            var layout = DbfDefinitions.Forms["EQUIP"].ParseFormLayout("\"{}{5}{Area}{7}\"");
+
+            Assert.Equal(5, layout["TAGGENLINK"]);
+            Assert.Equal(7, layout["Area"]);
+        }
+
+        [Fact]
         public void DbfRowsAreInsertedFilteredUpdatedAndSoftDeleted()
         {
             var dbf = _site.Dbf;
@@ -198,6 +207,25 @@ namespace EquipmentEditor.Tests
             Assert.Equal(';', ((ToPropertyExpression)array.Expressions[0]).ParamSeparator);
             Assert.False(array.Parse("text{Split('a',',')}"));
             Assert.False(new FieldValueParser().Parse("{unterminated"));
+        }
+
+        [Fact]
+        public void UnquotedFunctionArgumentsAreKept()
+        {
+            var array = new FieldValueParser { IsArray = true };
+            Assert.True(array.Parse("{ToProperty(param,=,;)}"));
+
+            var toProperty = (ToPropertyExpression)array.Expressions[0];
+            Assert.Equal("param", toProperty.GetSourceParameterName());
+            Assert.Equal('=', toProperty.ValueSeparator);
+            Assert.Equal(';', toProperty.ParamSeparator);
+        }
+
+        [Fact]
+        public void AUserTemplateOnANetworkShareKeepsItsShare()
+        {
+            Assert.Equal(@"\\server\share\User\Pump.xml", EquipmentType.GetTemplatePath("[USER]:Pump.xml", _site.Plant, @"\\server\share\User"));
+            Assert.Equal(@"C:\User\Pump.xml", EquipmentType.GetTemplatePath("[USER]Pump.xml", _site.Plant, @"C:\User\"));
         }
 
         [Fact]
