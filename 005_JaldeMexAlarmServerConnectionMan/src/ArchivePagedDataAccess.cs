@@ -37,8 +37,8 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
         private readonly ITaskQueue _sequentialCompletionTaskQueue;
 
         /// <summary>
-        /// Kept so that each Change call can copy it again. Change copies it without a null check,
-        /// so Change must never run before Initialize.
+        /// Kept so that each Change call can copy it again. While it is null, Change returns no
+        /// rows.
         /// </summary>
         private IAlarmFilter _originalFilter;
 
@@ -269,7 +269,7 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                 FormatHelper.Create("Start page = {0}, number of pages = {1} (page size = {2})", startPage, numberOfPages, _pageSize));
 
             // Invalid page arguments leave Prop1 null, so callers get no rows instead of an error.
-            if (!_isValid || startPage < 0 || numberOfPages < 1)
+            if (!_isValid || _originalFilter == null || startPage < 0 || numberOfPages < 1)
             {
                 yield break;
             }
