@@ -398,7 +398,7 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                             {
                                 // The key list and the count only shrink on success. Every match
                                 // is removed by id, so duplicates add more than one to the count.
-                                int removed = _keyRows.RemoveAll(r => r.InvariantRecordId == wrapperTask.Prop1.InvariantRecordId);
+                                int removed = _keyRows != null ? _keyRows.RemoveAll(r => r.InvariantRecordId == wrapperTask.Prop1.InvariantRecordId) : 0;
                                 parentTask.Prop1 += removed;
                             }
                             wrapperTask.Complete();
