@@ -1508,9 +1508,9 @@ namespace JaldeMex.Alarm.Server.Adaptor
                 IBrowseResults browseResults = alarmView as IBrowseResults;
                 if (null != browseResults)
                 {
-                    // Accepts only 0 < num < TotalPages - 1. Example: with 5 pages, only 1, 2 and
-                    // 3 are accepted.
-                    if (num > 0 && num < browseResults.TotalPages - 1)
+                    // Accepts only 0 <= num < TotalPages. Example: with 5 pages, 0 to 4 are
+                    // accepted.
+                    if (num >= 0 && num < browseResults.TotalPages)
                     {
                         ITask itask = browseResults.ChangePage(num);
                         if (null != itask)
