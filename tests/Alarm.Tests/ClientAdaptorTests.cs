@@ -79,6 +79,23 @@ namespace Alarm.Tests
         }
 
         [Fact]
+        public void PageJumpsToAnyPageOfTheView()
+        {
+            short view = View("TAG LIKE 'Pump%'", "TAG DESC");
+            Assert.True(_adaptor.SetDisplayViewRowCount(view, 3));
+            Assert.Equal(2, _adaptor.TotalPages(view));
+
+            // Pages are numbered from 0, so the last of two pages is 1.
+            Assert.Equal(0, _adaptor.Page(view, 1));
+            Flush();
+            Assert.Equal(1, _adaptor.PageIndex(view));
+            Assert.Equal(0, _adaptor.Page(view, 0));
+            Flush();
+            Assert.Equal(0, _adaptor.PageIndex(view));
+            Assert.Equal(412, _adaptor.Page(view, 2));
+        }
+
+        [Fact]
         public void IncompleteFilterGetsNoHandle()
         {
             short error = 0;
