@@ -187,5 +187,24 @@ namespace Alarm.Tests
                 Assert.True(Reported(counts, "HighestPriorityUnAckUnShelvedAlarmCount 0 "));
             }
         }
+
+        [Fact]
+        public void NextRecordOfATagFilterMovesPastItsAlarm()
+        {
+            using (new AlarmDatabase())
+            {
+                var session = LogInToPumps(out _);
+                int Next(int currentRecord)
+                {
+                    var next = session.GetNextRecordNumber(currentRecord, FilterType.Current, "Pump2", AlarmDatabase.Cluster, 7);
+                    next.EnqueueAndWait();
+                    return next.Prop1.CurrentRecord;
+                }
+
+                // A bare value names a tag: Pump2 is record 2, and after it there is no further record of that tag.
+                Assert.Equal(2, Next(0));
+                Assert.Equal(-1, Next(2));
+            }
+        }
     }
 }
