@@ -253,9 +253,18 @@ namespace Torleren.PelnoVik.RuntimeManager
 
       _backEndProcess.StartInfo.UseShellExecute = false;
       _backEndProcess.EnableRaisingEvents = true;
-      // With UseShellExecute false, a missing executable normally throws instead of returning
-      // false, so this branch does not cover every start failure.
-      if (!_backEndProcess.Start())
+      // With UseShellExecute false, a missing executable throws instead of returning false, so
+      // that is caught and taken as a failed start.
+      bool started;
+      try
+      {
+        started = _backEndProcess.Start();
+      }
+      catch (Win32Exception)
+      {
+        started = false;
+      }
+      if (!started)
       {
         string message = string.Format(
           UIResources.strTorlerenNotFound, 
