@@ -119,6 +119,40 @@ namespace RuntimeManager.Tests
         }
 
         [Fact]
+        public void ProcessReattachedToAnotherIdKeepsItWhenTheOldProcessExits()
+        {
+            using (var fixture = new RuntimeManagerFixture())
+            {
+                fixture.Start();
+                var old = fixture.WaitForAll(InstanceStateEnum.Running)[0];
+                using (var other = System.Diagnostics.Process.Start("sleep", "60"))
+                {
+                    try
+                    {
+                        // The process reports in under another id, which the back end attaches to.
+                        var reporter = fixture.Connect("ReattachedProcessInfo");
+                        RuntimeManagerFixture.WaitFor(() => reporter.State == Torleren.Platform.Transport.ConnectionState.Connected);
+                        reporter.Send(new Torleren.PelnoVik.PlatformMessages.ProcessInfoChangedMessage(
+                            new TorlerenProcessInfo(other.Id, old.ProcessToString, true)));
+                        RuntimeManagerFixture.WaitFor(() => fixture.Ui.Processes[old.ProcessToString].ProcessId == other.Id);
+
+                        // The exit of the process attached before leaves the new attachment alone.
+                        var oldProcess = System.Diagnostics.Process.GetProcessById(old.ProcessId);
+                        oldProcess.Kill();
+                        oldProcess.WaitForExit();
+                        Thread.Sleep(2000);
+                        Assert.Equal(other.Id, fixture.Ui.Processes[old.ProcessToString].ProcessId);
+                        reporter.Cleanup();
+                    }
+                    finally
+                    {
+                        other.Kill();
+                    }
+                }
+            }
+        }
+
+        [Fact]
         public void NewDeploymentAnnouncedToBackEndReachesTheUi()
         {
             using (var fixture = new RuntimeManagerFixture())
