@@ -133,6 +133,13 @@ namespace MixedMode.Tests
         }
 
         [Fact]
+        public void EnvKeyRepeatedWithSpacesAroundItTakesTheLastValue()
+        {
+            IDictionary<string, string> env = Module1.ParseEnvArguments(new[] { "/env:A=1", "/env:A =2" });
+            Assert.Equal(new Dictionary<string, string> { { "A", "2" } }, env);
+        }
+
+        [Fact]
         public void ProcessStatisticsDescribeThisProcess()
         {
             Assert.True(Module1.PlatformHostGetProcessMemoryWorkingSetSize() > 0);
