@@ -90,7 +90,7 @@ namespace Torleren.Configurator.OpcUaServer
             config.Add(new XElement(nameof(OpcUaConfiguration.BaseAddresses), new XElement("string", baseAddress)));
             config.SetElementValue(nameof(OpcUaConfiguration.NoneSecurityPolicyEnabled), XmlConvert.ToString(!enableEncryption));
             config.SetElementValue(nameof(OpcUaConfiguration.Basic256Sha256SecurityPolicyEnabled), XmlConvert.ToString(enableEncryption));
-            config.SetElementValue(nameof(OpcUaConfiguration.AnonymousAuthenticationEnabled), XmlConvert.ToString(enableAuthentication));
+            config.SetElementValue(nameof(OpcUaConfiguration.AnonymousAuthenticationEnabled), XmlConvert.ToString(!enableAuthentication));
 
             customData.Element(nameof(UaBrowseOptions))?.Remove();
             customData.Add(new UaBrowseOptions { DisablePropertyAndExtensionBrowsing = disablePropertyAndExtensionBrowsing }.ToOptionsXElement());
