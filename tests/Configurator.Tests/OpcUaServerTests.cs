@@ -34,7 +34,7 @@ namespace Configurator.Tests
                 Assert.Equal("opc.tcp://localhost:48040/plantscada", Assert.Single(config.BaseAddresses));
                 Assert.False(config.NoneSecurityPolicyEnabled);
                 Assert.True(config.Basic256Sha256SecurityPolicyEnabled);
-                Assert.False(config.AnonymousAuthenticationEnabled);
+                Assert.True(config.AnonymousAuthenticationEnabled);
                 Assert.True(options.DisablePropertyAndExtensionBrowsing);
                 Assert.Equal("10", XDocument.Load(folder.File("OPCUAServerConfiguration.config")).Descendants("MaxSessions").Single().Value);
             }
