@@ -47,6 +47,22 @@ namespace Configurator.Tests
         }
 
         [Fact]
+        public void ServerBufferSizeIsReadFromTheFile()
+        {
+            using (var folder = new TempFolder())
+            {
+                var settings = new ServerAppSettings(folder.File("server.config", Config(
+                    "DeploymentServer.RoutingAddress", "https://server1:8443/",
+                    "DeploymentServer.BindingAddress", "https://0.0.0.0:8443/",
+                    "DeploymentServer.PerConnectionBufferSize", "160")), new ServerCertificateFactory());
+
+                settings.Read();
+
+                Assert.Equal(160L, settings.PerConnectionBufferSize);
+            }
+        }
+
+        [Fact]
         public void IncompleteServerSettingsAreRejected()
         {
             using (var folder = new TempFolder())

@@ -62,6 +62,25 @@ namespace Configurator.Tests
         }
 
         [Fact]
+        public void AuthenticationIsShownAndSavedAsTheOppositeOfAnonymousAccess()
+        {
+            using (var folder = new TempFolder())
+            {
+                var manager = new ConfigFileManager(folder.File("OPCUAServerConfiguration.config", ServerConfiguration));
+                var model = new OpcUaServerViewModel(manager);
+                Assert.False(model.EnableAuthentication);
+
+                manager.SaveConfig(model.Uri, model.EnableEncryption, model.EnableAuthentication, model.DisablePropertyAndExtensionBrowsing);
+                Assert.True(manager.LoadConfig().Item1.AnonymousAuthenticationEnabled);
+
+                model.EnableAuthentication = true;
+                manager.SaveConfig(model.Uri, model.EnableEncryption, model.EnableAuthentication, model.DisablePropertyAndExtensionBrowsing);
+                Assert.False(manager.LoadConfig().Item1.AnonymousAuthenticationEnabled);
+                Assert.True(new OpcUaServerViewModel(manager).EnableAuthentication);
+            }
+        }
+
+        [Fact]
         public void MissingOrBrokenConfigFileIsAnError()
         {
             using (var folder = new TempFolder())
