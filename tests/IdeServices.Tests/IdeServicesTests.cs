@@ -159,6 +159,45 @@ namespace IdeServices.Tests
         }
 
         [Fact]
+        public async Task IncludedProjectWithABrokenJsonFileIsNotOverwritten()
+        {
+            using (var host = new IdeHost())
+            {
+                Directory.CreateDirectory(Path.Combine(host.Data.ProjectPath("Main"), @"GraphicsV2\Web"));
+                var broken = Path.Combine(Directory.CreateDirectory(Path.Combine(host.Data.ProjectPath("Shared"), @"GraphicsV2\Web")).FullName, "navigation.json");
+                File.WriteAllText(broken, "{ \"Title\": ");
+                var uri = new Uri("cit://jsonobject/navigation.json?type=IdeServices.Tests.MenuNode&assembly=IdeServices.Tests");
+                var document = (JsonDocument)await host.Documents.OpenDocument(uri, null, CancellationToken.None);
+
+                await document.OpenIncludedProjects();
+                Assert.False((await document.SaveIncludedProjects()).HasError());
+
+                Assert.Equal("{ \"Title\": ", File.ReadAllText(broken));
+            }
+        }
+
+        [Fact]
+        public async Task ClientManagerGettersFailWhenInitializationFails()
+        {
+            using (var data = new JaldeMex.SCADASystem.Tests.TestSystem())
+            {
+                File.Delete(Path.Combine(data.BinPath, "torleren.frm"));
+                var iniPath = Path.Combine(data.Root, "Torleren.ini");
+                File.WriteAllLines(iniPath, new[] { "[CtEdit]", "Bin=" + data.BinPath, "User=" + data.SystemPath, "Config=" + data.ConfigPath, "LastDatabase=Main" });
+                var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+                var manager = (AsbClientManager)typeof(AsbClientManager).GetConstructor(flags, null, new[] { typeof(JaldeMex.ValraRio.Services.EventAggregator.IEventAggregatorService), typeof(ITorlerenIniFileService) }, null)
+                    .Invoke(new object[] { new JaldeMex.ValraRio.Services.EventAggregator.EventAggregatorService(), new TorlerenIniFileService(new JaldeMex.Common.IniFile.TorlerenIniFile(iniPath)) });
+
+                await Assert.ThrowsAnyAsync<Exception>(() => (Task)typeof(AsbClientManager).GetMethod("InitializeConfig", flags).Invoke(manager, new object[] { IntPtr.Zero }));
+                var system = manager.GetSystem();
+
+                Assert.Same(system, await Task.WhenAny(system, Task.Delay(10000)));
+                Assert.True(system.IsFaulted);
+                manager.Dispose();
+            }
+        }
+
+        [Fact]
         public void GraphicsEditorWrapperOpensAGraphicThroughTheEditorPipe()
         {
             using (var host = new IdeHost())
