@@ -236,7 +236,7 @@ public class EntityFieldColumn
             return Convert.ToBase64String(byteValue);
         }
 
-        return value.ToString();
+        return (value ?? string.Empty).ToString();
     }
 
     public void DeleteValueForItem(object item)
