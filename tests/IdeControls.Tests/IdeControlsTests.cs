@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security;
@@ -62,7 +63,7 @@ namespace IdeControls.Tests
             var expected = string.Concat(new HMACSHA1(Encoding.ASCII.GetBytes(seed)).ComputeHash(Encoding.ASCII.GetBytes("Secret1")).Select(b => b.ToString("X2")));
             Assert.Equal(32, seed.Length);
             Assert.Equal(expected, encoded.Substring(0, 40));
-            var fileTime = ((long)ulong.Parse(encoded.Substring(40, 10)) << 32) | (long)ulong.Parse(encoded.Substring(50, 10));
+            var fileTime = (long)ulong.Parse(encoded.Substring(40), NumberStyles.AllowHexSpecifier);
             Assert.InRange(DateTime.FromFileTimeUtc(fileTime), before, DateTime.UtcNow.AddMinutes(1));
         }
 
