@@ -6,7 +6,9 @@ using System.Linq;
 using System.Security;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows;
+using IdeServices.Tests;
 using JaldeMex.Asb.Deployment.Core.Model;
 using JaldeMex.ScreenProfiles.Model;
 using JaldeMex.ValraRio.Controls;
@@ -156,6 +158,37 @@ namespace IdeControls.Tests
             {
                 hook.Dispose();
             }
+        }
+
+        [Fact]
+        public async Task APageWhoseLoadFailsIsNoLongerBusy()
+        {
+            using (var host = new IdeHost())
+            {
+                host.App.RegisterService(new BrowsePagesDeleteTests.Commands());
+                host.Navigation.NavigateTo(host.Navigation.RootLocations.SelectMany(l => l.SelfAndDescendants).First(l => l.ContentUri?.AbsoluteUri == "cit://nodes/Projects"));
+                var page = new PageWhoseLoadFails(new AppToIServiceProviderAdapter(host.App));
+
+                await Assert.ThrowsAsync<IOException>(() => page.InitializeAsync());
+
+                Assert.False(page.IsInitializing);
+                Assert.True(page.InitializeCommand.CanExecute(null));
+            }
+        }
+
+        // A page whose load fails, as one does when a file it reads is gone.
+        private sealed class PageWhoseLoadFails : NavigatableViewModelBase
+        {
+            public PageWhoseLoadFails(IServiceProvider serviceProvider)
+                : base(serviceProvider)
+            {
+            }
+
+            protected override void OnRegisterCommands()
+            {
+            }
+
+            protected override Task<bool> OnInitializeAsync() => Task.FromException<bool>(new IOException("The page's file is gone."));
         }
 
         private sealed class NoServices : IServiceProvider
