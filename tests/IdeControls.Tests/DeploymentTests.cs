@@ -17,6 +17,7 @@ using JaldeMex.Asb.Web.OperateV1;
 using JaldeMex.Common.DialogService;
 using JaldeMex.Common.Util;
 using JaldeMex.ConfigBrowseProvider.Utilities;
+using JaldeMex.Scada.Deployment.Model;
 using JaldeMex.ValraRio.Controls;
 using JaldeMex.ValraRio.Controls.Deployment;
 using JaldeMex.ValraRio.Services;
@@ -64,6 +65,32 @@ namespace IdeControls.Tests
 
                 Assert.True(operation.IsDeploymentSuccessful());
                 Assert.Equal("Main(1.0)", (await DeploymentServiceManager.GetDeviceStatusEntityAsync(node.Id)).ReturnValue.GetTorlerenRuntimeStatus().ActiveProjectVersion);
+            }
+        }
+
+        [Fact]
+        public async Task ANodesNextDeploymentCanBeCancelledAgain()
+        {
+            using (var pages = new DeploymentPages())
+            {
+                var build = await pages.Open("DeploymentBuild", s => new DeploymentBuildViewModel(s));
+                var (node, file, first) = await pages.DeployToNode1("Main", "1.0");
+
+                // The node's online status on the deploy page (which can't load under Mono), as its Deploy button starts it.
+                var status = new DeployOnlineStatusViewModel(build, node.Id, DeploymentNodeStatus.Ready);
+                status.StartOperation(first);
+                for (var i = 0; i < 60 && status.IsDeploying; i++)
+                {
+                    await Task.Delay(500);
+                }
+
+                Assert.False(status.IsDeploying);
+                var request = new DeploymentServiceManager.DeploymentRequest { DeviceId = node.Id, PackageId = file.PackageId, PackageFileId = file.Id, ProfileName = string.Empty, UpdateMethod = DeployRestartMode.Now };
+                status.StartOperation((await DeploymentServiceManager.DeployAsync(new[] { request })).ReturnValue[node.Id]);
+
+                Assert.True(status.OnCancelCommand.CanExecute(null));
+                status.Cleanup();
+                build.Dispose();
             }
         }
 
