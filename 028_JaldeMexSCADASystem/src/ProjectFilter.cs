@@ -206,9 +206,9 @@ namespace JaldeMex.SCADASystem
                 return false;
             }
 
-            // Two filters are equal when their joined expression texts match ignoring case, so
+            // Two filters are equal when their joined expression texts match exactly, so
             // filters of different kinds can be equal when their text matches.
-            return this.ToString().Equals(other.ToString(), StringComparison.OrdinalIgnoreCase);
+            return this.ToString().Equals(other.ToString(), StringComparison.Ordinal);
         }
 
         [SuppressMessage("Usage", "CA1065:Do not raise exceptions in unexpected locations", Justification = "No way to convert inputsource to entityfilter")]
