@@ -784,9 +784,9 @@ namespace JaldeMex.SCADASystem.CombinedDbfAccess
 
         internal sealed class FilteredViewCollection
         {
-            private readonly Dictionary<string, DbfIndex.MappedIndex> filteredViews = new Dictionary<string, DbfIndex.MappedIndex>(StringComparer.OrdinalIgnoreCase);
-            private readonly Dictionary<string, List<string>> projectList = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
-            private readonly Dictionary<string, ulong> filteredViewKeys = new Dictionary<string, ulong>(StringComparer.OrdinalIgnoreCase);
+            private readonly Dictionary<string, DbfIndex.MappedIndex> filteredViews = new Dictionary<string, DbfIndex.MappedIndex>(StringComparer.Ordinal);
+            private readonly Dictionary<string, List<string>> projectList = new Dictionary<string, List<string>>(StringComparer.Ordinal);
+            private readonly Dictionary<string, ulong> filteredViewKeys = new Dictionary<string, ulong>(StringComparer.Ordinal);
             private readonly HashSet<string> dirtyViews = new HashSet<string>();
             private readonly int maxSize;
 
