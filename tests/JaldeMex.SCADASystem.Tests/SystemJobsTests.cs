@@ -63,6 +63,38 @@ namespace JaldeMex.SCADASystem.Tests
         }
 
         [Fact]
+        public void Query_AcceptsMembershipInASetOrInTheKeysOfADictionary()
+        {
+            using (var test = new TestSystem())
+            {
+                Assert.False(test.System.CreateQuery("variable", out IEntityQueryable query).HasError());
+                var set = new HashSet<string> { "LEVEL1" };
+                var labels = new Dictionary<string, string> { { "PUMP1", "Pump" }, { "ALARM1", "Alarm" } };
+
+                Assert.Equal(new[] { "LEVEL1" }, query.Where(e => set.Contains((string)e["NAME"].Value)).ToList().Select(e => (string)e["NAME"].Value));
+                Assert.Equal(new[] { "ALARM1", "PUMP1" }, query.Where(e => labels.ContainsKey((string)e["NAME"].Value)).OrderBy(e => e["NAME"]).ToList().Select(e => (string)e["NAME"].Value));
+            }
+        }
+
+        [Fact]
+        public void Filters_WhoseValuesDifferOnlyInLetterCase_GetTheirOwnResults()
+        {
+            using (var test = new TestSystem())
+            {
+                Assert.False(test.System.CreateQuery("variable", out IEntityQueryable query).HasError());
+                Assert.Equal(1, query.Where(e => (string)e["COMMENT"].Value == "Pump 1 running").Count());
+                Assert.Equal(0, query.Where(e => (string)e["COMMENT"].Value == "pUmp 1 running").Count());
+
+                var repository = test.System.GetRepository("variable");
+                var main = new List<DynamicObject>().AsQueryable().Where(e => (string)((IEntity)e)["PROJECTNAME"].Value == "Main");
+                Assert.False(repository.GetEntityCount(main.Where(e => (string)((IEntity)e)["TYPE"].Value == "DIGITAL").Expression, out int upper).HasError());
+                Assert.False(repository.GetEntityCount(main.Where(e => (string)((IEntity)e)["TYPE"].Value == "digital").Expression, out int lower).HasError());
+                Assert.Equal(2, upper);
+                Assert.Equal(0, lower);
+            }
+        }
+
+        [Fact]
         public void EnumerateEntities_StreamsTheRequestedFieldsOfEachProject()
         {
             using (var test = new TestSystem())
@@ -122,6 +154,29 @@ namespace JaldeMex.SCADASystem.Tests
         }
 
         [Fact]
+        public void UpdateEntities_WritesThePageFileOfABatchWhoseRenameEndsWithACascadeWarning()
+        {
+            using (var test = new TestSystem())
+            {
+                var mainPath = test.ProjectPath("Main");
+                TestSystem.AppendRows(Path.Combine(mainPath, "TREND.DBF"), new[] { "TR_SPARE", "SPARE1" });
+                test.System.GetRepository("variable").GetAllEntities(new[] { "Main" }, out IReadOnlyCollection<IEntity> variables);
+                var renamed = variables.Single(e => (string)e["NAME"].Value == "PUMP1").Clone();
+                renamed["NAME"].Value = "SPARE1";
+                var page = test.System.GetEntityDefinition("pages").CreateDefaultEntity();
+                page["PROJECTNAME"].Value = "Main";
+                page["NAME"].Value = "Overview";
+                page["FILEDATA"].Value = new byte[] { 1, 2, 3 };
+
+                var error = test.System.UpdateEntities(new TorlerenBulkUpdate { Updates = new List<IEntity> { renamed, page } }, true);
+
+                Assert.Equal(ErrorCode.SaveFailedWarningOnly, error.ErrorCode);
+                Assert.Contains("SPARE1", TestSystem.ReadTable(Path.Combine(mainPath, "VARIABLE.DBF")).Select(r => r[0]));
+                Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(mainPath, "Overview.pgx")));
+            }
+        }
+
+        [Fact]
         public void Import_ReplacesTheTableOfEachImportedProject()
         {
             using (var test = new TestSystem())
@@ -165,6 +220,27 @@ namespace JaldeMex.SCADASystem.Tests
                 Assert.Equal(new[] { "Main" }, TestSystem.ReadTable(Path.Combine(test.SystemPath, "MASTER.DBF")).Select(r => r[0]));
                 Assert.Equal(new[] { "Main" }, test.System.GetProjects().Select(p => p.GetProjectName()));
                 Assert.Equal(ErrorCode.EntityNotFound, test.System.RemoveProject("Shared").ErrorCode);
+            }
+        }
+
+        [Fact]
+        public void RemoveProject_FindsAFolderListedRelativeToTheMasterFolder()
+        {
+            using (var test = new TestSystem())
+            {
+                test.AddProject("Lib", new string[0], new string[0][], new string[0][], register: false);
+                TestSystem.AppendRows(Path.Combine(test.SystemPath, "MASTER.DBF"), new[] { "Lib", string.Empty, Path.Combine("..", "Projects", "Lib") });
+                var deadline = DateTime.UtcNow.AddSeconds(20);
+                while (!test.System.GetProjects().Any(p => p.GetProjectName() == "Lib") && DateTime.UtcNow < deadline)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+
+                var error = test.System.RemoveProject("Lib");
+
+                Assert.False(error.HasError(), error.ToString());
+                Assert.False(Directory.Exists(test.ProjectPath("Lib")));
+                Assert.True(Directory.Exists(test.ProjectPath("Main")));
             }
         }
 

@@ -67,7 +67,7 @@ NORMAL
   <Entity Name=""anaalm""><PrimaryKey><Field Name=""TAG""/></PrimaryKey><ExpressionFields><Field Name=""EXPR""/></ExpressionFields></Entity>
   <Entity Name=""cluster""><PrimaryKey><Field Name=""NAME""/></PrimaryKey></Entity>
   <Entity Name=""include""><PrimaryKey><Field Name=""NAME""/></PrimaryKey></Entity>
-  <Entity Name=""pages""><PrimaryKey><Field Name=""NAME""/></PrimaryKey></Entity>
+  <Entity Name=""pages"" FileExtension="".pgx""><PrimaryKey><Field Name=""NAME""/></PrimaryKey></Entity>
 </FrmExtensions>";
 
         public TestSystem()
