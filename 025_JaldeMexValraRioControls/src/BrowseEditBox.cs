@@ -47,9 +47,8 @@ namespace JaldeMex.ValraRio.Controls
 
         public BrowseEditBox()
         {
-            // First() throws when Apps is empty, so the null check below only covers a null first
-            // entry; on that path BrowseCommand stays null and Loaded is never hooked.
-            ArchestrA.Visualization.Client.Application.View.App app = ArchestrA.Visualization.Client.Application.View.App.Apps.First();
+            // With no app, BrowseCommand stays null and Loaded is never hooked.
+            ArchestrA.Visualization.Client.Application.View.App app = ArchestrA.Visualization.Client.Application.View.App.Apps.FirstOrDefault();
             if (app == null)
             {
                 return;
