@@ -15,12 +15,11 @@ namespace JaldeMex.ValraRio.Controls
             new PropertyMetadata(null, OnGotoParameterChanged));
 
         /// <summary>
-        /// First() throws when App.Apps is empty, so the null check only catches a null first
-        /// entry, and then ServiceProvider stays null.
+        /// With no app, ServiceProvider stays null.
         /// </summary>
         protected BrowseGraphicsView()
         {
-            var app = App.Apps.First();
+            var app = App.Apps.FirstOrDefault();
             if (app == null)
             {
                 return;
