@@ -19,9 +19,8 @@ namespace JaldeMex.ValraRio.Controls.Menu
 
         public IndustrialGraphicsMenuView()
         {
-            // First() throws when there are no apps, so the null check below only catches a null
-            // entry; if it returns early, no view model is set and InitializeComponent is skipped.
-            var app = App.Apps.First();
+            // With no app, no view model is set and InitializeComponent is skipped.
+            var app = App.Apps.FirstOrDefault();
             if (app == null)
             {
                 return;
