@@ -18,9 +18,7 @@ namespace JaldeMex.ValraRio.Controls
         /// </summary>
         public Topology()
         {
-            // First throws when App.Apps is empty, so the null check below only covers a null
-            // first entry.
-            var app = App.Apps.First();
+            var app = App.Apps.FirstOrDefault();
 
             if (app == null)
             {
