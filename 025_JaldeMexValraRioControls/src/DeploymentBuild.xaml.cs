@@ -24,7 +24,7 @@ namespace JaldeMex.ValraRio.Controls
             // Set before the App check, so the keyboard handling is in place even when no view
             // model is created.
             gridview1.KeyboardCommandProvider = new DeploymentKeyboardCommandProvider(gridview1);
-            var app = App.Apps.First() as App;
+            var app = App.Apps.FirstOrDefault() as App;
             if (app == null)
                 return;
             // The view model is reached only through DataContext and is disposed with the control.
