@@ -20,7 +20,7 @@ namespace JaldeMex.ValraRio.Controls
       {
          VisualStudio2013Palette.LoadPreset(VisualStudio2013Palette.ColorVariation.Light);
          InitializeComponent();
-         var app = App.Apps.First() as App;
+         var app = App.Apps.FirstOrDefault() as App;
          if (app == null)
             return;
 
