@@ -27,7 +27,7 @@ namespace JaldeMex.ValraRio.Controls
             InitializeComponent();
             // If the first app is not an App, viewModel stays null and none of the handlers below
             // are registered.
-            var app = App.Apps.First() as App;
+            var app = App.Apps.FirstOrDefault() as App;
             if (app == null)
                 return;
 
