@@ -141,8 +141,8 @@ namespace JaldeMex.ValraRio.Controls
                             var errorTag = (string)entity[ErrorTag].Value;
                             var errorPage = (string)entity[ErrorPage].Value;
 
-                            // Uses the first running App, and throws if there is none.
-                            var app = ArchestrA.Visualization.Client.Application.View.App.Apps.First();
+                            // Uses the first running App; with none, no editor opens.
+                            var app = ArchestrA.Visualization.Client.Application.View.App.Apps.FirstOrDefault();
                             if (app != null)
                             {
                                 await
