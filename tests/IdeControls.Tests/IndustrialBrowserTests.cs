@@ -99,6 +99,23 @@ namespace IdeControls.Tests
             }
         }
 
+        [Fact]
+        public async Task AGraphicsBrowserTakesAChangeOfTheActiveProjectBeforeItIsFirstShown()
+        {
+            using (var host = Host(out _))
+            {
+                host.Navigation.NavigateTo(host.Navigation.RootLocations.SelectMany(l => l.SelfAndDescendants).First(l => l.ContentUri?.AbsoluteUri == "cit://nodes/BrowseIndustrialLibraries"));
+                var libraries = new BrowseIndustrialLibrariesViewModel(new AppToIServiceProviderAdapter(host.App));
+
+                // What the view model's handlers of a change of the active project or of the project list run.
+                await (Task)typeof(BrowseGraphicsViewModel).GetMethod("ResetBrowser", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(libraries, new object[] { new AvailableProjectsArgs("Main", new[] { "Main", "Shared" }, new[] { "Main", "Shared" }) });
+                libraries = await Open(host, "cit://nodes/BrowseIndustrialLibraries", s => libraries);
+
+                Assert.Equal(new[] { "Pump", "Valve" }, libraries.Browser.ItemList.Items.Select(i => i.Name));
+            }
+        }
+
         // Project Main (including Shared) with pages Overview and Trend (embedding Pump) and, in library Pumps, symbols Pump and Valve.
         private static IdeHost Host(out string graphics)
         {
