@@ -146,7 +146,7 @@ namespace JaldeMex.ValraRio.Controls
         {
             // Without an application instance, construction stops here and no services or handlers
             // are wired up.
-            var app = App.Apps.First();
+            var app = App.Apps.FirstOrDefault();
             if (app == null)
             {
                 return;
