@@ -59,7 +59,12 @@ namespace GraphicsEditor.Tests
                 Assert.Equal("PUMP1", cacheProvider.GetCache().VariableTagsByName.Single().Key);
 
                 cacheProvider.Suspend();
+                // The system hands the import's change notice on from its own queue; the cache has
+                // heard of it once a handler added after the cache's own has.
+                var noticed = new System.Threading.ManualResetEventSlim();
+                projects.System.EntityChangedEvent += (s, e) => noticed.Set();
                 projects.System.GetRepository("variable").Import(new[] { new System.Collections.Generic.Dictionary<string, string> { ["PROJECTNAME"] = "Main", ["NAME"] = "FLOW1", ["TYPE"] = "REAL" } }, true, true);
+                Assert.True(noticed.Wait(10000));
                 WaitForCache();
                 Assert.Equal("PUMP1", cacheProvider.GetCache().VariableTagsByName.Single().Key);
                 cacheProvider.Resume();
