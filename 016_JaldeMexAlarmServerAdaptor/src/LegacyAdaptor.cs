@@ -346,15 +346,18 @@ namespace JaldeMex.Alarm.Server.Adaptor
         }
 
         /// <summary>
-        /// Returns -1 when the view is null or has no control block registered; TryGetValue leaves
-        /// the result at 0 only when the key is found.
+        /// Returns -1 when the view is null or has no control block registered; a failed TryGetValue
+        /// lookup is reset to -1.
         /// </summary>
         public short GetControlBlockHandle(IAlarmView alarmView)
         {
             Int16 result = -1;
             if (null != alarmView && null != m_alarmControlBlocks)
             {
-                m_alarmControlBlocks.TryGetValue(alarmView, out result);
+                if (!m_alarmControlBlocks.TryGetValue(alarmView, out result))
+                {
+                    result = -1;
+                }
             }
             GC.KeepAlive(this);
             return result;
@@ -1505,9 +1508,9 @@ namespace JaldeMex.Alarm.Server.Adaptor
                 IBrowseResults browseResults = alarmView as IBrowseResults;
                 if (null != browseResults)
                 {
-                    // Accepts only 0 < num < TotalPages - 1. Example: with 5 pages, only 1, 2 and
-                    // 3 are accepted.
-                    if (num > 0 && num < browseResults.TotalPages - 1)
+                    // Accepts only 0 <= num < TotalPages. Example: with 5 pages, 0 to 4 are
+                    // accepted.
+                    if (num >= 0 && num < browseResults.TotalPages)
                     {
                         ITask itask = browseResults.ChangePage(num);
                         if (null != itask)

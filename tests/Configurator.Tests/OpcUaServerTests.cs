@@ -34,7 +34,7 @@ namespace Configurator.Tests
                 Assert.Equal("opc.tcp://localhost:48040/plantscada", Assert.Single(config.BaseAddresses));
                 Assert.False(config.NoneSecurityPolicyEnabled);
                 Assert.True(config.Basic256Sha256SecurityPolicyEnabled);
-                Assert.False(config.AnonymousAuthenticationEnabled);
+                Assert.True(config.AnonymousAuthenticationEnabled);
                 Assert.True(options.DisablePropertyAndExtensionBrowsing);
                 Assert.Equal("10", XDocument.Load(folder.File("OPCUAServerConfiguration.config")).Descendants("MaxSessions").Single().Value);
             }
@@ -58,6 +58,25 @@ namespace Configurator.Tests
                 Assert.Equal(string.Empty, errors["Port"]);
                 Assert.Equal("opc.tcp://localhost:48032/plantscada", model.Uri);
                 Assert.True(model.EnableConfigure);
+            }
+        }
+
+        [Fact]
+        public void AuthenticationIsShownAndSavedAsTheOppositeOfAnonymousAccess()
+        {
+            using (var folder = new TempFolder())
+            {
+                var manager = new ConfigFileManager(folder.File("OPCUAServerConfiguration.config", ServerConfiguration));
+                var model = new OpcUaServerViewModel(manager);
+                Assert.False(model.EnableAuthentication);
+
+                manager.SaveConfig(model.Uri, model.EnableEncryption, model.EnableAuthentication, model.DisablePropertyAndExtensionBrowsing);
+                Assert.True(manager.LoadConfig().Item1.AnonymousAuthenticationEnabled);
+
+                model.EnableAuthentication = true;
+                manager.SaveConfig(model.Uri, model.EnableEncryption, model.EnableAuthentication, model.DisablePropertyAndExtensionBrowsing);
+                Assert.False(manager.LoadConfig().Item1.AnonymousAuthenticationEnabled);
+                Assert.True(new OpcUaServerViewModel(manager).EnableAuthentication);
             }
         }
 
