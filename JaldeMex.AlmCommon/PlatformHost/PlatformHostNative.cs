@@ -1,5 +1,5 @@
 // Stands in for the native half of the platform host module (part 006, not in the build) that
-// TorlerenUser (006_Torleren/src/Torleren/PelnoVik/User/TorlerenUser.cs, compiled here by link)
+// TorlerenUser (Torleren.PelnoVik.PlatformHost/src/Torleren/PelnoVik/User/TorlerenUser.cs, compiled here by link)
 // calls: the native USERINFO_VAR block and its release function. Drop this file and the link
 // once part 006 builds, and reference it instead.
 namespace Torleren.PelnoVik.RuntimeConfiguration
