@@ -179,6 +179,6 @@ namespace RuntimeManager.Tests
         }
 
         private static string SamplesFolder =>
-            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "027_TorlerenPelnoVikRuntimeManager", "samples");
+            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "Torleren.PelnoVik.RuntimeManager.UI", "samples");
     }
 }
