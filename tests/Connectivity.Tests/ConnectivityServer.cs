@@ -152,7 +152,7 @@ namespace Connectivity.Tests
                 dir = dir.Parent;
             }
 
-            return Path.Combine(dir.FullName, "030_TorlerenConnectivity", "bin", configuration, "net10.0", "Torleren.Connectivity.dll");
+            return Path.Combine(dir.FullName, "Torleren.Connectivity", "bin", configuration, "net10.0", "Torleren.Connectivity.dll");
         }
     }
 }
