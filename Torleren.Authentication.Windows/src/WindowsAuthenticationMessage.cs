@@ -32,15 +32,14 @@ namespace Torleren.Authentication.Windows
                 // allocation leaves it null so the next access tries again.
                 if (m_nativeMessage == null)
                 {
-                    int num = base.Data.Length;
+                    int length = base.Data.Length;
                     // The buffer is exactly Data.Length bytes, so the native message is a
                     // byte-for-byte copy of the managed data.
-                    AUTH_SESSION_MSG* ptr = (AUTH_SESSION_MSG*)Marshal.AllocHGlobal(num).ToPointer();
-                    if (ptr != null)
+                    AUTH_SESSION_MSG* nativeMessage = (AUTH_SESSION_MSG*)Marshal.AllocHGlobal(length).ToPointer();
+                    if (nativeMessage != null)
                     {
-                        IntPtr destination = new IntPtr((void*)ptr);
-                        Marshal.Copy(base.Data, 0, destination, num);
-                        m_nativeMessage = ptr;
+                        Marshal.Copy(base.Data, 0, new IntPtr(nativeMessage), length);
+                        m_nativeMessage = nativeMessage;
                     }
                 }
                 return m_nativeMessage;
@@ -58,10 +57,10 @@ namespace Torleren.Authentication.Windows
         /// </summary>
         private unsafe void FreeNativeMessage()
         {
-            AUTH_SESSION_MSG* ptr = m_nativeMessage;
-            if (ptr != null)
+            AUTH_SESSION_MSG* nativeMessage = m_nativeMessage;
+            if (nativeMessage != null)
             {
-                Marshal.FreeHGlobal(new IntPtr((void*)ptr));
+                Marshal.FreeHGlobal(new IntPtr(nativeMessage));
                 m_nativeMessage = null;
             }
         }
