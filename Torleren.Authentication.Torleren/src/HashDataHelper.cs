@@ -18,32 +18,31 @@ namespace Torleren.Authentication.Torleren
         /// <returns></returns>
         public static String BytesToString(Byte[] bytes)
         {
-            String _result2 = String.Empty;
+            String result = String.Empty;
 
             if (bytes != null)
             {
                 // Each byte becomes two uppercase hex digits, e.g. { 0x1F, 0xA0 } gives "1FA0".
-                List<String> _local3 = new List<String>();
-                Int32 _local4 = 0;
+                List<String> hexDigits = new List<String>();
+                Int32 index = 0;
 
                 if (0 < bytes.Length)
                 {
                     do
                     {
-                        System.Byte _local7 = bytes[_local4];
-                        _local3.Add(_local7.ToString("X2"));
-                        ++_local4;
+                        hexDigits.Add(bytes[index].ToString("X2"));
+                        ++index;
                     }
-                    while (_local4 < bytes.Length);
+                    while (index < bytes.Length);
                 }
 
                 // An empty array gives an empty string; only null input also gives the empty
                 // string without entering the loop.
-                _result2 = String.Join(String.Empty, _local3);
-                _local3.Clear();
+                result = String.Join(String.Empty, hexDigits);
+                hexDigits.Clear();
             }
 
-            return _result2;
+            return result;
         }
 
         /// <summary>
@@ -54,32 +53,32 @@ namespace Torleren.Authentication.Torleren
         /// <returns></returns>
         public static Byte[] StringToBytes(String s)
         {
-            Byte[] _result = null;
+            Byte[] result = null;
 
             if (s != null)
             {
-                Int32 _local5 = 0;
+                Int32 index = 0;
                 // Odd-length input drops the last character: "ABC" gives one byte 0xAB.
-                _result = new Byte[s.Length / 2];
-                Int32 _local2;
-                Char[] _local3 = s.ToCharArray();
-                _local5 = 0;
-                _local2 = _local5 * 2;
+                result = new Byte[s.Length / 2];
+                Int32 charIndex;
+                Char[] chars = s.ToCharArray();
+                index = 0;
+                charIndex = index * 2;
 
-                if (0 < _result.Length)
+                if (0 < result.Length)
                 {
                     do
                     {
                         // Non-hex characters make Convert.ToByte throw FormatException.
-                        _result[_local5] = System.Convert.ToByte((new String(new char[] { _local3[_local2] }) + new String(new char[] { _local3[_local2 + 1] })), 0x10);
-                        ++_local5;
-                        _local2 = unchecked(_local5 * 2);
+                        result[index] = System.Convert.ToByte((new String(new char[] { chars[charIndex] }) + new String(new char[] { chars[charIndex + 1] })), 0x10);
+                        ++index;
+                        charIndex = unchecked(index * 2);
                     }
-                    while (_local5 < _result.Length);
+                    while (index < result.Length);
                 }
             }
 
-            return _result;
+            return result;
         }
 
         /// <summary>
@@ -90,14 +89,14 @@ namespace Torleren.Authentication.Torleren
         /// <returns></returns>
         public static unsafe String NativeStringToString(sbyte* s)
         {
-            Byte[] _local2 = NativeStringToBytes(s);
-            String ret = BytesToString(_local2);
+            Byte[] bytes = NativeStringToBytes(s);
+            String ret = BytesToString(bytes);
 
-            if (_local2 != null)
+            if (bytes != null)
             {
                 // Clears the intermediate raw hash bytes so they do not linger in managed memory
                 // after conversion.
-                Array.Clear(_local2, 0, _local2.Length);
+                Array.Clear(bytes, 0, bytes.Length);
             }
             return ret;
         }
@@ -115,14 +114,14 @@ namespace Torleren.Authentication.Torleren
             {
                 // StringToBytes returns an empty array for an empty string, so nothing is copied
                 // in that case.
-                Byte[] _local2 = HashDataHelper.StringToBytes(ms);
-                Int32 _local4 = _local2.Length;
+                Byte[] bytes = HashDataHelper.StringToBytes(ms);
+                Int32 length = bytes.Length;
                 // Copies at most nbLength bytes; a longer hash is truncated and a shorter one
                 // leaves the remaining native bytes untouched.
-                Int32 _local3 = _local4 >= nbLength ? nbLength : _local4;
-                Marshal.Copy(_local2, 0, (IntPtr)((void*)nb), _local3);
+                Int32 count = length >= nbLength ? nbLength : length;
+                Marshal.Copy(bytes, 0, (IntPtr)nb, count);
                 // Wipes the managed copy of the hash once it is in the native buffer.
-                Array.Clear(_local2, 0, _local2.Length);
+                Array.Clear(bytes, 0, bytes.Length);
             }
         }
     }

@@ -18,21 +18,21 @@ namespace Torleren.Authentication.Torleren
         /// </summary>
         private static unsafe TorlerenAuthenticationMessage CreateMessage(AUTHENTICATION_MESSAGE** pNativeMessage, UInt32 length)
         {
-            TorlerenAuthenticationMessage _result2 = null;
+            TorlerenAuthenticationMessage message = null;
 
             if (*pNativeMessage != null)
             {
-                Byte[] _local3 = new byte[length];
+                Byte[] data = new byte[length];
                 // length must not exceed the native buffer's size; the copy trusts it as given.
-                Marshal.Copy((IntPtr)(*pNativeMessage), _local3, 0, (Int32)length);
-                _result2 = new TorlerenAuthenticationMessage(_local3);
+                Marshal.Copy((IntPtr)(*pNativeMessage), data, 0, (Int32)length);
+                message = new TorlerenAuthenticationMessage(data);
                 // Keeps the original native buffer rather than reallocating, so NativeMessage
                 // returns the same pointer that came in.
-                _result2.m_nativeMessage = *pNativeMessage;
+                message.m_nativeMessage = *pNativeMessage;
                 *pNativeMessage = null;
             }
 
-            return _result2;
+            return message;
         }
 
         /// <summary>
@@ -48,17 +48,17 @@ namespace Torleren.Authentication.Torleren
                 // are not reflected.
                 if ((this.m_nativeMessage == null))
                 {
-                    System.Byte[] _local2 = this.Data;
-                    System.Int32 _local3 = _local2.Length;
+                    System.Byte[] data = this.Data;
+                    System.Int32 length = data.Length;
 
-                    System.Byte* _local4 = (System.Byte*)AllocMem((UInt32)_local3);
+                    System.Byte* buffer = (System.Byte*)AllocMem((UInt32)length);
 
                     // On allocation failure the getter returns null and retries on the next
                     // access.
-                    if (_local4 != null)
+                    if (buffer != null)
                     {
-                        Marshal.Copy(_local2, 0, (IntPtr)_local4, _local3);
-                        this.m_nativeMessage = (AUTHENTICATION_MESSAGE*)_local4;
+                        Marshal.Copy(data, 0, (IntPtr)buffer, length);
+                        this.m_nativeMessage = (AUTHENTICATION_MESSAGE*)buffer;
                     }
                 }
 

@@ -34,9 +34,9 @@ namespace Torleren.Authentication.Torleren
             {
                 // Prefers the plain credential's name and falls back to the hash credential's;
                 // empty when neither is set, as with the parameterless constructor.
-                String _result2 = (this.m_userCredential == null) ? ((this.m_userCredentialHash == null) ? String.Empty : this.m_userCredentialHash.UserName) : this.m_userCredential.UserName;
+                String result = (this.m_userCredential == null) ? ((this.m_userCredentialHash == null) ? String.Empty : this.m_userCredentialHash.UserName) : this.m_userCredential.UserName;
                 GC.KeepAlive(this);
-                return _result2;
+                return result;
             }
         }
 
@@ -46,9 +46,9 @@ namespace Torleren.Authentication.Torleren
             {
                 // Empty for hash-only credentials, so callers cannot tell "no password" from an
                 // empty password without checking PasswordIsNullOrEmpty.
-                String _result2 = (this.m_userCredential == null) ? String.Empty : this.m_userCredential.Password;
+                String result = (this.m_userCredential == null) ? String.Empty : this.m_userCredential.Password;
                 GC.KeepAlive(this);
-                return _result2;
+                return result;
             }
         }
 
@@ -58,9 +58,9 @@ namespace Torleren.Authentication.Torleren
             {
                 // Returns hex text, for example bytes 0x0A 0xFF give "0AFF"; use
                 // HashDataHelper.StringToBytes to get the bytes back.
-                String _result2 = (this.m_userCredentialHash == null) ? String.Empty : this.m_userCredentialHash.Password;
+                String result = (this.m_userCredentialHash == null) ? String.Empty : this.m_userCredentialHash.Password;
                 GC.KeepAlive(this);
-                return _result2;
+                return result;
             }
         }
 
@@ -82,9 +82,9 @@ namespace Torleren.Authentication.Torleren
             {
                 // True when only a hash was supplied, since the plain credential is null in that
                 // case.
-                Boolean _result2 = (this.m_userCredential == null) || (String.IsNullOrEmpty(this.m_userCredential.Password));
+                Boolean result = (this.m_userCredential == null) || (String.IsNullOrEmpty(this.m_userCredential.Password));
                 GC.KeepAlive(this);
-                return _result2;
+                return result;
             }
         }
 
@@ -92,9 +92,9 @@ namespace Torleren.Authentication.Torleren
         {
             get
             {
-                Boolean _result2 = (this.m_userCredentialHash == null) || (String.IsNullOrEmpty(this.m_userCredentialHash.Password));
+                Boolean result = (this.m_userCredentialHash == null) || (String.IsNullOrEmpty(this.m_userCredentialHash.Password));
                 GC.KeepAlive(this);
-                return _result2;
+                return result;
             }
         }
 
@@ -131,7 +131,7 @@ namespace Torleren.Authentication.Torleren
             m_userCredentialHash = new NetworkCredential(userName, HashDataHelper.BytesToString(passwordHash));
             // The native constructor casts its unsigned id to Int32, so ids above Int32.MaxValue
             // arrive here negative.
-            m_loginId = (Nullable<int>)loginId;
+            m_loginId = loginId;
             GC.KeepAlive(this);
         }
 

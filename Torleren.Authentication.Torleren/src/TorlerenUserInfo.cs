@@ -31,9 +31,9 @@ namespace Torleren.Authentication.Torleren
             get
             {
                 // Never null-checks the credential because both constructors always create it.
-                String _result2 = m_userCredential.UserName;
+                String result = m_userCredential.UserName;
                 GC.KeepAlive(this);
-                return _result2;
+                return result;
             }
         }
 
@@ -60,9 +60,9 @@ namespace Torleren.Authentication.Torleren
             get
             {
                 // Starts as an empty string until a caller sets the hash.
-                String _result2 = m_userCredential.Password;
+                String result = m_userCredential.Password;
                 GC.KeepAlive(this);
-                return _result2;
+                return result;
             }
             set
             {
