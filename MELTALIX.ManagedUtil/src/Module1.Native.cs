@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 
-// The C++/CLI runtime support (b.*) and msclr helpers of this module are also the ones 023 and 026 use.
+// The C++/CLI runtime support (CrtImplementationDetails.*) and msclr helpers of this module are also the ones 023 and 026 use.
 [assembly: InternalsVisibleTo("Torleren.Compiler.Graphics")]
 [assembly: InternalsVisibleTo("Torleren.PelnoVik.Alarm.Server")]
 [assembly: InternalsVisibleTo("MixedMode.Tests")]

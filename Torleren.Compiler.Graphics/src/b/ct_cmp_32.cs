@@ -447,7 +447,7 @@ internal class MenuItem {
 
 // The C++/CLI module support classes below repeat 020's; the build compiles 020's copy only.
 #if !SHARED_MODULE_SUPPORT
-namespace b {
+namespace CrtImplementationDetails {
 
 	[Serializable]
 	internal class ModuleLoadException : System.Exception {

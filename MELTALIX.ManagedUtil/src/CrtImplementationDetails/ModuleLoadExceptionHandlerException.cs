@@ -2,7 +2,7 @@ using System;
 using System.Security;
 using System.Runtime.Serialization;
 
-namespace b
+namespace CrtImplementationDetails
 {
     /// <summary>
     /// Carries a second exception raised while a module load failure was being handled, alongside

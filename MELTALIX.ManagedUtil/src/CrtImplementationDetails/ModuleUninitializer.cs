@@ -1,7 +1,7 @@
 using System;
 using System.Security.Permissions;
 using System.Runtime.ConstrainedExecution;
-namespace b
+namespace CrtImplementationDetails
 {
     /// <summary>
     /// Process-wide stack of handlers run when the AppDomain unloads or the process exits.

@@ -1,7 +1,7 @@
 using System;
 using System.Security;
 using System.Runtime.Serialization;
-namespace b
+namespace CrtImplementationDetails
 {
     [Serializable]
     internal class ModuleLoadException : Exception
