@@ -11,8 +11,7 @@ internal partial class Module1
     {
         // NetworkCredential converts between SecureString and plain string; the user name is
         // unused.
-        var networkCredential = new NetworkCredential(string.Empty, value);
-        return networkCredential.Password;
+        return new NetworkCredential(string.Empty, value).Password;
     }
 
     internal static SecureString StringToSecureString(string value)
@@ -38,12 +37,11 @@ internal partial class Module1
     {
         try
         {
-            var utcNow = DateTime.UtcNow;
-            return (ulong)utcNow.ToFileTimeUtc();
+            return (ulong)DateTime.UtcNow.ToFileTimeUtc();
         }
-        catch (Exception objectValue)
+        catch (Exception ex)
         {
-            Logger.Write(objectValue, 0, TraceEventType.Critical, "ManagedUtil");
+            Logger.Write(ex, 0, TraceEventType.Critical, "ManagedUtil");
         }
 
         return 0uL;
@@ -58,20 +56,19 @@ internal partial class Module1
         {
             // Zero is reserved as the empty timestamp, so -1 signals both that and failure.
             var dateTime = DateTime.FromFileTimeUtc((long)timestamp);
-            var d = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            var dateTime2 = d;
+            var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             // For local output, the local wall-clock time is measured from the 1970 UTC epoch, so
             // the result includes the zone offset.
             if (bUtc == 0) dateTime = dateTime.ToLocalTime();
 
-            var timeSpan = dateTime.Subtract(dateTime2);
+            var timeSpan = dateTime.Subtract(epoch);
             // Truncates sub-second time; dates beyond the int range of seconds overflow on the
             // cast.
             return (int)timeSpan.TotalSeconds;
         }
-        catch (Exception objectValue)
+        catch (Exception ex)
         {
-            Logger.Write(objectValue, 0, TraceEventType.Critical, "ManagedUtil");
+            Logger.Write(ex, 0, TraceEventType.Critical, "ManagedUtil");
         }
 
         return -1;
@@ -82,21 +79,19 @@ internal partial class Module1
         try
         {
             // Computed in double so unixTime * 1000 cannot overflow int.
-            var num = unixTime * 1000.0 + millisecond;
-            var dateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            var dateTime2 = dateTime;
-            var val = dateTime2.AddMilliseconds(num);
-            dateTime2 = val;
+            var milliseconds = unixTime * 1000.0 + millisecond;
+            var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            var dateTime = epoch.AddMilliseconds(milliseconds);
             // Local mode reinterprets the epoch-based wall time as local, the inverse of
             // TimestampToUnixTime.
             if (bUtc == 0)
-                dateTime2 = DateTime.SpecifyKind(val, DateTimeKind.Local);
+                dateTime = DateTime.SpecifyKind(dateTime, DateTimeKind.Local);
 
-            return (ulong)dateTime2.ToFileTimeUtc();
+            return (ulong)dateTime.ToFileTimeUtc();
         }
-        catch (Exception objectValue)
+        catch (Exception ex)
         {
-            Logger.Write(objectValue, 0, TraceEventType.Critical, "ManagedUtil");
+            Logger.Write(ex, 0, TraceEventType.Critical, "ManagedUtil");
         }
 
         return 0uL;
@@ -145,9 +140,9 @@ internal partial class Module1
             // changes.
             return (ulong)dateTime.ToFileTimeUtc();
         }
-        catch (Exception objectValue)
+        catch (Exception ex)
         {
-            Logger.Write(objectValue, 0, TraceEventType.Critical, "ManagedUtil");
+            Logger.Write(ex, 0, TraceEventType.Critical, "ManagedUtil");
         }
 
         return 0uL;
@@ -167,9 +162,9 @@ internal partial class Module1
             // value is whatever MarshalStringToUnMan reports.
             return MarshalStringToUnMan(dateTime.ToString(new string(format)), pStrBuf, nBufSize);
         }
-        catch (Exception objectValue)
+        catch (Exception ex)
         {
-            Logger.Write(objectValue, 0, TraceEventType.Critical, "ManagedUtil");
+            Logger.Write(ex, 0, TraceEventType.Critical, "ManagedUtil");
         }
 
         return 0;
@@ -181,7 +176,7 @@ internal partial class Module1
             return -1;
 
         // An unknown part, or an exception, returns -1.
-        var num = -1;
+        var value = -1;
         try
         {
             var dateTime = DateTime.FromFileTimeUtc((long)timestamp);
@@ -190,45 +185,44 @@ internal partial class Module1
             switch (part)
             {
                 case 0:
-                    num = dateTime.Year;
+                    value = dateTime.Year;
                     break;
                 case 1:
-                    num = dateTime.Month;
+                    value = dateTime.Month;
                     break;
                 case 2:
-                    num = dateTime.Day;
+                    value = dateTime.Day;
                     break;
                 case 3:
-                    num = dateTime.Hour;
+                    value = dateTime.Hour;
                     break;
                 case 4:
-                    num = dateTime.Minute;
+                    value = dateTime.Minute;
                     break;
                 case 5:
-                    num = dateTime.Second;
+                    value = dateTime.Second;
                     break;
                 case 6:
-                    num = dateTime.Millisecond;
+                    value = dateTime.Millisecond;
                     break;
                 case 7:
-                    var timeOfDay = dateTime.TimeOfDay;
                     // Milliseconds since midnight; at most 86,399,999, which fits in an int.
-                    num = (int)timeOfDay.TotalMilliseconds;
+                    value = (int)dateTime.TimeOfDay.TotalMilliseconds;
                     break;
             }
         }
-        catch (Exception objectValue)
+        catch (Exception ex)
         {
-            Logger.Write(objectValue, 0, TraceEventType.Critical, "ManagedUtil");
+            Logger.Write(ex, 0, TraceEventType.Critical, "ManagedUtil");
         }
 
-        return num;
+        return value;
     }
 
     internal static ulong TimestampCreate(int year, int month, int day, int hour, int minute, int second,
         int millisecond, short bUTC)
     {
-        ulong num = 0L;
+        ulong timestamp = 0L;
         // Unsigned compare after subtracting the lower bound checks each range in one test: year
         // 1..9999, month 1..12, day 1..31, hour 0..23, and so on. Day 31 in a short month passes
         // here and is rejected by the DateTime constructor, leaving 0.
@@ -240,15 +234,15 @@ internal partial class Module1
                 // always UTC file time.
                 var kind = bUTC != 0 ? DateTimeKind.Utc : DateTimeKind.Local;
                 var dateTime = new DateTime(year, month, day, hour, minute, second, millisecond, kind);
-                num = (ulong)dateTime.ToFileTimeUtc();
+                timestamp = (ulong)dateTime.ToFileTimeUtc();
             }
-            catch (Exception objectValue)
+            catch (Exception ex)
             {
-                Logger.Write(objectValue, 0, TraceEventType.Critical, "ManagedUtil");
-                num = 0uL;
+                Logger.Write(ex, 0, TraceEventType.Critical, "ManagedUtil");
+                timestamp = 0uL;
             }
 
-        return num;
+        return timestamp;
     }
 
     /// <summary>
@@ -263,10 +257,10 @@ internal partial class Module1
         {
             if (timestamp1 < timestamp2)
             {
-                var num = -TimestampDifference(timestamp2, timestamp1, part, cumulative, error);
+                var difference = -TimestampDifference(timestamp2, timestamp1, part, cumulative, error);
                 int result;
-                if (num != -2147483647)
-                    result = num;
+                if (difference != -int.MaxValue)
+                    result = difference;
                 else
                     result = int.MinValue;
 
@@ -274,15 +268,15 @@ internal partial class Module1
             }
 
             *error = 0;
-            long num2 = 0;
+            long value = 0;
             try
             {
-                var dateTime = DateTime.FromFileTimeUtc((long)timestamp1);
+                var dateTime1 = DateTime.FromFileTimeUtc((long)timestamp1);
                 var dateTime2 = DateTime.FromFileTimeUtc((long)timestamp2);
-                var timeSpan = dateTime.Subtract(dateTime2);
-                long num6 = 0;
-                long num3 = 0;
-                long num4 = 0;
+                var timeSpan = dateTime1.Subtract(dateTime2);
+                long years = 0;
+                long months = 0;
+                long days = 0;
                 switch (part)
                 {
                     case 0:
@@ -292,39 +286,32 @@ internal partial class Module1
                         // Whole-month count: months between the two year/month pairs, e.g.
                         // 2020-11-30 to 2021-02-05 gives (1*12 - 11) + 2 = 3 before the day
                         // adjustment.
-                        var num5 = (dateTime.Year - dateTime2.Year) * 12 - dateTime2.Month;
-                        num3 = dateTime.Month + num5;
+                        months = dateTime1.Month + ((dateTime1.Year - dateTime2.Year) * 12 - dateTime2.Month);
                         // Same calendar month: a span from the 1st to the last day of that month
                         // counts as one month; otherwise the month count stays 0 and only days
                         // differ.
-                        if (num3 == 0L)
+                        if (months == 0L)
                         {
-                            long num7;
                             if (dateTime2.Day == 1)
                             {
-                                if (dateTime.Day != DateTime.DaysInMonth(dateTime.Year, dateTime.Month))
-                                    num7 = num3;
-                                else
-                                    num7 = 1L;
-
-                                num3 = num7;
+                                if (dateTime1.Day == DateTime.DaysInMonth(dateTime1.Year, dateTime1.Month))
+                                    months = 1L;
                             }
 
-                            num4 = dateTime.Day - dateTime2.Day;
+                            days = dateTime1.Day - dateTime2.Day;
                         }
-                        else if (dateTime2.Day > dateTime.Day)
+                        else if (dateTime2.Day > dateTime1.Day)
                         {
-                            num3 -= 1L;
-                            var num8 = DateTime.DaysInMonth(dateTime2.Year, dateTime2.Month) - dateTime2.Day;
-                            num4 = dateTime.Day + num8;
+                            months -= 1L;
+                            days = dateTime1.Day + (DateTime.DaysInMonth(dateTime2.Year, dateTime2.Month) - dateTime2.Day);
                         }
                         else
                         {
-                            num4 = dateTime.Day - dateTime2.Day;
+                            days = dateTime1.Day - dateTime2.Day;
                         }
 
                         // Years are whole months divided by 12, truncated, so 23 months is 1 year.
-                        num6 = num3 / 12;
+                        years = months / 12;
                         break;
                     }
                 }
@@ -332,46 +319,46 @@ internal partial class Module1
                 switch (part)
                 {
                     case 0:
-                        num2 = num6;
+                        value = years;
                         break;
                     case 1:
                         // Cumulative returns the full span in this unit; otherwise only the
                         // remainder after larger units (months within the year, hours within the
                         // day, and so on).
                         if (cumulative != 0)
-                            num2 = num3;
+                            value = months;
                         else
-                            num2 = num3 - num6 * 12;
+                            value = months - years * 12;
                         break;
                     case 2:
                         if (cumulative != 0)
-                            num2 = (long)timeSpan.TotalDays;
+                            value = (long)timeSpan.TotalDays;
                         else
-                            num2 = num4;
+                            value = days;
                         break;
                     case 3:
                         if (cumulative != 0)
-                            num2 = (long)timeSpan.TotalHours;
+                            value = (long)timeSpan.TotalHours;
                         else
-                            num2 = timeSpan.Hours;
+                            value = timeSpan.Hours;
                         break;
                     case 4:
                         if (cumulative != 0)
-                            num2 = (long)timeSpan.TotalMinutes;
+                            value = (long)timeSpan.TotalMinutes;
                         else
-                            num2 = timeSpan.Minutes;
+                            value = timeSpan.Minutes;
                         break;
                     case 5:
                         if (cumulative != 0)
-                            num2 = (long)timeSpan.TotalSeconds;
+                            value = (long)timeSpan.TotalSeconds;
                         else
-                            num2 = timeSpan.Seconds;
+                            value = timeSpan.Seconds;
                         break;
                     case 6:
                         if (cumulative != 0)
-                            num2 = (long)timeSpan.TotalMilliseconds;
+                            value = (long)timeSpan.TotalMilliseconds;
                         else
-                            num2 = timeSpan.Milliseconds;
+                            value = timeSpan.Milliseconds;
                         break;
                     // Part outside 0..6 leaves the result 0 and flags error 274.
                     default:
@@ -379,26 +366,26 @@ internal partial class Module1
                         break;
                 }
             }
-            catch (Exception objectValue)
+            catch (Exception ex)
             {
-                Logger.Write(objectValue, 0, TraceEventType.Critical, "ManagedUtil");
+                Logger.Write(ex, 0, TraceEventType.Critical, "ManagedUtil");
                 *error = 274;
             }
 
             // Cumulative totals such as milliseconds over long spans can exceed int; clamp and
             // flag error 257 instead of wrapping.
-            if (num2 > 2147483647L)
+            if (value > int.MaxValue)
             {
-                num2 = 2147483647L;
+                value = int.MaxValue;
                 *error = 257;
             }
-            else if (num2 < -2147483648L)
+            else if (value < int.MinValue)
             {
-                num2 = -2147483648L;
+                value = int.MinValue;
                 *error = 257;
             }
 
-            return (int)num2;
+            return (int)value;
         }
 
         *error = 274;
@@ -407,7 +394,7 @@ internal partial class Module1
 
     internal static unsafe ulong StrToTimestamp(sbyte* timestampStr, short format, short bUTC, short* error)
     {
-        long num = 0;
+        long fileTime = 0;
         *error = 0;
         try
         {
@@ -417,21 +404,21 @@ internal partial class Module1
             {
                 var dateTime = DateTime.Parse(new string(timestampStr));
                 if (bUTC != 0)
-                    num = dateTime.ToFileTimeUtc();
+                    fileTime = dateTime.ToFileTimeUtc();
                 else
-                    num = dateTime.ToFileTime();
+                    fileTime = dateTime.ToFileTime();
             }
             else
             {
-                num = Convert.ToInt64(new string(timestampStr));
+                fileTime = Convert.ToInt64(new string(timestampStr));
             }
         }
-        catch (Exception objectValue)
+        catch (Exception ex)
         {
-            Logger.Write(objectValue, 0, TraceEventType.Critical, "ManagedUtil");
+            Logger.Write(ex, 0, TraceEventType.Critical, "ManagedUtil");
             *error = 274;
         }
 
-        return (ulong)num;
+        return (ulong)fileTime;
     }
 }
