@@ -281,7 +281,7 @@ internal partial class Module1
 
     internal unsafe static short DataSQLSetINIParameterAsInt(sbyte* sGroupName, sbyte* sParamName, int nValue)
     {
-        int num = 256;
+        int result = 256;
         try
         {
             DataManager dataManager = DataManager.Instance();
@@ -291,21 +291,21 @@ internal partial class Module1
                 // mapped code.
                 return 256;
             }
-            num = dataManager.SetIniParameterAsInt(PtrToManagedString(sGroupName), PtrToManagedString(sParamName), nValue);
-            num = MapDataErrorsFromManagedToUnmanaged(num);
+            result = dataManager.SetIniParameterAsInt(PtrToManagedString(sGroupName), PtrToManagedString(sParamName), nValue);
+            result = MapDataErrorsFromManagedToUnmanaged(result);
         }
         catch (Exception innerException)
         {
-            num = 256;
+            result = 256;
             DataManager.SetAndLogError("DataSQLSetINIParameterAsInt", innerException.Message, -1, "Managed exception", DataManagerErrors.UnknownError);
         }
         // Every mapped value fits in a short, so this cast cannot wrap.
-        return (short)num;
+        return (short)result;
     }
 
     internal unsafe static short DataSQLSetINIParameterAsString(sbyte* sGroupName, sbyte* sParamName, sbyte* sValue)
     {
-        int num = 256;
+        int result = 256;
         try
         {
             DataManager dataManager = DataManager.Instance();
@@ -313,15 +313,15 @@ internal partial class Module1
             {
                 return 256;
             }
-            num = dataManager.SetIniParameterAsString(PtrToManagedString(sGroupName), PtrToManagedString(sParamName), PtrToManagedString(sValue));
-            num = MapDataErrorsFromManagedToUnmanaged(num);
+            result = dataManager.SetIniParameterAsString(PtrToManagedString(sGroupName), PtrToManagedString(sParamName), PtrToManagedString(sValue));
+            result = MapDataErrorsFromManagedToUnmanaged(result);
         }
         catch (Exception innerException)
         {
-            num = 256;
+            result = 256;
             DataManager.SetAndLogError("DataSQLSetINIParameterAsString", innerException.Message, -1, "Managed exception", DataManagerErrors.UnknownError);
         }
-        return (short)num;
+        return (short)result;
     }
 
     internal unsafe static string PtrToManagedString(sbyte* unMan)
@@ -362,8 +362,7 @@ internal partial class Module1
                         // Lines 1 to 3 give two fields each, padded to 20 characters. Line 0 is
                         // blank and any other line number returns null, which the caller can take
                         // as the end of the text.
-                        string text = session.IsServer ? "Server" : "Client";
-                        return string.Format("Session Type:  {0, -20} Remote Address:  {1, -20}", text, session.Remote);
+                        return string.Format("Session Type:  {0, -20} Remote Address:  {1, -20}", session.IsServer ? "Server" : "Client", session.Remote);
                     }
                 case 2: 
                     {
@@ -385,45 +384,43 @@ internal partial class Module1
         {
             checked
             {
-                int num = args.Length;
-                if (num > 0)
+                if (args.Length > 0)
                 {
-                    int num2 = 0;
-                    int num3 = args.Length - 1;
-                    int num4 = num2;
+                    int lastIndex = args.Length - 1;
+                    int index = 0;
                     while (true)
                     {
-                        if (num4 > num3)
+                        if (index > lastIndex)
                         {
                             return dictionary;
                         }
-                        string text = args[num4].Trim();
-                        if (text.StartsWith("/env:", StringComparison.InvariantCultureIgnoreCase))
+                        string argument = args[index].Trim();
+                        if (argument.StartsWith("/env:", StringComparison.InvariantCultureIgnoreCase))
                         {
                             // Removes the five characters of "/env:", which was matched without
                             // regard to case.
-                            text = text.Remove(0, 5);
+                            argument = argument.Remove(0, 5);
                             // A value that itself holds '=' splits into more than two parts and is
                             // skipped. For example "/env:A=B=C" is ignored.
-                            string[] array = text.Split('=');
-                            if (array.Length == 2 && !string.IsNullOrEmpty(array[0].Trim()) && !string.IsNullOrEmpty(array[1].Trim()))
+                            string[] parts = argument.Split('=');
+                            if (parts.Length == 2 && !string.IsNullOrEmpty(parts[0].Trim()) && !string.IsNullOrEmpty(parts[1].Trim()))
                             {
                                 // The key is checked and stored trimmed, so a repeated key is
                                 // written through the indexer; the indexer overwrites and never
                                 // throws. For repeated keys, the last argument wins.
-                                if (!dictionary.ContainsKey(array[0].Trim()))
+                                if (!dictionary.ContainsKey(parts[0].Trim()))
                                 {
                                     // Surrounding double quotes are stripped from the value after
                                     // trimming, so /env:Path="C:\x" stores C:\x.
-                                    dictionary.Add(array[0].Trim(), array[1].Trim().Trim('"'));
+                                    dictionary.Add(parts[0].Trim(), parts[1].Trim().Trim('"'));
                                 }
                                 else
                                 {
-                                    dictionary[array[0].Trim()] = array[1].Trim().Trim('"');
+                                    dictionary[parts[0].Trim()] = parts[1].Trim().Trim('"');
                                 }
                             }
                         }
-                        num4++;
+                        index++;
                     }
                 }
             }
@@ -440,20 +437,20 @@ internal partial class Module1
     {
         // The three task subsystems are disposed in this fixed order; each is skipped when its
         // default instance is null.
-        TaskManager @default = TaskManager.Default;
-        if (@default != null)
+        TaskManager taskManager = TaskManager.Default;
+        if (taskManager != null)
         {
-            ((IDisposable)@default).Dispose();
+            ((IDisposable)taskManager).Dispose();
         }
-        DelayedEnqueueManager @default2 = DelayedEnqueueManager.Default;
-        if (@default2 != null)
+        DelayedEnqueueManager delayedEnqueueManager = DelayedEnqueueManager.Default;
+        if (delayedEnqueueManager != null)
         {
-            ((IDisposable)@default2).Dispose();
+            ((IDisposable)delayedEnqueueManager).Dispose();
         }
-        BlockingTaskManager @default3 = BlockingTaskManager.Default;
-        if (@default3 != null)
+        BlockingTaskManager blockingTaskManager = BlockingTaskManager.Default;
+        if (blockingTaskManager != null)
         {
-            ((IDisposable)@default3).Dispose();
+            ((IDisposable)blockingTaskManager).Dispose();
         }
     }
 
@@ -461,24 +458,24 @@ internal partial class Module1
     {
         // A result of -1 (setting absent) or any negative value leaves the counters' current
         // Enabled state alone; 0 turns them off and any positive value turns them on.
-        int envLong = (int)TorlerenParameterWrapper.GetEnvLong("Debug", "EnablePSICounters", -1);
-        if (envLong >= 0)
+        int psiCounters = (int)TorlerenParameterWrapper.GetEnvLong("Debug", "EnablePSICounters", -1);
+        if (psiCounters >= 0)
         {
-            CounterCategoryBase<ClientCounters>.Enabled = (envLong > 0);
-            CounterCategoryBase<ServerCounters>.Enabled = (envLong > 0);
+            CounterCategoryBase<ClientCounters>.Enabled = (psiCounters > 0);
+            CounterCategoryBase<ServerCounters>.Enabled = (psiCounters > 0);
         }
-        int envLong2 = (int)TorlerenParameterWrapper.GetEnvLong("Debug", "EnableTaskFrameworkCounters", -1);
-        if (envLong2 >= 0)
+        int taskFrameworkCounters = (int)TorlerenParameterWrapper.GetEnvLong("Debug", "EnableTaskFrameworkCounters", -1);
+        if (taskFrameworkCounters >= 0)
         {
-            BaseCounters<TaskManagerCounters>.Enabled = (envLong2 > 0);
-            BaseCounters<TaskQueueCounters>.Enabled = (envLong2 > 0);
-            BaseCounters<TaskThreadCounters>.Enabled = (envLong2 > 0);
+            BaseCounters<TaskManagerCounters>.Enabled = (taskFrameworkCounters > 0);
+            BaseCounters<TaskQueueCounters>.Enabled = (taskFrameworkCounters > 0);
+            BaseCounters<TaskThreadCounters>.Enabled = (taskFrameworkCounters > 0);
         }
-        int envLong3 = (int)TorlerenParameterWrapper.GetEnvLong("Debug", "EnableTransportCounters", -1);
-        if (envLong3 >= 0)
+        int transportCounters = (int)TorlerenParameterWrapper.GetEnvLong("Debug", "EnableTransportCounters", -1);
+        if (transportCounters >= 0)
         {
-            BaseCounters<SessionTransportCounters>.Enabled = (envLong3 > 0);
-            BaseCounters<TransportHostCounters>.Enabled = (envLong3 > 0);
+            BaseCounters<SessionTransportCounters>.Enabled = (transportCounters > 0);
+            BaseCounters<TransportHostCounters>.Enabled = (transportCounters > 0);
         }
     }
 
@@ -492,48 +489,48 @@ internal partial class Module1
 
     internal static ulong PlatformHostGetProcessMemoryWorkingSetSize()
     {
-        long num = 0L;
+        long workingSet = 0L;
         Process currentProcess = Process.GetCurrentProcess();
         if (currentProcess != null)
         {
-            num = currentProcess.WorkingSet64;
+            workingSet = currentProcess.WorkingSet64;
         }
         // The signed byte count is reinterpreted as unsigned; the value is 0 only when no process
         // object was returned.
-        return (ulong)num;
+        return (ulong)workingSet;
     }
 
     internal static ulong PlatformHostGetProcessPrivateMemorySize()
     {
-        long num = 0L;
+        long privateMemory = 0L;
         Process currentProcess = Process.GetCurrentProcess();
         if (currentProcess != null)
         {
-            num = currentProcess.PrivateMemorySize64;
+            privateMemory = currentProcess.PrivateMemorySize64;
         }
-        return (ulong)num;
+        return (ulong)privateMemory;
     }
 
     internal static uint PlatformHostGetProcessTotalHandleCount()
     {
-        int num = 0;
+        int handleCount = 0;
         Process currentProcess = Process.GetCurrentProcess();
         if (currentProcess != null)
         {
-            num = currentProcess.HandleCount;
+            handleCount = currentProcess.HandleCount;
         }
-        return (uint)num;
+        return (uint)handleCount;
     }
 
     internal static uint PlatformHostGetProcessThreadCount()
     {
-        int num = 0;
+        int threadCount = 0;
         Process currentProcess = Process.GetCurrentProcess();
         if (currentProcess != null)
         {
-            num = currentProcess.Threads.Count;
+            threadCount = currentProcess.Threads.Count;
         }
-        return (uint)num;
+        return (uint)threadCount;
     }
 
     internal unsafe static string BuildSchedulingPersistPath(sbyte* configuredPersistFilePath, sbyte* ctDataDir, sbyte* cluster, sbyte* server)
