@@ -63,23 +63,23 @@ namespace PlatformData
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool AddString(string name, sbyte* pValue)
         {
-            bool returnType;
+            bool added;
 
             if (pValue == null)
             {
                 // A null string is traced as NAME=NULL, without quotes, so it can be told apart
                 // from an empty string.
-                returnType = this.AddString(string.Format("{0}=NULL,", name));
+                added = this.AddString(string.Format("{0}=NULL,", name));
             }
             else
             {
                 // Non-null values are quoted; each field ends with a comma that FormAndWrite trims
                 // off the last one.
-                returnType = this.AddString(string.Format("{0}=\"{1}\",", name, new string(pValue)));
+                added = this.AddString(string.Format("{0}=\"{1}\",", name, new string(pValue)));
             }
 
             GC.KeepAlive(this);
-            return returnType;
+            return added;
         }
 
         /// <summary>
@@ -114,8 +114,7 @@ namespace PlatformData
         [return: MarshalAs(UnmanagedType.U1)]
         public bool AddInt16(string name, short value)
         {
-            short length = value;
-            _context += string.Format("{0}={1},", name, length.ToString());
+            _context += string.Format("{0}={1},", name, value.ToString());
 
             GC.KeepAlive(this);
             return true;
@@ -131,8 +130,7 @@ namespace PlatformData
         [return: MarshalAs(UnmanagedType.U1)]
         public bool AddInt32(string name, int value)
         {
-            int length = value;
-            _context += string.Format("{0}={1},", name, length.ToString());
+            _context += string.Format("{0}={1},", name, value.ToString());
 
             GC.KeepAlive(this);
             return true;
@@ -148,11 +146,9 @@ namespace PlatformData
         [return: MarshalAs(UnmanagedType.U1)]
         public bool AddReal(string name, double value)
         {
-            double length = value;
-
             // G15 keeps up to 15 significant digits, e.g. 0.1 traces as 0.1 rather than its full
             // binary expansion.
-            _context += string.Format("{0}={1},", name, length.ToString("G15"));
+            _context += string.Format("{0}={1},", name, value.ToString("G15"));
 
             GC.KeepAlive(this);
             return true;
@@ -183,10 +179,10 @@ namespace PlatformData
         {
             // Removes everything from the last comma on, so the trailing field separator is
             // dropped before closing; with no comma the text is kept whole.
-            int length = _context.LastIndexOf(',');
-            if (length >= 0)
+            int lastComma = _context.LastIndexOf(',');
+            if (lastComma >= 0)
             {
-                _context = _context.Remove(length);
+                _context = _context.Remove(lastComma);
             }
 
             // Closing bracket pairs with the field list; e.g. "...Read a=1,b=2," is written as
