@@ -7,7 +7,7 @@ internal partial class Module1
 	[System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "MessageBoxA", CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall, SetLastError = true)]
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal unsafe static extern int MessageBoxA(HWND__* p0, sbyte* p1, sbyte* p2, uint p3);
+	internal unsafe static extern int MessageBoxA(HWND__* hWnd, sbyte* text, sbyte* caption, uint type);
 
 	/// <summary>
 	/// Returns a boxed Color. Any missing, short or non-numeric value falls back to
@@ -16,9 +16,9 @@ internal partial class Module1
 	/// </summary>
 	internal static System.ValueType ParseColor(string rgbStr, int colorIdentifier)
 	{
-		bool flag = true;
+		bool parsed = true;
 		System.ValueType result = null;
-		string[] array = null;
+		string[] parts = null;
 		try
 		{
 			if (string.IsNullOrEmpty(rgbStr))
@@ -33,34 +33,32 @@ internal partial class Module1
 			}
 			else
 			{
-				array = rgbStr.Split(new char[] { ',' });
-				if (array.Length < 3)
+				parts = rgbStr.Split(new char[] { ',' });
+				if (parts.Length < 3)
 				{
 					throw new System.ArgumentException();
 				}
-				int num;
-				flag = int.TryParse(array[0], out num);
-				int num3 = 0;
-				int num2 = 0;
-				// Each part is parsed only if the earlier ones succeeded, so flag ends true only
+				int red;
+				parsed = int.TryParse(parts[0], out red);
+				int blue = 0;
+				int green = 0;
+				// Each part is parsed only if the earlier ones succeeded, so parsed ends true only
 				// when all three are integers.
-				byte b = ((!flag || !int.TryParse(array[1], out num2)) ? ((byte)0) : ((byte)1));
-				flag = b != 0;
-				byte b2 = ((!flag || !int.TryParse(array[2], out num3)) ? ((byte)0) : ((byte)1));
-				flag = b2 != 0;
-				if (flag)
+				parsed = parsed && int.TryParse(parts[1], out green);
+				parsed = parsed && int.TryParse(parts[2], out blue);
+				if (parsed)
 				{
 					// FromArgb throws ArgumentException for parts outside 0..255; the catch below
 					// turns that into the default colour too.
-					result = System.Drawing.Color.FromArgb(num, num2, num3);
+					result = System.Drawing.Color.FromArgb(red, green, blue);
 				}
 			}
 		}
 		catch (System.ArgumentException)
 		{
-			flag = false;
+			parsed = false;
 		}
-		if (!flag)
+		if (!parsed)
 		{
 			result = SetDefaultValueForColor(colorIdentifier);
 		}
@@ -71,12 +69,12 @@ internal partial class Module1
 	{
 		// Chinese variants share "zh", so the Windows three-letter name is appended, giving names
 		// like "zh-CHS", to keep their files apart.
-		string text = System.Threading.Thread.CurrentThread.CurrentCulture.TwoLetterISOLanguageName;
-		if (text == "zh")
+		string cultureName = System.Threading.Thread.CurrentThread.CurrentCulture.TwoLetterISOLanguageName;
+		if (cultureName == "zh")
 		{
-			text = text + "-" + System.Threading.Thread.CurrentThread.CurrentCulture.ThreeLetterWindowsLanguageName;
+			cultureName = cultureName + "-" + System.Threading.Thread.CurrentThread.CurrentCulture.ThreeLetterWindowsLanguageName;
 		}
-		return text;
+		return cultureName;
 	}
 
 	/// <summary>
@@ -86,11 +84,10 @@ internal partial class Module1
 	internal static string GetIdentityXml()
 	{
 		string result = "res\\Identity.xml";
-		string text = GetCurrentCultureName();
-		string text2 = "res\\Identity." + text + ".xml";
-		if (System.IO.File.Exists(GetFullFilePath(text2)))
+		string cultureFile = "res\\Identity." + GetCurrentCultureName() + ".xml";
+		if (System.IO.File.Exists(GetFullFilePath(cultureFile)))
 		{
-			result = text2;
+			result = cultureFile;
 		}
 		return result;
 	}
@@ -98,11 +95,10 @@ internal partial class Module1
 	internal static string GetIdentityXml(string basePath)
 	{
 		string result = "res\\Identity.xml";
-		string text = GetCurrentCultureName();
-		string text2 = "res\\Identity." + text + ".xml";
-		if (System.IO.File.Exists(System.IO.Path.Combine(basePath, text2)))
+		string cultureFile = "res\\Identity." + GetCurrentCultureName() + ".xml";
+		if (System.IO.File.Exists(System.IO.Path.Combine(basePath, cultureFile)))
 		{
-			result = text2;
+			result = cultureFile;
 		}
 		return result;
 	}
@@ -147,10 +143,10 @@ internal partial class Module1
 		}
 		else
 		{
-			foreach (System.Collections.Generic.KeyValuePair<string, Torleren.PelnoVik.ZalvoTo.TermFileInfo> termFile2 in termFiles)
+			foreach (System.Collections.Generic.KeyValuePair<string, Torleren.PelnoVik.ZalvoTo.TermFileInfo> termFile in termFiles)
 			{
-				path = System.IO.Path.Combine(basePath, termFile2.Value._location);
-				dictionary.Add(termFile2.Value._termName, System.IO.File.Exists(path) ? path : null);
+				path = System.IO.Path.Combine(basePath, termFile.Value._location);
+				dictionary.Add(termFile.Value._termName, System.IO.File.Exists(path) ? path : null);
 			}
 		}
 		return dictionary;
