@@ -1,16 +1,7 @@
 using System;
 using System.Diagnostics;
-using System.Diagnostics.Tracing;
-using System.Resources;
-using System.Runtime.CompilerServices;
-using System.Runtime.ConstrainedExecution;
-using System.Runtime.Versioning;
-using System.Security;
-using System.Security.Permissions;
-using System.Security.Policy;
 using Torleren.Platform.Logging;
 using Graphics.Web.Configuration;
-using System.Reflection.Emit;
 
 /// <summary>
 /// Entry points for native callers: each takes null-terminated 8-bit C strings and converts them
@@ -25,9 +16,7 @@ internal static class Module1
             {
                 // The object is assigned to webConfiguration only after construction succeeds, so
                 // a constructor exception leaves it null and the finally block skips Dispose.
-                WebConfiguration webConfiguration2 = new WebConfiguration(new string(path), new string(projectName));
-                webConfiguration = webConfiguration2;
-                webConfiguration2 = null;
+                webConfiguration = new WebConfiguration(new string(path), new string(projectName));
                 // Updates existing files, whereas GenerateAIGCoreWebFiles calls CreateCoreWebFiles
                 // for the same folder and name.
                 webConfiguration.UpdateAppConfigFiles();
@@ -46,9 +35,7 @@ internal static class Module1
             WebConfiguration webConfiguration = null;
             try
             {
-                WebConfiguration webConfiguration2 = new WebConfiguration(new string(path), new string(projectName));
-                webConfiguration = webConfiguration2;
-                webConfiguration2 = null;
+                webConfiguration = new WebConfiguration(new string(path), new string(projectName));
                 webConfiguration.CreateCoreWebFiles();
             }
             finally
@@ -63,6 +50,6 @@ internal static class Module1
         internal static unsafe void LogError(sbyte* message, sbyte* category)
         {
             // Writes the message at Error level with event id 0, tagged with the given category.
-            Logger.Write((object)new string(message), 0, TraceEventType.Error, new string(category));
+            Logger.Write(new string(message), 0, TraceEventType.Error, new string(category));
         }
 }
