@@ -115,7 +115,7 @@ namespace IXRORIO.Security.ResourceProtection
                 {
                     // the token isn't an impersonation token, convert to impersonation token, which LogonUser will create
                     // otherwise AccessCheck fails regardless of the SetProcessIsImpersonating call
-                    if (NativeMethods.DuplicateToken(user.AccessToken, 2, out safeHandle) == 0)
+                    if (NativeMethods.DuplicateToken(user.AccessToken, (int)NativeMethods.SECURITY_IMPERSONATION_LEVEL.SecurityImpersonation, out safeHandle) == 0)
                     {
                         // Failure is treated as "not a member" rather than raised as an error.
                         return false; // duplication failed
