@@ -90,7 +90,7 @@ namespace Scada.AIM.AimAuthenticationProvider
         {
             // Must match the suffix GetAimTokenAsync appends when no user name is given, or token
             // requests name an unregistered client.
-            clientId = clientId + ".ClientCred";
+            clientId = clientId + Constants.ClientCredentialsFlowClientId;
             ClientRegistrationBuilder builder = ClientRegistrationBuilder.CreateClientCredentialsFlowBuilder(clientId, clientId, clientSecret);
             builder.AddScopeRestriction("openid")
                 .AddScopeRestriction("profile")
@@ -143,7 +143,7 @@ namespace Scada.AIM.AimAuthenticationProvider
                 if (string.IsNullOrEmpty(userName))
                 {
                     // Targets the registration created by RegisterClientCredentialsFlowWithAim.
-                    clientId = clientId + ".ClientCred";    // for client credentials flow
+                    clientId = clientId + Constants.ClientCredentialsFlowClientId;    // for client credentials flow
                 }
                 using (IdentityClient identityClient = new IdentityClient(TokenServiceBaseAddress, clientId, clientSecret.ToSecureString()))
                 {
