@@ -436,18 +436,3 @@ namespace JaldeMex.AlmCommon
         }
     }
 }
-
-namespace JaldeMex.AlmCommon.DataAccess
-{
-    using System.Collections;
-    using System.Collections.Generic;
-
-    public static class EnumeratorExtensions
-    {
-        /// <summary>Resets a list enumerator (a fresh one stands before the first element already).</summary>
-        public static void Reset<T>(this List<T>.Enumerator enumerator)
-        {
-            ((IEnumerator)enumerator).Reset();
-        }
-    }
-}
