@@ -32,7 +32,7 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
 
         /// <summary>
         /// Backing task queue for the sequential completion task queue, this is to allow data access 
-        /// operations to be run concurrently but complete sequentially, fix for PelnoVik Issue#565255
+        /// operations to be run concurrently but complete sequentially.
         /// </summary>
         private readonly ITaskQueue _sequentialCompletionTaskQueue;
 
