@@ -539,40 +539,36 @@ namespace JaldeMex.Alarm.Client.Adaptor
 			if (m_alarmFilters != null)
 			{
 				IDisposable disposableAlarmFilters = m_alarmFilters as IDisposable;
-				IDisposable disposable = disposableAlarmFilters;
-				if (disposable != null)
+				if (disposableAlarmFilters != null)
 				{
-					((IDisposable)disposable).Dispose();
+					disposableAlarmFilters.Dispose();
 				}
 			}
 			m_alarmFilters = null;
 			if (m_alarmViews != null)
 			{
 				IDisposable disposableAlarmViews = m_alarmViews as IDisposable;
-				IDisposable disposable2 = disposableAlarmViews;
-				if (disposable2 != null)
+				if (disposableAlarmViews != null)
 				{
-					((IDisposable)disposable2).Dispose();
+					disposableAlarmViews.Dispose();
 				}
 			}
 			m_alarmViews = null;
 			if (m_alarmViewPositions != null)
 			{
 				IDisposable disposableAlarmViewPositions = m_alarmViewPositions as IDisposable;
-				IDisposable disposable3 = disposableAlarmViewPositions;
-				if (disposable3 != null)
+				if (disposableAlarmViewPositions != null)
 				{
-					((IDisposable)disposable3).Dispose();
+					disposableAlarmViewPositions.Dispose();
 				}
 			}
 			m_alarmViewPositions = null;
 			if (m_alarmViewData != null)
 			{
 				IDisposable disposableAlarmViewData = m_alarmViewData as IDisposable;
-				IDisposable disposable4 = disposableAlarmViewData;
-				if (disposable4 != null)
+				if (disposableAlarmViewData != null)
 				{
-					((IDisposable)disposable4).Dispose();
+					disposableAlarmViewData.Dispose();
 				}
 			}
 			m_alarmViewData = null;
@@ -581,100 +577,90 @@ namespace JaldeMex.Alarm.Client.Adaptor
 			if (m_userSessions != null)
 			{
 				IDisposable disposableUserSessions = m_userSessions as IDisposable;
-				IDisposable disposable5 = disposableUserSessions;
-				if (disposable5 != null)
+				if (disposableUserSessions != null)
 				{
-					((IDisposable)disposable5).Dispose();
+					disposableUserSessions.Dispose();
 				}
 			}
 			m_userSessions = null;
 			if (m_filterSessions != null)
 			{
 				IDisposable disposableFilterSessions = m_filterSessions as IDisposable;
-				IDisposable disposable6 = disposableFilterSessions;
-				if (disposable6 != null)
+				if (disposableFilterSessions != null)
 				{
-					((IDisposable)disposable6).Dispose();
+					disposableFilterSessions.Dispose();
 				}
 			}
 			m_filterSessions = null;
 			if (m_countSessionsByID != null)
 			{
 				IDisposable disposableCountSessionsByID = m_countSessionsByID as IDisposable;
-				IDisposable disposable7 = disposableCountSessionsByID;
-				if (disposable7 != null)
+				if (disposableCountSessionsByID != null)
 				{
-					((IDisposable)disposable7).Dispose();
+					disposableCountSessionsByID.Dispose();
 				}
 			}
 			m_countSessionsByID = null;
 			if (m_commands != null)
 			{
 				IDisposable disposableCommands = m_commands as IDisposable;
-				IDisposable disposable8 = disposableCommands;
-				if (disposable8 != null)
+				if (disposableCommands != null)
 				{
-					((IDisposable)disposable8).Dispose();
+					disposableCommands.Dispose();
 				}
 			}
 			m_commands = null;
 			if (m_getTagByRecordNumberTasks != null)
 			{
 				IDisposable disposableGetTagByRecordNumberTasks = m_getTagByRecordNumberTasks as IDisposable;
-				IDisposable disposable9 = disposableGetTagByRecordNumberTasks;
-				if (disposable9 != null)
+				if (disposableGetTagByRecordNumberTasks != null)
 				{
-					((IDisposable)disposable9).Dispose();
+					disposableGetTagByRecordNumberTasks.Dispose();
 				}
 			}
 			m_getTagByRecordNumberTasks = null;
 			if (m_alarmViewReadyCallbacks != null)
 			{
 				IDisposable disposableAlarmViewReadyCallbacks = m_alarmViewReadyCallbacks as IDisposable;
-				IDisposable disposable10 = disposableAlarmViewReadyCallbacks;
-				if (disposable10 != null)
+				if (disposableAlarmViewReadyCallbacks != null)
 				{
-					((IDisposable)disposable10).Dispose();
+					disposableAlarmViewReadyCallbacks.Dispose();
 				}
 			}
 			m_alarmViewReadyCallbacks = null;
 			if (m_filterParser != null)
 			{
 				IDisposable disposableFilterParser = m_filterParser as IDisposable;
-				IDisposable disposable11 = disposableFilterParser;
-				if (disposable11 != null)
+				if (disposableFilterParser != null)
 				{
-					((IDisposable)disposable11).Dispose();
+					disposableFilterParser.Dispose();
 				}
 			}
 			m_filterParser = null;
 			if (m_blockedCicodeTasks != null)
 			{
 				IDisposable disposableBlockedCicodeTasks = m_blockedCicodeTasks as IDisposable;
-				IDisposable disposable12 = disposableBlockedCicodeTasks;
-				if (disposable12 != null)
+				if (disposableBlockedCicodeTasks != null)
 				{
-					((IDisposable)disposable12).Dispose();
+					disposableBlockedCicodeTasks.Dispose();
 				}
 			}
 			m_blockedCicodeTasks = null;
 			if (m_editSessionDependantHandles != null)
 			{
 				IDisposable disposableEditSessionDependantHandles = m_editSessionDependantHandles as IDisposable;
-				IDisposable disposable13 = disposableEditSessionDependantHandles;
-				if (disposable13 != null)
+				if (disposableEditSessionDependantHandles != null)
 				{
-					((IDisposable)disposable13).Dispose();
+					disposableEditSessionDependantHandles.Dispose();
 				}
 			}
 			m_editSessionDependantHandles = null;
 			if (m_eventQueueManager != null)
 			{
 				IDisposable disposableEventQueueManager = m_eventQueueManager as IDisposable;
-				IDisposable disposable14 = disposableEventQueueManager;
-				if (disposable14 != null)
+				if (disposableEventQueueManager != null)
 				{
-					((IDisposable)disposable14).Dispose();
+					disposableEventQueueManager.Dispose();
 				}
 			}
 			m_eventQueueManager = null;

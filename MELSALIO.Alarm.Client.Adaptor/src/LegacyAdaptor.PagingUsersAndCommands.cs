@@ -484,7 +484,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
                     IAlarmView view = m_alarmViews.Find(hView);
                     // Only data views carry a user session and filter; other view types are
                     // skipped.
-                    if (null != (object)view && (int)view.ViewType == (int)AlarmViewType.DATA)
+                    if (null != view && view.ViewType == AlarmViewType.DATA)
                     {
                         // The view is moved to the current session only when the user name
                         // differs, compared case-insensitively, or when the locale differs. An
@@ -545,7 +545,7 @@ namespace JaldeMex.Alarm.Client.Adaptor
                 {
                     hView = (short)handle;
                     IAlarmView view = m_alarmViews.Find(hView);
-                    if (null != (object)view && (int)view.ViewType == (int)AlarmViewType.DATA)
+                    if (null != view && view.ViewType == AlarmViewType.DATA)
                     {
                         // The area filter is run synchronously with Execute rather than queued, so
                         // every data view has its new filter before the counts are flushed.

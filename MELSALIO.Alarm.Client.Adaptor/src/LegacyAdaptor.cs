@@ -415,12 +415,12 @@ namespace JaldeMex.Alarm.Client.Adaptor
             {
                 var alias = DataAccessFilterEngineHelper.AlarmFieldToName(field.Key).ToUpperInvariant();
 
-                IFieldDescriptor field2 = null;
+                IFieldDescriptor existingField = null;
 
                 // The lookup comes before Add because Dictionary.Add throws on a duplicate key. A
                 // generated name that matches an explicit alias is skipped rather than replacing
                 // it.
-                if (!SettingAliases.TryGetValue(alias, out field2))
+                if (!SettingAliases.TryGetValue(alias, out existingField))
                 {
                     SettingAliases.Add(alias, new AlarmFieldDescriptor(field.Key, field.Value.TypeCode));
                 }

@@ -156,15 +156,15 @@ namespace JaldeMex.Alarm.Client.Adaptor
 					(task != null) ? task.ToString() : "<null>"
 				})
 			});
-			ITask<IDataCount> task2 = task as ITask<IDataCount>;
-			if (task2 != null)
+			ITask<IDataCount> dataCountTask = task as ITask<IDataCount>;
+			if (dataCountTask != null)
 			{
-				IDataCount prop = task2.Prop1;
+				IDataCount dataCount = dataCountTask.Prop1;
 				// A null result means creation failed, so this count is discarded instead of being
 				// left empty.
-				if (prop != null)
+				if (dataCount != null)
 				{
-					base.AssignNewDataCount(prop);
+					base.AssignNewDataCount(dataCount);
 				}
 				else
 				{
