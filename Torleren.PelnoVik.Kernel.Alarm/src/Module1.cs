@@ -35,11 +35,10 @@ internal partial class Module1 {
 		KerSleepEx((uint)AlarmGarbageCollectSleep);
 	}
 	internal unsafe static byte FreeView(short hViewHnd) {
-		bool result = true;
 		JaldeMex.Alarm.Client.Adaptor.LegacyAdaptor.Instance.UnregisterViewCallBack(hViewHnd);
 		// Returns 1 only if DeleteViewHnd reports true; the view callback is unregistered first
 		// whatever the outcome.
-		return (byte)((JaldeMex.Alarm.Client.Adaptor.LegacyAdaptor.Instance.DeleteViewHnd(hViewHnd) == result) ? 1 : 0);
+		return (byte)(JaldeMex.Alarm.Client.Adaptor.LegacyAdaptor.Instance.DeleteViewHnd(hViewHnd) ? 1 : 0);
 	}
 	internal unsafe static void AlarmServerPropertyInit() {
 		// Server properties are set up only when alarms are enabled, supported, and property sync
@@ -66,13 +65,13 @@ internal partial class Module1 {
 			}
 
 			global::Torleren.PelnoVik.User.TorlerenUser user;
-			IntPtr gch = new IntPtr(pUser);
+			IntPtr handlePtr = new IntPtr(pUser);
 			// The pointer is taken as a GCHandle address, so the stored instance must hold a live
 			// handle to a TorlerenUser or Target fails.
-			GCHandle gch2 = GCHandle.FromIntPtr(gch);
-			user = (global::Torleren.PelnoVik.User.TorlerenUser)gch2.Target;
+			GCHandle handle = GCHandle.FromIntPtr(handlePtr);
+			user = (global::Torleren.PelnoVik.User.TorlerenUser)handle.Target;
 			ChgUserInstance(-1, hClient, pUser);
-			if ((object)JaldeMex.Alarm.Client.Adaptor.LegacyAdaptor.Instance != null) {
+			if (JaldeMex.Alarm.Client.Adaptor.LegacyAdaptor.Instance != null) {
 				JaldeMex.Alarm.Client.Adaptor.LegacyAdaptor.Instance.LogoutUser(user);
 			}
 
@@ -81,16 +80,16 @@ internal partial class Module1 {
 		return;
 	}
 	internal unsafe static void AlarmSetCurrentUserSession(short hClient) {
-		if ((object)JaldeMex.Alarm.Client.Adaptor.LegacyAdaptor.Instance != null) {
+		if (JaldeMex.Alarm.Client.Adaptor.LegacyAdaptor.Instance != null) {
 			void* pUser = GetUserInstance(-1, hClient);
 			if (pUser == null) {
 				pUser = TranAddNewUserInstance(-1, hClient);
 			}
 
 			global::Torleren.PelnoVik.User.TorlerenUser user;
-			IntPtr gch = new IntPtr(pUser);
-			GCHandle gch2 = GCHandle.FromIntPtr(gch);
-			user = (global::Torleren.PelnoVik.User.TorlerenUser)gch2.Target;
+			IntPtr handlePtr = new IntPtr(pUser);
+			GCHandle handle = GCHandle.FromIntPtr(handlePtr);
+			user = (global::Torleren.PelnoVik.User.TorlerenUser)handle.Target;
 			// In-process server clients skip the client check; other clients register only when
 			// ClientShouldRegisterUser returns exactly 1.
 			if (ClientIsInProcServer(hClient) != 0) {
@@ -105,16 +104,16 @@ internal partial class Module1 {
 		return;
 	}
 	internal unsafe static void AlarmSetCurrentAsLocalUserSession(short hClient) {
-		if ((object)JaldeMex.Alarm.Client.Adaptor.LegacyAdaptor.Instance != null) {
+		if (JaldeMex.Alarm.Client.Adaptor.LegacyAdaptor.Instance != null) {
 			void* pUser = GetUserInstance(-1, hClient);
 			if (pUser == null) {
 				pUser = TranAddNewUserInstance(-1, hClient);
 			}
 
 			global::Torleren.PelnoVik.User.TorlerenUser user;
-			IntPtr gch = new IntPtr(pUser);
-			GCHandle gch2 = GCHandle.FromIntPtr(gch);
-			user = (global::Torleren.PelnoVik.User.TorlerenUser)gch2.Target;
+			IntPtr handlePtr = new IntPtr(pUser);
+			GCHandle handle = GCHandle.FromIntPtr(handlePtr);
+			user = (global::Torleren.PelnoVik.User.TorlerenUser)handle.Target;
 			byte registerUser = (byte)((ClientShouldRegisterUser(hClient) == 1) ? 1 : 0);
 			JaldeMex.Alarm.Client.Adaptor.LegacyAdaptor.Instance.SetCurrentAsLocalUser(user, registerUser != 0);
 		}
@@ -122,7 +121,7 @@ internal partial class Module1 {
 		return;
 	}
 	internal unsafe static void AlarmClientNotifyUserAreaChanged() {
-		if (((AlarmDisableFlag == 0) && (nAlarmSupport != 0)) && ((object)JaldeMex.Alarm.Client.Adaptor.LegacyAdaptor.Instance != null)) {
+		if (((AlarmDisableFlag == 0) && (nAlarmSupport != 0)) && (JaldeMex.Alarm.Client.Adaptor.LegacyAdaptor.Instance != null)) {
 			JaldeMex.Alarm.Client.Adaptor.LegacyAdaptor.Instance.NotifyUserAreaChanged();
 		}
 		return;
@@ -192,104 +191,104 @@ internal partial class Module1 {
 
 	[System.Security.SecuritySafeCritical]
 	internal unsafe static Dictionary<string, global::Torleren.Platform.Transport.ISession> SessionRootToValue(msclr.SessionDictionaryRoot* gcPtr) {
-		IntPtr gch = new IntPtr(*(Int64*)gcPtr);
-		GCHandle gch2 = (GCHandle)gch;
-		return (Dictionary<string, global::Torleren.Platform.Transport.ISession>)gch2.Target;
+		IntPtr handlePtr = new IntPtr(*(Int64*)gcPtr);
+		GCHandle handle = (GCHandle)handlePtr;
+		return (Dictionary<string, global::Torleren.Platform.Transport.ISession>)handle.Target;
 	}
 	[System.Security.SecuritySafeCritical]
 	internal unsafe static Dictionary<string, global::Torleren.Platform.Transport.ISession> SessionRootDeref(msclr.SessionDictionaryRoot* gcPtr) {
-		IntPtr gch = new IntPtr(*(Int64*)gcPtr);
-		GCHandle gch2 = (GCHandle)gch;
-		return (Dictionary<string, global::Torleren.Platform.Transport.ISession>)gch2.Target;
+		IntPtr handlePtr = new IntPtr(*(Int64*)gcPtr);
+		GCHandle handle = (GCHandle)handlePtr;
+		return (Dictionary<string, global::Torleren.Platform.Transport.ISession>)handle.Target;
 	}
 	[System.Security.SecurityCritical]
 	[DebuggerStepThrough]
 	internal unsafe static void SessionRootFree(msclr.SessionDictionaryRoot* gcPtr) {
-		IntPtr gch = new IntPtr(*(Int64*)gcPtr);
-		GCHandle gch2 = (GCHandle)gch;
+		IntPtr handlePtr = new IntPtr(*(Int64*)gcPtr);
+		GCHandle handle = (GCHandle)handlePtr;
 		// The slot is zeroed after Free so it no longer holds a freed handle.
-		gch2.Free();
+		handle.Free();
 		*(Int64*)gcPtr = 0;
 	}
 	[System.Security.SecuritySafeCritical]
 	internal unsafe static global::JaldeMex.Alarm.Server.Model.Interfaces.IAlarmModelConfiguration ConfigRootToValue(msclr.AlarmConfigurationRoot* gcPtr) {
-		IntPtr gch = new IntPtr(*(Int64*)gcPtr);
-		GCHandle gch2 = (GCHandle)gch;
-		return (global::JaldeMex.Alarm.Server.Model.Interfaces.IAlarmModelConfiguration)gch2.Target;
+		IntPtr handlePtr = new IntPtr(*(Int64*)gcPtr);
+		GCHandle handle = (GCHandle)handlePtr;
+		return (global::JaldeMex.Alarm.Server.Model.Interfaces.IAlarmModelConfiguration)handle.Target;
 	}
 	[System.Security.SecuritySafeCritical]
 	internal unsafe static global::JaldeMex.Alarm.Server.Model.Interfaces.IAlarmModelConfiguration ConfigRootDeref(msclr.AlarmConfigurationRoot* gcPtr) {
-		IntPtr gch = new IntPtr(*(Int64*)gcPtr);
-		GCHandle gch2 = (GCHandle)gch;
-		return (global::JaldeMex.Alarm.Server.Model.Interfaces.IAlarmModelConfiguration)gch2.Target;
+		IntPtr handlePtr = new IntPtr(*(Int64*)gcPtr);
+		GCHandle handle = (GCHandle)handlePtr;
+		return (global::JaldeMex.Alarm.Server.Model.Interfaces.IAlarmModelConfiguration)handle.Target;
 	}
 	[DebuggerStepThrough]
 	[System.Security.SecurityCritical]
 	internal unsafe static msclr.AlarmConfigurationRoot* ConfigRootAssign(msclr.AlarmConfigurationRoot* gcPtr, global::JaldeMex.Alarm.Server.Model.Interfaces.IAlarmModelConfiguration value) {
-		IntPtr gch = new IntPtr(*(Int64*)gcPtr);
-		GCHandle gch2 = (GCHandle)gch;
+		IntPtr handlePtr = new IntPtr(*(Int64*)gcPtr);
+		GCHandle handle = (GCHandle)handlePtr;
 		// The existing handle is retargeted in place; the slot must already hold an allocated
 		// handle.
-		gch2.Target = value;
+		handle.Target = value;
 		return gcPtr;
 	}
 	[DebuggerStepThrough]
 	[System.Security.SecurityCritical]
 	internal unsafe static void ConfigRootFree(msclr.AlarmConfigurationRoot* gcPtr) {
-		IntPtr gch = new IntPtr(*(Int64*)gcPtr);
-		GCHandle gch2 = (GCHandle)gch;
-		gch2.Free();
+		IntPtr handlePtr = new IntPtr(*(Int64*)gcPtr);
+		GCHandle handle = (GCHandle)handlePtr;
+		handle.Free();
 		*(Int64*)gcPtr = 0;
 	}
 	[System.Security.SecuritySafeCritical]
 	internal unsafe static global::Torleren.Platform.Tasks.ITask TaskRootDeref(msclr.TaskRoot* gcPtr) {
-		IntPtr gch = new IntPtr(*(Int64*)gcPtr);
-		GCHandle gch2 = (GCHandle)gch;
-		return (global::Torleren.Platform.Tasks.ITask)gch2.Target;
+		IntPtr handlePtr = new IntPtr(*(Int64*)gcPtr);
+		GCHandle handle = (GCHandle)handlePtr;
+		return (global::Torleren.Platform.Tasks.ITask)handle.Target;
 	}
 
 	[DebuggerStepThrough]
 	[System.Security.SecurityCritical]
 	internal unsafe static msclr.TaskRoot* TaskRootAssign(msclr.TaskRoot* gcPtr, global::Torleren.Platform.Tasks.ITask value) {
-		IntPtr gch = new IntPtr(*(Int64*)gcPtr);
-		GCHandle gch2 = (GCHandle)gch;
-		gch2.Target = value;
+		IntPtr handlePtr = new IntPtr(*(Int64*)gcPtr);
+		GCHandle handle = (GCHandle)handlePtr;
+		handle.Target = value;
 		return gcPtr;
 	}
 	[System.Security.SecurityCritical]
 	[DebuggerStepThrough]
 	internal unsafe static void TaskRootFree(msclr.TaskRoot* gcPtr) {
-		IntPtr gch = new IntPtr(*(Int64*)gcPtr);
-		GCHandle gch2 = (GCHandle)gch;
-		gch2.Free();
+		IntPtr handlePtr = new IntPtr(*(Int64*)gcPtr);
+		GCHandle handle = (GCHandle)handlePtr;
+		handle.Free();
 		*(Int64*)gcPtr = 0;
 	}
 	[System.Security.SecuritySafeCritical]
 	internal unsafe static global::Torleren.PelnoVik.Kernel.KernelTaskQueue QueueRootToValue(msclr.KernelTaskQueueRoot* gcPtr) {
-		IntPtr gch = new IntPtr(*(Int64*)gcPtr);
-		GCHandle gch2 = (GCHandle)gch;
-		return (global::Torleren.PelnoVik.Kernel.KernelTaskQueue)gch2.Target;
+		IntPtr handlePtr = new IntPtr(*(Int64*)gcPtr);
+		GCHandle handle = (GCHandle)handlePtr;
+		return (global::Torleren.PelnoVik.Kernel.KernelTaskQueue)handle.Target;
 	}
 	[System.Security.SecuritySafeCritical]
 	internal unsafe static global::Torleren.PelnoVik.Kernel.KernelTaskQueue QueueRootDeref(msclr.KernelTaskQueueRoot* gcPtr) {
-		IntPtr gch = new IntPtr(*(Int64*)gcPtr);
-		GCHandle gch2 = (GCHandle)gch;
-		return (global::Torleren.PelnoVik.Kernel.KernelTaskQueue)gch2.Target;
+		IntPtr handlePtr = new IntPtr(*(Int64*)gcPtr);
+		GCHandle handle = (GCHandle)handlePtr;
+		return (global::Torleren.PelnoVik.Kernel.KernelTaskQueue)handle.Target;
 	}
 	[System.Security.SecurityCritical]
 	[DebuggerStepThrough]
 	internal unsafe static msclr.KernelTaskQueueRoot* QueueRootAssign(msclr.KernelTaskQueueRoot* gcPtr, global::Torleren.PelnoVik.Kernel.KernelTaskQueue value) {
-		IntPtr gch = new IntPtr(*(Int64*)gcPtr);
-		GCHandle gch2 = (GCHandle)gch;
-		gch2.Target = value;
+		IntPtr handlePtr = new IntPtr(*(Int64*)gcPtr);
+		GCHandle handle = (GCHandle)handlePtr;
+		handle.Target = value;
 		return gcPtr;
 	}
 	[System.Security.SecurityCritical]
 	[DebuggerStepThrough]
 	internal unsafe static void QueueRootFree(msclr.KernelTaskQueueRoot* gcPtr) {
-		IntPtr gch = new IntPtr(*(Int64*)gcPtr);
-		GCHandle gch2 = (GCHandle)gch;
-		gch2.Free();
+		IntPtr handlePtr = new IntPtr(*(Int64*)gcPtr);
+		GCHandle handle = (GCHandle)handlePtr;
+		handle.Free();
 		*(Int64*)gcPtr = 0;
 	}
 	internal unsafe static void NativeHandleRelease(msclr.interop.details.NativeHandle* gcPtr) {
@@ -303,7 +302,7 @@ internal partial class Module1 {
 	}
 	internal unsafe static ulong AllocatorMaxSize(std.SizeAllocator* gcPtr) {
 		// Reports the largest signed 64-bit value as the size limit.
-		return 9223372036854775807ul;
+		return (ulong)long.MaxValue;
 	}
 	internal unsafe static short ErrUsrHw(short hDevice, short error, sbyte* sErrPage, sbyte* sErrDesc) {
 		return ErrUsrHwExCluster(hDevice, error, sErrPage, sErrDesc, 0, -1, -1);
