@@ -10,7 +10,7 @@ internal partial class Module1
     internal static unsafe short bdd(AlarmData data, int localeId, void* bufferPtr, short width)
     {
         // The eighth custom field is at index 7, since the indexes start at 0.
-        return bfh(data.Custom(7), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Custom(7), (sbyte*)bufferPtr, width, localeId, false, true);
     }
 
     /// <summary>
@@ -18,7 +18,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe short bdn(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Help, (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Help, (sbyte*)bufferPtr, width, localeId, false, true);
     }
 
     /// <summary>
@@ -26,7 +26,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe short bdp(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.PagingGroup, (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.PagingGroup, (sbyte*)bufferPtr, width, localeId, false, true);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -65,7 +65,7 @@ internal partial class Module1
         // A null alarm or a null state gives length 0 without writing to the buffer.
         if ((data != null) && (data.State != null))
         {
-            return bfh(data.State, (sbyte*)bufferPtr, width, localeId, false, true);
+            return GetFieldAsFormattedString(data.State, (sbyte*)bufferPtr, width, localeId, false, true);
         }
         else
         {
@@ -78,7 +78,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe short ber(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.SumState, (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.SumState, (sbyte*)bufferPtr, width, localeId, false, true);
     }
 
     internal static unsafe short bes(AlarmData data, int localeId, void* bufferPtr, short width)
@@ -142,7 +142,7 @@ internal partial class Module1
 
     internal static unsafe short bev(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.TimestampQuality, (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.TimestampQuality, (sbyte*)bufferPtr, width, localeId, false, true);
     }
 
     internal static unsafe short bew(AlarmData data, int localeId, void* bufferPtr, short width)
@@ -162,7 +162,7 @@ internal partial class Module1
         // as an empty string and 0 is returned.
         if (data is MultiStateDigitalAlarmData)
         {
-            return bfh((data as MultiStateDigitalAlarmData).OldStateDesc, (sbyte*)bufferPtr, width, localeId, false, true);
+            return GetFieldAsFormattedString((data as MultiStateDigitalAlarmData).OldStateDesc, (sbyte*)bufferPtr, width, localeId, false, true);
         }
 
         return 0;
@@ -211,8 +211,8 @@ internal partial class Module1
         if (string.Compare(data.sUserName, data.sUserFullName, true) == 0)
         {
             sbyte* temp;
-            short result = bfh(data.sUserName, (sbyte*)bufferPtr, width, localeId, false, true);
-            // The lookup reads the user name already written into the buffer, so bfh must run
+            short result = GetFieldAsFormattedString(data.sUserName, (sbyte*)bufferPtr, width, localeId, false, true);
+            // The lookup reads the user name already written into the buffer, so GetFieldAsFormattedString must run
             // first.
             temp = FindUserFullNameFromUserName((sbyte*)bufferPtr);
 
@@ -226,23 +226,23 @@ internal partial class Module1
             return result;
         }
 
-        return bfh(data.sUserFullName, (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.sUserFullName, (sbyte*)bufferPtr, width, localeId, false, true);
     }
 
     internal static unsafe short bfd(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        // bfd and bfe differ only in the last bfh flag.
-        return bfh(data.sDesc, (sbyte*)bufferPtr, width, localeId, true, false);
+        // bfd and bfe differ only in the last GetFieldAsFormattedString flag.
+        return GetFieldAsFormattedString(data.sDesc, (sbyte*)bufferPtr, width, localeId, true, false);
     }
 
     internal static unsafe short bfe(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.sDesc, (sbyte*)bufferPtr, width, localeId, true, true);
+        return GetFieldAsFormattedString(data.sDesc, (sbyte*)bufferPtr, width, localeId, true, true);
     }
 
     internal static unsafe short bff(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.sNativeComment, (sbyte*)bufferPtr, width, localeId, true, false);
+        return GetFieldAsFormattedString(data.sNativeComment, (sbyte*)bufferPtr, width, localeId, true, false);
     }
 
     /// <summary>
@@ -250,7 +250,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe short bfq(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.DisableComment, (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.DisableComment, (sbyte*)bufferPtr, width, localeId, false, true);
     }
 
     internal static unsafe short bft(void* pAlarmPtr, void* bufferPtr, short width)
@@ -398,152 +398,152 @@ internal partial class Module1
     {
         // Cause, Response, RespTime and Consequence each take indexes 0 to 7, and each index has
         // its own wrapper.
-        return bfh(data.Cause(0), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Cause(0), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     /// <summary>
     /// Fetches the given alarms second cause.
     /// </summary>
     internal static unsafe short bhb(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Cause(1), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Cause(1), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     /// <summary>
     /// Fetches the given alarms third cause.
     /// </summary>
     internal static unsafe short bhc(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Cause(2), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Cause(2), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     /// <summary>
     /// Fetches the given alarms fourth cause.
     /// </summary>
     internal static unsafe short bhd(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Cause(3), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Cause(3), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     /// <summary>
     /// Fetches the given alarms fifth cause.
     /// </summary>
     internal static unsafe short bhe(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Cause(4), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Cause(4), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     /// <summary>
     /// Fetches the given alarms sixth cause.
     /// </summary>
     internal static unsafe short bhf(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Cause(5), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Cause(5), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     /// <summary>
     /// Fetches the given alarms seventh cause.
     /// </summary>
     internal static unsafe short bhg(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Cause(6), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Cause(6), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     /// <summary>
     /// Fetches the given alarms eighth cause.
     /// </summary>
     internal static unsafe short bhh(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Cause(7), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Cause(7), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bhi(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Response(0), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Response(0), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bhj(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Response(1), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Response(1), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bhk(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Response(2), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Response(2), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bhl(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Response(3), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Response(3), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bhm(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Response(4), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Response(4), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bhn(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Response(5), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Response(5), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bho(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Response(6), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Response(6), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bhp(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Response(7), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Response(7), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bhq(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.RespTime(0), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.RespTime(0), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bhr(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.RespTime(1), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.RespTime(1), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bhs(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.RespTime(2), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.RespTime(2), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bht(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.RespTime(3), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.RespTime(3), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bhu(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.RespTime(4), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.RespTime(4), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bhv(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.RespTime(5), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.RespTime(5), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bhw(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.RespTime(6), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.RespTime(6), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bhx(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.RespTime(7), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.RespTime(7), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bhy(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Consequence(0), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Consequence(0), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bhz(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Consequence(1), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Consequence(1), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bia(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Consequence(2), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Consequence(2), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bib(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Consequence(3), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Consequence(3), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bic(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Consequence(4), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Consequence(4), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bid(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Consequence(5), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Consequence(5), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bie(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Consequence(6), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Consequence(6), (sbyte*)bufferPtr, width, localeId, false, true);
     }
     internal static unsafe short bif(AlarmData data, int localeId, void* bufferPtr, short width)
     {
-        return bfh(data.Consequence(7), (sbyte*)bufferPtr, width, localeId, false, true);
+        return GetFieldAsFormattedString(data.Consequence(7), (sbyte*)bufferPtr, width, localeId, false, true);
     }
 
     /// <summary>
@@ -638,41 +638,41 @@ internal partial class Module1
     }
     internal static unsafe short AlmQueryCatMsg(short hCluster, short hGroup, short nMessage, int arg1, sbyte* arg2)
     {
-        short num = 0;
-        byte item2 = 0;
-        byte item = 0;
+        short result = 0;
+        byte hasHardAlarms = 0;
+        byte hasCategories = 0;
         string name = new string(ClusterGetName(hCluster));
-        int num2;
+        int member;
         var list = new System.Collections.Generic.List<int>();
-        if ((num2 = GrpFirst(hGroup)) == -1)
+        if ((member = GrpFirst(hGroup)) == -1)
         {
-            return num;
+            return result;
         }
 
         do
         {
             // Group member 255 is counted separately from ordinary members. Member 0 marks the
             // category path as used but adds no entry to the list.
-            if (num2 == 255)
+            if (member == 255)
             {
-                item2 = 1;
+                hasHardAlarms = 1;
             }
             else
             {
-                item = 1;
-                if (num2 != 0)
+                hasCategories = 1;
+                if (member != 0)
                 {
-                    list.Add(num2);
+                    list.Add(member);
                 }
             }
 
-            num2 = (short)GrpNext(hGroup);
+            member = (short)GrpNext(hGroup);
         }
-        while (num2 != -1);
+        while (member != -1);
 
         // Only the four message codes 33, 34, 35 and 56 are handled; any other code yields 274 on
         // either path.
-        if (item != 0)
+        if (hasCategories != 0)
         {
             switch (nMessage)
             {
@@ -680,15 +680,15 @@ internal partial class Module1
                 case 34:
                 case 35:
                 case 56:
-                    num = blh(nMessage, name, list, arg1, arg2);
+                    result = blh(nMessage, name, list, arg1, arg2);
                     break;
                 default:
-                    num = 274;
+                    result = 274;
                     break;
             }
         }
 
-        if (item2 != 0)
+        if (hasHardAlarms != 0)
         {
             switch (nMessage)
             {
@@ -699,7 +699,7 @@ internal partial class Module1
                     {
                         // Member 255 triggers the hard-alarm message only if the category query
                         // succeeded (or was not run) and hard alarms are not disabled.
-                        if (num == 0 && AlarmHardDisableFlag == 0)
+                        if (result == 0 && AlarmHardDisableFlag == 0)
                         {
                             AlmHardMsg(nMessage);
                         }
@@ -708,13 +708,13 @@ internal partial class Module1
                     }
                 default:
                     {
-                        num = 274;
+                        result = 274;
                         break;
                     }
             }
         }
 
-        return num;
+        return result;
     }
     internal static unsafe short AlmQueryPriMsg(short hCluster, short hGroup, short nMessage, int arg1, sbyte* arg2)
     {
@@ -726,14 +726,14 @@ internal partial class Module1
         {
             if (GrpValid(hGroup) != 0)
             {
-                int num;
-                if ((num = GrpFirst(hGroup)) != -1)
+                int priority;
+                if ((priority = GrpFirst(hGroup)) != -1)
                 {
                     do
                     {
-                        list.Add(num);
+                        list.Add(priority);
                     }
-                    while ((num = GrpNext(hGroup)) != -1);
+                    while ((priority = GrpNext(hGroup)) != -1);
                 }
             }
             else

@@ -242,11 +242,6 @@ internal partial class Module1
     /// <summary>Translates the language tags of a text to the locale into the buffer (the kernel's language translation); the length.</summary>
     [DllImport(NativeLibrary)] internal static extern unsafe short StrTranslate(sbyte* text, int localeId, sbyte* buffer, short width);
 
-    internal static unsafe short bfh(string value, sbyte* buffer, short width, int localeId, bool translate, bool format)
-    {
-        return GetFieldAsFormattedString(value, buffer, width, localeId, translate, format);
-    }
-
     internal static unsafe short GetAlarmFieldEvent(void* pAlarmPtr, void* bufferPtr, short width, short index)
     {
         return bfs(pAlarmPtr, 0, index, bufferPtr, width);
