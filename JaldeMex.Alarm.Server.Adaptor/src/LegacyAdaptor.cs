@@ -312,9 +312,9 @@ namespace JaldeMex.Alarm.Server.Adaptor
         {
             if (m_instance != null)
             {
-                LegacyAdaptor obj = m_instance;
-                if (obj is IDisposable)
-                    ((IDisposable)obj).Dispose();
+                LegacyAdaptor instance = m_instance;
+                if (instance is IDisposable)
+                    ((IDisposable)instance).Dispose();
 
                 m_instance = null;
             }
@@ -2622,9 +2622,7 @@ namespace JaldeMex.Alarm.Server.Adaptor
                 {
                     // TimeSpan ticks are also 100 ns, so period carries over unchanged. With a
                     // period of 0, DeltaTime is left unset.
-                    TimeSpan ts = new TimeSpan(period);
-                    TimeSpan? acts = ts;
-                    boundaries.DeltaTime = acts;
+                    boundaries.DeltaTime = new TimeSpan(period);
                 }
 
                 ITask setTask = queryView.SetBoundaries(boundaries);
@@ -3838,13 +3836,13 @@ namespace JaldeMex.Alarm.Server.Adaptor
 
         private String TranslateArrayToFilterString(Boolean[] boolArray, String fieldName)
         {
-            Int32 start, end, num, i;
+            Int32 start, end, conditionCount, i;
 
             StringBuilder resultStr = new StringBuilder();
             if (null != boolArray)
             {
-                // num counts conditions: 1 for a single index and 2 for a range.
-                num = 0;        // default number of OR statements
+                // conditionCount counts conditions: 1 for a single index and 2 for a range.
+                conditionCount = 0;        // default number of OR statements
                 start = 0;      // start index of alarm area array
                 end = -1;       // end of alarm area array with continues bool true values
 
@@ -3853,7 +3851,7 @@ namespace JaldeMex.Alarm.Server.Adaptor
                     if (boolArray[i])
                     {
                         // A new run starts when the previous run was closed (end < start).
-                        // Example: [T,T,F,T] gives "AREA>=0 AND AREA<=1 OR AREA=3", with num 3.
+                        // Example: [T,T,F,T] gives "AREA>=0 AND AREA<=1 OR AREA=3", with conditionCount 3.
                         start = (end < start) ? i : start;
                         end = i;
                     }
@@ -3861,7 +3859,7 @@ namespace JaldeMex.Alarm.Server.Adaptor
                     {
                         AddRangeToFilterString(resultStr, start, end, fieldName);
                         // Update number of OR statements;
-                        num += (end > start) ? 2 : 1;
+                        conditionCount += (end > start) ? 2 : 1;
                         end = -1;
                     }
                 }
@@ -3869,12 +3867,12 @@ namespace JaldeMex.Alarm.Server.Adaptor
                 {
                     AddRangeToFilterString(resultStr, start, end, fieldName);
                     // Update number of OR statements
-                    num += (end > start) ? 2 : 1;
+                    conditionCount += (end > start) ? 2 : 1;
                 }
 
                 // Above 1000 conditions the whole filter is dropped and an empty string is
                 // returned. This means no restriction, not a partial one.
-                if (num > 1000)
+                if (conditionCount > 1000)
                 {
                     LoggingHelper.WriteLog(LoggingConstraint.Create(0, TraceEventType.Error, "AlarmServerAdaptor"),
                         new FormatHelper[] {  

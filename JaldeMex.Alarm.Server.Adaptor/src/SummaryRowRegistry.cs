@@ -75,17 +75,17 @@ namespace JaldeMex.Alarm.Server.Adaptor
             short currentViewHandle;
             // Invariant culture keeps the decimal point in the activation time independent of the
             // server locale.
-            string whereClause = string.Format(CultureInfo.InvariantCulture, "ACTIVETIME={0} AND INVARIANTRECORDID={1}", (object)activeTime, (object)invariantRecordId);
-            PlatformSessionProxy SessionHdl= null;
-            TorlerenUser SessionCont = null;
+            string whereClause = string.Format(CultureInfo.InvariantCulture, "ACTIVETIME={0} AND INVARIANTRECORDID={1}", activeTime, invariantRecordId);
+            PlatformSessionProxy platformSession = null;
+            TorlerenUser user = null;
             short result = 0;
 
-            if (LegacyAdaptor.Instance.TryGetInProcessUserSession(ref SessionCont, ref SessionHdl))
+            if (LegacyAdaptor.Instance.TryGetInProcessUserSession(ref user, ref platformSession))
             {
                 filterHandle = LegacyAdaptor.Instance.CreateWindowFilterHnd(FilterType.SummarySingle, true, 1, whereClause, null, ref result);
                 if (filterHandle != -1)
                 {
-                    currentViewHandle = LegacyAdaptor.Instance.CreateViewHnd(-1, AlarmViewType.Window, filterHandle, SessionHdl, SessionCont);
+                    currentViewHandle = LegacyAdaptor.Instance.CreateViewHnd(-1, AlarmViewType.Window, filterHandle, platformSession, user);
                     _currentViewHandle = currentViewHandle;
                     if (currentViewHandle != -1)
                     {
