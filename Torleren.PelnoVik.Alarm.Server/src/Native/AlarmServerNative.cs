@@ -292,8 +292,8 @@ internal static unsafe partial class Module1
 {
     internal const string NativeLibrary = "NativeAlarmEngine";
 
-    [DllImport(NativeLibrary, EntryPoint = "FreeNativeBuffer", CallingConvention = CallingConvention.Cdecl)]
-    internal static extern void ebx(sbyte* p);
+    [DllImport(NativeLibrary, CallingConvention = CallingConvention.Cdecl)]
+    internal static extern void FreeNativeBuffer(sbyte* p);
 
     [DllImport(NativeLibrary, EntryPoint = "operator_delete_sized", CallingConvention = CallingConvention.Cdecl)]
     internal static extern void delete(void* p, ulong size);

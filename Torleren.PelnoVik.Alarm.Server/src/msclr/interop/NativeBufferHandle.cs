@@ -3,7 +3,7 @@ using System;
 namespace msclr.interop
 {
   /// <summary>
-  /// Owns a native byte buffer, released through Module1.ebx on Dispose.
+  /// Owns a native byte buffer, released through Module1.FreeNativeBuffer on Dispose.
   /// </summary>
   internal class NativeBufferHandle : context_node_base, IDisposable
   {
@@ -11,7 +11,7 @@ namespace msclr.interop
 
     private unsafe void ReleaseBuffer()
     {
-      Module1.ebx(_ptr);
+      Module1.FreeNativeBuffer(_ptr);
     }
 
     /// <summary>

@@ -11,7 +11,7 @@ namespace JaldeMex.Alarm.DB.Server
     public unsafe partial class AlarmTransitionManager: BaseReleasable, IAlarmTransitionManagerCommandHost
     {
         private static AlarmTransitionManager m_instance;
-		private static IntPtr m_pTransitionThreadDBServerAPI = new IntPtr(null);
+		private static IntPtr m_pTransitionThreadDBServerAPI = IntPtr.Zero;
         private const int MaxRecordIdSize = 256;
 
         private ITaskQueue m_alarmTransitionQueue;

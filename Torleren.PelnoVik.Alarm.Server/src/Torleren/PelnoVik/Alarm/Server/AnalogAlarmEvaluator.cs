@@ -60,7 +60,7 @@ namespace Torleren.PelnoVik.Alarm.Server
       {
          // Total subscriptions across the value and the set point inputs; more than one enables
          // the initial evaluation delay.
-         int m_Subscriptions = 0;
+         int inputSubsCount = 0;
          base.Subscribe(pollTime, dDeadband);
 
          if (m_Var != null)
@@ -70,7 +70,7 @@ namespace Torleren.PelnoVik.Alarm.Server
             m_Var.Subscribe((int)pollTime, dDeadband);
             // Attach to received event
             m_Var.StateChanged += AlarmInputChangedHandler;
-            m_Subscriptions = m_Var.GetSubscriptionCount();
+            inputSubsCount = m_Var.GetSubscriptionCount();
          }
 
          if (m_SetPoint != null)
@@ -78,10 +78,10 @@ namespace Torleren.PelnoVik.Alarm.Server
             m_SetPoint.Subscribe((int)pollTime, dDeadband);
             // Attach to received event
             m_SetPoint.StateChanged += AlarmInputChangedHandler;
-            m_Subscriptions += m_SetPoint.GetSubscriptionCount();
+            inputSubsCount += m_SetPoint.GetSubscriptionCount();
          }
 
-         if (m_Subscriptions > 1)
+         if (inputSubsCount > 1)
          {
             this.InitialEvaluationDelay = this.GetInitialEvaluationDelay();
          }
