@@ -241,7 +241,7 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
         public virtual ITask SetFilter(IAlarmFilter filter, int cookie)
         {
             LoggingHelper.WriteLog(LoggingConstraint.Create(30, System.Diagnostics.TraceEventType.Information, "AlarmServerComms"), LoggingHelper.FormattedMethodName("BaseDataAccess.SetFilter"), LoggedInternals(),
-                FormatHelper.Create(" newCookie={0:X8} filter=({1})", cookie, (filter != null) ? (object)filter.ToString() : "<null>"));
+                FormatHelper.Create(" newCookie={0:X8} filter=({1})", cookie, (filter != null) ? filter.ToString() : "<null>"));
             return new IterativeTask(TaskQueue, delegate(IterativeTask parentTask) { return this.SetFilterTask(parentTask, filter, cookie); });
         }
 
