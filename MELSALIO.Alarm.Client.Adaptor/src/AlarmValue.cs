@@ -24,15 +24,15 @@ namespace JaldeMex.Alarm.Client.Adaptor
 				this.State = (sbyte)(value & 15);
 				return;
 			}
-			int num = (int)((short)(value & 15));
+			int nibble = value & 15;
 			// Otherwise nibbles 0 to 7 map to State 0 and 8 to 15 map to 1 to 8, e.g. nibble 9
 			// gives State 2.
-			if (num <= 7)
+			if (nibble <= 7)
 			{
 				this.State = 0;
 				return;
 			}
-			this.State = (sbyte)(num - 7);
+			this.State = (sbyte)(nibble - 7);
 		}
 
 		public bool Good
