@@ -255,133 +255,133 @@ internal partial class Module1
 
     internal static unsafe short bft(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        // The second argument to bfs picks one of four groups (0 to 3) and the third picks one of
+        // The second argument to AlarmRecGetEventField picks one of four groups (0 to 3) and the third picks one of
         // eight entries (0 to 7). Each wrapper fixes one of the 32 pairs.
-        return bfs(pAlarmPtr, 0, 0, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 0, 0, bufferPtr, width);
     }
     internal static unsafe short bfu(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 0, 1, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 0, 1, bufferPtr, width);
     }
     internal static unsafe short bfv(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 0, 2, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 0, 2, bufferPtr, width);
     }
     internal static unsafe short bfw(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 0, 3, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 0, 3, bufferPtr, width);
     }
     internal static unsafe short bfx(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 0, 4, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 0, 4, bufferPtr, width);
     }
     internal static unsafe short bfy(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 0, 5, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 0, 5, bufferPtr, width);
     }
     internal static unsafe short bfz(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 0, 6, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 0, 6, bufferPtr, width);
     }
     internal static unsafe short bga(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 0, 7, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 0, 7, bufferPtr, width);
     }
     internal static unsafe short bgb(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 1, 0, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 1, 0, bufferPtr, width);
     }
     internal static unsafe short bgc(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 1, 1, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 1, 1, bufferPtr, width);
     }
     internal static unsafe short bgd(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 1, 2, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 1, 2, bufferPtr, width);
     }
     internal static unsafe short bge(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 1, 3, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 1, 3, bufferPtr, width);
     }
     internal static unsafe short bgf(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 1, 4, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 1, 4, bufferPtr, width);
     }
     internal static unsafe short bgg(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 1, 5, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 1, 5, bufferPtr, width);
     }
     internal static unsafe short bgh(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 1, 6, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 1, 6, bufferPtr, width);
     }
     internal static unsafe short bgi(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 1, 7, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 1, 7, bufferPtr, width);
     }
     internal static unsafe short bgj(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 2, 0, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 2, 0, bufferPtr, width);
     }
     internal static unsafe short bgk(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 2, 1, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 2, 1, bufferPtr, width);
     }
     internal static unsafe short bgl(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 2, 2, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 2, 2, bufferPtr, width);
     }
     internal static unsafe short bgm(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 2, 3, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 2, 3, bufferPtr, width);
     }
     internal static unsafe short bgn(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 2, 4, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 2, 4, bufferPtr, width);
     }
     internal static unsafe short bgo(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 2, 5, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 2, 5, bufferPtr, width);
     }
     internal static unsafe short bgp(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 2, 6, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 2, 6, bufferPtr, width);
     }
     internal static unsafe short bgq(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 2, 7, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 2, 7, bufferPtr, width);
     }
     internal static unsafe short bgr(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 3, 0, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 3, 0, bufferPtr, width);
     }
     internal static unsafe short bgs(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 3, 1, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 3, 1, bufferPtr, width);
     }
     internal static unsafe short bgt(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 3, 2, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 3, 2, bufferPtr, width);
     }
     internal static unsafe short bgu(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 3, 3, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 3, 3, bufferPtr, width);
     }
     internal static unsafe short bgv(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 3, 4, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 3, 4, bufferPtr, width);
     }
     internal static unsafe short bgw(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 3, 5, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 3, 5, bufferPtr, width);
     }
     internal static unsafe short bgx(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 3, 6, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 3, 6, bufferPtr, width);
     }
     internal static unsafe short bgy(void* pAlarmPtr, void* bufferPtr, short width)
     {
-        return bfs(pAlarmPtr, 3, 7, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 3, 7, bufferPtr, width);
     }
 
     /// <summary>
@@ -680,7 +680,7 @@ internal partial class Module1
                 case 34:
                 case 35:
                 case 56:
-                    result = blh(nMessage, name, list, arg1, arg2);
+                    result = AlarmCategoryMsg(nMessage, name, list, arg1, arg2);
                     break;
                 default:
                     result = 274;
@@ -748,7 +748,7 @@ internal partial class Module1
             case 34:
             case 35:
             case 56:
-                return bli(nMessage, name, list, arg1, arg2);
+                return AlarmPriorityMsg(nMessage, name, list, arg1, arg2);
             default:
                 return 274;
         }

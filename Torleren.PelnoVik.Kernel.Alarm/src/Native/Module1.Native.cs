@@ -144,7 +144,7 @@ internal partial class Module1
     [DllImport(NativeLibrary)] internal static extern int AlarmServerGetSyncStatus();
     [DllImport(NativeLibrary)] internal static extern int AlarmServerGetSyncProgress();
     /// <summary>The event (index 0) or tone 1 to 7 text of a native alarm record.</summary>
-    [DllImport(NativeLibrary, EntryPoint = "AlarmRecGetEventField")] internal static extern unsafe short bfs(void* pAlarm, short kind, short index, void* buffer, short width);
+    [DllImport(NativeLibrary)] internal static extern unsafe short AlarmRecGetEventField(void* pAlarm, short kind, short index, void* buffer, short width);
 
     // ---- C++ runtime of the native half ----
     [DllImport(NativeLibrary, EntryPoint = "operator_new")] internal static extern unsafe void* @new(ulong size);
@@ -244,7 +244,7 @@ internal partial class Module1
 
     internal static unsafe short GetAlarmFieldEvent(void* pAlarmPtr, void* bufferPtr, short width, short index)
     {
-        return bfs(pAlarmPtr, 0, index, bufferPtr, width);
+        return AlarmRecGetEventField(pAlarmPtr, 0, index, bufferPtr, width);
     }
 
     internal static unsafe int AlmBrowseOpen(short type, short mode, sbyte* pFilter, sbyte* pFields, sbyte* pCluster, int rowLimit, short autoCloseMode)
@@ -480,7 +480,7 @@ internal partial class Module1
     }
 
     /// <summary>Message 33 acknowledges, 34 disables, 35 enables, 56 unlatches the alarms of the categories.</summary>
-    internal static unsafe short blh(short nMessage, string cluster, List<int> list, int arg1, sbyte* arg2)
+    internal static unsafe short AlarmCategoryMsg(short nMessage, string cluster, List<int> list, int arg1, sbyte* arg2)
     {
         LegacyAdaptor adaptor = LegacyAdaptor.Instance;
         string comment = arg2 == null ? string.Empty : new string(arg2);
@@ -488,8 +488,8 @@ internal partial class Module1
                                      h => adaptor.EnableCategory(cluster, list, arg1, h), h => adaptor.UnlatchCategory(cluster, list, h));
     }
 
-    /// <summary>As blh, for the alarms of the priorities.</summary>
-    internal static unsafe short bli(short nMessage, string cluster, List<int> list, int arg1, sbyte* arg2)
+    /// <summary>As AlarmCategoryMsg, for the alarms of the priorities.</summary>
+    internal static unsafe short AlarmPriorityMsg(short nMessage, string cluster, List<int> list, int arg1, sbyte* arg2)
     {
         LegacyAdaptor adaptor = LegacyAdaptor.Instance;
         string comment = arg2 == null ? string.Empty : new string(arg2);
