@@ -74,12 +74,12 @@ namespace Torleren.PelnoVik.Alarm.Server
             }
         }
 
-        protected virtual void raise_StateChanged(IAlarmInput value0)
+        protected virtual void raise_StateChanged(IAlarmInput input)
         {
             IAlarmInput.StateChangedHandler handler = this.StateChanged;
             if (handler != null)
             {
-                handler(value0);
+                handler(input);
             }
         }
 

@@ -52,14 +52,14 @@ namespace Torleren.PelnoVik.Alarm.Server
             m_pElement = null;
         }
 
-        protected virtual void raise_StateChanged(IAlarmInput value0)
+        protected virtual void raise_StateChanged(IAlarmInput input)
         {
             // The handler is copied to a local first, so a concurrent unsubscribe cannot null it
             // between the check and the call.
             IAlarmInput.StateChangedHandler handler = this.StateChanged;
             if (handler != null)
             {
-                handler(value0);
+                handler(input);
             }
         }
 
