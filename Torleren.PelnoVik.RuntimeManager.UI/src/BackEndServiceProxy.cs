@@ -53,7 +53,7 @@ namespace Torleren.PelnoVik.RuntimeManager
     {
       get
       {
-        //TT1577 No need to proceed further if exit has been issued.
+        // No need to proceed further if exit has been issued.
         //Also prompting to shutdown needed only if something was launched
         return _displayClientProcess == null;
       }
@@ -129,7 +129,7 @@ namespace Torleren.PelnoVik.RuntimeManager
       var checkProjectTask = new Task<StartResult>(
         t =>
         {
-          // T1009: Don't command the runtime to start the display client here - we may not be running the same project
+          // Don't command the runtime to start the display client here - we may not be running the same project
           // as the backend!
         });
       // CompleteManually keeps the task pending until RunningProjectPathResponseMessageHandler

@@ -689,7 +689,7 @@ namespace Torleren.PelnoVik.RuntimeManager
             {
                 AsyncCallback callback = delegate(IAsyncResult asyncResult)
                 {
-                    // Start success:  Do nothing on success, since buttons may not be loaded yet (ESTK:2140)
+                    // Start success:  Do nothing on success, since buttons may not be loaded yet
                     //                 and buttons are correctly set in ManagerStateChanged event handler.
                     // Start error:    Reset everything to enabled, so that the user can try again.
                     StartResult endResult = RuntimeManager.Instance.EndStartCRM(asyncResult);
@@ -1074,7 +1074,7 @@ namespace Torleren.PelnoVik.RuntimeManager
                         // Start is in progress.
                         AsyncCallback callback = delegate(IAsyncResult asyncResult)
                         {
-                            // Start success:  Do nothing on success, since buttons may not be loaded yet (ESTK:2140)
+                            // Start success:  Do nothing on success, since buttons may not be loaded yet
                             //                 and buttons are correctly set in ManagerStateChanged event handler.
                             // Start error:    Reset everything to enabled, so that the user can try again.
                             switch (RuntimeManager.Instance.EndStartCRM(asyncResult))
