@@ -186,12 +186,12 @@ namespace Torleren.PelnoVik.RuntimeManager
     #region Message Handlers
     private void RunningProjectPathResponseMessageHandler(SessionProxy sender, IMessage message, ITask originatingTask)
     {
-      var session = (RunningProjectPathResponseMessage)message;
+      var response = (RunningProjectPathResponseMessage)message;
       var task = (Task<StartResult>)originatingTask;
       // An empty running path is treated as a match, so the client is launched when the back end
       // reports no project.
-      if (string.IsNullOrEmpty(session.RunningProjectPath) ||
-        string.Compare(_torlerenConfiguration.ProjectPath, session.RunningProjectPath, StringComparison.InvariantCultureIgnoreCase) == 0)
+      if (string.IsNullOrEmpty(response.RunningProjectPath) ||
+        string.Compare(_torlerenConfiguration.ProjectPath, response.RunningProjectPath, StringComparison.InvariantCultureIgnoreCase) == 0)
       {
         // Running project same as backend
         task.Prop1 = LaunchDisplayClient();

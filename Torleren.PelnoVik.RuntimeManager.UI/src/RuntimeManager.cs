@@ -664,11 +664,9 @@ namespace Torleren.PelnoVik.RuntimeManager
         private static void spawnConfigurator()
         {
             Process p = new Process();
-            IntPtr ipHwndCurrent;
             p.StartInfo.FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles), @"ArchestrA\Configurator.exe");
             p.Start();
-            ipHwndCurrent = p.MainWindowHandle;
-            SetForegroundWindow(ipHwndCurrent);
+            SetForegroundWindow(p.MainWindowHandle);
         }
     }
 

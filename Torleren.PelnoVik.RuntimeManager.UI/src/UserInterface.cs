@@ -1203,9 +1203,9 @@ namespace Torleren.PelnoVik.RuntimeManager
 
             height += SystemInformation.HorizontalScrollBarHeight;
 
-            foreach (ListViewItem listViewItemt in listView.Items)
+            foreach (ListViewItem listViewItem in listView.Items)
             {
-                height += listViewItemt.Bounds.Height;
+                height += listViewItem.Bounds.Height;
             }
 
             // The list fills the remaining space, so it absorbs the whole height change.
@@ -1293,13 +1293,13 @@ namespace Torleren.PelnoVik.RuntimeManager
                     name.Append(',');
                 }
 
-                string temp = component.Name;
-                if (String.Compare(temp, "Client", StringComparison.InvariantCultureIgnoreCase) == 0)
+                string displayName = component.Name;
+                if (String.Compare(displayName, "Client", StringComparison.InvariantCultureIgnoreCase) == 0)
                 {
-                    temp = RuntimeManager.Instance.TorlerenConfiguration.RunAsService ? UIResources.strSystem : UIResources.strClient;    
+                    displayName = RuntimeManager.Instance.TorlerenConfiguration.RunAsService ? UIResources.strSystem : UIResources.strClient;    
                 }
                 
-                name.Append(temp);
+                name.Append(displayName);
             }
             return name.ToString();
         }
