@@ -320,10 +320,10 @@ namespace Torleren.PelnoVik.RuntimeManager
             }
             else if (runtimeMessage.Type == RuntimeManagerMessageType.InitiateSystemShutdown)
             {
-                ShutdownModes intField = (ShutdownModes) runtimeMessage.IntField;
+                ShutdownModes shutdownMode = (ShutdownModes) runtimeMessage.IntField;
                 // Only an immediate shutdown suppresses the abnormal or exception exit flags on
                 // the next NotRunning.
-                if (intField == ShutdownModes.Immediate)
+                if (shutdownMode == ShutdownModes.Immediate)
                 {
                     this.SysAbortExit = true;
                 }

@@ -133,12 +133,12 @@ namespace Torleren.PelnoVik.RuntimeManager
                 if (startOnlyOpcAndClient && torlerenProcess.ProcessType != TorlerenProcessType.Client)
                 {
                     bool isOpc = false;
-                    foreach (TorlerenComponent proc in torlerenProcess.Components)
+                    foreach (TorlerenComponent component in torlerenProcess.Components)
                     {
                         // The Host check sits inside the loop, so a non-Host process with an OPC
                         // component is still skipped.
                         if (torlerenProcess.ProcessType == TorlerenProcessType.Host &&
-                            proc.Type == TorlerenComponentEnum.OPCServerName)
+                            component.Type == TorlerenComponentEnum.OPCServerName)
                         {
                             isOpc = true;
                             break;
@@ -288,9 +288,9 @@ namespace Torleren.PelnoVik.RuntimeManager
         /// </summary>
         public IEnumerator<ITorlerenProcess> GetEnumerator()
         {
-            foreach (ITorlerenProcess cp in torlerenProcesses)
+            foreach (ITorlerenProcess process in torlerenProcesses)
             {
-                yield return cp;
+                yield return process;
             }
         }
 
@@ -300,9 +300,9 @@ namespace Torleren.PelnoVik.RuntimeManager
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
-            foreach (ITorlerenProcess cp in torlerenProcesses)
+            foreach (ITorlerenProcess process in torlerenProcesses)
             {
-                yield return cp;
+                yield return process;
             }
         }
 

@@ -970,11 +970,11 @@ namespace Torleren.PelnoVik.RuntimeManager
         {
             RuntimeManagerMessage rcMessage = (RuntimeManagerMessage)message;
 
-            ShutdownModes m = (ShutdownModes)rcMessage.IntField;
+            ShutdownModes requestedMode = (ShutdownModes)rcMessage.IntField;
 
             if (rcMessage.Type == RuntimeManagerMessageType.Stop)
             {
-                StartShutdown(m);
+                StartShutdown(requestedMode);
             }
             else if (rcMessage.Type == RuntimeManagerMessageType.Sweep)
             {
@@ -1179,14 +1179,14 @@ namespace Torleren.PelnoVik.RuntimeManager
 
             if (rcMessage.Type == RuntimeManagerMessageType.Stop)
             {
-                ShutdownModes m = (ShutdownModes)rcMessage.IntField;
+                ShutdownModes requestedMode = (ShutdownModes)rcMessage.IntField;
                 // If a new deployment is pending, shut down the rest of the processes asynchronously.
                 // Otherwise send the DoBeginStopCRM back to the sender.
-                if (m == ShutdownModes.BeginStopCRM)
+                if (requestedMode == ShutdownModes.BeginStopCRM)
                 {
                     if (newDeploymentAvailable)
                     {
-                        StartShutdown(m);
+                        StartShutdown(requestedMode);
                     }
                     else
                     {
@@ -1205,14 +1205,14 @@ namespace Torleren.PelnoVik.RuntimeManager
 
             if (rcMessage.Type == RuntimeManagerMessageType.Stop)
             {
-                ShutdownModes m = (ShutdownModes)rcMessage.IntField;
+                ShutdownModes requestedMode = (ShutdownModes)rcMessage.IntField;
                 // If a new deployment is pending, shut down the rest of the processes asynchronously.
                 // Otherwise send the DoBeginStopCRM back to the sender.
-                if (m == ShutdownModes.BeginStopCRM)
+                if (requestedMode == ShutdownModes.BeginStopCRM)
                 {
                     if (newDeploymentAvailable)
                     {
-                        StartShutdown(m);
+                        StartShutdown(requestedMode);
                     }
                     else
                     {
