@@ -267,12 +267,12 @@ namespace Torleren.Connectivity.Server
                     return false;
                 }
 
-                bool isNoneSecurityPolicyEnabled = string.Equals(opcAddNoneSecurityPolicyEnabledParamNode.Value, "false", StringComparison.OrdinalIgnoreCase);
+                bool isNoneSecurityPolicyDisabled = string.Equals(opcAddNoneSecurityPolicyEnabledParamNode.Value, "false", StringComparison.OrdinalIgnoreCase);
                 bool isBasic256Sha256SecurityPolicyEnabled = string.Equals(opcAddBasic256Sha256SecurityPolicyEnabledParamNode.Value, "true", StringComparison.OrdinalIgnoreCase);
-                bool isValid = isNoneSecurityPolicyEnabled == isBasic256Sha256SecurityPolicyEnabled;
+                bool isValid = isNoneSecurityPolicyDisabled == isBasic256Sha256SecurityPolicyEnabled;
                 if (!isValid)
                 {
-                    if (isNoneSecurityPolicyEnabled)
+                    if (isNoneSecurityPolicyDisabled)
                     {
                         logger.LogError($"SHA-256 must be set when OPCUA encryption enabled. OPCUA Server not started");
                     }
