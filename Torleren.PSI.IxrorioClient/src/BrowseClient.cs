@@ -89,8 +89,7 @@ namespace Torleren.PSI.IxrorioClient
             {
                 logger.LogWarning("BrowseClient.Browse failed {0}", new object[] { browseResult });
             }
-            var x = browseAsyncResult;
-            return (x.Item1, x.Item2);
+            return browseAsyncResult;
         }
 
         /// <summary>

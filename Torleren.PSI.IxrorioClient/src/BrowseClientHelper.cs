@@ -89,8 +89,7 @@ namespace Torleren.PSI.IxrorioClient
                 // is disposed again.
                 logger.LogInformation("Closing browse connection");
 
-                IPsiClient client = psiClient;
-                client?.Dispose();
+                psiClient?.Dispose();
             }
         }
     }

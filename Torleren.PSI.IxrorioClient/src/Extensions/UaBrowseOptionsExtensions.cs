@@ -64,9 +64,9 @@ public static class UaBrowseOptionsExtensions
             {
                 // Only DisablePropertyAndExtensionBrowsing is copied; other deserialized
                 // properties are dropped.
-                var tmp = serializer.Deserialize(reader) as UaBrowseOptions;
+                var deserializedOptions = serializer.Deserialize(reader) as UaBrowseOptions;
                 // A failed cast yields false rather than keeping the previous value.
-                options.DisablePropertyAndExtensionBrowsing = tmp?.DisablePropertyAndExtensionBrowsing ?? false;
+                options.DisablePropertyAndExtensionBrowsing = deserializedOptions?.DisablePropertyAndExtensionBrowsing ?? false;
             }
         }
     }
