@@ -12,7 +12,7 @@ internal sealed class TagCacheProvider : ITagCacheProvider
 {
     private const int RetryCount = 3;
     private const int RetryDelay = 250;
-    private const uint ErrorSharingViolation = unchecked((uint)unchecked((int)0x80070020));
+    private const uint ErrorSharingViolation = 0x80070020;
 
     private readonly ISystem scadaSystem;
     private readonly IRequestQueue requestQueue;

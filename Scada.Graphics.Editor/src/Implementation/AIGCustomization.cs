@@ -48,7 +48,7 @@ namespace JaldeMex.Graphics.Editor.Implementation
             var helpCommand = form.CommandManager.GetCommand(aaCommandType.MENU_LEAD_GRAPHIC_EDITOR_HELP);
             // Help goes to the tool's own help through the service provider, not the editor's
             // built-in help.
-            helpCommand.OnCommand = (s, e) => serviceProvider.GetService<IHelpProvider>().ShowHelp("26050");
+            helpCommand.OnCommand = (s, e) => serviceProvider.GetService<IHelpProvider>().ShowHelp(HelpTopicId.IndustrialGraphicEditor);
         }
 
         private void RemoveMenuItems()
