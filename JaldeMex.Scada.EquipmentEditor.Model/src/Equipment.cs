@@ -341,8 +341,8 @@ namespace JaldeMex.Scada.EquipmentEditor.Model
             foreach (var (groupName, parameterName, value) in _undefinedParameters)
             {
                 // heuristic: param_list is the top-level group 
-                var groupName2 = groupName == "param_list" ? string.Empty : groupName;
-                commands.Add(CreateParameterTableCommand(groupName2, parameterName, value, newParameterRows));
+                var storedGroupName = groupName == "param_list" ? string.Empty : groupName;
+                commands.Add(CreateParameterTableCommand(storedGroupName, parameterName, value, newParameterRows));
             }
             
             // A cached row with no matching new row, by group and name ignoring case, is deleted.
@@ -829,8 +829,8 @@ namespace JaldeMex.Scada.EquipmentEditor.Model
                 foreach (var (groupName, parameterName, value) in _undefinedParameters)
                 {
                     // heuristic: param_list is the top-level group 
-                    var groupName2 = groupName == "param_list" ? string.Empty : groupName;
-                    parameterValues.Add((groupName2, parameterName, value));
+                    var storedGroupName = groupName == "param_list" ? string.Empty : groupName;
+                    parameterValues.Add((storedGroupName, parameterName, value));
                 }        
                 
                 var commands = new List<Command>();
@@ -919,13 +919,13 @@ namespace JaldeMex.Scada.EquipmentEditor.Model
             }
 
             var paramsSourceExpression = topGroup.SourceExpression;
-            var list1 = Parameters[topGroup].Where(v => !string.IsNullOrWhiteSpace(v.Value));
+            var topLevelValues = Parameters[topGroup].Where(v => !string.IsNullOrWhiteSpace(v.Value));
 
-            var list1Params = list1.Select(v => v.Flatten());
+            var topLevelParams = topLevelValues.Select(v => v.Flatten());
             
             var groupsList = otherGroups.Where(v => !string.IsNullOrWhiteSpace(v.Value)).Select(g => $"{g.Key.Name}{paramsSourceExpression.ValueSeparator}{g.Value}");
 
-            var result = string.Join($"{paramsSourceExpression.ParamSeparator}", list1Params.Concat(groupsList));
+            var result = string.Join($"{paramsSourceExpression.ParamSeparator}", topLevelParams.Concat(groupsList));
           
             return result;
         }

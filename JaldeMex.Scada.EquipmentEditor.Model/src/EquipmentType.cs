@@ -193,11 +193,11 @@ namespace JaldeMex.Scada.EquipmentEditor.Model
             // "[USER]:Pump.xml" renamed from Pump to Valve becomes "[USER]:Valve.xml".
             if (SavedName != null && SavedName != Name)
             {
-                var nameWithouExt = ".xml";
+                var extension = ".xml";
                 // The cut length is SavedName.Length plus 4. If TemplateFile does not end with the
                 // old name, this removes the wrong characters, and it throws when TemplateFile is
                 // shorter than the cut.
-                TemplateFile = TemplateFile.Substring(0, TemplateFile.Length - SavedName.Length - nameWithouExt.Length) + Name + ".xml";
+                TemplateFile = TemplateFile.Substring(0, TemplateFile.Length - SavedName.Length - extension.Length) + Name + ".xml";
                 var savedTemplateFile = Path.Combine(Path.GetDirectoryName(SavedTemplatePath), Name + ".xml");
                 // File.Move throws if a file with the new name already exists. In that case
                 // SavedTemplatePath stays on the old file, but TemplateFile has already been
