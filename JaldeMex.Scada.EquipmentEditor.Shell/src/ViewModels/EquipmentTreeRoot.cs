@@ -109,8 +109,8 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell.ViewModels
         {
             // An existing top-level node of the same name, ignoring case, is reused as the
             // container, whatever its type or project.
-            EquipmentViewModel tn = Children.FirstOrDefault(e => ((EquipmentViewModel)e).Name.Equals(nodeName, System.StringComparison.InvariantCultureIgnoreCase)) as EquipmentViewModel;
-            if (tn == null)
+            EquipmentViewModel node = Children.FirstOrDefault(e => ((EquipmentViewModel)e).Name.Equals(nodeName, System.StringComparison.InvariantCultureIgnoreCase)) as EquipmentViewModel;
+            if (node == null)
             {
                 // A missing top segment is created as a container type in the project chosen in
                 // the dialog.
@@ -119,14 +119,14 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell.ViewModels
                     Name = nodeName,
                     Parent = null
                 };
-                tn = new EquipmentViewModel(newChild, null, _editor)
+                node = new EquipmentViewModel(newChild, null, _editor)
                              {
                                  IsExpanded = true
                              };
-                Children.Add(tn);
-                AddChild(tn);
+                Children.Add(node);
+                AddChild(node);
             }
-            return tn;
+            return node;
         }
 
         private IEnumerable<EquipmentViewModel> ChildEquipmentViewModelsOf(TreeItemViewModelBase parent)

@@ -23,7 +23,7 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell.ViewModels
         private static readonly ImageSource SelectedItemIcon =
             ResourceHelper.LoadBitmapFromResource("Resources/EquipmentTypePropertiesWhite32.png");
 
-        private static readonly ImageSource AccumuatorItemIcon =
+        private static readonly ImageSource AccumulatorItemIcon =
             ResourceHelper.LoadBitmapFromResource("Resources/AccumulatorItemIcon.png");
 
         private static readonly ImageSource SelectedAccumulatorItemIcon =
@@ -173,7 +173,7 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell.ViewModels
         {
             if (IsAccumulatorItem)
             {
-                Icon = AccumuatorItemIcon;
+                Icon = AccumulatorItemIcon;
                 SelectedIcon = SelectedAccumulatorItemIcon;
             }
             else

@@ -71,13 +71,13 @@ namespace JaldeMex.Scada.EquipmentEditor.Shell.Views
 
 		private void ActivateEquipmentWindow(EquipmentViewModel equipmentViewModel)
 		{
-			DocumentWindow docWinodw = _dockSite.DocumentWindows.FirstOrDefault(w => w.DataContext == equipmentViewModel);
+			DocumentWindow docWindow = _dockSite.DocumentWindows.FirstOrDefault(w => w.DataContext == equipmentViewModel);
 
-			if (docWinodw != null)
+			if (docWindow != null)
 			{
 				// The tab icon is refreshed before the window is activated.
-				docWinodw.ImageSource = equipmentViewModel.Icon;
-				docWinodw.Activate();
+				docWindow.ImageSource = equipmentViewModel.Icon;
+				docWindow.Activate();
 			}
 		}
 
