@@ -35,7 +35,7 @@ namespace Torleren.Configurator.OpcUaServer
     private bool initialized;
 
     public OpcUaServerViewModel()
-      : this((IConfigFileManager)new ConfigFileManager())
+      : this(new ConfigFileManager())
     {
       // Only this constructor captures a dispatcher; with the internal one it stays null and
       // Persist skips the requery.
@@ -56,7 +56,7 @@ namespace Torleren.Configurator.OpcUaServer
       else
         this.loadErrors.Add(Resources.FailedToFindConfigFileError_Message);
       // Also counts the errors InitFromConfig adds for a bad base address or encryption setting.
-      this.Status = this.loadErrors.Any<string>() ? StatusEnum.Error : StatusEnum.Configured;
+      this.Status = this.loadErrors.Any() ? StatusEnum.Error : StatusEnum.Configured;
     }
 
     public event PropertyChangedEventHandler PropertyChanged;
@@ -84,7 +84,7 @@ namespace Torleren.Configurator.OpcUaServer
         this.port = value;
         // Accepts 1024 to 65535, so "80", "70000", "" and "abc" are errors. Set before
         // UpdateConfigure so the save button follows the new validity.
-        this.error = !int.TryParse(value, out int result) || result < 1024 || result > (int) ushort.MaxValue ? Resources.InvalidPortNumber_Message : string.Empty;
+        this.error = !int.TryParse(value, out int result) || result < 1024 || result > ushort.MaxValue ? Resources.InvalidPortNumber_Message : string.Empty;
         this.OnPropertyChanged("Uri");
         this.IsDirty = true;
         this.UpdateConfigure();
@@ -151,7 +151,7 @@ namespace Torleren.Configurator.OpcUaServer
     /// <summary>
     /// A new command is built on each access; CanExecute reads EnableConfigure live.
     /// </summary>
-    public ICommand ConfigureCommand => (ICommand) new DelegateCommand(new Action<object>(this.Persist), (Predicate<object>) (_ => this.EnableConfigure));
+    public ICommand ConfigureCommand => new DelegateCommand(this.Persist, _ => this.EnableConfigure);
 
     internal bool EnableConfigure
     {
@@ -165,7 +165,7 @@ namespace Torleren.Configurator.OpcUaServer
         if (host == null)
           return;
         // Sends "True" or "False"; with no host yet, the change is kept but not reported.
-        host.GetHostInfo(EnableConfigureRequest, this.enableConfigure.ToString((IFormatProvider) CultureInfo.InvariantCulture), (string) null);
+        host.GetHostInfo(EnableConfigureRequest, this.enableConfigure.ToString(CultureInfo.InvariantCulture), null);
       }
     }
 
@@ -192,13 +192,13 @@ namespace Torleren.Configurator.OpcUaServer
       if (this.initialized)
         return;
       this.initialized = true;
-      if (this.loadErrors.Any<string>())
+      if (this.loadErrors.Any())
       {
         // Stays dirty after a load error so saving writes a complete configuration, as long as the
         // config path is valid.
         this.IsDirty = true;
         string action = this.configFileManager.HasValidConfigPath ? Resources.GenericError_Action : Resources.FailedToFindConfigFileError_Action;
-        foreach (string loadError in (IEnumerable<string>) this.loadErrors)
+        foreach (string loadError in this.loadErrors)
           this.Logger.WriteLine(string.Empty, loadError, action, "Error");
       }
       else
@@ -208,9 +208,9 @@ namespace Torleren.Configurator.OpcUaServer
     private static bool TryGetPort(string baseAddress, out int port)
     {
       Uri result;
-      int num = System.Uri.TryCreate(baseAddress, UriKind.Absolute, out result) && OpcUaServerViewModel.IsValidUri(result) ? 1 : 0;
-      port = num != 0 ? result.Port : -1;
-      return num != 0;
+      bool isValid = System.Uri.TryCreate(baseAddress, UriKind.Absolute, out result) && OpcUaServerViewModel.IsValidUri(result);
+      port = isValid ? result.Port : -1;
+      return isValid;
     }
 
     private static bool IsValidUri(Uri uri) => string.Equals(uri.Scheme, "opc.tcp", StringComparison.OrdinalIgnoreCase) && string.Equals(uri.Host, Constants.Host, StringComparison.OrdinalIgnoreCase) && string.Equals(uri.PathAndQuery, "/plantscada", StringComparison.OrdinalIgnoreCase);
@@ -220,8 +220,8 @@ namespace Torleren.Configurator.OpcUaServer
       UaBrowseOptions options)
     {
       // Exactly one base address is accepted.
-      if (config.BaseAddresses.Count == 1 && OpcUaServerViewModel.TryGetPort(config.BaseAddresses.First<string>(), out int port))
-        this.Port = port.ToString((IFormatProvider) CultureInfo.CurrentCulture);
+      if (config.BaseAddresses.Count == 1 && OpcUaServerViewModel.TryGetPort(config.BaseAddresses.First(), out int port))
+        this.Port = port.ToString(CultureInfo.CurrentCulture);
       else
         this.loadErrors.Add(Resources.InvalidBaseAddressError_Message);
       // Exactly one of the None and Basic256Sha256 policies must be on; both or neither is a load
@@ -244,7 +244,7 @@ namespace Torleren.Configurator.OpcUaServer
       PropertyChangedEventHandler propertyChanged = this.PropertyChanged;
       if (propertyChanged == null)
         return;
-      propertyChanged((object) this, new PropertyChangedEventArgs(propertyName));
+      propertyChanged(this, new PropertyChangedEventArgs(propertyName));
     }
 
     private void Persist(object _)
