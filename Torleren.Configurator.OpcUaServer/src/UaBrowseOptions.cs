@@ -19,7 +19,7 @@ namespace Torleren.Configurator.OpcUaServer
     /// <summary>
     /// Extension helpers for UaBrowseOptions
     /// </summary>
-    internal static class UaBrowseOptionsExrensions
+    internal static class UaBrowseOptionsExtensions
     {
         /// <summary>
         /// Converts <see cref="XElement"/> to <see cref="UaBrowseOptions"/>.
@@ -49,9 +49,9 @@ namespace Torleren.Configurator.OpcUaServer
                     DtdProcessing = DtdProcessing.Ignore,
                     XmlResolver = null, // nullify resolver to avoid XXE
                 };
-                using (var reader2 = XmlReader.Create(reader, settings))
+                using (var xmlReader = XmlReader.Create(reader, settings))
                 {
-                    return serializer.Deserialize(reader2) as UaBrowseOptions;
+                    return serializer.Deserialize(xmlReader) as UaBrowseOptions;
                 }
             }
         }

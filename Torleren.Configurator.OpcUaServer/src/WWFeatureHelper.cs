@@ -178,19 +178,19 @@ namespace Torleren.Configurator.OpcUaServer
 
                 rootEle.Add(new XElement("ProductName", ProductName));
 
-                XElement rootEle1 = new XElement("Feature");
-                rootEle1.Add(new XElement("FeatureName", FeatureName));
+                XElement featureEle = new XElement("Feature");
+                featureEle.Add(new XElement("FeatureName", FeatureName));
                 // This is the account running this process, not the service log-on account.
-                rootEle1.Add(new XElement("UserName", WindowsIdentity.GetCurrent().Name));
-                rootEle1.Add(new XElement("LongMessage", longMessage));
+                featureEle.Add(new XElement("UserName", WindowsIdentity.GetCurrent().Name));
+                featureEle.Add(new XElement("LongMessage", longMessage));
                 // A 14-digit local timestamp in invariant culture, so the digits do not vary with
                 // locale.
-                rootEle1.Add(new XElement("Time", DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture)));
-                rootEle1.Add(new XElement("ShortMessage", shortMessage));
-                rootEle1.Add(new XElement("Action", action));
-                rootEle1.Add(new XElement("MessageType", messageType));
+                featureEle.Add(new XElement("Time", DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture)));
+                featureEle.Add(new XElement("ShortMessage", shortMessage));
+                featureEle.Add(new XElement("Action", action));
+                featureEle.Add(new XElement("MessageType", messageType));
 
-                rootEle.Add(rootEle1);
+                rootEle.Add(featureEle);
 
                 return rootEle.ToString();
             }
