@@ -34,9 +34,7 @@ namespace JaldeMex.ValraRio.Services
         /// </summary>
         public static async Task<IDialogTaskResult> ConvertToInteractionTaskResult(this Task<IError> error)
         {
-            var e = await error;
-
-            return ConvertToInteractionTaskResult(e);
+            return ConvertToInteractionTaskResult(await error);
         }
     }
 }

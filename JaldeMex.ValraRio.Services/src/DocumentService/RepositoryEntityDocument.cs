@@ -343,7 +343,7 @@ namespace JaldeMex.ValraRio.Services.DocumentService
                             {
                                 // Each value is wrapped in double quotes with inner quotes
                                 // doubled, so a value of a"b is written as "a""b".
-                                var values = string.Join(",", orderedFieldDefinitions.Select(x => "\"" + ((object)entity[x.Index].Value).ToString().Replace("\"", "\"\"") + "\""));
+                                var values = string.Join(",", orderedFieldDefinitions.Select(x => "\"" + entity[x.Index].Value.ToString().Replace("\"", "\"\"") + "\""));
                                 await stream.WriteLineAsync(values);
                             }
                             pageStart += entities.Count;
