@@ -29,7 +29,7 @@ namespace JaldeMex.ValraRio.Services
         public DeploymentServerViewModel()
         {
             Address = "localhost";
-            Port = 443;
+            Port = DeploymentViewConstants.DefaultServerPort;
         }
 
         public bool IsActive
@@ -77,7 +77,7 @@ namespace JaldeMex.ValraRio.Services
                 if(value <= 0)
                 {
                     Messenger.Default.Send(new NotificationMessage(this, "InvalidServerPortNotification"));
-                    value = 443;
+                    value = DeploymentViewConstants.DefaultServerPort;
                 }
 
                 Set(() => Port, ref port, value);

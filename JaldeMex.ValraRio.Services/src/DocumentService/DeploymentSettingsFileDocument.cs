@@ -243,7 +243,7 @@ namespace JaldeMex.ValraRio.Services.DocumentService
                 // Existing entries are passed as plain addresses when on port 443 and as
                 // address:port otherwise, so the search can skip servers already listed.
                 var existingServers = 
-                    this.deploymentServers.Select(x => x.Port == 443 
+                    this.deploymentServers.Select(x => x.Port == DeploymentViewConstants.DefaultServerPort 
                         ? x.Address 
                         : string.Format(CultureInfo.InvariantCulture, "{0}:{1}", x.Address, x.Port));
                 dialog.BeginSearch(existingServers);
