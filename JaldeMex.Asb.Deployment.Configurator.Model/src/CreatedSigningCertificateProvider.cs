@@ -24,8 +24,7 @@ namespace JaldeMex.Asb.Deployment.Configurator.Model
             if (this.memorySigningCertificateProvider == null)
             {
                 var cert = this.certificateAuthorityProvider.GetCertificateAuthority().GetCertificate();
-                var p = this.options;
-                var issuedCertificate = X509Utilities.IssueCertificate(cert, p, DateTime.UtcNow.Date.AddYears(5));
+                var issuedCertificate = X509Utilities.IssueCertificate(cert, this.options, DateTime.UtcNow.Date.AddYears(5));
                 this.memorySigningCertificateProvider = new MemorySigningCertificateProvider(issuedCertificate);
             }
 
