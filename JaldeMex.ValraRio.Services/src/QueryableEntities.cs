@@ -168,15 +168,15 @@ namespace JaldeMex.ValraRio.Services
                 }
 
                 // Skip and Take are removed from the tree and passed as paging arguments. For
-                // example, Skip(40).Take(20) gives startAt 40 and count1 20.
+                // example, Skip(40).Take(20) gives startAt 40 and takeCount 20.
                 expression = expression.GetSkipValue(out int startAt);
-                expression = expression.GetTakeValue(out int count1);
-                var error1 = this.repository.GetEntities(expression, startAt, count1, out var entities);
+                expression = expression.GetTakeValue(out int takeCount);
+                var entitiesError = this.repository.GetEntities(expression, startAt, takeCount, out var entities);
                 // As with the count, the error is only published, and whatever entities came back
                 // still go to the selector.
-                if (!error1.ErrorCode.Equals(default(ErrorCode)))
+                if (!entitiesError.ErrorCode.Equals(default(ErrorCode)))
                 {
-                    this.eventAggregator.Send(new SystemErrorEvent(this, error1));
+                    this.eventAggregator.Send(new SystemErrorEvent(this, entitiesError));
                 }
 
                 // startAt is passed so the selector knows the position of the first entity in the
