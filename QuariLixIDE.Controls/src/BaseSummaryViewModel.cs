@@ -70,11 +70,11 @@ namespace JaldeMex.ValraRio.Controls
                 {
                     case TopologyViewConstants.SummaryView.ItemLevel.TopLevel:
                         // Top and middle levels share 18; only the bottom level is smaller at 16.
-                        return 18;
+                        return TopologyViewConstants.SummaryView.TopLevel.FontSize;
                     case TopologyViewConstants.SummaryView.ItemLevel.MiddleLevel:
-                        return 18;
+                        return TopologyViewConstants.SummaryView.MiddleLevel.FontSize;
                     case TopologyViewConstants.SummaryView.ItemLevel.BottomLevel:
-                        return 16;
+                        return TopologyViewConstants.SummaryView.BottomLevel.FontSize;
                     default:
                         // Reached only if itemLevel holds a value outside the three known levels.
                         throw new InvalidOperationException("Invalid Item Level: " + this.itemLevel.ToString());
@@ -94,11 +94,11 @@ namespace JaldeMex.ValraRio.Controls
                     case TopologyViewConstants.SummaryView.ItemLevel.TopLevel:
                         // Top and middle levels use 25 and the bottom level 16, matching the font
                         // size at that level.
-                        return 25;
+                        return TopologyViewConstants.SummaryView.TopLevel.BorderSize;
                     case TopologyViewConstants.SummaryView.ItemLevel.MiddleLevel:
-                        return 25;
+                        return TopologyViewConstants.SummaryView.MiddleLevel.BorderSize;
                     case TopologyViewConstants.SummaryView.ItemLevel.BottomLevel:
-                        return 16;
+                        return TopologyViewConstants.SummaryView.BottomLevel.BorderSize;
                     default:
                         throw new InvalidOperationException("Invalid Item Level: " + this.itemLevel.ToString());
                 }
