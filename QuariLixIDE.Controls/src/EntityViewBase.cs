@@ -823,7 +823,7 @@ namespace JaldeMex.ValraRio.Controls
             }
             catch (Exception)
             {
-                Logger.Write($"Unable to serialize grid settings to \'{Path.Combine(gridSettingFolder, this.entityName)}\'.", 0, TraceEventType.Error, "System Model");
+                Logger.Write($"Unable to serialize grid settings to \'{Path.Combine(gridSettingFolder, this.entityName)}\'.", 0, TraceEventType.Error, GenericConstants.SystemModelLoggingCategory);
             }
         }
 
@@ -847,7 +847,7 @@ namespace JaldeMex.ValraRio.Controls
             }
             catch (Exception)
             {
-                Logger.Write($"Unable to deserialize grid settings from \'{gridSettingFile}\'.", 0, TraceEventType.Error, "System Model");
+                Logger.Write($"Unable to deserialize grid settings from \'{gridSettingFile}\'.", 0, TraceEventType.Error, GenericConstants.SystemModelLoggingCategory);
             }
         }
 

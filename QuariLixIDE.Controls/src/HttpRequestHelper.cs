@@ -72,13 +72,13 @@ public static class HttpRequestHelper
         }
         catch (Exception e)
         {
-            Logger.Write($"TryHttpRequestAsync(), {nameof(httpAction)}={httpAction.Method}, exception={e}", 0, System.Diagnostics.TraceEventType.Error, "Deployment");
+            Logger.Write($"TryHttpRequestAsync(), {nameof(httpAction)}={httpAction.Method}, exception={e}", 0, System.Diagnostics.TraceEventType.Error, GenericConstants.DeploymentLoggingCategory);
             HttpResponseException httpResponseException = e as HttpResponseException;
             if (httpResponseException != null)
             {
                 // Other exception types leave ResponseCode at its default of zero.
                 result.ResponseCode = httpResponseException.Response.StatusCode;
-                Logger.Write("HttpResponseException Response: " + e.GetDisplayMessage(), 0, System.Diagnostics.TraceEventType.Error, "Deployment");
+                Logger.Write("HttpResponseException Response: " + e.GetDisplayMessage(), 0, System.Diagnostics.TraceEventType.Error, GenericConstants.DeploymentLoggingCategory);
             }
 
             result.Exception = e;
