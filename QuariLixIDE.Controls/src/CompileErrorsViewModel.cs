@@ -48,7 +48,7 @@ namespace JaldeMex.ValraRio.Controls
 
         private const string ErrorTypeFatal = "FATAL";
 
-        private static readonly string defaultHelpTopicId = "9640";
+        private static readonly string defaultHelpTopicId = $"{(int)Services.HelpTopicId.Compile_Error_Properties}";
 
         /// <summary>
         /// Timer interval is 3000 ms, so the panel opened after a compile collapses about three
@@ -544,13 +544,13 @@ namespace JaldeMex.ValraRio.Controls
             switch (errorType)
             {
                 case ErrorTypeError:
-                    this.HelpTopicId = "23070";
+                    this.HelpTopicId = $"{(int)Services.HelpTopicId.Compile_Messages_Error}";
                     break;
                 case ErrorTypeWarning:
-                    this.HelpTopicId = "23080";
+                    this.HelpTopicId = $"{(int)Services.HelpTopicId.Compile_Messages_Warning}";
                     break;
                 case ErrorTypeFatal:
-                    this.HelpTopicId = "23090";
+                    this.HelpTopicId = $"{(int)Services.HelpTopicId.Compile_Messages_Fatal}";
                     break;
                 default:
                     this.HelpTopicId = defaultHelpTopicId;
