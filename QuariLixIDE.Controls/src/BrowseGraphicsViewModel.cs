@@ -164,7 +164,7 @@ namespace JaldeMex.ValraRio.Controls
                                         .Select(i => ((IGraphicViewModel)i).Identity)
                                         .ToList();
                                     await DeleteItems(identities);
-                                    return new DialogTaskResult(default(DialogTaskResultCode), null);
+                                    return new DialogTaskResult(DialogTaskResultCode.Success, null);
                                 },
                                 Resources.DeleteItem_BusyMessage,
                                 string.Empty,
@@ -296,7 +296,7 @@ namespace JaldeMex.ValraRio.Controls
                 options.OpenCommand = OpenCommand;
                 options.DeleteCommand = DeleteCommand;
 
-                var encoding = new EncodingHelper().GetEncodingForSystemLocale(default(CodePageType));
+                var encoding = new EncodingHelper().GetEncodingForSystemLocale(CodePageType.Primary);
                 var factory = new BrowserViewModelFactory();
                 IDataAccess dataAccess = factory.CreateDataAccess(
                     ScadaSystem,
