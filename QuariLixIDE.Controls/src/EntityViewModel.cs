@@ -1030,7 +1030,7 @@ namespace JaldeMex.ValraRio.Controls
                             throw;
                         }
 
-                        // MAC 284136 - add a flag when the import to differentiate with bulk import for MCS. to assign a default check value for IsEquipment field
+                        // Add a flag when the import to differentiate with bulk import for MCS. to assign a default check value for IsEquipment field
                         var graphicsEditor = this.serviceProvider.GetService(typeof(IGraphicsEditor)) as IGraphicsEditor;
                         // The editor is notified before the import and again after it. If Import
                         // throws, the closing notification is never sent.
