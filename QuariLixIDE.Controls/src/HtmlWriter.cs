@@ -41,17 +41,17 @@ namespace JaldeMex.ValraRio.Controls
             StringBuilder sb = new StringBuilder(base.Render());
 
             // Offsets count UTF-8 bytes, not characters, as the clipboard HTML format requires.
-            int startHtml = 135 + GetByteCount(sb);
-            int endHtml = startHtml + 36;
+            int endFragment = 135 + GetByteCount(sb);
+            int endHtml = endFragment + 36;
 
-            string header = string.Format(CultureInfo.InvariantCulture, WriteTemplate, EndHtml(endHtml, startHtml));
+            string header = string.Format(CultureInfo.InvariantCulture, WriteTemplate, HeaderOffsets(endHtml, endFragment));
 
-            string tmp = string.Format("{0}<html>\r\n<body>\r\n<!--StartFragment-->"
+            string htmlStart = string.Format("{0}<html>\r\n<body>\r\n<!--StartFragment-->"
                 , header);
 
             // The header goes in front of the table only after its offsets have been computed from
             // the table alone.
-            sb.Insert(0, tmp);
+            sb.Insert(0, htmlStart);
 
             sb.Append("\r\n<!--EndFragment-->\r\n</body>\r\n</html>");
 
@@ -66,18 +66,18 @@ namespace JaldeMex.ValraRio.Controls
             }
         }
 
-        private static object[] EndHtml(int end, int start)
+        private static object[] HeaderOffsets(int endHtml, int endFragment)
         {
             // Values are zero-padded to eight digits so the header keeps the same length whatever
             // they are; 1234 becomes "00001234".
             return new object[]
                        {
-                           end.ToString("00000000", CultureInfo.InvariantCulture),
-                           start.ToString("00000000", CultureInfo.InvariantCulture),
+                           endHtml.ToString("00000000", CultureInfo.InvariantCulture),
+                           endFragment.ToString("00000000", CultureInfo.InvariantCulture),
                        };
         }
 
-        private static readonly char[] byteCount = new char[1];
+        private static readonly char[] singleCharacter = new char[1];
 
         /// <summary>
         /// Sums UTF-8 bytes one character at a time, so "a" counts 1 and "é" counts 2. An end of -1
@@ -90,8 +90,8 @@ namespace JaldeMex.ValraRio.Controls
 
             for (int i = start; i < end; i++)
             {
-                byteCount[0] = stringBuilder[i];
-                res += System.Text.Encoding.UTF8.GetByteCount(byteCount);
+                singleCharacter[0] = stringBuilder[i];
+                res += System.Text.Encoding.UTF8.GetByteCount(singleCharacter);
             }
 
             return res;
