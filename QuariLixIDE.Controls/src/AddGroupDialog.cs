@@ -78,8 +78,7 @@ namespace JaldeMex.ValraRio.Controls
         /// </summary>
         private async Task<bool> OkAction() => await DoWorkAsync(Resources.AddGroupDialog_BusyMessage, string.Empty, async () =>
         {
-            var result = await parent.AddGroupAsync(GroupName);
-            return result;
+            return await parent.AddGroupAsync(GroupName);
         });
     }
 }

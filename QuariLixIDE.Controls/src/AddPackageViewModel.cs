@@ -109,8 +109,7 @@ namespace JaldeMex.ValraRio.Controls {
         /// </summary>
         public string CorrectedVersion {
             get {
-                string correctedVersionString = this.Version.Trim().TrimEnd('.');
-                return correctedVersionString;
+                return this.Version.Trim().TrimEnd('.');
             }
         }
         #endregion

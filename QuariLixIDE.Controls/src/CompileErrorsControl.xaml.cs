@@ -25,7 +25,7 @@ namespace JaldeMex.ValraRio.Controls
             // up here, not only from the grid itself.
             InitializeComponent();
             this.AddHandler(GotFocusEvent, new RoutedEventHandler(this.OnGridViewCellGotFocus));
-            this.errorGridView.DefaultColumnsLoaded += new EventHandler(this.DefaultColumnsLoaded);
+            this.errorGridView.DefaultColumnsLoaded += this.DefaultColumnsLoaded;
         }
 
         /// <summary>

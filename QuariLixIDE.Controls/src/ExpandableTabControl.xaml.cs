@@ -150,8 +150,7 @@ namespace JaldeMex.ValraRio.Controls
                 }
             }
 
-            ControlTemplate parentControl = this.Template;
-            this.headersListBox = (ListBox)parentControl.FindName("headersListBox", this);
+            this.headersListBox = (ListBox)this.Template.FindName("headersListBox", this);
             foreach (var industryBoardItem in this.headersListBox.Items)
             {
                 var listBoxItem = (ListBoxItem)this.headersListBox.ItemContainerGenerator.ContainerFromItem(industryBoardItem);

@@ -11,8 +11,7 @@ namespace JaldeMex.ValraRio.Controls
         /// </summary>
         protected override DataTemplate CreateDataTemplate()
         {
-            var template = (DataTemplate)Application.Current.FindResource(ControlsResourceDictionary.LinkedScreensEditorTemplateKey);
-            return template;
+            return (DataTemplate)Application.Current.FindResource(ControlsResourceDictionary.LinkedScreensEditorTemplateKey);
         }
     }
 }

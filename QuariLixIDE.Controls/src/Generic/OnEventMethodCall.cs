@@ -137,8 +137,7 @@ namespace JaldeMex.ValraRio.Controls.Generic
         {
             var type = this.EventSource.GetType();
             // The lookup by name finds only public events on the source's runtime type.
-            var eventInfo = type.GetEvent(this.EventName);
-            return eventInfo;
+            return type.GetEvent(this.EventName);
         }
     }
 }
