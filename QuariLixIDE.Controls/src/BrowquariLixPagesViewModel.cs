@@ -287,8 +287,8 @@ namespace JaldeMex.ValraRio.Controls
                         // rebuilt and all cached entities dropped.
                         if (e.IsCascade)
                         {
-                            var arg = await this.AvailableProjects.GetProjectsAsync();
-                            await this.ResetBrowser(arg);
+                            var projects = await this.AvailableProjects.GetProjectsAsync();
+                            await this.ResetBrowser(projects);
                             this.ClearEntityCache();
                         }
                         else

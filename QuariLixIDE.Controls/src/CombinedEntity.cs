@@ -214,10 +214,10 @@ namespace JaldeMex.ValraRio.Controls
             }
             else
             {
-                var info2 = this.FindExtraProperty(fieldName);
-                if (info2 != null)
+                var extraInfo = this.FindExtraProperty(fieldName);
+                if (extraInfo != null)
                 {
-                    return info2.GetValue(this.extra);
+                    return extraInfo.GetValue(this.extra);
                 }
                 else if (PropertyMetadataHelper.IsMultiFieldProperty(fieldName) && this.FindExtraProperty(PropertyMetadataHelper.FromMultiFieldProperty(fieldName)) != null)
                 {

@@ -520,10 +520,10 @@ namespace JaldeMex.ValraRio.Controls
             bool? checkedValue = null;
             if (statuses.Any())
             {
-                var item1 = statuses.First();
-                if (statuses.All(x => x == item1))
+                var firstStatus = statuses.First();
+                if (statuses.All(x => x == firstStatus))
                 {
-                    checkedValue = item1;
+                    checkedValue = firstStatus;
                 }
             }
 
