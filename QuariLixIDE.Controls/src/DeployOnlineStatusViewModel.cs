@@ -303,7 +303,7 @@ namespace JaldeMex.ValraRio.Controls
 
                 this.IsActivating = false;
                 this.IsDeploying = false;
-                Messenger.Default.Send(new NotificationMessage<Guid>(((JaldeMex.Asb.Operate.ProviderV1.OperationStatus)this.OperationStatus).Id, "RemoveOperationStatusNotification"));
+                Messenger.Default.Send(new NotificationMessage<Guid>(this.OperationStatus.Id, "RemoveOperationStatusNotification"));
             });
         }
 
@@ -352,7 +352,7 @@ namespace JaldeMex.ValraRio.Controls
                     {
                         // The status's own error text is used only when no connection error
                         // message was recorded earlier.
-                        if (!((JaldeMex.Asb.Operate.ProviderV1.OperationStatus)this.OperationStatus).Success && string.IsNullOrEmpty(this.DeployErrorMessage))
+                        if (!this.OperationStatus.Success && string.IsNullOrEmpty(this.DeployErrorMessage))
                         {
                             this.DeployErrorMessage = this.OperationStatus.GetDeploymentErrorMessage();
                         }
@@ -361,7 +361,7 @@ namespace JaldeMex.ValraRio.Controls
                         this.IsDeploying = false;
                         // This notification carries the operation Id, so listeners can drop this
                         // operation's status.
-                        Messenger.Default.Send(new NotificationMessage<Guid>(((JaldeMex.Asb.Operate.ProviderV1.OperationStatus)this.OperationStatus).Id, "RemoveOperationStatusNotification"));
+                        Messenger.Default.Send(new NotificationMessage<Guid>(this.OperationStatus.Id, "RemoveOperationStatusNotification"));
                     }
                 }
                 else if (this.timer != null)
