@@ -34,7 +34,7 @@ namespace JaldeMex.ValraRio.Controls
         /// </summary>
         private void DefaultColumnsLoaded(object sender, EventArgs e)
         {
-            SortDescriptor sd = new SortDescriptor() { Member = "E_TYPE", SortDirection = ListSortDirection.Ascending };
+            SortDescriptor sd = new SortDescriptor() { Member = CompileErrorsViewModel.DefaultSortColumn, SortDirection = ListSortDirection.Ascending };
             // Clearing first keeps E_TYPE as the only sort, so earlier or user-applied sorts do
             // not stack with it.
             this.errorGridView.ClearSorting();

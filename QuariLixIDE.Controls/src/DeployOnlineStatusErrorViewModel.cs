@@ -76,6 +76,6 @@ public class DeployOnlineStatusErrorViewModel : ViewModelBase
     /// </summary>
     private void RemoveErrorCommand()
     {
-        Messenger.Default.Send(new NotificationMessage<string>(this.DeviceId, "RemoveErrorNotification"));
+        Messenger.Default.Send(new NotificationMessage<string>(this.DeviceId, DeploymentNodeItemViewModel.RemoveErrorNotification));
     }
 }

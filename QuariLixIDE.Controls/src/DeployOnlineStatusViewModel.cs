@@ -303,7 +303,7 @@ namespace JaldeMex.ValraRio.Controls
 
                 this.IsActivating = false;
                 this.IsDeploying = false;
-                Messenger.Default.Send(new NotificationMessage<Guid>(this.OperationStatus.Id, "RemoveOperationStatusNotification"));
+                Messenger.Default.Send(new NotificationMessage<Guid>(this.OperationStatus.Id, DeploymentNodeItemViewModel.RemoveOperationStatusNotification));
             });
         }
 
@@ -361,7 +361,7 @@ namespace JaldeMex.ValraRio.Controls
                         this.IsDeploying = false;
                         // This notification carries the operation Id, so listeners can drop this
                         // operation's status.
-                        Messenger.Default.Send(new NotificationMessage<Guid>(this.OperationStatus.Id, "RemoveOperationStatusNotification"));
+                        Messenger.Default.Send(new NotificationMessage<Guid>(this.OperationStatus.Id, DeploymentNodeItemViewModel.RemoveOperationStatusNotification));
                     }
                 }
                 else if (this.timer != null)

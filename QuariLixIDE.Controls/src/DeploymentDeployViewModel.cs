@@ -1890,7 +1890,7 @@ namespace JaldeMex.ValraRio.Controls
 
         private void HandleUpdateIsCheckedStatusMessage(NotificationMessage obj)
         {
-            if ((obj == null) || (obj.Notification != "UpdateIsCheckedStatusNotification"))
+            if ((obj == null) || (obj.Notification != DeploymentNodeItemViewModel.UpdateIsCheckedStatusNotification))
             {
                 return;
             }
