@@ -805,7 +805,7 @@ namespace JaldeMex.ValraRio.Controls
             {
                 // The timer is restarted unconditionally, which also undoes a stop made by
                 // NavigationServiceOnLocationChanging if a refresh was in flight at that moment.
-                refreshTimer.Change(1000, 1000);
+                refreshTimer.Change(DeploymentViewConstants.UpdateIntervalMs, DeploymentViewConstants.UpdateIntervalMs);
             }
 
             return new DialogTaskResult(DialogTaskResultCode.Success);
@@ -884,7 +884,7 @@ namespace JaldeMex.ValraRio.Controls
             }
             finally
             {
-                refreshTimer.Change(1000, 1000);
+                refreshTimer.Change(DeploymentViewConstants.UpdateIntervalMs, DeploymentViewConstants.UpdateIntervalMs);
             }
         }
 

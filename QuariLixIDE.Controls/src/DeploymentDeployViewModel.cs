@@ -793,7 +793,7 @@ namespace JaldeMex.ValraRio.Controls
             }
             finally
             {
-                refreshTimer.Change(1000, 1000);
+                refreshTimer.Change(DeploymentViewConstants.UpdateIntervalMs, DeploymentViewConstants.UpdateIntervalMs);
             }
         }
 
@@ -1231,7 +1231,7 @@ namespace JaldeMex.ValraRio.Controls
             }
             finally
             {
-                refreshTimer.Change(1000, 1000);
+                refreshTimer.Change(DeploymentViewConstants.UpdateIntervalMs, DeploymentViewConstants.UpdateIntervalMs);
             }
 
             return new DialogTaskResult(DialogTaskResultCode.Success);
@@ -1320,7 +1320,7 @@ namespace JaldeMex.ValraRio.Controls
             }
             finally
             {
-                refreshTimer.Change(1000, 1000);
+                refreshTimer.Change(DeploymentViewConstants.UpdateIntervalMs, DeploymentViewConstants.UpdateIntervalMs);
             }
         }
 
