@@ -437,8 +437,8 @@ namespace JaldeMex.ValraRio.Controls
         {
             var simpleCommands = new List<Tuple<string, ICommand>>
             {
-                new Tuple<string, ICommand>("Deployment.Version.AddVersion", this.onAddVersionCommand),
-                new Tuple<string, ICommand>("Deployment.Version.RemoveVersion", this.onRemoveVersionCommand)
+                new Tuple<string, ICommand>(DeploymentViewConstants.AddVersionCommandId, this.onAddVersionCommand),
+                new Tuple<string, ICommand>(DeploymentViewConstants.RemoveVersionCommandId, this.onRemoveVersionCommand)
             };
 
             foreach (var command in simpleCommands)

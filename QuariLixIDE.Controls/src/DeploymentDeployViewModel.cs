@@ -898,10 +898,10 @@ namespace JaldeMex.ValraRio.Controls
             // between Deploy and the group commands.
             List<Tuple<string, ICommand>> simpleCommands = new List<Tuple<string, ICommand>>
                                                                {
-                                                                   new Tuple<string, ICommand>("Deployment.Deploy.Deploy", onDeployCommand),
+                                                                   new Tuple<string, ICommand>(DeploymentViewConstants.DeployCommandId, onDeployCommand),
                                                                    null, /* NOTE: null denotes command grouping via BeginCommandGroup */
-                                                                   new Tuple<string, ICommand>("Deployment.Deploy.AddGroup", AddGroupCommand),
-                                                                   new Tuple<string, ICommand>("Deployment.Deploy.RemoveSelection", RemoveCommand)
+                                                                   new Tuple<string, ICommand>(DeploymentViewConstants.AddGroupCommandId, AddGroupCommand),
+                                                                   new Tuple<string, ICommand>(DeploymentViewConstants.RemoveSelectionCommandId, RemoveCommand)
                                                                };
 
             foreach (Tuple<string, ICommand> command in simpleCommands)

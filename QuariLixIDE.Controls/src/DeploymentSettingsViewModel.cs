@@ -177,12 +177,12 @@ namespace JaldeMex.ValraRio.Controls
             var makeActiveCommand = new RelayCommand(this.SetActiveServer, () => !this.IsDirty && this.Document != null && this.Document.SelectedServer != null && this.Document.ActiveServer != this.Document.SelectedServer);
             var menuItems = new List<Tuple<string, ICommand>>()
             {
-                new Tuple<string, ICommand>("Deployment.Settings.Save", saveCommand),
-                new Tuple<string, ICommand>("Deployment.Settings.Add", this.OnAddServerCommand),
-                new Tuple<string, ICommand>("Deployment.Settings.Remove", deleteCommand),
-                new Tuple<string, ICommand>("Deployment.Settings.Configurator", this.OnEditServerCommand),
+                new Tuple<string, ICommand>(DeploymentViewConstants.SaveCommandId, saveCommand),
+                new Tuple<string, ICommand>(DeploymentViewConstants.AddCommandId, this.OnAddServerCommand),
+                new Tuple<string, ICommand>(DeploymentViewConstants.RemoveCommandId, deleteCommand),
+                new Tuple<string, ICommand>(DeploymentViewConstants.ConfiguratorCommandId, this.OnEditServerCommand),
                 null,
-                new Tuple<string, ICommand>("Deployment.Settings.MakeActive", makeActiveCommand)
+                new Tuple<string, ICommand>(DeploymentViewConstants.MakeActiveCommandId, makeActiveCommand)
             };
 
             foreach (var item in menuItems)
@@ -207,10 +207,10 @@ namespace JaldeMex.ValraRio.Controls
 
             switch (message.Notification)
             {
-                case "InvalidServerAddressNotification":
+                case DeploymentViewConstants.InvalidServerAddressNotification:
                     NotificationHelper.DisplayNotificationDialog(this.dialogService, Resources.DeploymentSettingsViewInvalidServerAddress, Resources.DeploymentSettings_Label);
                     break;
-                case "InvalidServerPortNotification":
+                case DeploymentViewConstants.InvalidServerPortNotification:
                     NotificationHelper.DisplayNotificationDialog(this.dialogService, Resources.DeploymentSettingsViewInvalidServerPort, Resources.DeploymentSettings_Label);
                     break;
                 default:
