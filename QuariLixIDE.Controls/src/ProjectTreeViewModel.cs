@@ -66,7 +66,7 @@ namespace JaldeMex.ValraRio.Controls
 			}
 		}
 
-		// SI379669: To display if project has been compiled or not
+		// To display if project has been compiled or not
 		public bool IsCompiled
 		{
 			get

@@ -92,7 +92,7 @@ namespace JaldeMex.ValraRio.Controls
                                                                         this.asbClientManager.GalaxyRepositoryFactory,
                                                                         this.dialogService,
                                                                         this.HelpProvider));
-#pragma warning restore ACL1002 // Do not use async/await when showing a dialog; see Task 27110
+#pragma warning restore ACL1002 // Do not use async/await when showing a dialog
                       });
             }
         }
