@@ -769,12 +769,12 @@ namespace JaldeMex.ValraRio.Controls
         /// <returns>True if the screens should be repositioned, otherwise false.</returns>
         private bool ShouldRepositionScreens(ScreenViewModel screen, IEnumerable<ScreenRelationship> preSizeAdjustedRelationships, Rect oldArea)
         {
-            bool check = HasJumpedScreens(preSizeAdjustedRelationships, screen, oldArea);
-            bool check2 = this.Screens.Exclude(screen).Any(s => ScreenRelationship.IsOverlapping(screen.Area, s.Area));
+            bool hasJumped = HasJumpedScreens(preSizeAdjustedRelationships, screen, oldArea);
+            bool overlapsOther = this.Screens.Exclude(screen).Any(s => ScreenRelationship.IsOverlapping(screen.Area, s.Area));
             // Moving up or left counts as a change that must propagate, the same as an overlap or
             // a jump.
-            bool check3 = screen.Area.Left < oldArea.Left || screen.Area.Top < oldArea.Top;
-            return check2 || check || check3;
+            bool movedUpOrLeft = screen.Area.Left < oldArea.Left || screen.Area.Top < oldArea.Top;
+            return overlapsOther || hasJumped || movedUpOrLeft;
         }
 
         /// <summary>
