@@ -540,29 +540,29 @@ namespace JaldeMex.ValraRio.Controls
             // tick.
             var screenPos = ContentRoot.GetMousePosition();
 
-            var delta1 = (screenPos.Y - (ContentRoot.ActualHeight - AutoPanTolerance)) / 10;
-            var delta2 = (screenPos.Y - AutoPanTolerance) / 10;
+            var pastBottom = (screenPos.Y - (ContentRoot.ActualHeight - AutoPanTolerance)) / 10;
+            var pastTop = (screenPos.Y - AutoPanTolerance) / 10;
 
             // Only one vertical direction is applied per tick, and the bottom edge takes priority.
-            if (delta1 > 0)
+            if (pastBottom > 0)
             {
-                ViewportInternal.Pan(new Vector(0, -(delta1 / ViewportInternal.ZoomLevel)));
+                ViewportInternal.Pan(new Vector(0, -(pastBottom / ViewportInternal.ZoomLevel)));
             }
-            else if (delta2 < 0)
+            else if (pastTop < 0)
             {
-                ViewportInternal.Pan(new Vector(0, Math.Abs(delta2) / ViewportInternal.ZoomLevel));
+                ViewportInternal.Pan(new Vector(0, Math.Abs(pastTop) / ViewportInternal.ZoomLevel));
             }
 
-            var delta3 = (screenPos.X - (ContentRoot.ActualWidth - AutoPanTolerance)) / 10;
-            var delta4 = (screenPos.X - AutoPanTolerance) / 10;
+            var pastRight = (screenPos.X - (ContentRoot.ActualWidth - AutoPanTolerance)) / 10;
+            var pastLeft = (screenPos.X - AutoPanTolerance) / 10;
 
-            if (delta3 > 0)
+            if (pastRight > 0)
             {
-                ViewportInternal.Pan(new Vector(-delta3 / ViewportInternal.ZoomLevel, 0));
+                ViewportInternal.Pan(new Vector(-pastRight / ViewportInternal.ZoomLevel, 0));
             }
-            else if (delta4 < 0)
+            else if (pastLeft < 0)
             {
-                ViewportInternal.Pan(new Vector(Math.Abs(delta4) / ViewportInternal.ZoomLevel, 0));
+                ViewportInternal.Pan(new Vector(Math.Abs(pastLeft) / ViewportInternal.ZoomLevel, 0));
             }
         }
     }
