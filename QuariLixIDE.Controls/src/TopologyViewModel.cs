@@ -159,9 +159,9 @@ namespace JaldeMex.ValraRio.Controls
             {
                 // Only the first selected item is tracked. IsSelected is set through dynamic, so
                 // the item must expose a settable IsSelected at run time.
-                dynamic value1 = value?.OfType<object>().FirstOrDefault();
+                dynamic firstItem = value?.OfType<object>().FirstOrDefault();
                 // Re-selecting the same first item does nothing and raises no change.
-                if (Equals(value1, selectedItem))
+                if (Equals(firstItem, selectedItem))
                 {
                     return;
                 }
@@ -172,7 +172,7 @@ namespace JaldeMex.ValraRio.Controls
                 }
 
                 selectedItems = value;
-                selectedItem = value1;
+                selectedItem = firstItem;
 
                 if (selectedItem != null)
                 {
@@ -230,18 +230,18 @@ namespace JaldeMex.ValraRio.Controls
 
                 // Only cluster or computer cards change MainSelection. Other objects are stored
                 // but change nothing else.
-                var value1 = value as ClusterSummaryViewModel;
+                var clusterCard = value as ClusterSummaryViewModel;
 
-                if (value1 != null)
+                if (clusterCard != null)
                 {
-                    MainSelection = value1;
+                    MainSelection = clusterCard;
                 }
 
-                var value2 = value as ComputerSummaryViewModel;
+                var computerCard = value as ComputerSummaryViewModel;
 
-                if (value2 != null)
+                if (computerCard != null)
                 {
-                    MainSelection = value2;
+                    MainSelection = computerCard;
                 }
 
                 // Selecting a card drops any network address highlight left by a server cell.
