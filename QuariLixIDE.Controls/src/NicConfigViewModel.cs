@@ -15,7 +15,7 @@ namespace JaldeMex.ValraRio.Controls
 	{
 		private System.Windows.Input.ICommand onAddNicCommand;
 		private NicConfigItemViewModel selectedNicConfigItemViewModel;
-		private bool addingnicConfigItemViewModel;
+		private bool addingNicConfigItemViewModel;
 
 		public NicConfigViewModel(IList<NetworkAddressEntity> networkAddressEntities)
 		{
@@ -38,7 +38,7 @@ namespace JaldeMex.ValraRio.Controls
 		{
 			// Marks the add so that the selection change which follows does not drop the new empty
 			// row.
-			addingnicConfigItemViewModel = true;
+			addingNicConfigItemViewModel = true;
 			var newEntity = new NetworkAddressEntity(string.Empty);
 			NetworkAddressEntities.Add(newEntity);
 			NicConfigItemViewModel newNicListViewModel = new NicConfigItemViewModel(this, newEntity);
@@ -66,12 +66,12 @@ namespace JaldeMex.ValraRio.Controls
 					var lastNicItemViewModel = NicConfigItemViewModels.Last();
 					// Any selection change outside an add drops an empty last row from both lists;
 					// the add flag is then reset so only one selection change is spared.
-					if (!addingnicConfigItemViewModel && string.IsNullOrEmpty(lastNicItemViewModel.Computer) && string.IsNullOrEmpty(lastNicItemViewModel.Address))
+					if (!addingNicConfigItemViewModel && string.IsNullOrEmpty(lastNicItemViewModel.Computer) && string.IsNullOrEmpty(lastNicItemViewModel.Address))
 					{
 						NetworkAddressEntities.Remove(lastNicItemViewModel.NetworkAddressEntity);
 						NicConfigItemViewModels.Remove(lastNicItemViewModel);
 					}
-					addingnicConfigItemViewModel = false;
+					addingNicConfigItemViewModel = false;
 				}
 			}
 		}

@@ -48,15 +48,15 @@ namespace JaldeMex.ValraRio.Controls
             item = null;
             column = null;
 
-            var origianalSource = args.OriginalSource as DependencyObject;
-            if (origianalSource == null) return false;
+            var originalSource = args.OriginalSource as DependencyObject;
+            if (originalSource == null) return false;
 
-            var cell = GetFirstAncestorOfType<GridViewCell>(origianalSource);
+            var cell = GetFirstAncestorOfType<GridViewCell>(originalSource);
             // A cell gives both item and column; a click on the row outside any cell gives only
             // the item and leaves column null.
             if (cell != null) return TryGetCellParameters(cell, out item, out column);
 
-            var row = GetFirstAncestorOfType<GridViewRow>(origianalSource);
+            var row = GetFirstAncestorOfType<GridViewRow>(originalSource);
             return row != null && TryGetRowParameters(row, out item);
         }
 

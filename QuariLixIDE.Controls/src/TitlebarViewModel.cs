@@ -645,13 +645,13 @@ namespace JaldeMex.ValraRio.Controls
 				}
 			}
 
-		    string product2 = PowerScadaUtilities.IsPowerScadaInstalled() ? Resources.PowerSCADAEngineeringEnvironment_Label : Resources.TorlerenEngineeringEnvironment_Label;
+		    string title = PowerScadaUtilities.IsPowerScadaInstalled() ? Resources.PowerSCADAEngineeringEnvironment_Label : Resources.TorlerenEngineeringEnvironment_Label;
             // The system is disposed under a busy dialog before the window is allowed to close.
             dialogService.ShowIfBusyDialog(
                 async () => (await StopSystem()).ConvertToInteractionTaskResult(),
                 Resources.ClosingApplication_BusyMessage,
                 string.Empty,
-                product2,
+                title,
                 false);
             isClosed = true;
 		}
