@@ -156,9 +156,9 @@ namespace JaldeMex.ValraRio.Controls
 
             // The ANSI copy is zeroed as it is freed, so the clear text does not stay in unmanaged
             // memory.
-            var name = Marshal.SecureStringToGlobalAllocAnsi(source);
-            StrEncryptPassword(encoded, name);
-            Marshal.ZeroFreeGlobalAllocAnsi(name);
+            var ansiPassword = Marshal.SecureStringToGlobalAllocAnsi(source);
+            StrEncryptPassword(encoded, ansiPassword);
+            Marshal.ZeroFreeGlobalAllocAnsi(ansiPassword);
 
             return encoded.ToString();
         }
@@ -200,12 +200,12 @@ namespace JaldeMex.ValraRio.Controls
             //
             var length = source.Length;
             // One byte per character is copied, which assumes the ANSI conversion is single-byte.
-            var v = new byte[length];
-            IntPtr bstr = Marshal.SecureStringToGlobalAllocAnsi(source);
-            Marshal.Copy(bstr, v, 0, length);
-            Marshal.ZeroFreeGlobalAllocAnsi(bstr);
+            var bytes = new byte[length];
+            IntPtr ansiPassword = Marshal.SecureStringToGlobalAllocAnsi(source);
+            Marshal.Copy(ansiPassword, bytes, 0, length);
+            Marshal.ZeroFreeGlobalAllocAnsi(ansiPassword);
             
-            return v;
+            return bytes;
         }
 
         private static string ToHexString(this byte[] byteArray)
