@@ -170,12 +170,12 @@ namespace JaldeMex.ValraRio.Controls.Menu
             this.RemoveCommand = new RelayCommand(
                 () =>
                 {
-                    var nodesToRemoveTemp =
+                    var removableNodes =
                         this.SelectedNodes.Where(n => n.CanRemove).ToList();
 
                     // A second copy is taken because the walk consumes it, while the first copy
                     // still lists every node to remove.
-                    var nodesToRemove = nodesToRemoveTemp.ToList();
+                    var nodesToRemove = removableNodes.ToList();
 
                     IIndustrialGraphicsMenuTreeNodeViewModel lastNodeToRemove = null;
                     // The walk runs in tree order and stops at the last selected node, so
@@ -201,7 +201,7 @@ namespace JaldeMex.ValraRio.Controls.Menu
                     // has its parent and siblings.
                     var nodeForSelection = lastNodeToRemove?.GetNextNodeForSelection();
 
-                    foreach (var n in nodesToRemoveTemp)
+                    foreach (var n in removableNodes)
                     {
                         RemoveNode(n);
                     }
