@@ -59,8 +59,7 @@ namespace JaldeMex.ValraRio.Controls
 			if(clientManager != null)
 			{
 				IOperateClient operationClient = await clientManager.GetConfigOperateClient();
-				var status =  await operationClient.ExecuteActionAsync("ConfigProvider", actionId, parameters);
-				return status;
+				return await operationClient.ExecuteActionAsync("ConfigProvider", actionId, parameters);
 			}
 			return new OperationStatus { Success = false };
 		}

@@ -81,8 +81,7 @@ namespace JaldeMex.ValraRio.Controls
         {
             // The save runs behind the busy indicator; its result decides whether the dialog
             // closes or shows the error text.
-            var saveGraphicsChangesDialogResult = await this.DoWorkAsync(Resources.SaveGraphicsChangesDialog_BusyMessage, string.Empty, async () => await this.SaveAll());
-            return saveGraphicsChangesDialogResult;
+            return await this.DoWorkAsync(Resources.SaveGraphicsChangesDialog_BusyMessage, string.Empty, async () => await this.SaveAll());
         }
 
         private async Task<IDialogTaskResult> SaveAll()

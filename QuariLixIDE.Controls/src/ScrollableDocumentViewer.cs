@@ -89,13 +89,13 @@ namespace JaldeMex.ValraRio.Controls
 
         public object ZoomedContent
         {
-            get => (object) GetValue(ZoomedContentProperty);
+            get => GetValue(ZoomedContentProperty);
             set => SetValue(ZoomedContentProperty, value);
         }
 
         public object FixedContent
         {
-            get => (object) GetValue(FixedContentProperty);
+            get => GetValue(FixedContentProperty);
             set => SetValue(FixedContentProperty, value);
         }
 

@@ -29,8 +29,7 @@ namespace JaldeMex.ValraRio.Controls
             {
                 // Items that are not DynamicObject are skipped, so an empty or non-dynamic group
                 // yields false.
-                var result = items.OfType<DynamicObject>().Any(i => i.GetValue<bool>("IsSelected"));
-                return result;
+                return items.OfType<DynamicObject>().Any(i => i.GetValue<bool>("IsSelected"));
             }
         }
     }

@@ -471,8 +471,7 @@ namespace JaldeMex.ValraRio.Controls
 
         private async Task<bool> AddCluster()
         {
-            bool retVal = await OnInitializeAsync();
-            return retVal;
+            return await OnInitializeAsync();
         }
 
         private async Task AddMachine()

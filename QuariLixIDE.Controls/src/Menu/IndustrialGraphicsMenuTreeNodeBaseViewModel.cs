@@ -215,8 +215,7 @@ namespace JaldeMex.ValraRio.Controls.Menu
 
         public bool IsValid()
         {
-            var returnValue = true;
-            return returnValue;
+            return true;
         }
 
         /// <summary>
