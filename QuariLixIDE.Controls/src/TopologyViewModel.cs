@@ -568,9 +568,9 @@ namespace JaldeMex.ValraRio.Controls
 
         #region Private Methods
 
-        private void HandleSelectEntityMessage(NotificationMessage<BaseEntity> obj)
+        private void HandleSelectEntityMessage(NotificationMessage<BaseEntity> message)
         {
-            if (obj.Notification != "EntitySelectedNotification")
+            if (message.Notification != "EntitySelectedNotification")
                 return;
 
             CreateView();
