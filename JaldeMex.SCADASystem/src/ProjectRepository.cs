@@ -510,7 +510,7 @@ namespace JaldeMex.SCADASystem
 
                         try
                         {
-                            // CIT-19889 - We rename and delete separately to detect error conditions.
+                            // We rename and delete separately to detect error conditions.
                             string[] fileList = Directory.GetFiles(projectPath, ProjectCit);
                             // PROJECT.CIT is deleted first and on its own, so a locked project
                             // file is found before the folder is moved. File.Delete is tried up to
@@ -1189,7 +1189,7 @@ namespace JaldeMex.SCADASystem
 
                         projectPath = NormalizePathEnding(projectPath);
 
-                        // CITIPC-34674 - Rare occurrence when entries in the dbf are filled with spaces causing the project path to be the current working directory
+                        // Rare occurrence when entries in the dbf are filled with spaces causing the project path to be the current working directory
                         string timestamp = record[8].Trim();
                         records.Add(Tuple.Create(projectName, oid, projectPath, timestamp));
                         // A watcher that cannot be created, for example because the folder is
@@ -1212,7 +1212,7 @@ namespace JaldeMex.SCADASystem
                                 || ex is PathTooLongException
                                 || ex is ArgumentException)
                             {
-                                // CITIPC-33953 : Missing Projects should be listed as projects
+                                // Missing Projects should be listed as projects
                                 // Don't throw.
                             }
                             else
@@ -1295,7 +1295,7 @@ namespace JaldeMex.SCADASystem
                             || ex is PathTooLongException
                             || ex is ArgumentException)
                         {
-                            // CITIPC-33953 : Missing Projects should be listed as projects
+                            // Missing Projects should be listed as projects
                         }
                         else
                         {

@@ -467,7 +467,7 @@ namespace JaldeMex.SCADASystem
                 }
             }
 
-            // If changes list has no items but we're supposedly raising a warning then get rid of the warning instead (BUG 1751)
+            // If changes list has no items but we're supposedly raising a warning then get rid of the warning instead
             if (!changes.Any() && rv.Severity == ErrorSeverity.Warning)
             {
                 rv = new TorlerenError();
