@@ -182,7 +182,7 @@ namespace JaldeMex.SCADASystem
         private string GetLinkedEntityId()
         {
             // Get the "linked" entity id of the database file
-            var record = ((object)this.rawErrorLogEntity[RecordField].Value).ToString();
+            var record = this.rawErrorLogEntity[RecordField].Value.ToString();
 
             // Convert to int and skip invalid conversion
             int recordIndex;
@@ -193,7 +193,7 @@ namespace JaldeMex.SCADASystem
             }
 
             // Extract the table path
-            var tablePath = ((object)this.rawErrorLogEntity[TableField].Value).ToString();
+            var tablePath = this.rawErrorLogEntity[TableField].Value.ToString();
 
             // File name without extensions is the table id
             var extension = Path.GetExtension(tablePath);
@@ -253,7 +253,7 @@ namespace JaldeMex.SCADASystem
             var project = this.projectTrees.FirstOrDefault(p =>
                 {
                     // Compare projects without directory seperators at the end
-                    var path = ((object)p.ProjectEntity[ProjectPathField].Value).ToString();
+                    var path = p.ProjectEntity[ProjectPathField].Value.ToString();
                     return projectPath.Equals(path.TrimEnd(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }), StringComparison.OrdinalIgnoreCase);
                 });
 
@@ -263,7 +263,7 @@ namespace JaldeMex.SCADASystem
                 return false;
             }
 
-            projectName = ((object)project.ProjectEntity[ProjectNameField].Value).ToString();
+            projectName = project.ProjectEntity[ProjectNameField].Value.ToString();
             return true;
         }
     }

@@ -592,7 +592,7 @@ namespace JaldeMex.SCADASystem
 					return;
 				}
 
-				error = GetAllEntitiesInternal(projectEntities.Select(x => ((object)x["PROJECTNAME"].Value).ToString()).ToList(), out tmpEntities);
+				error = GetAllEntitiesInternal(projectEntities.Select(x => x["PROJECTNAME"].Value.ToString()).ToList(), out tmpEntities);
 			});
 			entities = tmpEntities;
 			return error;
