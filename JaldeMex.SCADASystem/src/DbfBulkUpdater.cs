@@ -60,7 +60,7 @@ namespace JaldeMex.SCADASystem
                 changesDbf.Open(FileAccess.ReadWrite, FileShare.ReadWrite);
                 // The record number is left blank because this entry refers to no row.
                 var fields = new Dictionary<string, string> { { ChangesDbfName, "Variable" }, { ChangesDbfRecordNo, string.Empty } };
-                var result = changesDbf.Write(-1, fields);
+                var result = changesDbf.Write(DbfDataAccess.NewRecordId, fields);
 
                 if (result == -1)
                 {
@@ -187,7 +187,7 @@ namespace JaldeMex.SCADASystem
                             // Record numbers in the changes log are one-based while row indexes
                             // are zero-based; row 0 is logged as 1.
                             var fields = new Dictionary<string, string> { { ChangesDbfName, item.EntityRef }, { ChangesDbfRecordNo, (recordDeleteIndex + 1).ToString() } };
-                            var writeResult = changesStore.Write(-1, fields);
+                            var writeResult = changesStore.Write(DbfDataAccess.NewRecordId, fields);
 
                             if (writeResult == -1)
                             {
@@ -216,7 +216,7 @@ namespace JaldeMex.SCADASystem
                             }
 
                             var fields = new Dictionary<string, string> { { ChangesDbfName, item.EntityRef }, { ChangesDbfRecordNo, (recordChange.RowIndex + 1).ToString() } };
-                            var result = changesStore.Write(-1, fields);
+                            var result = changesStore.Write(DbfDataAccess.NewRecordId, fields);
 
                             if (result == -1)
                             {

@@ -693,7 +693,7 @@ namespace JaldeMex.SCADASystem
 
 					// The index -1 asks for the record to be appended, and a return value of -1
 					// means the write failed.
-					if (entry.Item2.Write(-1, entity) == -1)
+					if (entry.Item2.Write(DbfDataAccess.NewRecordId, entity) == -1)
 					{
 						error.ErrorCode = ErrorCode.E_UpdateFailed;
 						error.Message = ScadaSystemResources.Error_ImportFailed + string.Format(ScadaSystemResources.Error_FileAccess, projectName, RepositoryRef);

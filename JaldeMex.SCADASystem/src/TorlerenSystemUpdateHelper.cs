@@ -131,7 +131,7 @@ namespace JaldeMex.SCADASystem
                         PrimaryKey = primaryKey,
                         DbfUpdate = new DbfRecordUpdate()
                         {
-                            RowIndex = -1,
+                            RowIndex = DbfDataAccess.NewRecordId,
                             Fields = fields
                         },
                         Error = new TorlerenError()
