@@ -225,7 +225,7 @@ namespace JaldeMex.SCADASystem
 
                     projectsAffected.Add(headerSplit[0]);
 
-                    DbfBulkUpdate update1 = new DbfBulkUpdate
+                    DbfBulkUpdate dbfBulkUpdate = new DbfBulkUpdate
                     {
                         PathToDBF = (string)entityProject["Path"].Value,
                         ProjectName = (string)entityProject["PROJECTNAME"].Value,
@@ -237,7 +237,7 @@ namespace JaldeMex.SCADASystem
                         FileDeletes = fileDeletes.ContainsKey(headerUsed) ? fileDeletes[headerUsed] : new List<string>()
                     };
 
-                    dbfBulkUpdates.Add(update1);
+                    dbfBulkUpdates.Add(dbfBulkUpdate);
                 }
 
                 // The whole batch runs as one request on the system queue, so repository creation,

@@ -333,9 +333,9 @@ namespace JaldeMex.SCADASystem.CombinedDbfAccess
                                 currentValue = view.IndexedFields[filteredIndex].Values[columnIndex];
                                 newValue = field.Value;
                             }
-                            else if (baseIndexLookup.TryGetValue(entityUpdate.DbfUpdate.RowIndex, out var baseIndex2))
+                            else if (baseIndexLookup.TryGetValue(entityUpdate.DbfUpdate.RowIndex, out var baseListIndex))
                             {
-                                currentValue = baseIndex.Index.IndexedFields[baseIndex2].Values[columnIndex];
+                                currentValue = baseIndex.Index.IndexedFields[baseListIndex].Values[columnIndex];
                                 newValue = field.Value;
                             }
                             else
