@@ -300,7 +300,7 @@ internal partial class Module1
 
     private static Dictionary<string, AlarmFieldGetter> fieldGetters;
 
-    /// <summary>The field getter named GetAlarmField&lt;Name&gt; (Module1.2) for a format field name, as the format engine names fields.</summary>
+    /// <summary>The field getter named GetAlarmField&lt;Name&gt; (Module1.UserAndFormatFunctions.cs) for a format field name, as the format engine names fields.</summary>
     private static unsafe short GetAlarmFieldByName(string name, AlarmData data, int localeId, sbyte* buffer, short width)
     {
         if (fieldGetters == null)
