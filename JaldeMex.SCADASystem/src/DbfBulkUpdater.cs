@@ -243,15 +243,7 @@ namespace JaldeMex.SCADASystem
             finally
             {
                 // Close all handles off
-                foreach (var dataStore in changesStores.Values)
-                {
-                    dataStore.Close();
-                }
-
-                foreach (var dataStore in dataStores.Values)
-                {
-                    dataStore.Close();
-                }
+                CloseAll(changesStores, dataStores);
             }
 
             return status;
