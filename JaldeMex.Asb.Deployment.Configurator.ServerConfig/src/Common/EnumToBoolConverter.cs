@@ -33,9 +33,9 @@ namespace JaldeMex.Asb.Deployment.Configurator.Common
                 return DependencyProperty.UnsetValue;
             }
 
-            // The bound value is checked only for null. Both true and false return the member
-            // named by the parameter.
-            return Enum.Parse(targetType, enumString);
+            // Only true selects the member named by the parameter; false (another button of the
+            // group was selected) leaves the source as it is.
+            return value.Equals(true) ? Enum.Parse(targetType, enumString) : Binding.DoNothing;
         }
     }
 }
