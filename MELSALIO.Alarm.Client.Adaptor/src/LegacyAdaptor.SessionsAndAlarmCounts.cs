@@ -403,30 +403,26 @@ namespace JaldeMex.Alarm.Client.Adaptor
 			return m_showSummaryCategoryFilterString;
 		}
 
-		/// <summary>
-		/// This shares the summary cache field, so whichever of the two methods runs first sets the
-		/// value both of them return.
-		/// </summary>
 		private string GetShowSOECategoryFilterString()
 		{
-			if (m_showSummaryCategoryFilterString == null)
+			if (m_showSOECategoryFilterString == null)
 			{
 				StringBuilder filterString = new StringBuilder(TranslateArrayToFilterString(GetShowSummaryCategories(), "CATEGORY"));
 
 				if (String.IsNullOrEmpty(filterString.ToString()))
 				{
-					m_showSummaryCategoryFilterString = String.Empty;
+					m_showSOECategoryFilterString = String.Empty;
 				}
 				else
 				{
 					// Also matches alarms with no category, but only when some category is
 					// selected.
 					filterString.AppendFormat(" {0} CATEGORY {1} {2}", "OR", "=", FilterParserDefs.NullString);
-					m_showSummaryCategoryFilterString = filterString.ToString();
+					m_showSOECategoryFilterString = filterString.ToString();
 				}
 			}
 
-			return m_showSummaryCategoryFilterString;
+			return m_showSOECategoryFilterString;
 		}
 
 		private bool[] GetShowSummaryCategories()
