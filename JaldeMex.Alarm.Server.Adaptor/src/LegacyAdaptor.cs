@@ -3003,7 +3003,7 @@ namespace JaldeMex.Alarm.Server.Adaptor
                         case AlarmCommandType.Disable:
                             {
                                 // Setup the append part of the filter
-                                string commentStr = string.IsNullOrWhiteSpace(arg2) ? "''" : ("'" + arg2 + "'");
+                                string commentStr = string.IsNullOrWhiteSpace(arg2) ? "''" : ("'" + arg2.Replace("'", "''") + "'");
                                 // Only alarms whose disable end time or comment differs from the
                                 // requested values are selected. Example: categories [1,2], arg1 0
                                 // and no comment give (CATEGORY = 1 OR CATEGORY = 2) AND

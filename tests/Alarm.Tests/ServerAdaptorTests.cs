@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Threading;
 using AlarmModel;
 using JaldeMex.Alarm.Server.Adaptor;
@@ -57,6 +58,33 @@ namespace Alarm.Tests
                 Assert.False(adaptor.MoveNext(view));
                 Assert.True(adaptor.UnregisterViewCallBack(view));
                 Assert.False(adaptor.UnregisterViewCallBack(view));
+            }
+            finally
+            {
+                LegacyAdaptor.ReleaseInstance();
+            }
+        }
+
+        [Fact]
+        public void DisableByCategoryTakesACommentWithAQuote()
+        {
+            ITaskQueue queue = TaskManager.Default.CreateQueue("ServerAdaptorTests");
+            var model = new StandInAlarmModel(queue);
+            AlarmRecord pump = model.AddAlarm("Cluster1", 1, "Pump1").Set(AlarmFields.Category, 1).Set(AlarmFields.DisableComment, string.Empty);
+            JaldeMex.Alarm.Client.Adaptor.LegacyAdaptor.InitializeTranslationDictionary();
+            LegacyAdaptor.Initialize(model, queue);
+            LegacyAdaptor adaptor = LegacyAdaptor.Instance;
+            try
+            {
+                var proxy = new PlatformSessionProxy(new NullSession("client", true, queue, MessageVersion.Version1, null), queue);
+                var user = AlarmDatabase.User();
+                adaptor.LoginUser(proxy, user, null, 1, new BitArray(256), false, true, "127.0.0.1").EnqueueAndWait();
+
+                Assert.True(adaptor.DisableCategory("Cluster1", new List<int> { 1 }, 0, "operator's check", -1, proxy, user));
+                new Task(queue, t => { }).EnqueueAndWait();
+                new Task(queue, t => { }).EnqueueAndWait();
+                Assert.True(pump.FieldValue<bool>(AlarmFields.Disabled));
+                Assert.Equal("operator's check", pump.FieldValue<string>(AlarmFields.DisableComment));
             }
             finally
             {
