@@ -106,6 +106,9 @@ namespace JaldeMex.ValraRio.Controls
                 case GraphicType.Template:
                     pageName = "Template:" + identity.FileName + "." + identity.PageName;
                     break;
+                case GraphicType.Panel:
+                    pageName = "Panel:" + identity.FileName + "." + identity.PageName;
+                    break;
                 // Composite genies and any other type have no qualified name here and throw.
                 default:
                     throw new NotSupportedException();

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using IdeServices.Tests;
 using JaldeMex.Graphics.Browser;
 using JaldeMex.Graphics.Common;
+using JaldeMex.Graphics.Model;
 using JaldeMex.ValraRio.Controls;
 using JaldeMex.ValraRio.Services.DocumentService;
 using Xunit;
@@ -96,6 +97,22 @@ namespace IdeControls.Tests
                 }
 
                 Assert.Equal(new[] { "Trend" }, pages.Browser.ItemList.Items.Select(i => i.Name));
+            }
+        }
+
+        [Fact]
+        public async Task APanelDeletedFromTheTorlerenLibrariesBrowserLeavesItsLibrary()
+        {
+            using (var host = Host(out var graphics))
+            {
+                var libraries = await Open(host, "cit://nodes/BrowquariLixLibraries", s => new BrowquariLixLibrariesViewModel(s));
+                var valve = libraries.Browser.ItemList.Items.Single(i => i.Name == "Valve").Identity;
+
+                // What DeleteCommand runs once answered for a panel, a type the browser offers (its store here lists none).
+                await (Task)typeof(BrowquariLixGraphicsViewModel).GetMethod("DeleteItems", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(libraries, new object[] { new[] { new LibraryPage(valve.ProjectName, valve.Library, valve.PageName, GraphicType.Panel) } });
+
+                Assert.False(File.Exists(Path.Combine(graphics, "Pumps", "Valve.aig")));
             }
         }
 
