@@ -91,13 +91,12 @@ namespace JaldeMex.ValraRio.Controls
                 return null;
             }
 
-            // The args use these same list objects, so a later Clear or ReplaceItem changes them
-            // unless they are consumed first.
+            // The args get copies of the lists, so a later Clear or ReplaceItem leaves them as they are.
             return new NotifyCollectionChangedEventArgs
             (
                 NotifyCollectionChangedAction.Replace, 
-                this.replacedItems.Item1,
-                this.replacedItems.Item2,
+                new List<object>(this.replacedItems.Item1),
+                new List<object>(this.replacedItems.Item2),
                 this.startingIndex
             );
 

@@ -57,6 +57,21 @@ namespace IdeControls.Tests
             Assert.Equal(table.Rows, rows.LoadedItems.Cast<object>());
         }
 
+        [Fact]
+        public void ARowReplacedAwayFromTheRunReportsTheRunItEnds()
+        {
+            // Rows 0 and 1 replaced as a load stores them, then row 5.
+            var replaced = new CollectionChangeAccumulator();
+            replaced.ReplaceItem(0, "new0", "old0");
+            replaced.ReplaceItem(1, "new1", "old1");
+
+            var run = replaced.ReplaceItem(5, "new5", "old5");
+
+            Assert.Equal(new[] { "new0", "new1" }, run.NewItems.Cast<object>());
+            Assert.Equal(new[] { "old0", "old1" }, run.OldItems.Cast<object>());
+            Assert.Equal(0, run.NewStartingIndex);
+        }
+
         private sealed class Row : DynamicObject
         {
         }
