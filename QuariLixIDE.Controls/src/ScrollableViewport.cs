@@ -656,7 +656,7 @@ namespace JaldeMex.ValraRio.Controls
 
         /// <summary>
         /// Keeps the visible content in place when the extents grow or shrink at the left or top;
-        /// an axis with unchanged far edge starts at zero.
+        /// a scrolled axis whose far edge is unchanged keeps its position.
         /// </summary>
         private void OnModelExtentsChanged(object? sender, PropertyChangedEventArgs e)
         {
@@ -668,7 +668,7 @@ namespace JaldeMex.ValraRio.Controls
 
             CalculateScrollExtents();
 
-            Point position = default;
+            Point position = Viewport.TopLeft;
 
             if (HorizontalScrollRequired)
             {
