@@ -45,10 +45,11 @@ namespace JaldeMex.ValraRio.Controls
 
             this.onLoadCommand = new AwaitableDelegateCommand<ISecurityView>(async view =>
             {
-                // The active server is resolved before the view is stored, so the domain name is
-                // known by the time focus lands on the user name box.
-                await this.UpdateActiveServer(asbClientManager);
+                // The view is stored before the active server is resolved, so login and unload can
+                // reach it while the lookup runs; focus lands on the user name box once the domain
+                // name is known.
                 this.View = view;
+                await this.UpdateActiveServer(asbClientManager);
                 this.View.SetFocus();
             });
 
