@@ -588,26 +588,8 @@ namespace JaldeMex.ValraRio.Controls
 				return;
 			}
 
-			// Check if any graphics editors need saving
-			if (!CloseGraphicEditors())
-			{
-				args.Cancel = true;
-				return;
-			}
-
-			// Check if any uploading in progress
-			Task<bool> closeUploaderTask = CloseCloudUploader();
-			System.Windows.Threading.DispatcherFrame uploaderFrame = new System.Windows.Threading.DispatcherFrame();
-			closeUploaderTask.ContinueWith(t => uploaderFrame.Continue = false, System.Threading.Tasks.TaskScheduler.Default);
-			System.Windows.Threading.Dispatcher.PushFrame(uploaderFrame);
-			if (!closeUploaderTask.Result)
-			{
-				((IGraphicsEditor)serviceProvider.GetService(typeof(IGraphicsEditor))).AllowNewEditors();
-				args.Cancel = true;
-				return;
-			}
-
-			//Check if Draw task is open.
+			//Check if Draw task is open. It is asked before the graphics editors and the uploader are
+			// exited, so a refusal leaves them running.
 			try
 			{
 				int result = windowMessageService
@@ -627,11 +609,45 @@ namespace JaldeMex.ValraRio.Controls
 					args.Cancel = true;
 					return;
 				}
+			}
+			catch (AggregateException ex)
+			{
+				Exception innerException = ex.InnerExceptions.First();
+				// A missing Draw window or a failed send means Draw is not running, so closing
+				// continues.
+				if (!(innerException is WindowHandleNotFoundException || innerException is SendMessageFailedException))
+				{
+					// Got an exception that is not because Draw task is not active, so rethrow this exception
+					throw;
+				}
+			}
+
+			// Check if any graphics editors need saving
+			if (!CloseGraphicEditors())
+			{
+				args.Cancel = true;
+				return;
+			}
+
+			// Check if any uploading in progress
+			Task<bool> closeUploaderTask = CloseCloudUploader();
+			System.Windows.Threading.DispatcherFrame uploaderFrame = new System.Windows.Threading.DispatcherFrame();
+			closeUploaderTask.ContinueWith(t => uploaderFrame.Continue = false, System.Threading.Tasks.TaskScheduler.Default);
+			System.Windows.Threading.Dispatcher.PushFrame(uploaderFrame);
+			if (!closeUploaderTask.Result)
+			{
+				((IGraphicsEditor)serviceProvider.GetService(typeof(IGraphicsEditor))).AllowNewEditors();
+				args.Cancel = true;
+				return;
+			}
+
+			try
+			{
 				//Close the draw task. The page editors in draw will have all the
 				// dirty changes prompted when the call comes back
-				result = windowMessageService
+				windowMessageService
 					.SendMessageAsync(AppWindowType.Draw, windowMessageService.ShutdownDrawMessage, 0, 0)
-					.Result;
+					.Wait();
 			}
 			catch (AggregateException ex)
 			{
