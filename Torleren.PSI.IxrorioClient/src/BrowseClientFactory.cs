@@ -28,24 +28,23 @@ namespace Torleren.PSI.IxrorioClient
         public IBrowseClient CreateBrowseClient()
         {
             var logger = loggerFactory.CreateLogger<BrowseClient>();
-            // The lock only guards creating the helper. The static lock is shared across factory
-            // instances, but each instance keeps its own helper.
+            // The lock guards creating the helper and each client. The static lock is shared across
+            // factory instances, but each instance keeps its own helper.
             lock (lockObj)
             {
                 if (browseClientHelper == null)
                 {
                     browseClientHelper = new BrowseClientHelper(psiClientFactory, logger, sessionOptions.CurrentValue.ConnectWaitTimeout);
                 }
-            }
 
-            // The handle increment runs outside the lock, and Handle and BrowseQueue are
-            // overwritten on the shared helper. The last client created determines what
-            // GetAsyncBrowse uses.
-            uint handle = serverHandle++;
-            var browseQueue = TaskManager.Default.CreateQueue($"BrowseClient:{handle}");
-            browseClientHelper.Handle = handle;
-            browseClientHelper.BrowseQueue = browseQueue;
-            return new BrowseClient(browseClientHelper, browseQueue, logger);
+                // Handle and BrowseQueue are overwritten on the shared helper; the new client takes
+                // its adapter from them in its constructor, so both stay inside the lock.
+                uint handle = serverHandle++;
+                var browseQueue = TaskManager.Default.CreateQueue($"BrowseClient:{handle}");
+                browseClientHelper.Handle = handle;
+                browseClientHelper.BrowseQueue = browseQueue;
+                return new BrowseClient(browseClientHelper, browseQueue, logger);
+            }
         }
     }
 }
