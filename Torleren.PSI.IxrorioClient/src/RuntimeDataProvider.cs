@@ -190,10 +190,9 @@ namespace Torleren.PSI.IxrorioClient
                 asyncWriteResults.Clear();
 
                 asyncWriteCounter -= tempASyncWriteResults.Count;
-                // Success is reported only while writes remain outstanding after this drain. For
-                // example, 3 started and 2 drained leaves 1, which gives Success. Draining all 3
-                // leaves 0, which gives SrvNoneOutstanding even though results are returned.
-                errorCode = asyncWriteCounter > 0 ? ErrorCode.Success : ErrorCode.SrvNoneOutstanding;                
+                // Success is reported when results are returned or writes remain outstanding after
+                // this drain; SrvNoneOutstanding only when neither holds.
+                errorCode = tempASyncWriteResults.Count > 0 || asyncWriteCounter > 0 ? ErrorCode.Success : ErrorCode.SrvNoneOutstanding;                
             }
 
             var result = new PublishWriteCompleteResult { ErrorCode = errorCode };                       
