@@ -63,6 +63,18 @@ namespace JaldeMex.SCADASystem.Tests
         }
 
         [Fact]
+        public void Query_SortedTheOtherWayFromACachedView_KeepsItsOrderWhenAskedAgain()
+        {
+            using (var test = new TestSystem())
+            {
+                Assert.False(test.System.CreateQuery("variable", out IEntityQueryable query).HasError());
+                Assert.Equal(new[] { "ALARM1", "LEVEL1", "PUMP1", "VALVE2" }, query.OrderBy(e => e["NAME"]).ToList().Select(e => (string)e["NAME"].Value));
+                Assert.Equal(new[] { "VALVE2", "PUMP1", "LEVEL1", "ALARM1" }, query.OrderByDescending(e => e["NAME"]).ToList().Select(e => (string)e["NAME"].Value));
+                Assert.Equal(new[] { "VALVE2", "PUMP1", "LEVEL1", "ALARM1" }, query.OrderByDescending(e => e["NAME"]).ToList().Select(e => (string)e["NAME"].Value));
+            }
+        }
+
+        [Fact]
         public void Query_AcceptsMembershipInASetOrInTheKeysOfADictionary()
         {
             using (var test = new TestSystem())

@@ -591,6 +591,8 @@ namespace JaldeMex.SCADASystem.CombinedDbfAccess
                     view = cachedView.AsEnumerable().Reverse().ToList();
                     this.lastFilteredViewCollection.RemoveView(newFilterKey);
                     this.lastFilteredViewCollection.AddView(key, projects.ToList(), view);
+                    // Restores the caller's sort direction, which may be asked for again.
+                    toggledSortFields = sortDef.SortAscending ? sortDef.SortAscending = false : sortDef.SortAscending = true;
                     return result;
                 }
                 // Restores the caller's sort direction before the full build, so the key computed
