@@ -49,6 +49,24 @@ namespace JaldeMex.SCADASystem.Tests
         }
 
         [Fact]
+        public void Repository_SortedReadOfProjectsWhoseTableIsMissing_ReportsThemRatherThanThrowing()
+        {
+            using (var test = new TestSystem())
+            {
+                File.Delete(Path.Combine(test.ProjectPath("Shared"), "VARIABLE.DBF"));
+                var query = new List<DynamicObject>().AsQueryable()
+                    .Where(e => (string)((IEntity)e)["PROJECTNAME"].Value == "Shared")
+                    .OrderBy(e => ((IEntity)e)["NAME"].Value);
+
+                var error = test.System.GetRepository("variable").GetEntities(query.Expression, 0, 5, out IReadOnlyCollection<IEntity> page);
+
+                Assert.Equal(ErrorCode.PartialSuccess, error.ErrorCode);
+                Assert.Equal("Shared", error.InnerErrors.Single().ProjectName);
+                Assert.Empty(page);
+            }
+        }
+
+        [Fact]
         public void Query_RunsLinqOverRepository_AndRejectsUnsupportedOperators()
         {
             using (var test = new TestSystem())

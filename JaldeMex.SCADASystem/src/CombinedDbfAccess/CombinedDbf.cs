@@ -617,6 +617,12 @@ namespace JaldeMex.SCADASystem.CombinedDbfAccess
                 }
                 return CacheView(result, projects, key, cachedView, out view);
             }
+            // No project could be gathered: there is nothing to sort, and the result tells why.
+            if (foundIndexes.Count == 0)
+            {
+                view = new List<DbfIndex.IndexedFields>();
+                return result;
+            }
             // The sort column is looked up in the first project's column list, with case-sensitive
             // equality. A result of -1 is treated as a sort on the virtual PROJECTNAME column.
             var columnIndex = foundIndexes.First().IndexedColumns.FindIndex(x => x.ColumnName.Equals(sortedColumns[0].ColumnName));
