@@ -283,9 +283,8 @@ namespace JaldeMex.SCADASystem.CombinedDbfAccess
             indexKeyProperties.KeyLength = key.KeySize;
 
             IndexFileOpenProperties fileProperties;
-            // CreateNew is used here too, so an ndx that already exists at this path makes the
-            // indexer fail rather than append.
-            fileProperties.FileOpenMode = IndexFileOpenProperties.FileOpenModes.CreateNew;
+            // The existing ndx is opened, so the new keys are appended to it.
+            fileProperties.FileOpenMode = IndexFileOpenProperties.FileOpenModes.OpenExisting;
             fileProperties.FileShareMode = IndexFileOpenProperties.FileShareModes.None;
 
             IndexerResponse response;
