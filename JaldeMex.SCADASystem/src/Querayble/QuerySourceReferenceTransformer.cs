@@ -23,9 +23,9 @@ internal class QuerySourceReferenceTransformer : RelinqExpressionVisitor
     {
         if (node is QuerySourceReferenceExpression)
         {
-            // The replacement is itself visited, so references nested inside it are replaced as
-            // well.
-            return Visit(this.querySourceExpression);
+            // The replacement is returned as it is: visiting it would replace a reference it holds
+            // with itself again, without end.
+            return this.querySourceExpression;
         }
 
         return base.Visit(node);
