@@ -130,6 +130,12 @@ namespace JaldeMex.SCADASystem
                 {
                     // Create an entity for every driver type record
                     var record = dbf.Read(i);
+                    // Deleted records are only flagged, so they are skipped here.
+                    if (record.IsDeleted)
+                    {
+                        continue;
+                    }
+
                     var fields = new Dictionary<string, IField>(StringComparer.OrdinalIgnoreCase)
                                      {
                                          { DriverField, new TorlerenField(DriverField, record[driverColumn].Trim(), true) },

@@ -259,6 +259,12 @@ namespace JaldeMex.SCADASystem
                 for (Int32 rowIndex = 0; rowIndex < recordCount; rowIndex++)
                 {
                     var record = dataAccess.Read(rowIndex);
+                    // Deleted records are only flagged, so they are skipped here.
+                    if (record.IsDeleted)
+                    {
+                        continue;
+                    }
+
                     // Trimmed so padded DBF values match the prefix test and join cleanly.
                     var nameValue = record[nameColumnIndex].Trim();
 

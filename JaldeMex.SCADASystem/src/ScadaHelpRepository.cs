@@ -237,6 +237,12 @@ namespace JaldeMex.SCADASystem
                 while (rowCount < totalRecords)
                 {
                     var dbfRecord = dbfAccess.Read(rowCount);
+                    // Deleted records are only flagged, so they are skipped here.
+                    if (dbfRecord.IsDeleted)
+                    {
+                        rowCount++;
+                        continue;
+                    }
 
                     // Only the exact trimmed value "1" turns on resource substitution for DATA.
                     var localizeValue = dbfRecord[localizeIndex].Trim();

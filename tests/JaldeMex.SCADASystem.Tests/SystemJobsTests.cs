@@ -6,6 +6,7 @@ using System.Linq;
 using JaldeMex.FrmModel;
 using JaldeMex.Index;
 using JaldeMex.SCADASystem;
+using SocialExplorer.IO.FastDBF;
 using Xunit;
 
 namespace JaldeMex.SCADASystem.Tests
@@ -308,6 +309,31 @@ namespace JaldeMex.SCADASystem.Tests
 
                 test.System.GetRepository("DRVTYPE").GetAllEntities(out IReadOnlyCollection<IEntity> drivers);
                 Assert.Equal("Modbus TCP", drivers.Single()["DESC"].Value);
+            }
+        }
+
+        [Fact]
+        public void LookupRepositories_LeaveOutRecordsFlaggedDeleted()
+        {
+            using (var test = new TestSystem())
+            {
+                foreach (var table in new[] { Path.Combine(test.BinPath, "ScadaHelp.dbf"), Path.Combine(test.BinPath, "Func0.dbf"), Path.Combine(test.ConfigPath, "DrvType.dbf") })
+                {
+                    using (var file = new DbfFile(TestSystem.Encoding))
+                    {
+                        file.Open(table, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
+                        var record = file.Read(0);
+                        record.IsDeleted = true;
+                        file.Write(record);
+                    }
+                }
+
+                test.System.GetRepository("SCADAHELP").GetAllEntities(out IReadOnlyCollection<IEntity> help);
+                Assert.DoesNotContain(help, e => (string)e["TYPE"].Value == "MONTH");
+                test.System.GetRepository("FUNCTIONLIST").GetAllEntities(out IReadOnlyCollection<IEntity> functions);
+                Assert.Empty(functions);
+                test.System.GetRepository("DRVTYPE").GetAllEntities(out IReadOnlyCollection<IEntity> drivers);
+                Assert.Empty(drivers);
             }
         }
 
