@@ -627,8 +627,10 @@ namespace JaldeMex.SCADASystem
                 }
             }
 
-            // An existing EDITCODE value is left unchanged when no field is read-only.
-            if (editCode != 0)
+            // An existing EDITCODE value is left unchanged when no field is read-only, unless the
+            // entity is linked: its read-only flags then stand for the whole code, so 0 is written.
+            var linked = (entity["LINKED"]?.Value as string)?.Trim();
+            if (editCode != 0 || linked is not null and not "" and not "0")
             {
                 entity["EDITCODE"].Value = editCode.ToString();
             }

@@ -166,6 +166,25 @@ namespace JaldeMex.SCADASystem.Tests
         }
 
         [Fact]
+        public void UpdateEntities_ClearsTheEditCodeOfALinkedEntityWhoseFieldsAreNoLongerReadOnly()
+        {
+            using (var test = new TestSystem())
+            {
+                var path = Path.Combine(test.ProjectPath("Main"), "EQUIP.DBF");
+                TestSystem.WriteTable(path, new[] { "NAME:32", "DESC:32", "LINKED:8", "EDITCODE:16" }, new[] { "PUMPSET", "Pump set", "1", "2" });
+                test.System.GetRepository("equip").GetAllEntities(new[] { "Main" }, out IReadOnlyCollection<IEntity> equipment);
+                var unlocked = equipment.Single().Clone();
+                Assert.True(unlocked["DESC"].GetFieldProperty<bool>("ReadOnly"));
+                unlocked["DESC"].SetFieldProperty("ReadOnly", false);
+
+                var error = test.System.UpdateEntities(new TorlerenBulkUpdate { Updates = new List<IEntity> { unlocked } }, false);
+
+                Assert.False(error.HasError(), error.ToString());
+                Assert.Equal("0", TestSystem.ReadTable(path).Single()[3]);
+            }
+        }
+
+        [Fact]
         public void UpdateEntities_RejectsMixedBatchesAndUnknownProjectsBeforeWriting()
         {
             using (var test = new TestSystem())

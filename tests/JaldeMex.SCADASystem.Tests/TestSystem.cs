@@ -49,6 +49,13 @@ FORM ""Alarms"", ""Analogue Alarms"", ""anaalm"", INDEX;
 2: ""EXPR"", 64, ANY;
 NORMAL
 ""{Alarm Tag}{1}{Expression}{2}""
+FORM ""Equipment"", ""Equipment"", ""equip"", NOINDEX;
+1: ""NAME"", 32, ANY;
+2: ""DESC"", 32, ANY;
+3: ""LINKED"", 8, ANY;
+4: ""EDITCODE"", 16, ANY;
+NORMAL
+""{Name}{1}{Description}{2}{Linked}{3}{Edit Code}{4}""
 FORM ""Pages"", ""Pages"", ""pages"", INDEX;
 1: ""NAME"", 64, ANY;
 NORMAL
