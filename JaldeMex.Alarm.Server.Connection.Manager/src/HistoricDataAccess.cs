@@ -46,8 +46,12 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
         {
             var task = new Task<IEnumerable<IAlarmRow>>(_sequentialCompletionTaskQueue, t =>
             {
+                // An invalid instance answers at once with no rows, since nothing would complete
+                // the request later.
                 if (!_isValid)
                 {
+                    t.Prop1 = new List<IAlarmRow>();
+                    t.Complete();
                     return;
                 }
 

@@ -139,5 +139,25 @@ namespace Alarm.Tests
                 Assert.Equal(new[] { "Pump reset" }, page.Prop1.Select(r => r.FieldValue<string>(AlarmFields.RecordComment)).ToArray());
             }
         }
+
+        [Fact]
+        public void RangeRequestAfterReleaseCompletesWithNoRows()
+        {
+            using (new AlarmDatabase())
+            {
+                var queue = TaskManager.Default.CreateQueue("PagedQueryTests");
+                var factory = new UserConnectionSessionFactory(BlockingTaskManager.Default, TaskManager.Default, new AlarmTagCacheFactory(queue), null, null, null,
+                                                               AlarmDatabase.Cluster, AlarmDatabase.Server, null, new ServerStatusMonitor(queue), null, null, 1000);
+                var connector = AlarmDatabase.Connector();
+                Run(connector.Initialize(null, factory.CreateSession(new DBCredential(null, null), 1, AlarmDatabase.User(), new BitArray(256))));
+                var create = connector.CreateDataAccess(new AlarmFilter(null, FilterType.Soe, null, "MESSAGE", "STARTTIME ASC", AlarmDatabase.Cluster), null, CacheUpdateMode.None, CacheInsertPositions.Back);
+                Run(create);
+                Run(create.Prop1.Release());
+
+                var part = create.Prop1.GetPartOfTable(0, 1);
+                Run(part);
+                Assert.Empty(part.Prop1);
+            }
+        }
     }
 }
