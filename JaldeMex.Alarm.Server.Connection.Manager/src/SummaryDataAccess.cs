@@ -145,8 +145,9 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
             // is processed/awaiting this this method could be called repeatedly.
             if (_refreshCacheFilterFactory != null)
             {
-                // The flag stays set while awaiting the filter, so syncs arriving meanwhile queue
-                // tasks that skip once it is cleared below.
+                // Cleared before awaiting the filter, so a sync raised while it is fetched sets the
+                // flag again and its queued task makes a fresh pass.
+                _pendingNonMainSync = false;
                 var getFilterTask = _refreshCacheFilterFactory.GetRefreshFilter(Data);
                 yield return getFilterTask;
 
@@ -156,9 +157,6 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                     yield break;
                 }
 
-                // Cleared only after the await, so a sync raised after this point triggers a fresh
-                // pass.
-                _pendingNonMainSync = false;
                 var refreshFilter = getFilterTask.Prop1;
                 // A null refresh filter means no query, no cache change and no data ready event.
                 if (refreshFilter != null)

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using AlarmModel;
@@ -137,6 +138,51 @@ namespace Alarm.Tests
                 Run(page);
                 Assert.Equal(FilterType.SummaryArchive, page.Prop2);
                 Assert.Equal(new[] { "Pump reset" }, page.Prop1.Select(r => r.FieldValue<string>(AlarmFields.RecordComment)).ToArray());
+            }
+        }
+
+        /// <summary>A refresh filter factory whose first fetch raises another sync before it answers.</summary>
+        private sealed class SyncDuringFetch : IRefreshCacheFilterFactory
+        {
+            internal SummarySubscriptions Subscriptions;
+            internal readonly ManualResetEventSlim SecondFetch = new ManualResetEventSlim();
+            private readonly ITaskQueue _queue = TaskManager.Default.CreateQueue("RefreshFilter");
+            private int _fetches;
+
+            public ITask<IAlarmFilter> GetRefreshFilter(IEnumerable<IAlarmRow> data)
+            {
+                if (++_fetches == 1)
+                {
+                    return new Task<IAlarmFilter>(_queue, t => ((TaskEvent<object>)Subscriptions.NonMainSynced).EnqueueCallbackTasks(null));
+                }
+                SecondFetch.Set();
+                return new Task<IAlarmFilter>(_queue, t => { });
+            }
+        }
+
+        [Fact]
+        public void SyncRaisedWhileTheRefreshFilterIsFetchedIsHandled()
+        {
+            using (new AlarmDatabase("INSERT INTO CDBAlarmSummary (Id, RecordTime, CustomStringField3) VALUES (1, '2024-01-01 10:10:00', 'Pump tripped')"))
+            {
+                var subscriptions = new SummarySubscriptions();
+                var connector = new ServerConnector(AlarmDatabase.Cluster, AlarmDatabase.Server, "Operator", BlockingTaskManager.Default, TaskManager.Default,
+                                                    new ClientSubscription(TaskManager.Default.CreateQueue("ClientSubscription"), null, null, new BitArray(256)),
+                                                    subscriptions, null, null, new ServerStatusMonitor(TaskManager.Default.CreateQueue("ServerStatus")),
+                                                    AlarmDatabase.User(), null, null, 1000);
+                var queue = TaskManager.Default.CreateQueue("PagedQueryTests");
+                var factory = new UserConnectionSessionFactory(BlockingTaskManager.Default, TaskManager.Default, new AlarmTagCacheFactory(queue), null, null, null,
+                                                               AlarmDatabase.Cluster, AlarmDatabase.Server, null, new ServerStatusMonitor(queue), null, null, 1000);
+                Run(connector.Initialize(null, factory.CreateSession(new DBCredential(null, null), 1, AlarmDatabase.User(), new BitArray(256))));
+                var refreshFilters = new SyncDuringFetch { Subscriptions = subscriptions };
+                var create = connector.CreateDataAccess(new AlarmFilter(null, FilterType.Summary, null, "RECORDCOMMENT", "RECORDTIME ASC", AlarmDatabase.Cluster),
+                                                        refreshFilters, CacheUpdateMode.MatchQuery, CacheInsertPositions.Back);
+                Run(create);
+                Run(create.Prop1.Refresh());
+
+                // The sync raised during the first fetch must get a fetch of its own, so its changes reach the cache.
+                ((TaskEvent<object>)subscriptions.NonMainSynced).EnqueueCallbackTasks(null);
+                Assert.True(refreshFilters.SecondFetch.Wait(5000));
             }
         }
 
