@@ -455,9 +455,15 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                     FormatHelper.Create(" error={0}, message={1}, cluster={2}", args.Error, args.Message, args.ClusterName));
             }
 
-            // Any error from the key data access clears the view. A waiting range request is then
-            // not completed by this handler.
+            // Any error from the key data access clears the view. A waiting range request gets an
+            // empty list, like the cleared cache, rather than waiting on.
             ClearData(DataReadyType.Nothing);
+            if (_getPartTableTask != null)
+            {
+                _getPartTableTask.Prop1 = new List<IAlarmRow>();
+                _getPartTableTask.Complete();
+                _getPartTableTask = null;
+            }
         }
 
         private string GetTimeFilterConstraint()
