@@ -401,9 +401,10 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                     )
                 );
 
-            // Any state other than Ready treats the batch as a reset, which sets both time bounds
-            // instead of only the moving one.
-            var reset = State != AlarmViewState.Ready;
+            // Only the first batch after a refresh, while State is still Refreshing, is a reset,
+            // which sets both time bounds instead of only the moving one. OnDataReady moves State
+            // on, so later batches extend the cache.
+            var reset = State == AlarmViewState.Refreshing;
             if (args != null && args.ReadyType != DataReadyType.Nothing)
             {
                 CheckRowsEndReached(reset, args.RecordTimeLow, args.RecordTimeHigh, args.AvailableRecords);
