@@ -189,7 +189,8 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                         LoggingHelper.FormattedMethodName("SummaryDataAccess.OnNonMainSyncedTasks"),
                         FormatHelper.Create("Issuing data ready. Updated count = {0}, removed count = {1}", updatedEvents.Count, rowsToRemoveList?.Count ?? 0));
 
-                    State = AlarmViewState.DataReady;
+                    // DataAccess.OnDataReady passes an event on only while State is Refreshing.
+                    State = AlarmViewState.Refreshing;
                     // Both lists go out in one event; removed is null unless in MatchQuery mode.
                     OnDataReady(false, updatedEvents, rowsToRemoveList, DataReadyType.Alarm, new[] { ClusterName });
                 }
@@ -371,7 +372,7 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                     LoggingHelper.FormattedMethodName("SummaryDataAccess.OnAlarmsChangedTasks"),
                     FormatHelper.Create("Issuing data ready. Updated count = {0}, removed count = {1}", updatedEvents.Count, rowsToRemoveList.Count));
 
-                State = AlarmViewState.DataReady;
+                State = AlarmViewState.Refreshing;
                 OnDataReady(false, updatedEvents, rowsToRemoveList, DataReadyType.Alarm, new[] { ClusterName });
             }
         }

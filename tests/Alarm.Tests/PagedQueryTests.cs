@@ -186,6 +186,46 @@ namespace Alarm.Tests
             }
         }
 
+        /// <summary>A refresh filter factory that answers with the summary filter.</summary>
+        private sealed class SummaryRefreshFilter : IRefreshCacheFilterFactory
+        {
+            private readonly ITaskQueue _queue = TaskManager.Default.CreateQueue("RefreshFilter");
+
+            public ITask<IAlarmFilter> GetRefreshFilter(IEnumerable<IAlarmRow> data)
+            {
+                return new Task<IAlarmFilter>(_queue, t => t.Prop1 = new AlarmFilter(null, FilterType.Summary, null, "RECORDCOMMENT", "RECORDTIME ASC", AlarmDatabase.Cluster));
+            }
+        }
+
+        [Fact]
+        public void SyncWithARefreshFilterIssuesDataReady()
+        {
+            using (new AlarmDatabase())
+            {
+                var subscriptions = new SummarySubscriptions();
+                var connector = new ServerConnector(AlarmDatabase.Cluster, AlarmDatabase.Server, "Operator", BlockingTaskManager.Default, TaskManager.Default,
+                                                    new ClientSubscription(TaskManager.Default.CreateQueue("ClientSubscription"), null, null, new BitArray(256)),
+                                                    subscriptions, null, null, new ServerStatusMonitor(TaskManager.Default.CreateQueue("ServerStatus")),
+                                                    AlarmDatabase.User(), null, null, 1000);
+                var queue = TaskManager.Default.CreateQueue("PagedQueryTests");
+                var factory = new UserConnectionSessionFactory(BlockingTaskManager.Default, TaskManager.Default, new AlarmTagCacheFactory(queue), null, null, null,
+                                                               AlarmDatabase.Cluster, AlarmDatabase.Server, null, new ServerStatusMonitor(queue), null, null, 1000);
+                Run(connector.Initialize(null, factory.CreateSession(new DBCredential(null, null), 1, AlarmDatabase.User(), new BitArray(256))));
+                var create = connector.CreateDataAccess(new AlarmFilter(null, FilterType.Summary, null, "RECORDCOMMENT", "RECORDTIME ASC", AlarmDatabase.Cluster),
+                                                        new SummaryRefreshFilter(), CacheUpdateMode.InCache, CacheInsertPositions.Back);
+                Run(create);
+                Run(create.Prop1.Refresh());
+
+                // The rows the sync merged into the cache are reported to the listeners.
+                using (var synced = new ManualResetEventSlim())
+                {
+                    create.Prop1.DataReady.Register(null, a => { if (!a.IsRefresh && a.ReadyType == DataReadyType.Alarm) synced.Set(); });
+                    ((TaskEvent<object>)subscriptions.NonMainSynced).EnqueueCallbackTasks(null);
+                    Assert.True(synced.Wait(5000));
+                }
+            }
+        }
+
         [Fact]
         public void RangeRequestAfterReleaseCompletesWithNoRows()
         {
