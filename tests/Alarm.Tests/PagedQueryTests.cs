@@ -25,6 +25,20 @@ namespace Alarm.Tests
             }
         }
 
+        /// <summary>A connector whose summary views register with the given subscriptions, initialized with a session of the test user.</summary>
+        private static ServerConnector ConnectWithSummarySubscriptions(IAlarmSummarySubscriptionFactory summarySubscriptions)
+        {
+            var connector = new ServerConnector(AlarmDatabase.Cluster, AlarmDatabase.Server, "Operator", BlockingTaskManager.Default, TaskManager.Default,
+                                                new ClientSubscription(TaskManager.Default.CreateQueue("ClientSubscription"), null, null, new BitArray(256)),
+                                                summarySubscriptions, null, null, new ServerStatusMonitor(TaskManager.Default.CreateQueue("ServerStatus")),
+                                                AlarmDatabase.User(), null, null, 1000);
+            var queue = TaskManager.Default.CreateQueue("PagedQueryTests");
+            var factory = new UserConnectionSessionFactory(BlockingTaskManager.Default, TaskManager.Default, new AlarmTagCacheFactory(queue), null, null, null,
+                                                           AlarmDatabase.Cluster, AlarmDatabase.Server, null, new ServerStatusMonitor(queue), null, null, 1000);
+            Run(connector.Initialize(null, factory.CreateSession(new DBCredential(null, null), 1, AlarmDatabase.User(), new BitArray(256))));
+            return connector;
+        }
+
         [Fact]
         public void SoeResultsArePagedFromTheAlarmDatabase()
         {
@@ -76,14 +90,7 @@ namespace Alarm.Tests
                 "INSERT INTO CDBAlarmSummary (Id, RecordTime, CustomStringField3) VALUES (2, '2024-01-01 10:20:00', 'Pump reset')",
                 "INSERT INTO CDBAlarmSummary (Id, RecordTime, CustomStringField3) VALUES (3, '2024-01-01 10:30:00', 'Valve open')"))
             {
-                var subscription = new ClientSubscription(TaskManager.Default.CreateQueue("ClientSubscription"), null, null, new BitArray(256));
-                var connector = new ServerConnector(AlarmDatabase.Cluster, AlarmDatabase.Server, "Operator", BlockingTaskManager.Default, TaskManager.Default, subscription,
-                                                    new NoSummarySubscriptions(), null, null, new ServerStatusMonitor(TaskManager.Default.CreateQueue("ServerStatus")),
-                                                    AlarmDatabase.User(), null, null, 1000);
-                var queue = TaskManager.Default.CreateQueue("PagedQueryTests");
-                var factory = new UserConnectionSessionFactory(BlockingTaskManager.Default, TaskManager.Default, new AlarmTagCacheFactory(queue), null, null, null,
-                                                               AlarmDatabase.Cluster, AlarmDatabase.Server, null, new ServerStatusMonitor(queue), null, null, 1000);
-                Run(connector.Initialize(null, factory.CreateSession(new DBCredential(null, null), 1, AlarmDatabase.User(), new BitArray(256))));
+                var connector = ConnectWithSummarySubscriptions(new NoSummarySubscriptions());
                 var create = connector.CreatePagedDataAccess(FilterType.Summary, CacheUpdateMode.Disabled, CacheInsertPositions.Back, 1);
                 Run(create);
                 var filter = new AlarmFilter(null, FilterType.Summary, null, "RECORDCOMMENT", "RECORDTIME ASC", AlarmDatabase.Cluster);
@@ -119,14 +126,7 @@ namespace Alarm.Tests
                 "INSERT INTO CDBAlarmSummary (Id, RecordTime, CustomStringField3) VALUES (2, '2024-01-01 10:20:00', 'Pump reset')",
                 "INSERT INTO CDBEventJournal (Id, RecordTime, StartTime, Message, Category) VALUES (1, '2024-01-01 10:10:00', '2024-01-01 10:10:00', 'Journal entry', 'Alarm')"))
             {
-                var subscription = new ClientSubscription(TaskManager.Default.CreateQueue("ClientSubscription"), null, null, new BitArray(256));
-                var connector = new ServerConnector(AlarmDatabase.Cluster, AlarmDatabase.Server, "Operator", BlockingTaskManager.Default, TaskManager.Default, subscription,
-                                                    new SummarySubscriptions(), null, null, new ServerStatusMonitor(TaskManager.Default.CreateQueue("ServerStatus")),
-                                                    AlarmDatabase.User(), null, null, 1000);
-                var queue = TaskManager.Default.CreateQueue("PagedQueryTests");
-                var factory = new UserConnectionSessionFactory(BlockingTaskManager.Default, TaskManager.Default, new AlarmTagCacheFactory(queue), null, null, null,
-                                                               AlarmDatabase.Cluster, AlarmDatabase.Server, null, new ServerStatusMonitor(queue), null, null, 1000);
-                Run(connector.Initialize(null, factory.CreateSession(new DBCredential(null, null), 1, AlarmDatabase.User(), new BitArray(256))));
+                var connector = ConnectWithSummarySubscriptions(new SummarySubscriptions());
                 var create = connector.CreatePagedDataAccess(FilterType.SummaryArchive, CacheUpdateMode.None, CacheInsertPositions.Back, 1);
                 Run(create);
                 // The archive snapshot is read through a summary data access, so its rows come from the summary table, not the journal.
@@ -166,14 +166,7 @@ namespace Alarm.Tests
             using (new AlarmDatabase("INSERT INTO CDBAlarmSummary (Id, RecordTime, CustomStringField3) VALUES (1, '2024-01-01 10:10:00', 'Pump tripped')"))
             {
                 var subscriptions = new SummarySubscriptions();
-                var connector = new ServerConnector(AlarmDatabase.Cluster, AlarmDatabase.Server, "Operator", BlockingTaskManager.Default, TaskManager.Default,
-                                                    new ClientSubscription(TaskManager.Default.CreateQueue("ClientSubscription"), null, null, new BitArray(256)),
-                                                    subscriptions, null, null, new ServerStatusMonitor(TaskManager.Default.CreateQueue("ServerStatus")),
-                                                    AlarmDatabase.User(), null, null, 1000);
-                var queue = TaskManager.Default.CreateQueue("PagedQueryTests");
-                var factory = new UserConnectionSessionFactory(BlockingTaskManager.Default, TaskManager.Default, new AlarmTagCacheFactory(queue), null, null, null,
-                                                               AlarmDatabase.Cluster, AlarmDatabase.Server, null, new ServerStatusMonitor(queue), null, null, 1000);
-                Run(connector.Initialize(null, factory.CreateSession(new DBCredential(null, null), 1, AlarmDatabase.User(), new BitArray(256))));
+                var connector = ConnectWithSummarySubscriptions(subscriptions);
                 var refreshFilters = new SyncDuringFetch { Subscriptions = subscriptions };
                 var create = connector.CreateDataAccess(new AlarmFilter(null, FilterType.Summary, null, "RECORDCOMMENT", "RECORDTIME ASC", AlarmDatabase.Cluster),
                                                         refreshFilters, CacheUpdateMode.MatchQuery, CacheInsertPositions.Back);
@@ -203,14 +196,7 @@ namespace Alarm.Tests
             using (new AlarmDatabase())
             {
                 var subscriptions = new SummarySubscriptions();
-                var connector = new ServerConnector(AlarmDatabase.Cluster, AlarmDatabase.Server, "Operator", BlockingTaskManager.Default, TaskManager.Default,
-                                                    new ClientSubscription(TaskManager.Default.CreateQueue("ClientSubscription"), null, null, new BitArray(256)),
-                                                    subscriptions, null, null, new ServerStatusMonitor(TaskManager.Default.CreateQueue("ServerStatus")),
-                                                    AlarmDatabase.User(), null, null, 1000);
-                var queue = TaskManager.Default.CreateQueue("PagedQueryTests");
-                var factory = new UserConnectionSessionFactory(BlockingTaskManager.Default, TaskManager.Default, new AlarmTagCacheFactory(queue), null, null, null,
-                                                               AlarmDatabase.Cluster, AlarmDatabase.Server, null, new ServerStatusMonitor(queue), null, null, 1000);
-                Run(connector.Initialize(null, factory.CreateSession(new DBCredential(null, null), 1, AlarmDatabase.User(), new BitArray(256))));
+                var connector = ConnectWithSummarySubscriptions(subscriptions);
                 var create = connector.CreateDataAccess(new AlarmFilter(null, FilterType.Summary, null, "RECORDCOMMENT", "RECORDTIME ASC", AlarmDatabase.Cluster),
                                                         new SummaryRefreshFilter(), CacheUpdateMode.InCache, CacheInsertPositions.Back);
                 Run(create);
