@@ -94,6 +94,35 @@ namespace JaldeMex.SCADASystem.Tests
         }
 
         [Fact]
+        public void Query_SortsByAColumnNamedInAnyLetterCase()
+        {
+            using (var test = new TestSystem())
+            {
+                Assert.False(test.System.CreateQuery("variable", out IEntityQueryable query).HasError());
+                Assert.Equal(new[] { "ALARM1", "LEVEL1", "PUMP1", "VALVE2" }, query.OrderBy(e => e["name"]).ToList().Select(e => (string)e["NAME"].Value));
+            }
+        }
+
+        [Fact]
+        public void Query_SelectsAFieldAfterACountOfTheSameFilter_AndNoneOfThePageDataKeptOutsideTheTable()
+        {
+            using (var test = new TestSystem())
+            {
+                Assert.False(test.System.CreateQuery("variable", out IEntityQueryable query).HasError());
+                Assert.Equal(4, query.Count());
+                Assert.Contains("Pump 1 running", query.Select(e => e["COMMENT"]).ToList().Select(f => (string)((IField)(object)f).Value));
+
+                var page = test.System.GetEntityDefinition("pages").CreateDefaultEntity();
+                page["PROJECTNAME"].Value = "Main";
+                page["NAME"].Value = "Overview";
+                page["FILEDATA"].Value = new byte[] { 1, 2, 3 };
+                Assert.False(test.System.UpdateEntities(new TorlerenBulkUpdate { Updates = new List<IEntity> { page } }, true).HasError());
+                Assert.False(test.System.CreateQuery("pages", out IEntityQueryable pages).HasError());
+                Assert.Empty(pages.Select(e => e["FILEDATA"]).ToList());
+            }
+        }
+
+        [Fact]
         public void Query_AcceptsMembershipInASetOrInTheKeysOfADictionary()
         {
             using (var test = new TestSystem())
@@ -162,6 +191,29 @@ namespace JaldeMex.SCADASystem.Tests
                 Assert.Equal(new[] { "HI_LEVEL", "LEVEL1 > 4.5 AND PUMP9" }, TestSystem.ReadTable(Path.Combine(mainPath, "ANAALM.DBF")).Single());
                 Assert.Contains(new[] { "variable", "3" }, TestSystem.ReadTable(Path.Combine(mainPath, "changes.DBF")));
                 Assert.Contains("IsCompiled=0", File.ReadAllText(Path.Combine(mainPath, "PROJECT.CIT")));
+            }
+        }
+
+        [Fact]
+        public void UpdateEntities_EditsARowAddedWithoutAValueForAnIndexedColumn()
+        {
+            using (var test = new TestSystem())
+            {
+                Assert.False(test.System.CreateQuery("variable", out IEntityQueryable query).HasError());
+                Assert.Equal(1, query.Where(e => (string)e["COMMENT"].Value == "Pump 1 running").Count());
+                var added = test.System.GetEntityDefinition("variable").CreateDefaultEntity();
+                added["PROJECTNAME"].Value = "Main";
+                added["NAME"].Value = "FLOW3";
+                added["COMMENT"].Value = null;
+                Assert.False(test.System.UpdateEntities(new TorlerenBulkUpdate { Updates = new List<IEntity> { added } }, true).HasError());
+                test.System.GetRepository("variable").GetAllEntities(new[] { "Main" }, out IReadOnlyCollection<IEntity> variables);
+                var edited = variables.Single(e => (string)e["NAME"].Value == "FLOW3").Clone();
+                edited["COMMENT"].Value = "Flow";
+
+                var error = test.System.UpdateEntities(new TorlerenBulkUpdate { Updates = new List<IEntity> { edited } }, true);
+
+                Assert.False(error.HasError(), error.ToString());
+                Assert.Equal(1, query.Where(e => (string)e["COMMENT"].Value == "Flow").Count());
             }
         }
 

@@ -105,6 +105,14 @@ namespace JaldeMex.SCADASystem.CombinedDbfAccess
 
         public TorlerenError GetFields(IEntityFilter newEntityFilter, IList<SortDefinition> sortDefinitions, string columnName, out List<string> fieldValues)
         {
+            // A column the table does not hold, such as FILEDATA, has no values to give and cannot
+            // be gathered.
+            if (!columnName.Equals("PROJECTNAME", StringComparison.OrdinalIgnoreCase) && !this.columnNames.Contains(columnName, StringComparer.OrdinalIgnoreCase))
+            {
+                fieldValues = new List<string>();
+                return new TorlerenError(ErrorCode.E_InvalidPropertyName);
+            }
+
             var result = GetView(newEntityFilter, sortDefinitions, out var view);
             // This GetView overload always sets view, even when it is empty, so no null check is
             // needed here.
@@ -120,11 +128,18 @@ namespace JaldeMex.SCADASystem.CombinedDbfAccess
                 return result;
             }
 
-            // Column positions come from whichever project index comes first. An unknown column
-            // name gives -1, which line 117 would use as an index.
+            // Column positions come from whichever project index comes first.
             var columnCaseLookup = this.combinedIndex.First().Value.IndexedColumns.Select(i => i.ColumnName.ToUpperInvariant()).ToList();
             var fieldIndex = columnCaseLookup.IndexOf(columnName.ToUpperInvariant());
-            fieldValues = view.Select(fields => fields.Values[fieldIndex]).ToList();
+
+            // A reused filter or view may have been gathered without this column, so each row's
+            // value is read from the base index, which gathers the column where it is missing.
+            this.BuildBaseIndex(view.Select(fields => fields.ProjectName).Distinct(StringComparer.OrdinalIgnoreCase).ToList(), new List<string> { columnName });
+            fieldValues = view.Select(fields =>
+            {
+                var index = this.combinedIndex[fields.ProjectName].Index;
+                return index.IndexedFields[index.RecordIndexToListIndex[fields.ProjectName][fields.RowNumber]].Values[fieldIndex];
+            }).ToList();
             return result;
         }
 
@@ -272,7 +287,7 @@ namespace JaldeMex.SCADASystem.CombinedDbfAccess
                 // Update all our caches
                 fieldUpdateAction(update, view, indexedColumns, (oldValue, newValue, filteredIndex, columnIndex) =>
                 {
-                    if (!oldValue.Equals(newValue, StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(oldValue, newValue, StringComparison.OrdinalIgnoreCase))
                     {
                         // Only a change to the key column sets the reindex flag. The comparison
                         // ignores case, so a case-only edit of the key does not count as a change.
@@ -623,9 +638,9 @@ namespace JaldeMex.SCADASystem.CombinedDbfAccess
                 view = new List<DbfIndex.IndexedFields>();
                 return result;
             }
-            // The sort column is looked up in the first project's column list, with case-sensitive
-            // equality. A result of -1 is treated as a sort on the virtual PROJECTNAME column.
-            var columnIndex = foundIndexes.First().IndexedColumns.FindIndex(x => x.ColumnName.Equals(sortedColumns[0].ColumnName));
+            // The sort column is looked up in the first project's column list, ignoring case. A
+            // result of -1 is treated as a sort on the virtual PROJECTNAME column.
+            var columnIndex = foundIndexes.First().IndexedColumns.FindIndex(x => x.ColumnName.Equals(sortedColumns[0].ColumnName, StringComparison.OrdinalIgnoreCase));
             if (columnIndex == -1)
             {
                 // Sorting on project name which is a virtual not a real column.
