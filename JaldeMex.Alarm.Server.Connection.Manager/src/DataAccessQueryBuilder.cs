@@ -718,10 +718,10 @@ namespace JaldeMex.Alarm.Server.Connection.Manager
                             {
                                 joincondition = AlarmTable.CDBEventJournal.ToString() + ".CustomNumericField3 / " + 256.ToString(CultureInfo.InvariantCulture) + " ";
                             }
-                            else if (keyfield.Name.StartsWith(AlarmTable.CIAlarmObject.ToString()))
+                            else
                             {
-                                // For any base other than these two the condition stays empty and
-                                // the ON clause has only "=" on its left side.
+                                // The summary holds no quality, so any other base reads that of
+                                // its alarm object.
                                 joincondition = AlarmTable.CIAlarmObject.ToString() + ".Quality / " + 256.ToString(CultureInfo.InvariantCulture) + " ";
                             }
 

@@ -87,5 +87,20 @@ namespace Alarm.Tests
                 Assert.Equal(new object[] { "Digital", "User Event" }, new[] { table.Rows[0]["ALARMTYPE"], table.Rows[1]["ALARMTYPE"] });
             }
         }
+
+        [Fact]
+        public void SummaryQueryOfTheTimeQualityReadsTheQualityOfTheAlarmObject()
+        {
+            using (new AlarmDatabase(
+                "INSERT INTO CDBAlarmSummary (Id, Tag, Deleted) VALUES (1, 'PUMP1', 0)",
+                "INSERT INTO CIAlarmObject (Id, Name, Quality) VALUES (1, 'Pump1', 770)",
+                "INSERT INTO DTTimeQuality VALUES (3, 'Clock not synchronised')"))
+            {
+                var filter = new AlarmFilter(null, FilterType.RealtimeCurrentAlarmExt, null, "HIGHHIGHCOLOR", null, AlarmDatabase.Cluster);
+                DataTable table = Run(new DataAccessQueryBuilder().GenerateQuery(filter, AlarmDatabase.Cluster, null));
+
+                Assert.Equal("Clock not synchronised", table.Rows[0]["HIGHHIGHCOLOR"]);
+            }
+        }
     }
 }
