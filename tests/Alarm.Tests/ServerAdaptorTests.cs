@@ -6,6 +6,7 @@ using AlarmModel;
 using JaldeMex.Alarm.Server.Adaptor;
 using JaldeMex.AlmCommon;
 using Torleren.PelnoVik.PlatformTran;
+using Torleren.PelnoVik.User;
 using Torleren.Platform.Tasks;
 using Torleren.Platform.Transport;
 using Xunit;
@@ -27,15 +28,9 @@ namespace Alarm.Tests
             model.AddAlarm("Cluster1", 1, "Pump1");
             model.AddAlarm("Cluster1", 2, "Valve1");
             model.AddAlarm("Cluster1", 3, "Pump2");
-            // The legacy field-name aliases, set at start as the client adaptor sets them (the model's filter parser keeps the first it sees).
-            JaldeMex.Alarm.Client.Adaptor.LegacyAdaptor.InitializeTranslationDictionary();
-            LegacyAdaptor.Initialize(model, queue);
-            LegacyAdaptor adaptor = LegacyAdaptor.Instance;
             try
             {
-                var proxy = new PlatformSessionProxy(new NullSession("client", true, queue, MessageVersion.Version1, null), queue);
-                var user = AlarmDatabase.User();
-                adaptor.LoginUser(proxy, user, null, 1, new BitArray(256), false, true, "127.0.0.1").EnqueueAndWait();
+                LegacyAdaptor adaptor = StartAndLogIn(model, queue, out PlatformSessionProxy proxy, out TorlerenUser user);
                 short error = -1;
                 short filter = adaptor.CreateFilterHnd(AlarmDisplayType.ALMDISP_ALARMS, "TAG LIKE 'Pump%'", null, "TAG", null, ref error);
                 Assert.Equal(0, error);
@@ -71,14 +66,9 @@ namespace Alarm.Tests
             ITaskQueue queue = TaskManager.Default.CreateQueue("ServerAdaptorTests");
             var model = new StandInAlarmModel(queue);
             AlarmRecord pump = model.AddAlarm("Cluster1", 1, "Pump1").Set(AlarmFields.Category, 1).Set(AlarmFields.DisableComment, string.Empty);
-            JaldeMex.Alarm.Client.Adaptor.LegacyAdaptor.InitializeTranslationDictionary();
-            LegacyAdaptor.Initialize(model, queue);
-            LegacyAdaptor adaptor = LegacyAdaptor.Instance;
             try
             {
-                var proxy = new PlatformSessionProxy(new NullSession("client", true, queue, MessageVersion.Version1, null), queue);
-                var user = AlarmDatabase.User();
-                adaptor.LoginUser(proxy, user, null, 1, new BitArray(256), false, true, "127.0.0.1").EnqueueAndWait();
+                LegacyAdaptor adaptor = StartAndLogIn(model, queue, out PlatformSessionProxy proxy, out TorlerenUser user);
 
                 Assert.True(adaptor.DisableCategory("Cluster1", new List<int> { 1 }, 0, "operator's check", -1, proxy, user));
                 new Task(queue, t => { }).EnqueueAndWait();
@@ -90,6 +80,18 @@ namespace Alarm.Tests
             {
                 LegacyAdaptor.ReleaseInstance();
             }
+        }
+
+        /// <summary>Starts the adaptor over the model and logs the operator in from a client's platform session.</summary>
+        private static LegacyAdaptor StartAndLogIn(StandInAlarmModel model, ITaskQueue queue, out PlatformSessionProxy proxy, out TorlerenUser user)
+        {
+            // The legacy field-name aliases, set at start as the client adaptor sets them (the model's filter parser keeps the first it sees).
+            JaldeMex.Alarm.Client.Adaptor.LegacyAdaptor.InitializeTranslationDictionary();
+            LegacyAdaptor.Initialize(model, queue);
+            proxy = new PlatformSessionProxy(new NullSession("client", true, queue, MessageVersion.Version1, null), queue);
+            user = AlarmDatabase.User();
+            LegacyAdaptor.Instance.LoginUser(proxy, user, null, 1, new BitArray(256), false, true, "127.0.0.1").EnqueueAndWait();
+            return LegacyAdaptor.Instance;
         }
     }
 }
